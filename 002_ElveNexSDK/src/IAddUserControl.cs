@@ -1,0 +1,8 @@
+using ElveNex.SDK;
+
+namespace ElveNex.SDK {
+	public interface IAddUserControl {
+		CUser getUser();
+		void setUser(CUser user);
+	}
+}

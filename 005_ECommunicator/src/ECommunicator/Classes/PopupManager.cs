@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+using ECommunicator.PluginSDK;
+
+namespace ECommunicator.Classes
+{
+	/// <summary>
+	/// Stacks popups right to left along the bottom of the primary screen's working area; contact
+	/// popups are tracked in list1, numeric-id popups in list3, and all forms in list2 in on-screen
+	/// order.
+	/// </summary>
+	public sealed class PopupManager
+	{
+		private List<Contact> list1 = new List<Contact>();
+		private List<PopupForm> list2 = new List<PopupForm>();
+		private List<int> list3 = new List<int>();
+
+		public void Add(Contact pContact, string pMsg, ContactHandler pClick, System.Drawing.Bitmap pLogo)
+		{
+			// Only one popup per contact; a second Add for the same contact throws.
+			if (!list1.Exists(new ContactByContact(pContact).Match))
+			{
+				PopupForm pop = new PopupForm(pClick, pMsg, this, pLogo);
+				pop.Tag = pContact;
+				// A 1x1 bitmap gives a Graphics object just for measuring the message text.
+				System.Drawing.Bitmap b1 = new System.Drawing.Bitmap(1, 1);
+				System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(b1);
+				// Icon width, 4 padding, text width and 32 for the logo; for example a 16 px icon
+				// and 100 px text give 152.
+				int width = Global.Skin.PopUpIcon.Width + 4 + (int)g.MeasureString(pMsg, Skin.BigFont).Width + 32;
+				int height = (int)Global.Skin.PopUpIcon.Height + 4;
+
+				// Each existing popup shifts the new one left by its width, so popups sit side by
+				// side ending at the right edge.
+				int pos = Screen.PrimaryScreen.WorkingArea.Right - width;
+				foreach (PopupForm i in list2)
+				{
+					pos -= i.Width;
+				}
+
+				g.Dispose();
+				b1.Dispose();
+
+				// The form is 4 px larger than the measured content in both directions, unlike
+				// Add2.
+				pop.MinimumSize = pop.MaximumSize = pop.Size = pop.ClientSize = new System.Drawing.Size(width + 4, height + 4);
+				pop.Location = new System.Drawing.Point(pos, Screen.PrimaryScreen.WorkingArea.Bottom - pop.Height);
+
+				// Shown and made topmost without activation, so the popup does not take focus.
+				Win32.ShowWindow(pop.Handle, Win32.WindowShowStyle.ShowNormalNoActivate);
+				Win32.SetWindowPos(pop.Handle, Win32.HWND_TOPMOST, pop.Location.X, pop.Location.Y, pop.Width, pop.Height, Win32.SWP_NOACTIVATE);
+
+				list1.Add(pContact);
+				list2.Add(pop);
+			}
+			else
+				throw new Exception("dwa razy ten sam popup?");
+		}
+
+		public void Remove(Contact pContact)
+		{
+			// The lookup matches by UIN and protocol; an absent contact is ignored without error.
+			if (list1.Exists(new ContactByUinPlugin(pContact.UIN, pContact.Protocol).Match))
+			{
+				PopupForm frm = null;
+				int x = -1;
+				for (int i = 0; i < list2.Count; i++)
+				{
+					// An exact type test skips popups whose Tag holds a numeric id.
+					if (list2[i].Tag.GetType() == typeof(Contact))
+					{
+						Contact con = list2[i].Tag as Contact;
+						if (con.Match(pContact))
+						{
+							frm = list2[i];
+							x = i;
+							break;
+						}
+					}
+				}
+
+				// Popups to the left of the removed one move right by its width to close the gap.
+				int width = frm.ClientSize.Width;
+				for (int i = x + 1; i < list2.Count; i++)
+				{
+					list2[i].Left += width;
+				}
+
+				list1.RemoveAll(new ContactByUinPlugin(pContact.UIN, pContact.Protocol).Match);
+				list2.Remove(frm);
+				frm.Close();
+				frm.Dispose();
+				frm = null;
+			}
+		}
+
+		internal void Remove2(int pId)
+		{
+			if (list3.Contains(pId))
+			{
+				PopupForm frm = null;
+				int x = -1;
+				for (int i = 0; i < list2.Count; i++)
+				{
+					// Only popups tagged with an int id are considered here.
+					if (list2[i].Tag.GetType() == typeof(int))
+					{
+						int id = (int)list2[i].Tag;
+						if (id == pId)
+						{
+							frm = list2[i];
+							x = i;
+							break;
+						}
+					}
+				}
+
+				int width = frm.ClientSize.Width;
+				for (int i = x + 1; i < list2.Count; i++)
+				{
+					list2[i].Left += width;
+				}
+
+				list3.Remove(pId);
+				list2.Remove(frm);
+				frm.Close();
+				frm.Dispose();
+				frm = null;
+			}
+		}
+
+		/// <summary>
+		/// Same layout as Add but keyed by an integer id, with the size set without the extra 4 px
+		/// margin; a duplicate id throws.
+		/// </summary>
+		internal void Add2(int pId, string pMsg, IntHandler pClick, System.Drawing.Bitmap pLogo)
+		{
+			if (!list3.Contains(pId))
+			{
+				PopupForm pop = new PopupForm(pClick, pMsg, this, pLogo);
+				pop.Tag = pId;
+				System.Drawing.Bitmap b1 = new System.Drawing.Bitmap(1, 1);
+				System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(b1);
+				int width = Global.Skin.PopUpIcon.Width + 4 + (int)g.MeasureString(pMsg, Skin.BigFont).Width + 32;
+				int height = (int)Global.Skin.PopUpIcon.Height + 4;
+
+				int pos = Screen.PrimaryScreen.WorkingArea.Right - width;
+				foreach (PopupForm i in list2)
+				{
+					pos -= i.Width;
+				}
+
+				g.Dispose();
+				b1.Dispose();
+
+				pop.MinimumSize = pop.MaximumSize = pop.ClientSize = pop.Size = new System.Drawing.Size(width, height);
+				pop.Location = new System.Drawing.Point(pos, Screen.PrimaryScreen.WorkingArea.Bottom - (int)pop.Size.Height);
+
+				Win32.ShowWindow(pop.Handle, Win32.WindowShowStyle.ShowNormalNoActivate);
+				Win32.SetWindowPos(pop.Handle, Win32.HWND_TOPMOST, pop.Location.X, pop.Location.Y, pop.Width, pop.Height, Win32.SWP_NOACTIVATE);
+
+				list3.Add(pId);
+				list2.Add(pop);
+			}
+			else
+				throw new Exception("dwa razy ten sam multi popup?");
+		}
+	}
+}

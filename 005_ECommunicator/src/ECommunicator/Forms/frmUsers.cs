@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+
+using ECommunicator.Classes;
+using ECommunicator.PluginSDK;
+
+using Drawing2D = System.Drawing.Drawing2D;
+
+namespace ECommunicator.Forms
+{
+    public partial class frmUsers : Form
+    {
+        public frmUsers( PluginSDK.ContactListHandler handler )
+        {
+            InitializeComponent();
+
+            GetContactList = handler;
+
+            FormBorderStyle = FormBorderStyle.None;
+            Text = string.Empty;
+            Width = 150;
+            // Rows are 22 pixels tall, matching the step in OnPaint; 5 contacts give a 110-pixel
+            // popup.
+            Height = handler( ).Count * 22;
+            // The rounded region is built from the size set just above, so Width and Height must
+            // be assigned first.
+            Region = System.Drawing.Region.FromHrgn( Win32.CreateRoundRectRgn( 0, 0, Width, Height, 15, 15 ) );
+        }
+
+        protected override void OnPaint( PaintEventArgs e )
+        {
+            e.Graphics.Clear( Global.Skin.BackColor1 );
+
+            // Contacts are re-read on each paint, while height and region keep their constructor
+            // values.
+            List<Contact> user = new List<Contact>( GetContactList( ) );
+
+            int current = 0;
+            for ( int i = 0; i < user.Count; i++ )
+            {
+                Rectangle rec = new Rectangle( 0, current, Width, 22 );
+                using ( Drawing2D.LinearGradientBrush Brush =
+                    new Drawing2D.LinearGradientBrush( rec, Global.Skin.BackColor2, Global.Skin.BackColor1,
+                    Drawing2D.LinearGradientMode.Vertical ) )
+                    e.Graphics.FillRectangle( Brush, rec );
+
+                Tools.DrawText( e.Graphics, user[ i ].Name, Skin.BigFont, 16, current + 3, false, Width, Global.Skin.TextColor, Global.Skin );
+
+                current += 22;
+            }
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System.Windows.Forms;
+
+using ECommunicator.Classes;
+using ECommunicator.PluginSDK;
+
+using Skins;
+namespace Userlist
+{
+    /// <summary>
+    /// Plain TextBox subclass whose constructor adds no behaviour of its own.
+    /// </summary>
+    internal class MyTextBox : TextBox
+    {
+        public MyTextBox()
+        {
+
+        }
+    }
+}

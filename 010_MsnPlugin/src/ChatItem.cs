@@ -1,0 +1,13 @@
+using System.Windows.Forms;
+
+namespace MsnPlugin
+{
+    /// <summary>
+    /// Pairs an open MSN conversation with the host's chat id pID.
+    /// </summary>
+    class ChatItem
+    {
+        public XihSolutions.DotMSN.Conversation c;
+        public int pID;
+    }
+}

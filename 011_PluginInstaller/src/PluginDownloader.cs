@@ -1,0 +1,460 @@
+using System;
+using System.Collections.Generic;
+using System.Xml;
+using System.Reflection;
+using System.Windows.Forms;
+using System.Net;
+using System.IO;
+using System.Drawing;
+using ElroTor.CrashLog;
+
+
+namespace PluginInstaller
+{
+    class PluginDownloader
+    {
+        public static string path = "";
+
+        static string url = "http://plugins.example/plugins/samplexml.xml";
+
+        public static object[] GetAllLists()
+        {
+            
+
+            HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create( url );
+            request.CachePolicy = new System.Net.Cache.RequestCachePolicy( System.Net.Cache.RequestCacheLevel.NoCacheNoStore );
+            request.Proxy = null;
+            request.Method = "GET";
+
+            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+
+            List<PluginInfo> list = new List<PluginInfo>();
+            List<CategoryInfo> list2 = new List<CategoryInfo>();
+
+            if( response.StatusCode == HttpStatusCode.OK )
+            {
+                object[] result = ReadXml( new XmlTextReader( response.GetResponseStream() ) { XmlResolver = null } );
+                list = (List<PluginInfo>)result[ 0 ];
+                list2 = (List<CategoryInfo>)result[ 1 ];
+            }
+            else
+            {
+                ECommunicator.PluginSDK.MyMessageBox.Show( "Error retrieving plugin list", "Installer" );
+
+                throw new WebException();
+            }
+
+
+            var obiekty = new object[3];
+
+            //load icons
+            foreach( var _catInfo in list2 )
+            {
+                request = (HttpWebRequest)HttpWebRequest.Create( _catInfo.iconUrl );
+                request.CachePolicy = new System.Net.Cache.RequestCachePolicy( System.Net.Cache.RequestCacheLevel.NoCacheNoStore );
+                request.Proxy = null;
+
+                response = (HttpWebResponse)request.GetResponse();
+
+                if( response.StatusCode == HttpStatusCode.OK )
+                {
+                    _catInfo.icon = new Bitmap( response.GetResponseStream() );
+                }
+
+                response.Close();
+            }
+
+            obiekty[ 0 ] = list2;
+
+            var localPlugins = new List<PluginInfo>();
+            localPlugins = GetLocalPluginList2();
+
+            //create list with updated info
+            foreach( var info in localPlugins )
+            {
+                var found = list.Find( i => i.Equals( info ) );
+                if( found != null )
+                {
+
+                    info.Url = found.Url;
+                    info.IconUrl = found.IconUrl;
+                    info.Category = found.Category;
+                    info.Author = found.Author;
+                    info.Description = found.Description;
+                    info.Name = found.Name;
+
+                    //load new icon
+                    request = (HttpWebRequest)HttpWebRequest.Create( found.IconUrl );
+                    request.CachePolicy = new System.Net.Cache.RequestCachePolicy( System.Net.Cache.RequestCacheLevel.NoCacheNoStore );                                      
+                    request.Proxy = null;
+
+                    response = (HttpWebResponse)request.GetResponse();
+
+                    if( response.StatusCode == HttpStatusCode.OK )
+                    {
+                        info.IconBitmap = new Bitmap( response.GetResponseStream() );
+                    }
+
+                    response.Close();
+                }
+            }
+
+            obiekty[ 1 ] = localPlugins;
+
+
+            //create list of new plugins, load new icons
+            var i2 = new List<PluginInfo>();
+
+            foreach( var info in list )
+            {
+                if( localPlugins.Find( p => p == info ) == null )
+                {
+                    request = (HttpWebRequest)HttpWebRequest.Create( info.IconUrl );
+                    request.CachePolicy = new System.Net.Cache.RequestCachePolicy( System.Net.Cache.RequestCacheLevel.NoCacheNoStore );
+                    request.Proxy = null;
+
+                    response = (HttpWebResponse)request.GetResponse();
+
+                    if( response.StatusCode == HttpStatusCode.OK )
+                    {
+                        try
+                        {
+                            info.IconBitmap = new Bitmap( response.GetResponseStream() );
+                        }
+                        catch( Exception )
+                        {
+                            info.IconBitmap = Resource.empty;
+                        }
+                    }
+
+                    response.Close();
+
+                    i2.Add( info );
+                }
+            }
+            obiekty[ 2 ] = i2;
+
+            return obiekty;
+        }
+
+        private static List<PluginInfo> GetLocalPluginList2()
+        {
+            List<PluginInfo> pluginList = new List<PluginInfo>();
+
+            //clear olderversions
+            if( Directory.Exists( Path.Combine( path, "oldplugs" ) ) )
+            {
+                var tmpDir = new DirectoryInfo( Path.Combine( path, "oldplugs" ) );
+
+                foreach( var fil in tmpDir.GetFiles( "*.dl_" ) )
+                {
+                    try
+                    {
+                        fil.Delete();
+                    }
+                    catch { }
+                }
+            }
+
+            //get local plugins
+            if( Directory.Exists( Path.Combine( path, "plugins" ) ) )
+            {
+                var pluginDir = new DirectoryInfo( Path.Combine( path, "plugins" ) );
+                foreach( var file in pluginDir.GetFiles( "*.dll" ) )
+                {
+                    try
+                    {
+                        PluginInfo pluginInfo = new PluginInfo();
+
+                        var name = Assembly.LoadFile( file.FullName ).GetName().Name;
+
+                        pluginInfo.AssemblyName = name;
+
+                        var version = Assembly.LoadFile( file.FullName ).GetName().Version;
+                        pluginInfo.Version = version;
+
+                        pluginInfo.diskPath = Assembly.LoadFile( file.FullName ).Location;
+
+
+
+                        pluginList.Add( pluginInfo );
+
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+            return pluginList;
+        }
+
+        private static object[] ReadXml( XmlTextReader reader )
+        {
+            List<PluginInfo> pluginList = new List<PluginInfo>();
+            List<CategoryInfo> cats = new List<CategoryInfo>();
+
+            while( reader.Read() )
+            {
+                if( reader.NodeType == XmlNodeType.Element )
+                {
+                    //parse categories
+                    if( reader.NodeType == XmlNodeType.Element && reader.Name == "categories" )
+                    {
+                        using( var xmlSubtreeReaderCats = reader.ReadSubtree() )
+                        {
+                            while( xmlSubtreeReaderCats.Read() )
+                            {
+                                if( xmlSubtreeReaderCats.Name == "cat" )
+                                {
+                                    var tmpCat = new CategoryInfo();
+
+                                    while( xmlSubtreeReaderCats.MoveToNextAttribute() )
+                                    {
+                                        if( xmlSubtreeReaderCats.Name == "name" )
+                                        {
+                                            tmpCat.name = xmlSubtreeReaderCats.Value;
+                                        }
+                                        else if( xmlSubtreeReaderCats.Name == "iconurl" )
+                                        {
+                                            tmpCat.iconUrl = xmlSubtreeReaderCats.Value;
+                                        }
+                                    }
+
+                                    cats.Add( tmpCat );
+                                }
+                                else if( ( reader.NodeType == XmlNodeType.EndElement ) && ( reader.Name == "categories" ) )
+                                {
+                                    break;
+                                }
+                            }
+                        }
+
+                        //end cats reading
+                    }
+
+
+                    //parse items
+                    else if( reader.NodeType == XmlNodeType.Element && reader.Name == "item" )
+                    {
+                        PluginInfo PluginInfo = new PluginInfo();
+
+                        using( var xmlSubtreeReader = reader.ReadSubtree() )
+                        {
+                            while( xmlSubtreeReader.Read() )
+                            {
+                                if( xmlSubtreeReader.NodeType == XmlNodeType.Element )
+                                {
+                                    switch( xmlSubtreeReader.Name )
+                                    {
+                                        case "name":
+                                        {
+                                            while( xmlSubtreeReader.MoveToNextAttribute() )
+                                            {
+                                                if( xmlSubtreeReader.Name == "type" )
+                                                {
+                                                    if( xmlSubtreeReader.Value == "exe" )
+                                                    {
+                                                        PluginInfo.isExe = true;
+                                                    }
+                                                    else if( xmlSubtreeReader.Value == "link" )
+                                                    {
+                                                        PluginInfo.isUrl = true;
+                                                    }
+                                                }
+                                            }
+                                            xmlSubtreeReader.Read();
+                                            PluginInfo.Name = xmlSubtreeReader.Value;
+                                            break;
+                                        }
+                                        case "description":
+                                        {
+                                            xmlSubtreeReader.Read();
+                                            PluginInfo.Description = xmlSubtreeReader.Value;
+                                            break;
+                                        }
+                                        case "version":
+                                        {
+                                            xmlSubtreeReader.Read();
+                                            PluginInfo.Version = new Version( xmlSubtreeReader.Value );
+                                            break;
+                                        }
+                                        case "category":
+                                        {
+                                            xmlSubtreeReader.Read();
+                                            PluginInfo.Category = xmlSubtreeReader.Value;
+                                            break;
+                                        }
+                                        case "url":
+                                        {
+                                            xmlSubtreeReader.Read();
+                                            PluginInfo.Url = xmlSubtreeReader.Value.Split( "|".ToCharArray() );
+                                            break;
+                                        }
+                                        case "iconurl":
+                                        {
+                                            xmlSubtreeReader.Read();
+                                            PluginInfo.IconUrl = xmlSubtreeReader.Value;
+                                            break;
+                                        }
+                                        case "author":
+                                        {
+                                            xmlSubtreeReader.Read();
+                                            PluginInfo.Author = xmlSubtreeReader.Value;
+                                            break;
+                                        }
+                                        case "assembly":
+                                        {
+                                            xmlSubtreeReader.Read();
+                                            PluginInfo.AssemblyName = xmlSubtreeReader.Value;
+                                            break;
+                                        }
+                                    }
+                                }
+                            }
+                        }
+
+                        pluginList.Add( PluginInfo );
+                    }
+                }
+            }
+
+
+            var result = new object[2];
+            result[ 0 ] = pluginList;
+            result[ 1 ] = cats;
+
+            return result;
+        }
+
+        
+    }
+
+    public class CategoryInfo
+    {
+        public CategoryInfo()
+        {
+          
+        }
+
+        public string name;
+        public Bitmap icon;
+        public string iconUrl;
+
+        public Bitmap GetCatIcon()
+        {
+            return this.icon;
+        }
+
+        public event EventHandler Clicked;
+
+        public void Click( Rectangle rect )
+        {
+            if( this.Clicked != null )
+            {
+                Clicked( this.name, EventArgs.Empty );
+            }
+            Debug.WriteLine( this.name );
+        }
+    }
+
+    public class PluginInfo : IEquatable<PluginInfo>
+    {
+        public event EventHandler Clicked;
+
+        public bool isExe = false;
+        public bool isUrl = false;
+
+        #region fields 
+        public string Name;
+        public Version Version;        
+        public string Category;
+        public string Description;
+        public string[] Url;
+        public string IconUrl;
+        public string diskPath;
+        public string Author;
+
+        public Bitmap IconBitmap;
+        public string AssemblyName;
+        #endregion
+
+
+        public Bitmap GetIcon()
+        {
+            return this.IconBitmap;
+        }
+          
+        public void Click( Rectangle rect )
+        {
+            if( this.Clicked != null )
+            {
+                Clicked( this.AssemblyName, EventArgs.Empty );
+            }
+            Debug.WriteLine( this.Name );
+        }
+
+        #region operators
+        public static bool operator ==( PluginInfo first, PluginInfo second )
+        {
+            if( object.ReferenceEquals( first, second ) )
+            {
+                return true;
+            }
+
+            if( (object)first == null || (object)second == null )
+            {
+                return false;
+            }
+
+            if( first.AssemblyName == second.AssemblyName && first.Version == second.Version)
+            {
+                return true;
+            }
+
+            return false;
+        }
+
+        public static bool operator !=( PluginInfo first, PluginInfo second )
+        {
+            if( object.ReferenceEquals( first, second ) )
+            {
+                return false;
+            }
+
+            if( (object)first == null || (object)second == null )
+            {
+                return true;
+            }
+
+            if( first.AssemblyName == second.AssemblyName && first.Version == second.Version )
+            {
+                return false;
+            }
+
+            return true;
+        }
+
+        public bool Equals( PluginInfo other )
+        {
+            if( object.ReferenceEquals( this, other ) )
+            {
+                return true;
+            }
+
+            if( (object)other == null )
+            {
+                return false;
+            }
+
+
+            if( this.AssemblyName == other.AssemblyName )
+            {
+                return true;
+            }
+
+            return false; 
+        }
+        #endregion
+
+    }
+}

@@ -1,0 +1,12 @@
+namespace TlenPlugin
+{
+	/// <summary>
+	/// Request kinds; the order fixes the numeric values.
+	/// </summary>
+	public enum SubscriptionRequestType
+	{
+		Subscribe,
+		Unsubscribe,
+		Subscribed,
+	}
+}
