@@ -172,3 +172,20 @@ namespace ECommunicator.PluginSDK
 	public delegate UserControl GetAddUserControlHandler(string pUin, string pProtocol);
 	public delegate Skin SkinHandler();
 }
+namespace ECommunicator.PluginSDK
+{
+	/// <summary>
+	/// Asks a question; pYes runs on yes, pNo (may be null) on no.
+	/// </summary>
+	public delegate void QuestionHandler(string pQuestion, VoidHandler pYes, VoidHandler pNo);
+	public delegate Contact Contact_StringStringHandler(string pUin, string pProtocol);
+	/// <summary>
+	/// Own description, status and protocol, as PluginHost.MyStatusChange is called.
+	/// </summary>
+	public delegate void MyStatusChangeHandler(string pDesc, Status pStatus, string pProtocol);
+	/// <summary>
+	/// Offers a file (an empty pFileName is a picture) to the host, which creates the Transfer.
+	/// </summary>
+	public delegate void AddTransferHandler(ObjectHandler pCancel, object pTag, Transfer.TransferSide pSide,
+		string pUin, string pFileName, TransferHandler pAccept, TransferHandler pReject, string pProtocol);
+}
