@@ -67,7 +67,11 @@ namespace ECommunicator.PluginSDK
 			{
 				XmlElement e = doc.DocumentElement[f.Name];
 				if (e == null)
+				{
+					if (f.FieldType == typeof(Bitmap))
+						f.SetValue(this, GetBitmap(f.Name));
 					continue;
+				}
 				string v = e.InnerText.Trim();
 				if (f.FieldType == typeof(Color))
 					f.SetValue(this, ColorTranslator.FromHtml(v));

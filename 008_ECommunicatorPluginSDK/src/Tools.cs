@@ -36,7 +36,7 @@ public sealed class Tools
 	/// <summary>Returns path of currently running ECommunicator executable.</summary>
 	public static string GetExePath()
 	{
-		return System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+		return AppDomain.CurrentDomain.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar);
 	}
 
 	public static Microsoft.Win32.RegistryKey UserAppDataRegistry

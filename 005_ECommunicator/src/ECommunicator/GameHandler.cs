@@ -20,9 +20,9 @@ namespace ECommunicator
 				m_games = new Dictionary<Games, IGameHandler>();
 				// A new game is added here. A duplicate id makes Add throw while the type
 				// initialises.
-				m_games.Add(Games.ShipsGame, new GenericGameHandler<ShipsForm, ShipsGameG>());
-				m_games.Add(Games.CheckersGame, new GenericGameHandler<CheckersForm, CheckersGameG>());
-				m_games.Add(Games.GoGame, new GenericGameHandler<GoForm, GoGameG>());
+				m_games.Add(Games.Ships, new GenericGameHandler<ShipsForm, ShipsGameG>());
+				m_games.Add(Games.Checkers, new GenericGameHandler<CheckersForm, CheckersGameG>());
+				m_games.Add(Games.Go, new GenericGameHandler<GoForm, GoGameG>());
 			}
 
 			public static readonly GameHandler Instance = new GameHandler();
@@ -54,17 +54,17 @@ namespace ECommunicator
 			/// <summary>
 			/// This GetType returns the game id and hides object.GetType.
 			/// </summary>
-			public Games GetType() { return Games.ShipsGame; }
+			public Games GetType() { return Games.Ships; }
 		}
 		public class GoGameG : IGameParams
 		{
 			public string GetName() { return "Go"; }
-			public Games GetType() { return Games.GoGame; }
+			public Games GetType() { return Games.Go; }
 		}
 		public class CheckersGameG : IGameParams
 		{
 			public string GetName() { return "Checkers"; }
-			public Games GetType() { return Games.CheckersGame; }
+			public Games GetType() { return Games.Checkers; }
 		}
 	}
 }

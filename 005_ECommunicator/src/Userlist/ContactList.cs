@@ -3,7 +3,7 @@ using System.Threading;
 
 using System.Collections.Generic;
 
-using UserlistPluginControl;
+using static Userlist.UserlistPluginControl;
 using ECommunicator.PluginSDK;
 using ECommunicator.Sort;
 

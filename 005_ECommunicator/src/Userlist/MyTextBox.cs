@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using ECommunicator.Classes;
 using ECommunicator.PluginSDK;
 
-using Skins;
+using ECommunicator.PluginSDK.Skins;
 namespace Userlist
 {
     /// <summary>

@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using ECommunicator.PluginSDK;
-using SToolkit.Forms;
 
 namespace Userlist {
     public sealed class UserlistPlugin : IPlugin {

@@ -2151,7 +2151,7 @@ namespace Userlist
 
         private void checkersToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            this.InitGame(Games.Warcaby);
+            this.InitGame(Games.Checkers);
         }
 
         private void shipsToolStripMenuItem_Click(object sender, EventArgs e)

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Text;
 using ECommunicator.PluginSDK;
 using System.Collections;
-using SToolkit.Forms;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Threading;

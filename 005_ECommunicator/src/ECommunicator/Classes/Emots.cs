@@ -29,8 +29,8 @@ namespace ECommunicator.Classes
 				foreach (FileInfo fi in files)
 				{
 					// The key is the lower-cased file name in angle brackets, e.g. 01.gif gives
-					// <01>. The value is the lower-cased full path.
-					m_emots.Add("<" + Path.GetFileNameWithoutExtension(fi.FullName).ToLower() + ">", fi.FullName.ToLower());
+					// <01>. The value is the full path.
+					m_emots.Add("<" + Path.GetFileNameWithoutExtension(fi.FullName).ToLower() + ">", fi.FullName);
 				}
 			}
 

@@ -15,12 +15,12 @@ namespace ECommunicator.Classes
 		//---------------------------------------------------------------------
 		public static void Init(string s)
 		{
-			// Each Init replaces the whole table. The file is Languages\<name>.txt beside the
+			// Each Init replaces the whole table. The file is Languages/<name>.txt beside the
 			// executable, and a missing file throws.
 			m_language = new Dictionary<string, string>();
 
 			string fullpath = Path.Combine(Tools.GetExePath(), Tools.GetString(
-				"Languages\\{0}.txt", s));
+				"Languages/{0}.txt", s));
 
 			using (StreamReader sr = new StreamReader(File.OpenRead(fullpath)))
 			{

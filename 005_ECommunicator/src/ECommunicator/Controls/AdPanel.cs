@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using ElroTor.CrashLog;
 using ECommunicator.Classes;
-using ECommunicator.Controls.MainGUI;
+using static ECommunicator.Controls.MainGUI;
 using ECommunicator.PluginSDK;
 
 namespace ECommunicator.Controls

@@ -198,9 +198,8 @@ namespace ECommunicator.Forms
                                 int x = (base.Size.Width - ClientSize.Width) / 2;
                                 int y = (base.Size.Height - ClientSize.Height) / 2;
                                 r.Translate(x, y);
-                                // Assigning the region inside the using block relies on the Region
-                                // setter keeping its own copy, because r is disposed right after.
-                                Region = r;
+                                // The window gets its own copy, because r is disposed right after.
+                                Region = r.Clone();
                             }
                         }
                     }

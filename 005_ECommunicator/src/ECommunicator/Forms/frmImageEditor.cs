@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using CrashLog;
+using ElroTor.CrashLog;
 
 namespace ECommunicator.Forms
 {

@@ -6,7 +6,6 @@ using System.Drawing;
 using ECommunicator.PluginSDK;
 using ECommunicator.Classes;
 
-using ECommunicator.PluginSDK.Skin;
 using ECommunicator.Controls;
 using System.Drawing.Drawing2D;
 

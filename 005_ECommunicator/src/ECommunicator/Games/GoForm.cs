@@ -98,7 +98,7 @@ namespace ECommunicator.Games
         public override void Setup(string uin, string proto, bool isCreator)
 		{
             goControl1.BackColor = Global.Skin.BackColor1;
-			gameType = PluginSDK.Games.GoGame;
+			gameType = PluginSDK.Games.Go;
 			hasEnded = youReady = imReady = false;
 			yourMove = isCreator;
             // The creator plays white and moves first, but the board stays disabled until the

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using ECommunicator.PluginSDK;
 using System.Collections.Generic;
-using ECommunicator.Controls.MainGUI;
+using static ECommunicator.Controls.MainGUI;
 
 namespace ECommunicator.MainGUI
 {

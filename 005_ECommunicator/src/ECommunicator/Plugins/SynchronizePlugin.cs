@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using ECommunicator.PluginSDK;
-using SToolkit.Forms;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Xml.Serialization;
@@ -13,7 +12,6 @@ using System.Security.Principal;
 using Microsoft.Win32;
 using ECommunicator.Classes;
 using System.Drawing.Drawing2D;
-using ECommunicator.Classes.Setup;
 using ECommunicator.Forms;
 using System.Threading;
 

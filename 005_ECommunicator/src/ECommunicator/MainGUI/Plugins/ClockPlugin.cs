@@ -9,11 +9,6 @@ namespace ECommunicator.MainGUI.Plugins {
 
         public void Load(PluginHost pHost) {
             pHost.RegisterItem(new BitmapReturner(logo), null, typeof(ECommunicator.MainGUI.Plugins.ClockPluginGui), "Clock ;)", null, null);
-
-            pHost.Invoke(new VoidHandler(
-                delegate {
-                    System.Windows.Forms.MessageBox.Show("aaa");
-                }));
         }
 
         private System.Drawing.Bitmap logo() {
