@@ -1,0 +1,196 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using ECommunicator.Classes;
+using ECommunicator.Forms;
+using ECommunicator.PluginSDK;
+using Xunit;
+
+namespace ECommunicator.Tests
+{
+	public class ProgramTests
+	{
+		[Fact]
+		public void FirstRunShowsTheMainWindowWithIconMenuAndContactList()
+		{
+			string profile = TestProgram.NewProfile("pw");
+			MainForm mf = TestProgram.Start(profile, "pw");
+			try
+			{
+				Controls.MainGUI gui = TestProgram.Field<Controls.MainGUI>(mf, "m_gui");
+				Assert.IsType<Userlist.UserlistPluginControl>(gui.m_activeGui);
+				Assert.False(mf.Storage.GetBool(Consts.FIRST_RUN));
+
+				gui.BackToMenu();
+				TestProgram.Pump();
+				var items = TestProgram.Field<List<MainGUI.IconMenuElement>>(gui.m_mainGuiMenu, "m_menuList");
+				List<string> names = items.ConvertAll(i => i.Submenu ? i.SubmenuName : i.DisplayName);
+				Assert.Contains("setup", names);
+				Assert.Contains("Change profile", names);
+				Assert.Contains("History search", names);
+				Assert.Contains("Userlist", names);
+				Assert.Contains("Ignore list", names);
+				Assert.Equal("Skin", items.Find(i => i.Submenu && i.SubmenuName == "setup").List[0].DisplayName);
+			}
+			finally
+			{
+				TestProgram.Close(mf);
+			}
+		}
+
+		[Fact]
+		public void ProfileChooserOpensOnlyWithThePassword()
+		{
+			string profile = TestProgram.NewProfile("right");
+			using (frmProfiles fp = new frmProfiles())
+			{
+				Assert.True(fp.ProfilesCount > 0);
+				ListBox list = TestProgram.Field<ListBox>(fp, "m_list");
+				list.SelectedIndex = list.Items.IndexOf(Path.GetFileNameWithoutExtension(profile));
+				TextBox pass = TestProgram.Field<TextBox>(fp, "m_pass");
+				MethodInfo open = typeof(frmProfiles).GetMethod("Open", BindingFlags.NonPublic | BindingFlags.Instance);
+
+				pass.Text = "wrong";
+				open.Invoke(fp, null);
+				Assert.NotEqual(DialogResult.OK, fp.DialogResult);
+				Assert.Null(fp.ProfileName);
+
+				pass.Text = "right";
+				open.Invoke(fp, null);
+				Assert.Equal(DialogResult.OK, fp.DialogResult);
+				Assert.Equal(profile, fp.ProfileName);
+			}
+		}
+
+		[Fact]
+		public void PluginInTheProfileIsLoadedAndItsProtocolRegisteredAndInitialised()
+		{
+			string profile = TestProgram.NewProfile("pw", typeof(TestPlugin).Assembly);
+			MainForm mf = TestProgram.Start(profile, "pw");
+			try
+			{
+				IPluginProtocol p = mf.PluginHost.GetProtocol("TESTPROTO");
+				Assert.NotNull(p);
+				Assert.Equal("initialised", p.GetMyDescription());
+			}
+			finally
+			{
+				TestProgram.Close(mf);
+			}
+		}
+
+		[Fact]
+		public void WindowPlaceAndContactsSurviveARestart()
+		{
+			string profile = TestProgram.NewProfile("pw");
+			MainForm mf = TestProgram.Start(profile, "pw");
+			mf.Left = 123;
+			mf.Top = 77;
+			mf.PluginHost.AddContact(new Contact { Name = "Bob", UIN = "42", Protocol = "GG" });
+			TestProgram.Pump();
+			mf.Close();
+			TestProgram.Close(mf);
+
+			Storage s = new Storage(profile, "pw");
+			Assert.Equal(123, s.GetInt(Consts.LAST_X));
+			Assert.Equal(77, s.GetInt(Consts.LAST_Y));
+			mf = TestProgram.Start(profile, "pw");
+			try
+			{
+				Assert.Equal("Bob", mf.GetContact("42", "gg").Name);
+			}
+			finally
+			{
+				TestProgram.Close(mf);
+			}
+		}
+
+		[Fact]
+		public void SkinChooserSwitchesTheSkin()
+		{
+			string folder = Path.Combine(Tools.GetExePath(), "skins");
+			Directory.CreateDirectory(folder);
+			string file = Path.Combine(folder, "green.xml");
+			File.WriteAllText(file, "<skin><BackColor1>#00FF00</BackColor1><AvaSize>40</AvaSize></skin>");
+			Skin old = Global.Skin;
+			try
+			{
+				using (frmSkinChoose f = new frmSkinChoose())
+				{
+					TestProgram.Field<ListBox>(f, "m_list").SelectedIndex = 1;
+					typeof(frmSkinChoose).GetMethod("Apply", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+				}
+				Assert.Equal(Color.FromArgb(0, 255, 0).ToArgb(), Global.Skin.BackColor1.ToArgb());
+				using (var key = Tools.UserAppDataRegistry)
+					Assert.Equal(file, key.GetValue("skin"));
+			}
+			finally
+			{
+				Global.Skin = old;
+				using (var key = Tools.UserAppDataRegistry)
+					key.SetValue("skin", string.Empty);
+				File.Delete(file);
+			}
+		}
+
+		[Fact]
+		public void LanguageFileTranslatesCaptions()
+		{
+			TestProgram.Init();
+			Assert.Equal("Change profile", Tools.GetLocalString("change profile"));
+			Assert.Equal("History search", Tools.GetLocalString("History Search"));
+			Assert.Equal("not in the file", Tools.GetLocalString("not in the file"));
+		}
+	}
+
+	/// <summary>
+	/// A plugin with a protocol, for the plugin loader test.
+	/// </summary>
+	public class TestPlugin : IPlugin
+	{
+		public void Load(PluginHost pHost)
+		{
+			pHost.RegisterProtocol(new TestProtocol());
+		}
+
+		public string QueryInfo()
+		{
+			return "test";
+		}
+
+		class TestProtocol : IPluginProtocol
+		{
+			string m_desc = string.Empty;
+			public string GetName() { return "TESTPROTO"; }
+			public void Init(PluginHost pHost) { m_desc = "initialised"; }
+			public string GetMyDescription() { return m_desc; }
+			public void Connect() { }
+			public void Disconnect() { }
+			public void SetStatus(Status pStatus) { }
+			public void AddContact(Contact pContact) { }
+			public void RemoveContact(Contact pContact) { }
+			public Bitmap GetStatusIcon(Status pStatus, string pDesc) { return null; }
+			public bool IsConnected() { return false; }
+			public ConnectState State() { return ConnectState.Disconnected; }
+			public void SendMessage(string pUin, string pMessage) { }
+			public ISearchControl GetSearchControl() { return null; }
+			public void SendMultiMessage(string pMessage, List<Contact> pUins, int pConferenceWindowId) { }
+			public int StartMultiChat(List<Contact> pUins) { return 0; }
+			public void EndMultiChat(int pId, List<Contact> pUins) { }
+			public void SetDescription(string pDesc) { }
+			public Status GetMyStatus() { return Status.Offline; }
+			public void SendPicture(Contact pContact, Bitmap pBitmap) { }
+			public void SendFile(Contact pContant, string pFileName) { }
+			public void SendGamePacket(string uin, PluginSDK.Games gameType, string s1, string s2) { }
+			public bool ShowInWizard() { return false; }
+			public bool CanRegisterNewAccount() { return false; }
+			public WizardControl GetWizardControl() { return null; }
+			public void SaveAccountAndPassword(string pAccount, string pPassword) { }
+			public void LoadAccountAndPassword(out string pAccount, out string pPassword) { pAccount = pPassword = null; }
+			public void ImportUserlist() { }
+		}
+	}
+}

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using ECommunicator.Classes;
+using ECommunicator.Forms;
+using ECommunicator.PluginSDK;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ECommunicator.Tests
+{
+	/// <summary>
+	/// Starts the program in the test process the way Program.Main does: language, built-in
+	/// skin, a new profile, the main window.
+	/// </summary>
+	static class TestProgram
+	{
+		static TestProgram()
+		{
+			Language.Init("english");
+			Tools.GetLocalString = Language.GetLocalString;
+			Global.Skin = new Skin((Stream)null);
+		}
+
+		/// <summary>
+		/// Runs the start-up above.
+		/// </summary>
+		public static void Init()
+		{
+		}
+
+		/// <summary>
+		/// A new profile, with the given plugin assemblies in its plugins folder.
+		/// </summary>
+		public static string NewProfile(string pPass, params Assembly[] pPlugins)
+		{
+			string profile = Global.CreateNewProfile("test" + Guid.NewGuid().ToString("N").Substring(0, 8), pPass);
+			string plugins = Path.Combine(Path.Combine(Path.GetDirectoryName(profile), Path.GetFileNameWithoutExtension(profile)), "plugins");
+			foreach (Assembly a in pPlugins)
+				File.Copy(a.Location, Path.Combine(plugins, Path.GetFileName(a.Location)), true);
+			return profile;
+		}
+
+		public static MainForm Start(string pProfile, string pPass)
+		{
+			MainForm.FixedItems.Clear();
+			MainForm.m_transfers.Clear();
+			MainForm mf = new MainForm(pProfile, pPass);
+			Program.mf = mf;
+			mf.Show();
+			Pump();
+			return mf;
+		}
+
+		/// <summary>
+		/// Lets the window's queued work run.
+		/// </summary>
+		public static void Pump()
+		{
+			for (int i = 0; i < 20; i++)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(10);
+			}
+		}
+
+		/// <summary>
+		/// Runs the window's queued work until pDone holds or the time is up.
+		/// </summary>
+		public static bool WaitFor(Func<bool> pDone, int pMilliseconds = 5000)
+		{
+			DateTime end = DateTime.Now.AddMilliseconds(pMilliseconds);
+			while (!pDone())
+			{
+				if (DateTime.Now > end)
+					return false;
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(10);
+			}
+			return true;
+		}
+
+		public static T Field<T>(object pObject, string pName)
+		{
+			return (T)pObject.GetType().GetField(pName, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(pObject);
+		}
+
+		public static void Close(MainForm pForm)
+		{
+			pForm.Dispose();
+			Program.mf = null;
+		}
+	}
+}
