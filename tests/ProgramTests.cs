@@ -172,7 +172,7 @@ namespace ECommunicator.Tests
 			public void SetStatus(Status pStatus) { }
 			public void AddContact(Contact pContact) { }
 			public void RemoveContact(Contact pContact) { }
-			public Bitmap GetStatusIcon(Status pStatus, string pDesc) { return null; }
+			public Bitmap GetStatusIcon(Status pStatus, string pDesc) { return new Bitmap(16, 16); }
 			public bool IsConnected() { return false; }
 			public ConnectState State() { return ConnectState.Disconnected; }
 			public void SendMessage(string pUin, string pMessage) { }

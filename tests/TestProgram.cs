@@ -22,7 +22,13 @@ namespace ECommunicator.Tests
 			Language.Init("english");
 			Tools.GetLocalString = Language.GetLocalString;
 			Global.Skin = new Skin((Stream)null);
+			Application.ThreadException += delegate(object sender, System.Threading.ThreadExceptionEventArgs e) { Errors.Add(e.Exception); };
 		}
+
+		/// <summary>
+		/// Errors the windows raised while the tests pumped their messages.
+		/// </summary>
+		public static readonly List<Exception> Errors = new List<Exception>();
 
 		/// <summary>
 		/// Runs the start-up above.
@@ -87,10 +93,17 @@ namespace ECommunicator.Tests
 			return (T)pObject.GetType().GetField(pName, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(pObject);
 		}
 
+		/// <summary>
+		/// Closes the window; an error a window raised meanwhile fails the test.
+		/// </summary>
 		public static void Close(MainForm pForm)
 		{
 			pForm.Dispose();
 			Program.mf = null;
+			Exception[] errors = Errors.ToArray();
+			Errors.Clear();
+			if (errors.Length > 0)
+				throw new AggregateException(errors);
 		}
 	}
 }

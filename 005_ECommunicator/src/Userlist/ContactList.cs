@@ -159,14 +159,13 @@ namespace Userlist
             int afterCount = this.m_list.Count;
             this.m_list.InsertRange(0, transferList);
 
-            // The count check runs after the transfers are reinserted, and the exception is thrown
-            // while the monitor is still held.
+            Monitor.Exit(this);
+
+            // The count check runs after the transfers are reinserted.
             if (count != afterCount)
             {
                 throw new NotSupportedException("sorting size mismatch");
             }
-
-            Monitor.Exit(this);
         }
 
         internal int SelectedCount()
@@ -253,8 +252,7 @@ namespace Userlist
                     {
                         if (newContacts.ContainsKey(y.Protocol))
                         {
-                            // An early return leaves already processed entries out of the list,
-                            // even though their host contacts were not removed.
+                            // Nothing has been removed yet, so every row stays.
                             return false;
                         }
 
@@ -262,13 +260,12 @@ namespace Userlist
 
                     }
                 }
-
-                this.m_list.Remove(x);
             }
 
-            // Host contacts are removed only after every protocol check has passed.
+            // Rows and host contacts are removed only after every protocol check has passed.
             foreach (MetaContact x in toRemove)
             {
+                this.m_list.Remove(x);
                 foreach (Contact y in x.Contacts.Values)
                 {
                     if (string.IsNullOrEmpty(y.UIN) == false)

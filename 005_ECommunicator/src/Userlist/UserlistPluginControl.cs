@@ -434,11 +434,10 @@ namespace Userlist
                 contact2.Item = fixedItem;
                 this.m_list.Add(contact2);
             }
-            // The saved top is accepted only when it is at least 0 and less than the number of
-            // rows. Any other value falls back to 0. The m_top setter then clamps it against the
-            // pixel range.
+            // The saved top, in pixels, is accepted when it is at least 0. Any other value falls
+            // back to 0. The m_top setter then clamps it against the pixel range.
             int pLast_Top = Host.Storage.GetInt("userlist.lasttop");
-            if ((pLast_Top >= 0) && (pLast_Top < this.m_list.Count))
+            if (pLast_Top >= 0)
             {
                 this.m_top = pLast_Top;
             }
@@ -1775,9 +1774,7 @@ namespace Userlist
 
         private void deleteAllToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            // Each contact is removed through the host first. A contact whose UIN is empty after
-            // that call is also dropped from its meta contact before the remaining slots are
-            // cleared.
+            // Each contact is removed through the host, then dropped from its meta contact.
             MyMessageBox.QuestionBox(Tools.GetLocalString("Delete all contacts?"), delegate
             {
                 for (int j = 0; j < this.m_list.Count; j++)
@@ -1788,11 +1785,7 @@ namespace Userlist
                         foreach (Contact contact2 in contact.Contacts.Values)
                         {
                             Host.RemoveContact(contact2);
-                            if (string.IsNullOrEmpty(contact2.UIN))
-                            {
-                                contact.Contacts.Remove(contact2.Protocol);
-                                break;
-                            }
+                            contact.Contacts.Remove(contact2.Protocol);
                             break;
                         }
                     }

@@ -243,7 +243,7 @@ namespace ECommunicator.Forms
 					if (!f.Visible)
 						f.ShowToScreen();
 					if (!f.m_active)
-						Global.Popups.Add2(pId, Tools.GetString("{0}: {1}", c.Name, pMessage), delegate { f.ShowToScreenAndActivateFocusTrue(); }, null);
+						Global.Popups.Add2(pId, Tools.GetString("{0}: {1}", c.Name, pMessage), delegate { f.ShowToScreenAndActivateFocusTrue(); }, Global.Skin.DefaultAvatar);
 				});
 			};
 		}
@@ -572,7 +572,7 @@ namespace ECommunicator.Forms
 			Global.Popups.Add(c, Tools.GetString("{0}: {1}", c.Name, pMessage), delegate(Contact pContact)
 			{
 				OpenChat(pContact.UIN, pContact.Protocol, null, DateTime.Now, true);
-			}, null);
+			}, GetAvatar(c.UIN, false));
 		}
 
 		public void RemoveFromQueue(Contact pContact)
