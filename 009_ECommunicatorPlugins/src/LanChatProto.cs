@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using SToolkit.Win;
 using System.Collections.Generic;
 using ECommunicator.PluginSDK;
 using SToolkit;
@@ -140,7 +139,7 @@ namespace ECommunicator.Plugins
             return ConnectState.Connected;
         }
 
-        public void SendGamePacket(string uin, Games gameType, string s1, string s2)
+        public void SendGamePacket(string uin, PluginSDK.Games gameType, string s1, string s2)
         { }
 
         public bool CanRegisterNewAccount()
