@@ -1048,6 +1048,9 @@ namespace ECommunicator.Forms
         private void CalculateWbSizeAndPos()
         {
             ApplySkin( Global.Skin );
+
+            if ( m_multiUsers != null )
+                m_multiUsers.FitToUsers();
         } // CalculateWbSizeAndPos
 
         protected override void OnActivated( EventArgs e )

@@ -20,20 +20,24 @@ namespace ECommunicator.Forms
             FormBorderStyle = FormBorderStyle.None;
             Text = string.Empty;
             Width = 150;
-            // Rows are 22 pixels tall, matching the step in OnPaint; 5 contacts give a 110-pixel
-            // popup.
-            Height = handler( ).Count * 22;
-            // The rounded region is built from the size set just above, so Width and Height must
-            // be assigned first.
+            FitToUsers();
+        }
+
+        /// <summary>
+        /// Fits the popup to the members: rows are 22 pixels tall, matching the step in OnPaint.
+        /// The rounded region is built from that size, so Width and Height are assigned first.
+        /// </summary>
+        internal void FitToUsers()
+        {
+            Height = GetContactList( ).Count * 22;
             Region = System.Drawing.Region.FromHrgn( Win32.CreateRoundRectRgn( 0, 0, Width, Height, 15, 15 ) );
+            Invalidate();
         }
 
         protected override void OnPaint( PaintEventArgs e )
         {
             e.Graphics.Clear( Global.Skin.BackColor1 );
 
-            // Contacts are re-read on each paint, while height and region keep their constructor
-            // values.
             List<Contact> user = new List<Contact>( GetContactList( ) );
 
             int current = 0;
