@@ -15,7 +15,7 @@ namespace PluginInstaller
     {
         public static string path = "";
 
-        static string url = "http://plugins.example/plugins/samplexml.xml";
+        static string url = (string)ECommunicator.PluginSDK.Tools.UserAppDataRegistry.GetValue("plugins.list", "http://plugins.example/plugins/samplexml.xml");
 
         public static object[] GetAllLists()
         {
