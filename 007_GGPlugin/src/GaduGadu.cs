@@ -184,7 +184,7 @@ namespace GGPlugin {
             }
             set
             {
-                SocketState = value ? ConnectState.Connected : ConnectState.NotConnected;
+                SocketState = value ? ConnectState.Connected : ConnectState.Disconnected;
 
                 _isConnected = value;
                 // Going offline clears any import in progress, shuts the socket down (ignoring
@@ -372,7 +372,7 @@ namespace GGPlugin {
 
         /// <summary>
         /// Starts a connection attempt on a background thread. It does nothing without a UIN and
-        /// password, and nothing unless the state is NotConnected, which keeps overlapping attempts
+        /// password, and nothing unless the state is Disconnected, which keeps overlapping attempts
         /// out. The state becomes Connecting before the thread starts, so a second call made right
         /// away returns early.
         /// </summary>
@@ -380,7 +380,7 @@ namespace GGPlugin {
         {
             if (GGUin == 0 || string.IsNullOrEmpty(GGPassword)) return;
             if (isConnected) return;
-            if (SocketState != ConnectState.NotConnected) return;
+            if (SocketState != ConnectState.Disconnected) return;
             SocketState = ConnectState.Connecting;
             // This only forgets the old reader; it does not stop it, so that thread may still be
             // running against the old socket.
@@ -539,7 +539,7 @@ namespace GGPlugin {
         /// end_of_data, and each complete 8-byte header plus body is handled in place. It also
         /// sends a type 8 keep-alive whenever more than 180 seconds have passed since the last one.
         /// </summary>
-        private void ReadFunc(object p)
+        private void ReadFunc(object o)
         {
             TimeSpan ptstamp = (DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1));
 
@@ -645,7 +645,7 @@ namespace GGPlugin {
                                     // ends without a reconnect.
                                     case 9:
                                         isConnected = false;
-                                        SocketState = ConnectState.NotConnected;
+                                        SocketState = ConnectState.Disconnected;
                                         MyMessageBox.Show("Can't login to GG server", "GG");
                                         OnDisconnected();
                                         return;
@@ -960,14 +960,14 @@ namespace GGPlugin {
         }
 
         /// <summary>
-        /// Tries again only when AutoReconnecting is set and the state is back to NotConnected. It
+        /// Tries again only when AutoReconnecting is set and the state is back to Disconnected. It
         /// blocks the calling thread for two seconds, so calling it from the reader delays that
         /// thread's exit.
         /// </summary>
         public void AutoReconnect()
         {
             if (!AutoReconnecting) return;
-            if (isConnected || SocketState != ConnectState.NotConnected) return;
+            if (isConnected || SocketState != ConnectState.Disconnected) return;
             Thread.Sleep(2000);
             if (AutoReconnecting)
                 Connect();

@@ -40,6 +40,7 @@ namespace GGPlugin
 
         public void Disconnect()
         {
+            gg.AutoReconnecting = false;
             gg.Disconnect();
         }
 
