@@ -22,12 +22,12 @@ namespace GGPlugin
         {
             Label lUin = new Label();
             lUin.Text = "GG number";
-            lUin.SetBounds(3, 6, 70, 18);
-            tbUin.SetBounds(75, 3, 84, 20);
+            lUin.SetBounds(3, 6, 76, 18);
+            tbUin.SetBounds(80, 3, 79, 20);
             Label lPassword = new Label();
             lPassword.Text = "Password";
-            lPassword.SetBounds(3, 32, 70, 18);
-            tbPassword.SetBounds(75, 29, 84, 20);
+            lPassword.SetBounds(3, 32, 76, 18);
+            tbPassword.SetBounds(80, 29, 79, 20);
             tbPassword.UseSystemPasswordChar = true;
             btnConnect.SetBounds(3, 55, 156, 23);
             btnConnect.Click += btnConnect_Click;

@@ -3,7 +3,8 @@ using System.Drawing;
 namespace GGPlugin
 {
     /// <summary>
-    /// The plugin's pictures. The art is missing: every one is the same blank placeholder.
+    /// The plugin's pictures. The art is missing: every one is the same blank placeholder, a
+    /// plain square like the skin's own placeholders.
     /// </summary>
     public static class Resources
     {

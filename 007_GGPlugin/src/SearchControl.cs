@@ -48,10 +48,15 @@ namespace GGPlugin
             Size = new Size(208, 202);
         }
 
+        /// <summary>
+        /// Comes on the reader thread; the search window reposts it to its own.
+        /// </summary>
         void gg_OnSearchDone(List<object[]> pTab, params object[] pParam)
         {
             if (m_end != null)
                 m_end(pTab, pParam);
+            if (IsHandleCreated)
+                BeginInvoke(new VoidHandler(delegate { label1.Text = "Found: " + pTab.Count; }));
         }
 
         public void Reset()
