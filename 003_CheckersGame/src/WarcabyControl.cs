@@ -711,19 +711,15 @@ namespace CheckersGame
                     bool ok = false;
                     foreach (List<Point> l in draggedStone.forcedPath)
                     {
-                        // counter grows by one for each forced path skipped and for each square
-                        // that differs from the course. Its final value indexes forcedPath in the
-                        // king checks below.
-                        if (l.Count >= temporaryP.Count)
+                        // counter grows by one for each forced path that is not the start of the
+                        // course. Its final value indexes forcedPath in the king checks below.
+                        int same = 0;
+                        while (same < l.Count && same < temporaryP.Count && temporaryP[same].X == l[same].X && temporaryP[same].Y == l[same].Y)
+                            same++;
+                        if (l.Count >= temporaryP.Count || same < l.Count)
                             counter++;
                         else
                         {
-                            for (int i = 0; i < l.Count; i++)
-                            {
-                                if (temporaryP[i].X == l[i].X && temporaryP[i].Y == l[i].Y)
-                                    continue;
-                                counter++;
-                            }
                             ok = true;
                             break;
                         }
@@ -1980,6 +1976,8 @@ namespace CheckersGame
                 }
                 if (list.Exists(PointEquals(dirX2,dirY2)))//zabezpieczenie by nie zapetlało się po jednym punkcie
                        return;
+                // The landing squares of this path so far; other paths keep their own.
+                list = new List<Point>(list) { new Point(dirX2, dirY2) };
                 // Each jump is stored as "sx,sy:jumped:landing", the fixed 11-character form that
                 // FindAndSet ranks by length.
                 node.Nodes.Add(sx + "," + sy + ":" + Convert.ToString(dirX) + "," + Convert.ToString(dirY) + ":" + Convert.ToString(dirX2) + "," + Convert.ToString(dirY2));

@@ -417,7 +417,7 @@ namespace ShipsGame
         /// </summary>
         public List<Point> MarkSpot(int x, int y,Who who) 
         {
-            if (myShips[x, y].kind != ShipKind.Null)
+            if (myShips[x, y].kind != ShipKind.Null && myShips[x, y].kind != ShipKind.Missed)
             {
                 myShips[x, y].hit = true;
                 List<Point> lista = new List<Point>();
