@@ -23,7 +23,24 @@ namespace ECommunicator.Tests
 			Tools.GetLocalString = Language.GetLocalString;
 			Global.Skin = new Skin((Stream)null);
 			Application.ThreadException += delegate(object sender, System.Threading.ThreadExceptionEventArgs e) { Errors.Add(e.Exception); };
+			// The profiles are machine-wide: the ones made here go when the tests end.
+			AppDomain.CurrentDomain.ProcessExit += delegate
+			{
+				foreach (string p in s_profiles)
+				{
+					try
+					{
+						File.Delete(p);
+						Directory.Delete(Path.Combine(Path.GetDirectoryName(p), Path.GetFileNameWithoutExtension(p)), true);
+					}
+					catch (IOException)
+					{
+					}
+				}
+			};
 		}
+
+		private static readonly List<string> s_profiles = new List<string>();
 
 		/// <summary>
 		/// Errors the windows raised while the tests pumped their messages.
@@ -43,6 +60,7 @@ namespace ECommunicator.Tests
 		public static string NewProfile(string pPass, params Assembly[] pPlugins)
 		{
 			string profile = Global.CreateNewProfile("test" + Guid.NewGuid().ToString("N").Substring(0, 8), pPass);
+			s_profiles.Add(profile);
 			string plugins = Path.Combine(Path.Combine(Path.GetDirectoryName(profile), Path.GetFileNameWithoutExtension(profile)), "plugins");
 			foreach (Assembly a in pPlugins)
 				File.Copy(a.Location, Path.Combine(plugins, Path.GetFileName(a.Location)), true);
