@@ -127,7 +127,8 @@ namespace AimPlugin
                         // Set before Logon so State() reports Connecting until LoginCompleted,
                         // LoginFailed or Disconnect clears it.
                         connecting = true;
-                        aim.Logon("login.oscar.aol.com", 5190);
+                        string[] server = ((string)Tools.UserAppDataRegistry.GetValue("aim.server", "login.oscar.aol.com:5190")).Split(':');
+                        aim.Logon(server[0], int.Parse(server[1]));
                     }
                 }
             }
@@ -168,7 +169,7 @@ namespace AimPlugin
             CookiePath cp = transfers.Find(x => x.cookie.Equals(cookie));
             if (cp != null)
             {
-                cp.transfer.State = Transfer.TransferState.Canceled;
+                cp.transfer.State = Transfer.TransferState.Denied;
                 transfers.Remove(cp);
             }
         }
@@ -184,7 +185,7 @@ namespace AimPlugin
             {
                 aim.CancelFileTransfer(key);
             }),
-            null, Transfer.TransferSide.Incoming, sender.ScreenName, filename, 
+            null, Transfer.TransferSide.Receiving, sender.ScreenName, filename, 
             new TransferHandler(t =>
             {
                 CookiePath cp = new CookiePath();
@@ -410,7 +411,7 @@ namespace AimPlugin
             {
                 if (info.Info.Class == UserClass.Free_ICQ)
                 {
-                    host.ContactChange(info.Info.ScreenName, info.Info.AvailableMessage ?? "", Status.NA, "AIM");
+                    host.ContactChange(info.Info.ScreenName, info.Info.AvailableMessage ?? "", Status.Away, "AIM");
                 }
                 else if (info.Info.Class == UserClass.AOL_Internet)
                     host.ContactChange(info.Info.ScreenName, info.Info.AvailableMessage ?? "", Status.Online, "AIM");
@@ -425,7 +426,7 @@ namespace AimPlugin
             {
                 if (userinfo.Class == UserClass.Free_ICQ)
                 {
-                    host.ContactChange(userinfo.ScreenName, userinfo.AvailableMessage ?? "", Status.NA, "AIM");
+                    host.ContactChange(userinfo.ScreenName, userinfo.AvailableMessage ?? "", Status.Away, "AIM");
                 }
                 else if (userinfo.Class == UserClass.AOL_Internet)
                     host.ContactChange(userinfo.ScreenName, userinfo.AvailableMessage ?? "", Status.Online, "AIM");
@@ -587,6 +588,9 @@ namespace AimPlugin
 
         public void AddContact(Contact pContact)
         {
+            // While offline the contact waits for LoginCompleted, which adds the missing ones.
+            if (!aim.LoggedIn)
+                return;
             if (!importing)
             {
                 try
@@ -596,7 +600,7 @@ namespace AimPlugin
                     SSIGroup g = aim.SSI.GetGroupByName("General")??aim.SSI.GetGroupByName("EC 2.0");
                     if (g == null)
                         g = aim.SSI.MasterGroup;
-                    aim.AddBuddy(pContact.Name, g.ID, pContact.Name, "", "", "", "", false, "");
+                    aim.AddBuddy(pContact.UIN, g.ID, pContact.Name, "", "", "", "", false, "");
                     aim.RequestBasicUserInfo(pContact.UIN, BasicUserInfoRequest.SendIfOffline);
                 }
                 catch
@@ -626,7 +630,7 @@ namespace AimPlugin
                         return Resource.AIM_online;
                     else
                         return Resource.AIM_online_opis;
-                case Status.NA:
+                case Status.Away:
                     if (String.IsNullOrEmpty(pDesc))
                         return Resource.AIM_away;
                     else
@@ -737,7 +741,7 @@ namespace AimPlugin
             // store the text and send the report. The stored text is reapplied by SetStatus.
             if (currentStatus == Status.Online)
                 aim.SetAvailableMessage(pDesc);
-            else if (currentStatus == Status.NA)
+            else if (currentStatus == Status.Away)
                 aim.Statuses.SetAwayMessage(pDesc);
             aim.SendStatusReport();
             currentDesc = pDesc;
@@ -756,7 +760,7 @@ namespace AimPlugin
                 case Status.Online:
                     aim.SetAvailableMessage(currentDesc);
                     break;
-                case Status.NA:
+                case Status.Away:
                     aim.Statuses.SetAwayMessage(currentDesc);
                     break;
                 // Invisible sets the same away message as NA. Nothing else here treats it
@@ -800,7 +804,7 @@ namespace AimPlugin
             {
                 aim.CancelFileTransfer(c);
             }),
-            null, Transfer.TransferSide.Outcoming, pContact.UIN, string.Empty,
+            null, Transfer.TransferSide.Sending, pContact.UIN, string.Empty,
             new TransferHandler(t =>
                 {
                     CookiePath cp = new CookiePath();
@@ -822,7 +826,7 @@ namespace AimPlugin
             {
                 aim.CancelFileTransfer(c);
             }),
-            null, Transfer.TransferSide.Outcoming, pContant.UIN, pFileName, new TransferHandler(t =>
+            null, Transfer.TransferSide.Sending, pContant.UIN, pFileName, new TransferHandler(t =>
             {
                 CookiePath cp = new CookiePath();
                 cp.cookie = c;

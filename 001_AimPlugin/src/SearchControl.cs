@@ -65,7 +65,14 @@ namespace AimPlugin
 
             Host = _h;
             p = (Protocol)Host.GetProtocol("AIM");
-            // This handler receives every e-mail search result raised by the AIM session.
+        }
+
+        /// <summary>
+        /// Connect replaces the session, so the handler is put on the current one at each search.
+        /// </summary>
+        void Listen()
+        {
+            p.aim.SearchByEmailResults -= new SearchByEmailResultsHandler(aim_SearchByEmailResults);
             p.aim.SearchByEmailResults += new SearchByEmailResultsHandler(aim_SearchByEmailResults);
         }
 
@@ -94,7 +101,10 @@ namespace AimPlugin
             // When offline, no search is sent and pEndSearch is never called, so the caller gets
             // no results callback.
             if (p.aim.LoggedIn)
+            {
+                Listen();
                 p.aim.SearchUsersByEmail(tbEmail.Text);
+            }
             else
                 MyMessageBox.Show("Please connect first", "Aim");
         }
@@ -111,7 +121,10 @@ namespace AimPlugin
         {
             rdel = pEndSearch;
             if (p.aim.LoggedIn)
+            {
+                Listen();
                 p.aim.SearchUsersByEmail(pUin);
+            }
             else
                 MyMessageBox.Show("Please connect first", "Aim");
         }
