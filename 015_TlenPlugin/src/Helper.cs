@@ -130,7 +130,7 @@ namespace TlenPlugin
 		/// </summary>
 		public FontParameters()
 		{
-			style = FontStyle.Regular;
+			style = FontStyle.Normal;
 			fontNumber = 8;
 			color = "000000";
 			size = 12;
