@@ -11,6 +11,8 @@ using System.Threading;
 using ElveNex.SDK;
 using ElroTor.CrashLog;
 using SToolkit;
+using Crypt = SToolkit.Crypt;
+using Games = ECommunicator.PluginSDK.Games;
 
 namespace ECPlugin
 {
@@ -102,17 +104,17 @@ namespace ECPlugin
 
                 switch (value)
                 {
-                    case ConnectState.CONNECTED: 
+                    case ConnectState.Connected: 
                         isImport = false ;
                         onConnected(this, null);
                         m_startOffset = 0;
                         break;
-                    case ConnectState.CONNECTING: 
+                    case ConnectState.Connecting: 
                         isImport = false; 
                         m_cur_status = PresenceStatuses.offline; 
                         onConnecting(this, null); 
                         break;
-                    case ConnectState.NOT_CONNECTED: 
+                    case ConnectState.Disconnected: 
                         isImport = false; 
                         this.m_imagesToSend.Clear(); 
                         this.m_imagesToGet.Clear(); 
@@ -132,7 +134,7 @@ namespace ECPlugin
         {
             get
             {
-                if (SocketState != ConnectState.CONNECTED)
+                if (SocketState != ConnectState.Connected)
                     return false;
                 else
                     return true;
@@ -222,10 +224,10 @@ namespace ECPlugin
         private void Connect_thread(object param)
         {
             string[] lt = new string[0];
-            string web = Web.FetchPage("http://www.chatserver.example/free/updates/servers.txt", 5000);
+            string web = Web.FetchPage((string)Tools.UserAppDataRegistry.GetValue("ec.server", "http://www.chatserver.example") + "/free/updates/servers.txt", 5000);
             if (String.IsNullOrEmpty(web))
             {
-                SocketState = ConnectState.NOT_CONNECTED;
+                SocketState = ConnectState.Disconnected;
                 AutoReconnect();
                 return;
             }
@@ -263,16 +265,16 @@ namespace ECPlugin
                 return;
             }
 
-            SocketState = ConnectState.NOT_CONNECTED;
+            SocketState = ConnectState.Disconnected;
             AutoReconnect();
             return;
         }
         public void Connect()
         {
-            if (isConnected || SocketState == ConnectState.CONNECTING)
+            if (isConnected || SocketState == ConnectState.Connecting)
                 return;
 
-            SocketState = ConnectState.CONNECTING;
+            SocketState = ConnectState.Connecting;
 
 
             Thread t = new Thread(new ParameterizedThreadStart(Connect_thread));
@@ -283,7 +285,7 @@ namespace ECPlugin
         }
         private void AutoReconnect()
         {
-            if (SocketState != ConnectState.NOT_CONNECTED)
+            if (SocketState != ConnectState.Disconnected)
                 return;
             System.Threading.Thread.Sleep(2000);
             if (this.Reconnect)
@@ -348,7 +350,7 @@ namespace ECPlugin
             try
             {
                 int size = Marshal.SizeOf(typeof(Packet));
-                while (SocketState != ConnectState.NOT_CONNECTED && Thread.CurrentThread.IsAlive)
+                while (SocketState != ConnectState.Disconnected && Thread.CurrentThread.IsAlive)
                 {
                     bool available = socket.Poll(1000, SelectMode.SelectRead);
                     if (available == false)
@@ -357,9 +359,9 @@ namespace ECPlugin
 
                         if ((xx.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds - timer.TotalSeconds > 60)
                         {
-                            if (SocketState == ConnectState.CONNECTING)
+                            if (SocketState == ConnectState.Connecting)
                             {
-                                SocketState = ConnectState.NOT_CONNECTED;
+                                SocketState = ConnectState.Disconnected;
 
                             }
                             else
@@ -395,7 +397,17 @@ namespace ECPlugin
                                 r1 = Crypt.DecryptAES(r1, Crypt.HashMD5(str_to_ent(Password)), Crypt.HashMD5(str_to_ent(this.Password)));
                             }
                             ptr = GCHandle.Alloc(r1, GCHandleType.Pinned);
-                            Packet p = (Packet)Marshal.PtrToStructure(ptr.AddrOfPinnedObject(), typeof(Packet));
+                            Packet p;
+                            try
+                            {
+                                p = (Packet)Marshal.PtrToStructure(ptr.AddrOfPinnedObject(), typeof(Packet));
+                            }
+                            catch (ArgumentException)
+                            {
+                                // Mono reads the text fields as UTF-8, which the binary chunks
+                                // (pictures, files, import) are not; those are read from r1.
+                                p = new Packet { id = BitConverter.ToInt32(r1, 0), from = BitConverter.ToInt32(r1, 4), to = BitConverter.ToInt32(r1, 8), time = BitConverter.ToInt32(r1, 1036) };
+                            }
                             ptr.Free();
                             rp += size;
 
@@ -405,7 +417,7 @@ namespace ECPlugin
                             {
                                 case 123: this.sendPing(); break;
                                 case 987:
-                                    this.SocketState = ConnectState.NOT_CONNECTED;
+                                    this.SocketState = ConnectState.Disconnected;
                                     MyMessageBox.Show(p.buf, "EC");
                                     return;
                                 case 1:
@@ -451,7 +463,7 @@ namespace ECPlugin
                                     m_timeDiff = p.time;
                                     this.m_cur_status = PresenceStatuses.online;
                                     this._uin = p.from.ToString();
-                                    SocketState = ConnectState.CONNECTED;
+                                    SocketState = ConnectState.Connected;
                                     break;
                                 case 18:
                                     ms = new MemoryStream();
@@ -720,7 +732,7 @@ namespace ECPlugin
             catch (SocketException e)
             {
 
-                SocketState = ConnectState.NOT_CONNECTED;
+                SocketState = ConnectState.Disconnected;
                 if (socket != null)
                 {
                     try
@@ -738,7 +750,7 @@ namespace ECPlugin
         #endregion
         public void Disconnect()
         {
-            if (SocketState == ConnectState.CONNECTING)
+            if (SocketState == ConnectState.Connecting)
             {
                 if (watek != null)
                 {
@@ -755,18 +767,18 @@ namespace ECPlugin
                     catch { }
                 }
 
-                SocketState = ConnectState.NOT_CONNECTED;
+                SocketState = ConnectState.Disconnected;
 
             }
-            else if (SocketState == ConnectState.CONNECTED)
+            else if (SocketState == ConnectState.Connected)
             {
 
-                this.SocketState = ConnectState.NOT_CONNECTED;
+                this.SocketState = ConnectState.Disconnected;
             }
         }
         public void SendMessage(int uin, string msg)
         {
-            if (this.SocketState != ConnectState.CONNECTED)
+            if (this.SocketState != ConnectState.Connected)
                 return;
             Packet p = new Packet();
             p.id = 4;
@@ -819,7 +831,7 @@ namespace ECPlugin
                     catch (NullReferenceException) { }
                     catch (SocketException)
                     {
-                        this.SocketState = ConnectState.NOT_CONNECTED;
+                        this.SocketState = ConnectState.Disconnected;
                         this.AutoReconnect();
                     }
                 }
@@ -839,7 +851,7 @@ namespace ECPlugin
         }
         public void SetDescription(string what)
         {
-            if (SocketState != ConnectState.CONNECTED)
+            if (SocketState != ConnectState.Connected)
                 return;
             Packet p = new Packet();
             p.id = 11;
@@ -872,7 +884,7 @@ namespace ECPlugin
 
         public Image GetUserAvatar(int pUIN)
         {
-            return Web.FetchImage("http://www.chatserver.example/vbulletin/image.php?u=" + pUIN, 5000);
+            return Web.FetchImage((string)Tools.UserAppDataRegistry.GetValue("ec.server", "http://www.chatserver.example") + "/vbulletin/image.php?u=" + pUIN, 5000);
         }
         private string byte2string(byte[] b)
         {
@@ -1156,7 +1168,7 @@ namespace ECPlugin
             Packet p = new Packet();
             p.id = 26;
             p.to = pOne;
-            p.from = 3;
+            p.from = 2;
             p.time = pTwo;
             socketSend(Converts.ObjectToByte(p));
         }

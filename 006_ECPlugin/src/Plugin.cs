@@ -1,11 +1,28 @@
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using SToolkit.UInteractive;
 using System.Web;
-using ChatPluginSDK;
+using ECommunicator.PluginSDK;
 
 namespace ECPlugin
 {
+    /// <summary>
+    /// The EC plugin: its protocol and its setup panel, whose icon is the own status.
+    /// </summary>
+    public class Plugin : IPlugin
+    {
+        public void Load(PluginHost pHost)
+        {
+            Protocol protocol = new Protocol();
+            pHost.RegisterProtocol(protocol);
+            pHost.RegisterItem(delegate { return protocol.GetStatusIcon(protocol.GetMyStatus(), null); }, null, typeof(SetupControl), Tools.C_ELVENEX, "", null);
+        }
+
+        public string QueryInfo()
+        {
+            return Tools.C_ELVENEX;
+        }
+    }
+
     //packet layout
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct Packet

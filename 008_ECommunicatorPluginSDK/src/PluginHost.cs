@@ -39,6 +39,10 @@ namespace ECommunicator.PluginSDK
 		public OpenChatWindowHandler OpenChatWindow;
 		public ContactBitmapHandler ShowBitmapFromContact;
 		public AddTransferHandler AddTransfer;
+		/// <summary>
+		/// A game packet from a contact, handed to the program's game windows.
+		/// </summary>
+		public GameHandler HandleGame;
 		public InvokeDelegate2 Invoke;
 		public InvokeDelegate BeginInvoke;
 

@@ -203,6 +203,10 @@ namespace ECommunicator.Forms
 				});
 			};
 			m_host.AddTransfer = AddTransfer;
+			m_host.HandleGame = delegate(string pUin, string pProtocol, PluginSDK.Games pGame, string pS1, string pS2)
+			{
+				OnUi(delegate { Games.GameHandler.Instance.HandleGame(pUin, pProtocol, pGame, pS1, pS2); });
+			};
 			m_host.Invoke = Invoke;
 			m_host.BeginInvoke = BeginInvoke;
 			m_host.MultiChatBox.RequestWindow = RequestMultiWindow;
