@@ -91,6 +91,18 @@ namespace StandIns
 		/// </summary>
 		private static void ServeWeb(HttpListenerContext pContext)
 		{
+			try
+			{
+				Answer(pContext);
+			}
+			catch (Exception e)
+			{
+				Console.WriteLine("ec web: " + e.Message);
+			}
+		}
+
+		private static void Answer(HttpListenerContext pContext)
+		{
 			byte[] body = null;
 			string path = pContext.Request.Url.AbsolutePath;
 			if (path == "/free/updates/servers.txt")
@@ -129,7 +141,7 @@ namespace StandIns
 			using (Font f = new Font(FontFamily.GenericSansSerif, 28, FontStyle.Bold))
 			using (MemoryStream ms = new MemoryStream())
 			{
-				g.Clear(Color.FromArgb(pAccount.Uin * 40 % 200, pAccount.Uin * 70 % 200, pAccount.Uin * 110 % 200));
+				g.Clear(Color.FromArgb(40 + pAccount.Uin * 40 % 160, 40 + pAccount.Uin * 70 % 160, 40 + pAccount.Uin * 110 % 160));
 				g.DrawString(pAccount.Nick.Substring(0, 1).ToUpper(), f, Brushes.White, 12, 10);
 				b.Save(ms, ImageFormat.Png);
 				return ms.ToArray();
