@@ -34,7 +34,7 @@ namespace YahooPlugin
         /// </summary>
         private List<ChatItem> chats = new List<ChatItem>();
         PluginHost Host;
-        Status currentStatus = Status.STATUS_OFFLINE;
+        Status currentStatus = Status.Offline;
         string currentDesc = "";
         bool connecting = false;
 
@@ -55,7 +55,7 @@ namespace YahooPlugin
             // only connected is checked.
             if (!connected && !string.IsNullOrEmpty(Host.Storage.GetString("yahoo.account")) && !string.IsNullOrEmpty(Host.Storage.GetString("yahoo.password")))
             {
-                currentStatus = Status.STATUS_OFFLINE;
+                currentStatus = Status.Offline;
                 // The session lists are cleared before signing in, so a reconnect rebuilds them
                 // from what the server sends rather than adding duplicates.
                 contactList.Clear();
@@ -75,8 +75,8 @@ namespace YahooPlugin
             connecting = false;
             // A null contact with OFFLINE is passed to the host to stand for this account as a
             // whole, as opposed to a single buddy.
-            Host.ContactChange(null,"",Status.STATUS_OFFLINE, GetName());
-            currentStatus = Status.STATUS_OFFLINE;
+            Host.ContactChange(null,"",Status.Offline, GetName());
+            currentStatus = Status.Offline;
         }
 
         public void Init(PluginHost pHost)
@@ -321,8 +321,8 @@ namespace YahooPlugin
         {
             connecting = false;
             connected = true;
-            Host.ContactChange(null, "",Status.STATUS_ONLINE,GetName());
-            currentStatus = Status.STATUS_ONLINE;
+            Host.ContactChange(null, "",Status.Online,GetName());
+            currentStatus = Status.Online;
             // After sign-in, every host contact of this protocol that the server list lacks is
             // sent to the server as a buddy add. contactList may still be empty at this point if
             // the buddy list arrives later, and then every host contact is sent.
@@ -353,17 +353,17 @@ namespace YahooPlugin
             // Notify keeps the ONLINE default, and any status not listed maps to AWAY. The same
             // mapping appears in yahoo_StatusChanged, so a change to one should be copied to the
             // other.
-            Status st = Status.STATUS_ONLINE;
+            Status st = Status.Online;
             switch (status)
             {
                 case Enums.Status.Available:
                     {
-                        st = Status.STATUS_ONLINE;
+                        st = Status.Online;
                         break;
                     }
                 case Enums.Status.BRB:
                     {
-                        st = Status.STATUS_AWAY;
+                        st = Status.Away;
                         break;
                     }
                 case Enums.Status.Notify:
@@ -372,17 +372,17 @@ namespace YahooPlugin
                     }
                 case Enums.Status.Custom:
                     {
-                        st = Status.STATUS_ONLINE;
+                        st = Status.Online;
                         break;
                     }
                 case Enums.Status.Offline:
                     {
-                        st = Status.STATUS_OFFLINE;
+                        st = Status.Offline;
                         break;
                     }
                 default:
                     {
-                        st = Status.STATUS_AWAY;
+                        st = Status.Away;
                         break;
                     }
             }
@@ -399,17 +399,17 @@ namespace YahooPlugin
 
         void yahoo_StatusChanged(string who, Enums.Status status, string message)
         {
-            Status st = Status.STATUS_ONLINE;
+            Status st = Status.Online;
             switch (status)
             {
                 case Enums.Status.Available:
                     {
-                        st = Status.STATUS_ONLINE;
+                        st = Status.Online;
                         break;
                     }
                 case Enums.Status.BRB:
                     {
-                        st = Status.STATUS_AWAY;
+                        st = Status.Away;
                         break;
                     }
                 case Enums.Status.Notify:
@@ -418,17 +418,17 @@ namespace YahooPlugin
                     }
                 case Enums.Status.Custom:
                     {
-                        st = Status.STATUS_ONLINE;
+                        st = Status.Online;
                         break;
                     }
                 case Enums.Status.Offline:
                     {
-                        st = Status.STATUS_OFFLINE;
+                        st = Status.Offline;
                         break;
                     }
                 default:
                     {
-                        st = Status.STATUS_AWAY;
+                        st = Status.Away;
                         break;
                     }
             }
@@ -466,14 +466,14 @@ namespace YahooPlugin
 
         void yahoo_ContactLoggedOff(string who)
         {
-            Host.ContactChange(who, "", Status.STATUS_OFFLINE, GetName());
+            Host.ContactChange(who, "", Status.Offline, GetName());
         }
 
         void yahoo_Disconnected(string who)
         {
             connected = false;
-            Host.ContactChange(null, "",Status.STATUS_OFFLINE, GetName());
-            currentStatus = Status.STATUS_OFFLINE;
+            Host.ContactChange(null, "",Status.Offline, GetName());
+            currentStatus = Status.Offline;
         }
 
         void yph_TypingNotification(string who, bool typing)
@@ -598,17 +598,17 @@ namespace YahooPlugin
         {
             switch (pStatus)
             {
-                case Status.STATUS_OFFLINE:
+                case Status.Offline:
                     {
                         return Resource.YAHOO_offline;
                     }
-                case Status.STATUS_ONLINE:
+                case Status.Online:
                     {
                         if (string.IsNullOrEmpty(pDesc))
                             return Resource.YAHOO_online;
                         else return Resource.YAHOO_online_opis;
                     }
-                case Status.STATUS_AWAY:
+                case Status.Away:
                     {
                         return Resource.YAHOO_away;
                     }
@@ -716,19 +716,19 @@ namespace YahooPlugin
         {
             switch(st)
             {
-                case Status.STATUS_OFFLINE:
+                case Status.Offline:
                     {
                         return Enums.Status.Offline;
                     }
-                case Status.STATUS_ONLINE:
+                case Status.Online:
                     {
                         return Enums.Status.Available;
                     }
-                case Status.STATUS_AWAY:
+                case Status.Away:
                     {
                         return Enums.Status.BRB;
                     }
-                case Status.STATUS_HIDDEN:
+                case Status.Invisible:
                     {
                         return Enums.Status.Invisible;
                     }
@@ -786,19 +786,19 @@ namespace YahooPlugin
         {
             if (this.IsConnected())
             {
-                return ConnectState.CS_CONNECTED;
+                return ConnectState.Connected;
             }
             else if (connecting)
             {
-                return ConnectState.CS_CONNECTING;
+                return ConnectState.Connecting;
             }
             else if (!IsConnected() && !connecting)
             {
-                return ConnectState.CS_DISCONNECTED;
+                return ConnectState.Disconnected;
             }
             else
             {
-                return ConnectState.CS_DISCONNECTED;
+                return ConnectState.Disconnected;
             }
         }
 

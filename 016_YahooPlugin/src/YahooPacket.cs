@@ -297,6 +297,9 @@ namespace YahooPlugin
         /// </summary>
         private byte[] ConstructPayload(string id, string data)
         {
+            // Settings that were never set (yahoo.auth, yahoo.conf, ...) are read as null and
+            // sent empty.
+            data = data ?? string.Empty;
             int byteCount = Encoding.UTF8.GetByteCount(id);
             int num2 = Encoding.UTF8.GetByteCount(data);
             byte[] dst = new byte[(num2 + byteCount) + 4];

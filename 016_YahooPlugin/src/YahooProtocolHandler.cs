@@ -516,7 +516,7 @@ namespace YahooPlugin {
 			}
 			catch (Exception)
 			{
-				if (socket.Connected)
+				if (socket != null && socket.Connected)
 					socket.Close();
 				if(read_thread != null)
 					read_thread.Abort();
@@ -557,7 +557,8 @@ namespace YahooPlugin {
 			{
 
 				socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-				socket.Connect("scs.msg.yahoo.com", 5050);
+				string[] server = ((string)ECommunicator.PluginSDK.Tools.UserAppDataRegistry.GetValue("yahoo.server", "scs.msg.yahoo.com:5050")).Split(':');
+				socket.Connect(server[0], int.Parse(server[1]));
 				byte[] buffer = new byte[65553];
 				if (socket.Connected)
 				{
