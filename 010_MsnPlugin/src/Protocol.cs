@@ -376,7 +376,7 @@ namespace MsnPlugin
             {
                 try
                 {
-                    host.AddTransfer(delegate { e.TransferSession.AbortTransfer(); }, null, Transfer.TransferSide.remote, msn.ContactList[e.TransferProperties.RemoteContact].Mail, e.Filename, delegate(Transfer t)
+                    host.AddTransfer(delegate { e.TransferSession.AbortTransfer(); }, null, Transfer.TransferSide.Receiving, msn.ContactList[e.TransferProperties.RemoteContact].Mail, e.Filename, delegate(Transfer t)
                      {
                          try
                          {
@@ -775,7 +775,7 @@ namespace MsnPlugin
         }
 
         /// <summary>
-        /// Description maps to Hidden, and any unlisted status stays Offline. Presence is sent only
+        /// Invisible maps to Hidden, and any unlisted status stays Offline. Presence is sent only
         /// after sync while connected; otherwise the call is ignored, and its exceptions are
         /// swallowed.
         /// </summary>
@@ -793,7 +793,7 @@ namespace MsnPlugin
                 case Status.Away:
                     stat = PresenceStatus.Away;
                     break;
-                case Status.Description:
+                case Status.Invisible:
                     stat = PresenceStatus.Hidden;
                     break;
 
@@ -837,7 +837,7 @@ namespace MsnPlugin
                 XihSolutions.DotMSN.DataTransfer.P2PTransferSession session = handler.SendInvitation(msn.Owner.Mail, pContact.UIN, Path.GetTempPath() + System.Convert.ToString(pBitmap.GetHashCode()) + ".bmp", s);
 
 
-                host.AddTransfer(delegate { session.AbortTransfer(); }, null, Transfer.TransferSide.local, pContact.UIN, string.Empty, delegate(Transfer t)
+                host.AddTransfer(delegate { session.AbortTransfer(); }, null, Transfer.TransferSide.Sending, pContact.UIN, string.Empty, delegate(Transfer t)
                 {
                     TransferItem ti = new TransferItem();
                     ti.handler = handler;
@@ -871,7 +871,7 @@ namespace MsnPlugin
             FileStream s = new FileStream(pFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
             XihSolutions.DotMSN.DataTransfer.P2PTransferSession session = handler.SendInvitation(msn.Owner.Mail, pContant.UIN, Path.GetFileName(pFileName), s);
 
-            host.AddTransfer(delegate { session.AbortTransfer(); }, null, Transfer.TransferSide.local, pContant.UIN, Path.GetFileName(pFileName), delegate(Transfer t)
+            host.AddTransfer(delegate { session.AbortTransfer(); }, null, Transfer.TransferSide.Sending, pContant.UIN, Path.GetFileName(pFileName), delegate(Transfer t)
             {
                 TransferItem ti = new TransferItem();
                 ti.handler = handler;
@@ -918,7 +918,7 @@ namespace MsnPlugin
             TransferItem itm = transfers.Find(ti => ti.session.SessionId == ((XihSolutions.DotMSN.DataTransfer.P2PTransferSession)sender).SessionId);
             if (itm != null)
             {
-                itm.transfer.State = Transfer.TransferState.Ended;
+                itm.transfer.State = Transfer.TransferState.Completed;
 
 
                 itm.session.DataStream.Close();
@@ -958,7 +958,7 @@ namespace MsnPlugin
             TransferItem itm = transfers.Find(ti => ti.session.SessionId == ((XihSolutions.DotMSN.DataTransfer.P2PTransferSession)sender).SessionId);
             if (itm != null)
             {
-                itm.transfer.State = Transfer.TransferState.Aborted;
+                itm.transfer.State = Transfer.TransferState.Denied;
 
                 itm.session.DataStream.Close();
                 if (itm.stream != null) itm.stream.Close();

@@ -1,0 +1,87 @@
+using System;
+using System.Windows.Forms;
+using ECommunicator.PluginSDK;
+using ECommunicator.PluginSDK.Controls;
+using MsnPlugin;
+namespace ECPlugin
+{
+	/// <summary>
+	/// The MSN setup panel: import the server's list, connect or disconnect.
+	/// </summary>
+	public class SetupControl : PluginControl
+	{
+		private System.Windows.Forms.Button btnConnect;
+
+		private ECommunicator.PluginSDK.Controls.DoublePanel doublePanel1;
+
+		private System.Windows.Forms.Button btnImport;
+
+		private void InitializeComponent()
+		{
+			this.btnImport = new System.Windows.Forms.Button();
+			this.btnConnect = new System.Windows.Forms.Button();
+			this.doublePanel1 = new ECommunicator.PluginSDK.Controls.DoublePanel();
+			base.SuspendLayout();
+			this.btnImport.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right);
+			this.btnImport.Location = new System.Drawing.Point(3, 3);
+			this.btnImport.Name = "btnImport";
+			this.btnImport.Size = new System.Drawing.Size(156, 23);
+			this.btnImport.TabIndex = 6;
+			this.btnImport.Text = "Import";
+			this.btnImport.UseVisualStyleBackColor = true;
+			this.btnImport.Click += new EventHandler(this.btnImport_Click);
+			this.btnConnect.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right);
+			this.btnConnect.Location = new System.Drawing.Point(3, 28);
+			this.btnConnect.Name = "btnConnect";
+			this.btnConnect.Size = new System.Drawing.Size(156, 23);
+			this.btnConnect.TabIndex = 7;
+			this.btnConnect.Text = "Connect";
+			this.btnConnect.UseVisualStyleBackColor = true;
+			this.btnConnect.Click += new EventHandler(this.btnConnect_Click);
+			this.doublePanel1.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
+			this.doublePanel1.BackgroundImage = global::MsnPlugin.Resource.MSN_duzy;
+			this.doublePanel1.Location = new System.Drawing.Point(165, 3);
+			this.doublePanel1.Name = "doublePanel1";
+			this.doublePanel1.Size = new System.Drawing.Size(48, 48);
+			this.doublePanel1.TabIndex = 8;
+			base.Controls.Add(this.doublePanel1);
+			base.Controls.Add(this.btnConnect);
+			base.Controls.Add(this.btnImport);
+			base.Name = "SetupControl";
+			base.Size = new System.Drawing.Size(216, 373);
+			base.ResumeLayout(false);
+		}
+
+		public SetupControl() : base()
+		{
+			this.InitializeComponent();
+		}
+
+		/// <summary>
+		/// The button names what a click does now.
+		/// </summary>
+		public override void ControlLoad(PluginHost pHost, object pObject)
+		{
+			base.ControlLoad(pHost, pObject);
+			this.btnConnect.Text = ((Protocol)Host.GetProtocol.Invoke(Plugin.Name)).State() == ConnectState.Disconnected ? "Connect" : "Disconnect";
+		}
+
+		private void btnConnect_Click(object sender, EventArgs e)
+		{
+			Protocol protocol = (Protocol)Host.GetProtocol.Invoke(Plugin.Name);
+			if (protocol.State() != ConnectState.Disconnected)
+			{
+				protocol.Disconnect();
+				this.btnConnect.Text = "Connect";
+				return;
+			}
+			protocol.Connect();
+			this.btnConnect.Text = "Disconnect";
+		}
+
+		private void btnImport_Click(object sender, EventArgs e)
+		{
+			((Protocol)Host.GetProtocol.Invoke(Plugin.Name)).ImportUserlist();
+		}
+	}
+}
