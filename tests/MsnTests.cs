@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Mail;
+using System.Threading;
 using System.Windows.Forms;
 using ECommunicator.Controls;
 using ECommunicator.Forms;
@@ -61,9 +62,37 @@ namespace ECommunicator.Tests
 			}
 		}
 
+		/// <summary>
+		/// Posts to the window's thread, as the program's own context does. Under Mono a
+		/// WindowsFormsSynchronizationContext posts to the first thread that made a window in the
+		/// process, which need not be this test's.
+		/// </summary>
+		class FormContext : SynchronizationContext
+		{
+			readonly Control m_form;
+
+			public FormContext(Control pForm)
+			{
+				m_form = pForm;
+			}
+
+			public override void Post(SendOrPostCallback d, object state)
+			{
+				try
+				{
+					m_form.BeginInvoke(d, state);
+				}
+				catch (InvalidOperationException)
+				{
+					// The window is gone: the test is over.
+				}
+			}
+		}
+
 		MainForm Start()
 		{
 			MainForm mf = TestProgram.Start(TestProgram.NewProfile("pw", typeof(MsnPlugin.Plugin).Assembly), "pw");
+			SynchronizationContext.SetSynchronizationContext(new FormContext(mf));
 			MyMessageBox.Show = delegate(string pText, string pCaption) { m_messages.Add(pText); };
 			return mf;
 		}
@@ -109,6 +138,15 @@ namespace ECommunicator.Tests
 				Assert.True(TestProgram.WaitFor(() => mf.GetContact(bob.Mail, "Msn") != null));
 				Assert.Contains("Contacts imported", m_messages);
 				Assert.Equal(Status.Online, mf.GetContact(bob.Mail, "Msn").Status);
+
+				// Someone who adds us is asked about; yes puts them on the list.
+				string asked = null;
+				MyMessageBox.QuestionBox = delegate(string pQuestion, VoidHandler pYes, VoidHandler pNo) { asked = pQuestion; pYes(); };
+				Buddy carol = new Buddy(NewMail("carol"));
+				carol.Msn.Nameserver.AddNewContact(me);
+				Assert.True(TestProgram.WaitFor(() => mf.GetContact(carol.Mail, "Msn") != null));
+				Assert.Contains(carol.Mail, asked);
+				carol.Msn.Disconnect();
 
 				bob.Msn.Owner.Status = PresenceStatus.Busy;
 				Assert.True(TestProgram.WaitFor(() => mf.GetContact(bob.Mail, "Msn").Status == Status.Away));
@@ -222,7 +260,7 @@ namespace ECommunicator.Tests
 		}
 
 		[Fact]
-		public void AWrongPasswordIsRefused()
+		public void AWrongPasswordOrNoServerLeavesTheAccountDisconnected()
 		{
 			MainForm mf = Start();
 			string me = NewMail("me");
@@ -235,7 +273,15 @@ namespace ECommunicator.Tests
 				Assert.Equal(ConnectState.Disconnected, p.State());
 				Assert.Equal(Status.Offline, p.GetMyStatus());
 
+				using (var key = Tools.UserAppDataRegistry)
+					key.SetValue("msn.server", "127.0.0.1:11869");
 				p.SaveAccountAndPassword(me, "right");
+				p.Connect();
+				Assert.Equal(2, m_messages.Count);
+				Assert.Equal(ConnectState.Disconnected, p.State());
+
+				using (var key = Tools.UserAppDataRegistry)
+					key.SetValue("msn.server", "127.0.0.1:11863");
 				p.Connect();
 				Assert.True(Synchronized(p));
 			}

@@ -271,7 +271,7 @@ namespace MsnPlugin
                 if (host.GetContactList().Find(c => c.pUIN == e.Contact.Mail) == null)
                     MyMessageBox.QuestionBox("You were added to the list by " + e.Contact.Mail + ". Do you want to add him to your list?", delegate()
                     {
-                        AddContact(new Contact() { UIN = e.Contact.Mail, Name = e.Contact.Name == null ? e.Contact.Mail : e.Contact.Name, Protocol = this.GetName() });
+                        host.AddContact(new Contact() { UIN = e.Contact.Mail, Name = e.Contact.Name == null ? e.Contact.Mail : e.Contact.Name, Protocol = this.GetName() });
                     }, null);
             }
         }
@@ -352,6 +352,7 @@ namespace MsnPlugin
 
         private void NameserverProcessor_ConnectingException(object sender, ExceptionEventArgs e)
         {
+            connecting = false;
             MyMessageBox.Show(e.Exception.Message, "Msn");
         }
         #endregion

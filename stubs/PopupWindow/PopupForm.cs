@@ -23,10 +23,13 @@ namespace PopupWindow
 			StartPosition = FormStartPosition.Manual;
 			ShowInTaskbar = false;
 			TopMost = true;
-			BackColor = pBack;
+			// A frame in the text colour around the notice.
+			BackColor = pText;
+			Padding = new Padding(1);
 			Size = new Size(260, 100);
 			Label text = new Label();
 			text.Dock = DockStyle.Fill;
+			text.BackColor = pBack;
 			text.Padding = new Padding(8);
 			text.ForeColor = pText;
 			text.Text = (string.IsNullOrEmpty(pFromEmail) ? pFrom : pFrom + " <" + pFromEmail + ">") + Environment.NewLine + pSubject + Environment.NewLine + pBody;
