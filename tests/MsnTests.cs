@@ -42,6 +42,7 @@ namespace ECommunicator.Tests
 		{
 			public readonly Messenger Msn = new Messenger();
 			public readonly List<string> Heard = new List<string>();
+			public readonly List<SBMessageHandler> Boards = new List<SBMessageHandler>();
 
 			public Buddy(string pMail, string pPassword = "pw")
 			{
@@ -50,6 +51,7 @@ namespace ECommunicator.Tests
 				Msn.Nameserver.SignedIn += delegate { Msn.Owner.Status = PresenceStatus.Online; };
 				Msn.Nameserver.SBCreated += delegate(object sender, SBCreatedEventArgs e)
 				{
+					Boards.Add(e.Switchboard);
 					e.Switchboard.TextMessageReceived += delegate(object s, TextMessageEventArgs t) { Heard.Add(t.Sender.Mail + ": " + t.Message.Text); };
 				};
 				Msn.Connect();
@@ -192,7 +194,7 @@ namespace ECommunicator.Tests
 				Assert.True(TestProgram.WaitFor(() => bob.Heard.Count == 1 && carol.Heard.Count == 1));
 				Assert.Equal(me + ": hello both", carol.Heard[0]);
 
-				foreach (SBMessageHandler sb in TestProgram.Field<List<SBMessageHandler>>(bob.Msn, "m_switchboards"))
+				foreach (SBMessageHandler sb in bob.Boards)
 					sb.SendTextMessage(new TextMessage("hi all"));
 				Assert.True(TestProgram.WaitFor(() => carol.Heard.Count == 2));
 				Assert.Equal(bob.Mail + ": hi all", carol.Heard[1]);
