@@ -1,7 +1,7 @@
-// Stand-in for the PopupWindow library, written for this project: a new-mail notice that rises
-// from the bottom right corner of the screen, shows the sender, subject and content in the
-// skin's colours, and closes itself after a while or on a click.
+// Stand-in for PopupWindow, written for this project: a notice (new mail) that slides up in the
+// screen's lower right corner, stays a few seconds and goes; a click opens its link and closes it.
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -11,56 +11,78 @@ namespace PopupWindow
 	{
 		public delegate void VoidDelegate();
 
+		private const int C_SHOWN_TICKS = 250;
 		private readonly Timer m_timer = new Timer();
-		private int m_shown;
+		private readonly string m_url;
+		private int m_ticks;
 
-		/// <summary>
-		/// Only stores what it shows: the window itself is made by Animate, on the UI thread.
-		/// </summary>
-		public PopupForm(Color pBack, Color pText, string pFrom, string pFromEmail, string pSubject, string pContent, string pUrl)
+		public PopupForm(Color pBack, Color pText, string pFrom, string pFromEmail, string pSubject, string pBody, string pUrl)
 		{
+			m_url = pUrl;
 			FormBorderStyle = FormBorderStyle.None;
 			StartPosition = FormStartPosition.Manual;
 			ShowInTaskbar = false;
 			TopMost = true;
-			BackColor = pBack;
-			ForeColor = pText;
-			Size = new Size(220, 100);
-			Text = pSubject;
-			Label l = new Label();
-			l.Dock = DockStyle.Fill;
-			l.Text = pFrom + (string.IsNullOrEmpty(pFromEmail) ? "" : " <" + pFromEmail + ">") + "\n" + pSubject + "\n\n" + pContent;
-			l.Click += delegate { Close(); };
-			Controls.Add(l);
+			// A frame in the text colour around the notice.
+			BackColor = pText;
+			Padding = new Padding(1);
+			Size = new Size(260, 100);
+			Label text = new Label();
+			text.Dock = DockStyle.Fill;
+			text.BackColor = pBack;
+			text.Padding = new Padding(8);
+			text.ForeColor = pText;
+			text.Text = (string.IsNullOrEmpty(pFromEmail) ? pFrom : pFrom + " <" + pFromEmail + ">") + Environment.NewLine + pSubject + Environment.NewLine + pBody;
+			text.Click += delegate { Open(); };
+			Controls.Add(text);
 			m_timer.Interval = 20;
 			m_timer.Tick += delegate { Step(); };
 		}
 
+		protected override bool ShowWithoutActivation
+		{
+			get { return true; }
+		}
+
 		/// <summary>
-		/// Shows the notice and slides it up; it closes itself about ten seconds later.
+		/// Shows the notice and slides it up; call it on the window thread.
 		/// </summary>
 		public void Animate()
 		{
 			Rectangle area = Screen.PrimaryScreen.WorkingArea;
-			Location = new Point(area.Right - Width, area.Bottom);
+			Location = new Point(area.Right - Width - 4, area.Bottom);
 			Show();
 			m_timer.Start();
 		}
 
 		private void Step()
 		{
-			m_shown++;
-			if (Top > Screen.PrimaryScreen.WorkingArea.Bottom - Height)
-				Top -= 5;
-			else if (m_shown * m_timer.Interval > 10000)
+			int top = Screen.PrimaryScreen.WorkingArea.Bottom - Height - 4;
+			if (Top > top)
+				Top = Math.Max(top, Top - 5);
+			else if (++m_ticks > C_SHOWN_TICKS)
 				Close();
 		}
 
-		protected override void Dispose(bool pDisposing)
+		private void Open()
 		{
-			if (pDisposing)
+			try
+			{
+				if (!string.IsNullOrEmpty(m_url))
+					Process.Start(m_url);
+			}
+			catch (Exception)
+			{
+				// No browser here: the notice still goes.
+			}
+			Close();
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
 				m_timer.Dispose();
-			base.Dispose(pDisposing);
+			base.Dispose(disposing);
 		}
 	}
 }
