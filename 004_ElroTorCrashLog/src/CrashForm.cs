@@ -55,7 +55,9 @@ namespace ElroTor.CrashLog
         {
             try
             {
-                using (SmtpClient client = new SmtpClient(m_server))
+                // The server is a host name, or host:port for another port than SMTP's 25.
+                string[] server = m_server.Split(':');
+                using (SmtpClient client = new SmtpClient(server[0], server.Length > 1 ? int.Parse(server[1]) : 25))
                 {
                     client.Send(new MailMessage(m_fromEmail, m_email, m_subject, m_details.Text));
                 }

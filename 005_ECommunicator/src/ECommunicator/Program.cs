@@ -47,7 +47,7 @@ namespace ECommunicator
 			// new crash handler
 			CrashLog.Setup(AppDomain.CurrentDomain,
 				"ECommunicator",
-				"elrotor@mail.example", "report@mail.example", V, "crashreports.example");
+				"elrotor@mail.example", "report@mail.example", V, (string)Tools.UserAppDataRegistry.GetValue("crashreports.server", "crashreports.example"));
 			
 			// correct dir path (for files openinig)
 			System.IO.Directory.SetCurrentDirectory(Tools.GetExePath());
