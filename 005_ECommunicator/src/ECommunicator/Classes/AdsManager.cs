@@ -31,13 +31,14 @@ namespace ECommunicator.Classes
             {
                 Image pImage1, pImage2;
                 string pTXT1, pTXT2;
+                string server = (string)ECommunicator.PluginSDK.Tools.UserAppDataRegistry.GetValue("ads.server", "http://ads.example");
                 // Each fetch waits up to 5000 ms, so one pass can block for about 20 seconds
                 // before any handler fires.
-                pImage1 = SToolkit.Web.FetchImage("http://ads.example/banner.php?action=img&id=1", 5000);
-                pTXT1 = SToolkit.Web.FetchPage("http://ads.example/banner.php?action=url&id=1", 5000);
+                pImage1 = SToolkit.Web.FetchImage(server + "/banner.php?action=img&id=1", 5000);
+                pTXT1 = SToolkit.Web.FetchPage(server + "/banner.php?action=url&id=1", 5000);
 
-                pImage2 = SToolkit.Web.FetchImage("http://ads.example/banner.php?action=img&id=2", 5000);
-                pTXT2 = SToolkit.Web.FetchPage("http://ads.example/banner.php?action=url&id=2", 5000);
+                pImage2 = SToolkit.Web.FetchImage(server + "/banner.php?action=img&id=2", 5000);
+                pTXT2 = SToolkit.Web.FetchPage(server + "/banner.php?action=url&id=2", 5000);
 
 
                 // A banner is replaced only when both its image and its link arrived; otherwise

@@ -18,6 +18,7 @@ namespace ECommunicator.Classes {
  
         Thread fetcher;
         Queue<string> fetcherQ;
+        readonly HashSet<string> m_asked = new HashSet<string>();
 
         public void CacheElveNexAvatar(string p) {
             if (fetcher == null) {
@@ -28,7 +29,7 @@ namespace ECommunicator.Classes {
             }
 
             lock (fetcherQ) {
-                if (!m_dict.ContainsKey(p))
+                if (m_asked.Add(p) && !m_dict.ContainsKey(p))
                     fetcherQ.Enqueue(p);
             }
         }
@@ -46,13 +47,13 @@ namespace ECommunicator.Classes {
                     try {
                         System.Drawing.Image img = null;
                         while (img == null && Thread.CurrentThread.IsAlive) {
-                            img = SToolkit.Web.FetchImage(Tools.GetString("http://community.example/vbulletin/image.php?u={0}", user), 5000);
+                            img = SToolkit.Web.FetchImage(Tools.GetString("{0}/vbulletin/image.php?u={1}", (string)Tools.UserAppDataRegistry.GetValue("avatars.server", "http://community.example"), user), 5000);
                             Thread.Sleep(1000);
                         }
                         if (img != null && img.Width > 1 && img.Height > 1) {
                             Bitmap ava = MainForm.MakeNewAva((Bitmap)img);
                             img.Dispose();
-                            lock (this) {
+                            lock (m_dict) {
                                 if (m_dict.ContainsKey(user)) {
                                     Bitmap oldAva = m_dict[user];
                                     m_dict.Remove(user);

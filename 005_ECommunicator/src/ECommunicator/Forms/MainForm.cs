@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Serialization;
@@ -82,6 +83,7 @@ namespace ECommunicator.Forms
 		private readonly List<Contact> m_queue = new List<Contact>();
 		private readonly Dictionary<int, frmTabChat> m_multiChats = new Dictionary<int, frmTabChat>();
 		private readonly Dictionary<string, Bitmap> m_avatars = new Dictionary<string, Bitmap>();
+		private AvatarsFetcher m_avatarsFetcher;
 		private frmTabChat m_chat;
 		private frmSearch m_search;
 		private frmHistorySearch m_historySearch;
@@ -131,6 +133,7 @@ namespace ECommunicator.Forms
 			new Userlist.UserlistPlugin().Load(m_host);
 			new ECommunicator.MainGUI.Plugins.IgnoreListPlugin().Load2(m_host, this);
 			new ECommunicator.MainGUI.Plugins.ClockPlugin().Load(m_host);
+			m_host.RegisterItem(@"icons\synchronize.png", delegate { m_gui.ChangeGUI(typeof(Plugins.SynchronizePlugin), m_contacts.GroupBy(c => c.Name).ToDictionary(g => g.Key, g => g.ToList())); }, null, Tools.GetLocalString("synchronize"), null, null);
 			LoadPlugins();
 			BuildStatusMenu();
 
@@ -299,6 +302,8 @@ namespace ECommunicator.Forms
 			lock (m_avatars)
 				if (pUin != null && m_avatars.TryGetValue(pUin, out b))
 					return b;
+			if (!pCustom && pUin != null)
+				(m_avatarsFetcher ?? (m_avatarsFetcher = new AvatarsFetcher(m_avatars))).CacheElveNexAvatar(pUin);
 			return Global.Skin.DefaultAvatar;
 		}
 		#endregion

@@ -27,6 +27,7 @@ namespace ECommunicator.Plugins {
         
         
         frmWait m_wait;
+        bool m_failed;
 
         private void InitializeComponent() {
             this.button1 = new System.Windows.Forms.Button();
@@ -64,6 +65,9 @@ namespace ECommunicator.Plugins {
             m_wait = new frmWait();
             backgroundWorker1.RunWorkerAsync(pObject);
             m_wait.ShowDialog();
+            // A failed fetch closes the panel once the main window has added it.
+            if (m_failed)
+                Host.BeginInvoke(new VoidHandler(delegate { Dispose(true); }));
         }
 
         private void button1_Click(object sender, EventArgs e) {
@@ -73,17 +77,19 @@ namespace ECommunicator.Plugins {
         }
 
         private void DoUpdate(object o) {
-            foreach (List<Contact> lc in m_server.Values) {
-                foreach (Contact c in lc) {
-                    Host.AddContact(c);
+            base.Invoke(new VoidHandler(delegate {
+                foreach (List<Contact> lc in m_server.Values) {
+                    foreach (Contact c in lc) {
+                        Host.AddContact(c);
+                    }
                 }
-            }
             
-            foreach (List<Contact> lc in m_localRemove) {
-                foreach (Contact c in lc) {
-                    Host.RemoveContact(c);
+                foreach (List<Contact> lc in m_localRemove) {
+                    foreach (Contact c in lc) {
+                        Host.RemoveContact(c);
+                    }
                 }
-            }
+            }));
 
             try {
                 using (StringWriter sw = new StringWriter()) {
@@ -94,7 +100,7 @@ namespace ECommunicator.Plugins {
                     byte[] dataPrim = SToolkit.Text.Compress(System.Text.Encoding.UTF8.GetBytes(sw.ToString()));
                     string data = Convert.ToBase64String(dataPrim);
 
-                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://messenger.example/synch/set.php");
+                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create((string)Tools.UserAppDataRegistry.GetValue("synch.server", "http://messenger.example") + "/synch/set.php");
                     string postData = Tools.GetString("a={0}&p={1}&d={2}", 
                         SToolkit.Text.UrlEncode(a), 
                         SToolkit.Text.UrlEncode(p), 

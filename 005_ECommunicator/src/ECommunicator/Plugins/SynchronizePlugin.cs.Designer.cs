@@ -20,7 +20,7 @@ namespace ECommunicator.Plugins {
                 string p = SToolkit.Crypt.HashMD5(Host.Storage.GetString("ec.password").ToLower());
                 XmlSerializer xmlSer = new XmlSerializer(typeof(List<Contact>));
                 string res = SToolkit.Web.FetchPage(
-                    Tools.GetString("http://messenger.example/synch/get.php?a={0}&p={1}", SToolkit.Text.UrlEncode(a), SToolkit.Text.UrlEncode(p)),
+                    Tools.GetString("{0}/synch/get.php?a={1}&p={2}", (string)Tools.UserAppDataRegistry.GetValue("synch.server", "http://messenger.example"), SToolkit.Text.UrlEncode(a), SToolkit.Text.UrlEncode(p)),
                     5000);
                 if (!string.IsNullOrEmpty(res)) {
                     byte[] ress = Convert.FromBase64String(res);
@@ -39,7 +39,7 @@ namespace ECommunicator.Plugins {
             }
             catch {
                 MyMessageBox.Show.Invoke("Error while getting contact list from server", string.Empty);
-                this.Dispose(true);
+                m_failed = true;
                 return;
             }
 
