@@ -75,8 +75,7 @@ namespace StandIns
 						res.ContentType = "text/html";
 						break;
 					case "/vbulletin/image.php":
-						string user = q["u"] ?? string.Empty;
-						body = Picture(64, 64, user.Length > 0 ? user.Substring(0, 1).ToUpperInvariant() : "?", user);
+						body = Picture(64, 64, q["u"] ?? string.Empty, q["u"]);
 						break;
 					case "/synch/get.php":
 						body = Encoding.UTF8.GetBytes(GetList(q["a"], q["p"]));
@@ -144,11 +143,11 @@ namespace StandIns
 			int hash = (pKey ?? string.Empty).GetHashCode();
 			using (Bitmap b = new Bitmap(pWidth, pHeight))
 			using (Graphics g = Graphics.FromImage(b))
-			using (Font font = new Font(FontFamily.GenericSansSerif, pHeight / 3))
+			using (Font font = new Font(FontFamily.GenericSansSerif, Math.Min(pHeight / 2.5f, pWidth * 1.5f / Math.Max(1, pText.Length)), GraphicsUnit.Pixel))
 			using (MemoryStream ms = new MemoryStream())
 			{
 				g.Clear(Color.FromArgb(255, 64 + (hash & 127), 64 + ((hash >> 8) & 127), 64 + ((hash >> 16) & 127)));
-				StringFormat center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+				StringFormat center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap };
 				g.DrawString(pText, font, Brushes.White, new RectangleF(0, 0, pWidth, pHeight), center);
 				b.Save(ms, ImageFormat.Png);
 				return ms.ToArray();
