@@ -72,6 +72,8 @@ namespace ECommunicator.Tests
 			MainForm.FixedItems.Clear();
 			MainForm.m_transfers.Clear();
 			MainForm mf = new MainForm(pProfile, pPass);
+			// Work posted back by background workers comes to this thread's windows.
+			System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 			Program.mf = mf;
 			mf.Show();
 			Pump();

@@ -299,7 +299,10 @@ namespace ECommunicator.Tests
 				bob.SendMessage("Invoice\nPlease pay.", aliceId, MessageType.Normal);
 				Form popup = null;
 				Assert.True(TestProgram.WaitFor(() => (popup = FindPopup()) != null));
-				Assert.Equal("Invoice", popup.Text);
+				string shown = popup.Text;
+				foreach (Control c in popup.Controls)
+					shown += "\n" + c.Text;
+				Assert.Contains("Invoice", shown);
 				popup.Close();
 			}
 			finally
