@@ -69,6 +69,34 @@ namespace SkypePlugin
             }
         }
 
+        /// <summary>
+        /// One client object serves as both cSkype and skype, and every handler of this class is
+        /// attached to it.
+        /// </summary>
+        public void Init(PluginHost pHost)
+        {
+            host = pHost;
+            cSkype = new SkypeClass();
+            skype = cSkype;
+            cSkype._ISkypeEvents_Event_AttachmentStatus += cSkype__ISkypeEvents_Event_AttachmentStatus;
+            cSkype._ISkypeEvents_Event_ConnectionStatus += cSkype__ISkypeEvents_Event_ConnectionStatus;
+            cSkype.UserMood += cSkype_UserMood;
+            cSkype.MessageStatus += cSkype_MessageStatus;
+            cSkype.ChatMembersChanged += cSkype_ChatMembersChanged;
+            cSkype.ChatMemberRoleChanged += cSkype_ChatMemberRoleChanged;
+            cSkype.ApplicationConnecting += cSkype_ApplicationConnecting;
+            cSkype.FileTransferStatusChanged += cSkype_FileTransferStatusChanged;
+            cSkype.AutoAway += cSkype_AutoAway;
+            cSkype.UserStatus += cSkype_UserStatus;
+            skype.OnlineStatus += skype_OnlineStatus;
+            skype.CallStatus += skype_CallStatus;
+            skype.AsyncSearchUsersFinished += skype_AsyncSearchUsersFinished;
+            skype.MessageStatus += skype_MessageStatus;
+            skype.MessageHistory += skype_MessageHistory;
+            skype.ApplicationReceiving += skype_ApplicationReceiving;
+            skype.UserStatus += skype_UserStatus;
+        }
+
         void cSkype_ApplicationConnecting(SKYPE4COMLib.Application pApp, UserCollection pUsers)
         {
         }
@@ -504,9 +532,7 @@ namespace SkypePlugin
             }
             else if (pMessage == "skype.drop")
             {
-                // Calls are matched on the partner's display name, not the handle, so pUin must
-                // carry that name for a drop to work.
-                Call found = calls.Find(c => c.PartnerDisplayName == pUin);
+                Call found = calls.Find(c => c.PartnerHandle == pUin);
                 if (found != null)
                     found.Finish();
                 calls.Remove(found);
@@ -636,9 +662,8 @@ namespace SkypePlugin
                 case Status.Away:
                     stat = TUserStatus.cusAway;
                     break;
-                case Status.Busy:
-                    // Busy is mapped to Invisible, and any status not listed sets the client to
-                    // Offline.
+                case Status.Invisible:
+                    // Any status not listed sets the client to Offline.
                     stat = TUserStatus.cusInvisible;
                     break;
                 default:
@@ -707,11 +732,11 @@ namespace SkypePlugin
 
         public ConnectState State(){
             if (IsConnected())
-                return ConnectState.connected;
+                return ConnectState.Connected;
             else if (!IsConnected())
-                return ConnectState.disconnected;
+                return ConnectState.Disconnected;
             else
-              return ConnectState.disconnected;
+              return ConnectState.Disconnected;
         }
 
         public void SendGamePacket(string uin, Games gameType, string s1, string s2)

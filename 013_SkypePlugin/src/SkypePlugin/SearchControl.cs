@@ -13,6 +13,15 @@ namespace SkypePlugin
 		Protocol p;
 		bool searchByUin;
 		string pUin;
+
+		public SearchControl(PluginHost pHost)
+		{
+			InitializeComponent();
+			Host = pHost;
+			p = (Protocol)Host.GetProtocol("Skype");
+			p.skype.AsyncSearchUsersFinished += skype_AsyncSearchUsersFinished;
+		}
+
 		public void SearchByUin(ResoultsDelegate pEndSearch, string pUin)
 		{
 			rdel = pEndSearch;
