@@ -152,15 +152,19 @@ namespace SKYPE4COMLib
 				StreamReader reader = new StreamReader(m_tcp.GetStream());
 				m_out = new StreamWriter(m_tcp.GetStream()) { AutoFlush = true };
 				Send("login", Setting("skype.user", Environment.UserName), Setting("skype.fullname", ""));
-				// The friends come first, then "ok" with the user's own record.
+				// The friends come first, then "ok" with the user's own record. The friends'
+				// statuses are reported once attached.
 				string line;
 				while (!(line = reader.ReadLine()).StartsWith("ok\t"))
-					Handle(line);
+					m_friends.Add(Update(Fields(line), 1));
 				CurrentUser = Update(Fields(line), 1);
 				Later(delegate
 				{
 					Raise(_ISkypeEvents_Event_ConnectionStatus, TConnectionStatus.conOnline);
 					Raise(_ISkypeEvents_Event_AttachmentStatus, TAttachmentStatus.apiAttachSuccess);
+					foreach (User u in Friends)
+						if (OnlineStatus != null)
+							OnlineStatus(u, u.OnlineStatus);
 				});
 				TcpClient tcp = m_tcp;
 				new Thread(delegate() { Read(tcp, reader); }) { IsBackground = true }.Start();

@@ -243,7 +243,7 @@ namespace ECommunicator.Forms
 					if (!f.Visible)
 						f.ShowToScreen();
 					if (!f.m_active)
-						Global.Popups.Add2(pId, Tools.GetString("{0}: {1}", c.Name, pMessage), delegate { f.ShowToScreenAndActivateFocusTrue(); }, null);
+						Global.Popups.Add2(pId, Tools.GetString("{0}: {1}", c.Name, pMessage), delegate { f.ShowToScreenAndActivateFocusTrue(); }, PopupLogo(f.OwnerProtocol));
 				});
 			};
 		}
@@ -572,7 +572,16 @@ namespace ECommunicator.Forms
 			Global.Popups.Add(c, Tools.GetString("{0}: {1}", c.Name, pMessage), delegate(Contact pContact)
 			{
 				OpenChat(pContact.UIN, pContact.Protocol, null, DateTime.Now, true);
-			}, null);
+			}, PopupLogo(pProtocol));
+		}
+
+		/// <summary>
+		/// A message popup shows the logo of the protocol it came through.
+		/// </summary>
+		private Bitmap PopupLogo(string pProtocol)
+		{
+			IPluginProtocol p = m_host.GetProtocol(pProtocol);
+			return p != null ? p.GetStatusIcon(Status.Online, string.Empty) : Global.Skin.PopUpIcon;
 		}
 
 		public void RemoveFromQueue(Contact pContact)
