@@ -582,7 +582,16 @@ namespace ECommunicator.Forms
 			Global.Popups.Add(c, Tools.GetString("{0}: {1}", c.Name, pMessage), delegate(Contact pContact)
 			{
 				OpenChat(pContact.UIN, pContact.Protocol, null, DateTime.Now, true);
-			}, GetAvatar(c.UIN, false));
+			}, PopupLogo(pProtocol));
+		}
+
+		/// <summary>
+		/// A message popup shows the logo of the protocol it came through.
+		/// </summary>
+		private Bitmap PopupLogo(string pProtocol)
+		{
+			IPluginProtocol p = m_host.GetProtocol(pProtocol);
+			return p != null ? p.GetStatusIcon(Status.Online, string.Empty) : Global.Skin.PopUpIcon;
 		}
 
 		public void RemoveFromQueue(Contact pContact)
