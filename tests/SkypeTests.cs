@@ -112,7 +112,7 @@ namespace ECommunicator.Tests
 
 			LogInAs(alice, "");
 			Controls.MainGUI gui = TestProgram.Field<Controls.MainGUI>(m_form, "m_gui");
-			gui.ChangeGUI(typeof(ECPlugin.SetupControl), null);
+			gui.ChangeGUI(typeof(SkypePlugin.Protocol).Assembly.GetType("ECPlugin.SetupControl"), null);
 			TestProgram.Field<Button>(gui.m_activeGui, "btnConnect").PerformClick();
 			Assert.True(TestProgram.WaitFor(() => p.State() == ConnectState.Connected && Contact(bob).Status == Status.Away && Contact(bob).Desc == "on the roof"
 				&& Contact(carol).Status == Status.Online && Contact(carol).Desc == "singing"));
