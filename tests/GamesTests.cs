@@ -374,6 +374,7 @@ namespace ECommunicator.Tests
 				GoForm b = Window("Bob", alice);
 				windows.Add(b);
 				Assert.Equal("Enemy move", b.Text);
+				Assert.True(b.ClientRectangle.Contains(TestProgram.Field<Button>(b, "button1").Bounds));
 
 				Play(Board(a2), 2, 2);
 				Assert.Equal("Enemy move", a2.Text);

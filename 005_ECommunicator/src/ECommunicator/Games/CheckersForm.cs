@@ -60,7 +60,7 @@ namespace ECommunicator.Games
 			// CheckersForm
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
 			this.ClientSize = new System.Drawing.Size(488, 545);
 			this.Controls.Add(this.button1);
 			this.Controls.Add(this.warcabyControl1);

@@ -77,7 +77,7 @@ namespace ECommunicator.Games
             // GoForm
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.ClientSize = new System.Drawing.Size(281, 338);
             this.Controls.Add(this.button1);
             this.Controls.Add(this.label1);

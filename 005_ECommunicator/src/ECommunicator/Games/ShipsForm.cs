@@ -57,7 +57,7 @@ namespace ECommunicator.Games
 			// ShipsForm
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
 			this.ClientSize = new System.Drawing.Size(668, 408);
 			this.Controls.Add(this.button1);
 			this.Controls.Add(this.shipsControl1);
