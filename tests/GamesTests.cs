@@ -389,15 +389,18 @@ namespace ECommunicator.Tests
 				Assert.True(TestProgram.WaitFor(() => a2.Text == "Game over"));
 				Assert.Equal("Game over", b.Text);
 				Assert.Equal("Score: 1", TestProgram.Field<Label>(a2, "label1").Text);
-				a2.Close();
-				b.Close();
 
 				invite();
-				windows.Add(Window("EC", bobUin));
+				GoForm a3 = Window("EC", bobUin);
+				windows.Add(a3);
 				Assert.True(TestProgram.WaitFor(() => Window("Bob", alice) != null && Window("Bob", alice) != b));
 				GoForm b2 = Window("Bob", alice);
 				windows.Add(b2);
-				windows[3].Close();
+				a2.Close();
+				b.Close();
+				Assert.Same(a3, Window("EC", bobUin));
+				Assert.Same(b2, Window("Bob", alice));
+				a3.Close();
 				Assert.True(TestProgram.WaitFor(() => b2.Text == alice + " closed game"));
 				Assert.Null(Window("Bob", alice));
 				Assert.Null(Window("EC", bobUin));

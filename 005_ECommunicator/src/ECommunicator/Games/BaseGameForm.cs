@@ -103,7 +103,10 @@ namespace ECommunicator.Games
 
         public void EndGame()
         {
-            GameHandler.Instance.EndGame(uin, proto, gameType);
+            // A game that has ended left the table already: a new game with the contact may hold
+            // the entry now.
+            if (!hasEnded)
+                GameHandler.Instance.EndGame(uin, proto, gameType);
         }
 
         protected override void Dispose(bool disposing)
