@@ -112,6 +112,16 @@ namespace ECommunicator.Tests
 		}
 
 		[Fact]
+		public void PlayGameIsOfferedOnlyForAnOnlineEcRow()
+		{
+			Add("Ann", "1");
+			Add("Bob", "2");
+			Select("Ann", "Bob");
+			Call("contextMenuStrip_Opening", null, new System.ComponentModel.CancelEventArgs());
+			Assert.False(TestProgram.Field<ToolStripMenuItem>(m_upc, "playGameToolStripMenuItem").Available);
+		}
+
+		[Fact]
 		public void NewContactAndRenameRefusingADuplicate()
 		{
 			Add("Ann", "1");

@@ -1927,6 +1927,7 @@ namespace Userlist
             this.contextMenuStrip.Tag = Cursor.Position;
             this.conferenceToolStripMenuItem.DropDownItems.Clear();
             this.toolStripMenuItem2.Visible = this.conferenceToolStripMenuItem.Visible = false;
+            this.toolStripMenuItem1.Visible = this.playGameToolStripMenuItem.Visible = false;
             Dictionary<string, List<Contact>> dictionary = this.m_list.GetSelected();
             // A conference entry appears for each protocol that has more than one selected
             // contact.
