@@ -244,14 +244,13 @@ namespace ECommunicator.Forms
 				if (f == null)
 					return;
 				Contact c = GetContact(pFrom, f.OwnerProtocol) ?? new Contact { UIN = pFrom, Name = pFrom, Protocol = f.OwnerProtocol };
-				IPluginProtocol p = m_host.GetProtocol(f.OwnerProtocol) ?? GetHiddenProtocol(f.OwnerProtocol);
 				f.AddTalker(c, pMessage, DateTime.Now);
 				OnUi(delegate
 				{
 					if (!f.Visible)
 						f.ShowToScreen();
 					if (!f.m_active)
-						Global.Popups.Add2(pId, Tools.GetString("{0}: {1}", c.Name, pMessage), delegate { f.ShowToScreenAndActivateFocusTrue(); }, p.GetStatusIcon(p.GetMyStatus(), p.GetMyDescription()));
+						Global.Popups.Add2(pId, Tools.GetString("{0}: {1}", c.Name, pMessage), delegate { f.ShowToScreenAndActivateFocusTrue(); }, PopupLogo(f.OwnerProtocol));
 				});
 			};
 		}
@@ -590,7 +589,7 @@ namespace ECommunicator.Forms
 		/// </summary>
 		private Bitmap PopupLogo(string pProtocol)
 		{
-			IPluginProtocol p = m_host.GetProtocol(pProtocol);
+			IPluginProtocol p = m_host.GetProtocol(pProtocol) ?? GetHiddenProtocol(pProtocol);
 			return p != null ? p.GetStatusIcon(Status.Online, string.Empty) : Global.Skin.PopUpIcon;
 		}
 
