@@ -23,6 +23,9 @@ namespace ECommunicator.Tests
 			Tools.GetLocalString = Language.GetLocalString;
 			Global.Skin = new Skin((Stream)null);
 			Application.ThreadException += delegate(object sender, System.Threading.ThreadExceptionEventArgs e) { Errors.Add(e.Exception); };
+			// Program.Main's own handler of loaded assemblies.
+			AppDomain.CurrentDomain.AssemblyLoad += (AssemblyLoadEventHandler)Delegate.CreateDelegate(typeof(AssemblyLoadEventHandler),
+				typeof(Program).GetMethod("CurrentDomain_AssemblyLoad", BindingFlags.NonPublic | BindingFlags.Static));
 			// The profiles are machine-wide: the ones made here go when the tests end.
 			AppDomain.CurrentDomain.ProcessExit += delegate
 			{

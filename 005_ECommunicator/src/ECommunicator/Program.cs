@@ -128,7 +128,7 @@ namespace ECommunicator
 		static void CurrentDomain_AssemblyLoad(object sender, AssemblyLoadEventArgs args)
 		{
 			Assembly loadedAssembly = args.LoadedAssembly;
-			Debug.WriteLine(Tools.GetString("{0} ({1})", loadedAssembly.ToString(), loadedAssembly.Location), "CurrentDomain_AssemblyLoad");
+			Debug.WriteLine(Tools.GetString("{0} ({1})", loadedAssembly.ToString(), loadedAssembly.IsDynamic ? "" : loadedAssembly.Location), "CurrentDomain_AssemblyLoad");
 		}
 
 		static void Application_ApplicationExit(object sender, EventArgs e)
