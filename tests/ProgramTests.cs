@@ -137,12 +137,61 @@ namespace ECommunicator.Tests
 		}
 
 		[Fact]
+		public void SkinFileWithABadNumberIsNotLoadedAndTheSkinStays()
+		{
+			string folder = Path.Combine(Tools.GetExePath(), "skins");
+			Directory.CreateDirectory(folder);
+			string file = Path.Combine(folder, "bad.xml");
+			File.WriteAllText(file, "<skin><AvaSize>4O</AvaSize></skin>");
+			Skin old = Global.Skin;
+			try
+			{
+				using (frmSkinChoose f = new frmSkinChoose())
+				{
+					ListBox list = TestProgram.Field<ListBox>(f, "m_list");
+					list.SelectedIndex = list.Items.IndexOf("bad");
+					typeof(frmSkinChoose).GetMethod("Apply", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+					Assert.Equal("skin not loaded", TestProgram.Field<Label>(f, "m_info").Text);
+				}
+				Assert.Same(old, Global.Skin);
+			}
+			finally
+			{
+				Global.Skin = old;
+				File.Delete(file);
+			}
+		}
+
+		[Fact]
 		public void LanguageFileTranslatesCaptions()
 		{
 			TestProgram.Init();
 			Assert.Equal("Change profile", Tools.GetLocalString("change profile"));
 			Assert.Equal("History search", Tools.GetLocalString("History Search"));
 			Assert.Equal("not in the file", Tools.GetLocalString("not in the file"));
+		}
+
+		[Fact]
+		public void ConferenceMemberListThatEmptiesStillPaints()
+		{
+			// The list shown, then its last member leaves: the empty list is painted.
+			MainForm mf = TestProgram.Start(TestProgram.NewProfile("pw"), "pw");
+			try
+			{
+				int id = mf.PluginHost.MultiChatBox.RequestWindow("room", "tlen", new List<Contact> { new Contact { UIN = "ann", Name = "Ann", Protocol = "tlen" } });
+				frmTabChat f = TestProgram.Field<Dictionary<int, frmTabChat>>(mf, "m_multiChats")[id];
+				f.Show();
+				typeof(frmTabChat).GetMethod("mbtn3", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+				TestProgram.Pump();
+				mf.PluginHost.MultiChatBox.DelUser(id, "ann");
+				TestProgram.Pump();
+				TestProgram.Field<frmUsers>(f, "m_multiUsers").Refresh();
+				TestProgram.Pump();
+			}
+			finally
+			{
+				TestProgram.Close(mf);
+			}
 		}
 	}
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
+using ECommunicator.Classes;
 using ECommunicator.Forms;
 using ECommunicator.PluginSDK;
 using Userlist;
@@ -300,6 +301,22 @@ namespace ECommunicator.Tests
 			m_mf.PluginHost.AddChatMessage("1", P, "hello", DateTime.Now);
 			TestProgram.Pump();
 			Assert.Single(m_mf.Storage.SearchHistory("hello"));
+		}
+
+		[Fact]
+		public void SecondMessageWhileTheContactsPopupIsUpIsKeptWithoutASecondPopup()
+		{
+			Add("Cid", "7");
+			m_mf.PluginHost.AddChatMessage("7", P, "first", DateTime.Now);
+			m_mf.PluginHost.AddChatMessage("7", P, "second", DateTime.Now);
+			TestProgram.Pump();
+			Assert.Single(m_mf.Storage.SearchHistory("second"));
+			List<PopupForm> popups = new List<PopupForm>();
+			foreach (Form f in Application.OpenForms)
+				if (f is PopupForm && f.Tag is Contact c && c.UIN == "7")
+					popups.Add((PopupForm)f);
+			Assert.Single(popups);
+			Global.Popups.Remove(m_mf.GetContact("7", P));
 		}
 	}
 }

@@ -41,8 +41,15 @@ namespace ECommunicator.PluginSDK
 			if (string.IsNullOrEmpty(pPath) || !File.Exists(pPath))
 				return;
 			m_folder = Path.GetDirectoryName(Path.GetFullPath(pPath));
-			using (Stream s = File.OpenRead(pPath))
-				Load(s);
+			try
+			{
+				using (Stream s = File.OpenRead(pPath))
+					Load(s);
+			}
+			catch (Exception)
+			{
+				// A file that cannot be read leaves Loaded false.
+			}
 		}
 
 		/// <summary>

@@ -59,6 +59,14 @@ namespace ECommunicator.Classes
 				throw new Exception("dwa razy ten sam popup?");
 		}
 
+		/// <summary>
+		/// Whether the contact has a popup shown.
+		/// </summary>
+		internal bool Contains(Contact pContact)
+		{
+			return list1.Exists(new ContactByContact(pContact).Match);
+		}
+
 		public void Remove(Contact pContact)
 		{
 			// The lookup matches by UIN and protocol; an absent contact is ignored without error.

@@ -256,12 +256,15 @@ namespace ECommunicator.Forms
 		}
 
 		/// <summary>
-		/// Runs on the window's thread, at once when already there.
+		/// Runs on the window's thread, at once when already there; dropped once the window is gone.
 		/// </summary>
 		private void OnUi(VoidHandler pWhat)
 		{
 			if (InvokeRequired)
-				BeginInvoke(pWhat);
+			{
+				if (IsHandleCreated)
+					BeginInvoke(pWhat);
+			}
 			else
 				pWhat();
 		}
@@ -330,7 +333,7 @@ namespace ECommunicator.Forms
 						{
 							IPlugin plugin = (IPlugin)Activator.CreateInstance(t, true);
 							plugin.Load(m_host);
-							Debug.WriteLine(plugin.QueryInfo(), "plugin loaded");
+							Debug.WriteLine(t.FullName, "plugin loaded");
 						}
 					}
 				}
@@ -578,10 +581,11 @@ namespace ECommunicator.Forms
 			}
 			else
 				Sounds.PlayMessageAlways(m_storage);
-			Global.Popups.Add(c, Tools.GetString("{0}: {1}", c.Name, pMessage), delegate(Contact pContact)
-			{
-				OpenChat(pContact.UIN, pContact.Protocol, null, DateTime.Now, true);
-			}, PopupLogo(pProtocol));
+			if (!Global.Popups.Contains(c))
+				Global.Popups.Add(c, Tools.GetString("{0}: {1}", c.Name, pMessage), delegate(Contact pContact)
+				{
+					OpenChat(pContact.UIN, pContact.Protocol, null, DateTime.Now, true);
+				}, PopupLogo(pProtocol));
 		}
 
 		/// <summary>

@@ -30,7 +30,6 @@ namespace ECommunicator.Forms
             MaximizeBox = false;
             MinimizeBox = false;
             Name = "frmUsers";
-            ShowIcon = false;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;
             Text = "frmUsers";

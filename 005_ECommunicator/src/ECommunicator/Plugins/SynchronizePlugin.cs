@@ -65,9 +65,12 @@ namespace ECommunicator.Plugins {
             m_wait = new frmWait();
             backgroundWorker1.RunWorkerAsync(pObject);
             m_wait.ShowDialog();
-            // A failed fetch closes the panel once the main window has added it.
-            if (m_failed)
+            // A failed fetch is told once the wait box is closed, and closes the panel once the
+            // main window has added it.
+            if (m_failed) {
+                MyMessageBox.Show.Invoke("Error while getting contact list from server", string.Empty);
                 Host.BeginInvoke(new VoidHandler(delegate { Dispose(true); }));
+            }
         }
 
         private void button1_Click(object sender, EventArgs e) {

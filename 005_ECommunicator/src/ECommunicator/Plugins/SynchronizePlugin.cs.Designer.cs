@@ -38,7 +38,6 @@ namespace ECommunicator.Plugins {
                 }
             }
             catch {
-                MyMessageBox.Show.Invoke("Error while getting contact list from server", string.Empty);
                 m_failed = true;
                 return;
             }
