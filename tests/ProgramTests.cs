@@ -66,6 +66,21 @@ namespace ECommunicator.Tests
 		}
 
 		[Fact]
+		public void FirstTimeDialogRefusesAnEmptyPassword()
+		{
+			TestProgram.Init();
+			string name = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			using (frmFirstTime f = new frmFirstTime())
+			{
+				TestProgram.Field<TextBox>(f, "m_name").Text = name;
+				typeof(frmFirstTime).GetMethod("Create", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+				Assert.Equal("type a password", TestProgram.Field<Label>(f, "m_info").Text);
+				Assert.NotEqual(DialogResult.OK, f.DialogResult);
+			}
+			Assert.False(File.Exists(Path.Combine(Tools.GetStoragePath(), name + ".db")));
+		}
+
+		[Fact]
 		public void PluginInTheProfileIsLoadedAndItsProtocolRegisteredAndInitialised()
 		{
 			string profile = TestProgram.NewProfile("pw", typeof(TestPlugin).Assembly);

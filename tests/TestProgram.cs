@@ -8,6 +8,7 @@ using ECommunicator.Forms;
 using ECommunicator.PluginSDK;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: ECommunicator.Tests.RemoveProfiles]
 
 namespace ECommunicator.Tests
 {
@@ -26,21 +27,25 @@ namespace ECommunicator.Tests
 			// Program.Main's own handler of loaded assemblies.
 			AppDomain.CurrentDomain.AssemblyLoad += (AssemblyLoadEventHandler)Delegate.CreateDelegate(typeof(AssemblyLoadEventHandler),
 				typeof(Program).GetMethod("CurrentDomain_AssemblyLoad", BindingFlags.NonPublic | BindingFlags.Static));
-			// The profiles are machine-wide: the ones made here go when the tests end.
-			AppDomain.CurrentDomain.ProcessExit += delegate
+		}
+
+		/// <summary>
+		/// The profiles are machine-wide: the ones a test made go when it ends.
+		/// </summary>
+		public static void RemoveProfiles()
+		{
+			foreach (string p in s_profiles)
 			{
-				foreach (string p in s_profiles)
+				try
 				{
-					try
-					{
-						File.Delete(p);
-						Directory.Delete(Path.Combine(Path.GetDirectoryName(p), Path.GetFileNameWithoutExtension(p)), true);
-					}
-					catch (IOException)
-					{
-					}
+					File.Delete(p);
+					Directory.Delete(Path.Combine(Path.GetDirectoryName(p), Path.GetFileNameWithoutExtension(p)), true);
 				}
-			};
+				catch (IOException)
+				{
+				}
+			}
+			s_profiles.Clear();
 		}
 
 		private static readonly List<string> s_profiles = new List<string>();
@@ -127,6 +132,17 @@ namespace ECommunicator.Tests
 			Errors.Clear();
 			if (errors.Length > 0)
 				throw new AggregateException(errors);
+		}
+	}
+
+	/// <summary>
+	/// Runs TestProgram.RemoveProfiles after each test.
+	/// </summary>
+	public class RemoveProfilesAttribute : Xunit.Sdk.BeforeAfterTestAttribute
+	{
+		public override void After(MethodInfo pMethod)
+		{
+			TestProgram.RemoveProfiles();
 		}
 	}
 }

@@ -72,6 +72,8 @@ namespace ECommunicator.Forms
 			string name = m_name.Text.Trim();
 			if (name.Length == 0 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
 				m_info.Text = Tools.GetLocalString("type a profile name");
+			else if (m_pass.Text.Length == 0)
+				m_info.Text = Tools.GetLocalString("type a password");
 			else if (m_pass.Text != m_pass2.Text)
 				m_info.Text = Tools.GetLocalString("passwords differ");
 			else if (File.Exists(Path.Combine(Tools.GetStoragePath(), name + ".db")))
