@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Threading;
 using ECommunicator.Forms;
 using ECommunicator.PluginSDK;
 using ECPlugin;
@@ -131,7 +132,8 @@ namespace ECommunicator.Tests
 				c.OnRecvImageStart += (u, t) => bob.ReceiveImage(u, t, true);
 				c.OnRecvImageEnd += (t, b, u) => picture = b;
 				c.OnFileRecvEnd += id => received = true;
-				c.OnFileRecvStart += (u, id, name, size) => bob.ReceiveFile(u, id, name == "yes.txt", Path.Combine(dir, name), size);
+				// An offer is answered on another thread, as the program answers it from its window.
+				c.OnFileRecvStart += (u, id, name, size) => ThreadPool.QueueUserWorkItem(s => bob.ReceiveFile(u, id, name == "yes.txt", Path.Combine(dir, name), size));
 			});
 			IPluginProtocol ec;
 			MainForm mf = Start(bob, out ec);
@@ -152,7 +154,7 @@ namespace ECommunicator.Tests
 
 				string yes = Path.Combine(Path.GetTempPath(), Name(), "yes.txt"), no = Path.Combine(Path.GetDirectoryName(yes), "no.txt");
 				Directory.CreateDirectory(Path.GetDirectoryName(yes));
-				byte[] data = new byte[3000];
+				byte[] data = new byte[300000];
 				for (int i = 0; i < data.Length; i++)
 					data[i] = (byte)(i * 7);
 				File.WriteAllBytes(yes, data);

@@ -1227,7 +1227,6 @@ namespace ECPlugin
             p.to = pUin;
 
             p.from = pAccept ? FILE_YES : FILE_NO;
-            socketSend(Converts.ObjectToByte(p));
 
 
             if (pAccept)
@@ -1249,6 +1248,7 @@ namespace ECPlugin
                 }
 
             }
+            socketSend(Converts.ObjectToByte(p));
         }
         internal void CancelFileRecv(int pUin, int pId)
         {
