@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Net.Mail;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using ECommunicator.Controls;
@@ -258,6 +260,43 @@ namespace ECommunicator.Tests
 				bob.Msn.Disconnect();
 				TestProgram.Close(mf);
 				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
+		public void PictureFromTheImageEditorReachesTheOtherClient()
+		{
+			MainForm mf = Start();
+			Buddy bob = new Buddy(NewMail("bob"));
+			IPluginProtocol p = SignIn(mf, NewMail("me"));
+			MemoryStream got = new MemoryStream();
+			bool finished = false;
+			bob.Msn.TransferInvitationReceived += delegate(object s, XihSolutions.DotMSN.DataTransfer.MSNSLPInvitationEventArgs e)
+			{
+				e.TransferSession.DataStream = got;
+				e.TransferSession.TransferFinished += delegate { finished = true; };
+				e.Accept = true;
+			};
+			try
+			{
+				Assert.True(Synchronized(p));
+				frmImageEditor editor = new frmImageEditor(new Contact { UIN = bob.Mail, Protocol = "Msn" }, p);
+				Bitmap drawn = new Bitmap(40, 30);
+				using (Graphics g = Graphics.FromImage(drawn))
+					g.Clear(Color.Red);
+				editor.SetupBitmap(drawn);
+				typeof(frmImageEditor).GetMethod("SendClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, null);
+				Assert.True(TestProgram.WaitFor(() => finished));
+				editor.Dispose();
+				Bitmap picture = new Bitmap(new MemoryStream(got.ToArray()));
+				Assert.Equal(new Size(40, 30), picture.Size);
+				Assert.Equal(Color.Red.ToArgb(), picture.GetPixel(20, 15).ToArgb());
+			}
+			finally
+			{
+				p.Disconnect();
+				bob.Msn.Disconnect();
+				TestProgram.Close(mf);
 			}
 		}
 

@@ -834,6 +834,8 @@ namespace MsnPlugin
                 // rebuilt the same way on each later use. Example: hash 12345 gives
                 // "<temp>12345.bmp". All copies must stay identical, because the finished and
                 // aborted handlers delete ti.fileName.
+                if (File.Exists(Path.GetTempPath() + System.Convert.ToString(pBitmap.GetHashCode()) + ".bmp")) File.Delete(Path.GetTempPath() + System.Convert.ToString(pBitmap.GetHashCode()) + ".bmp");
+                pBitmap.Save(Path.GetTempPath() + System.Convert.ToString(pBitmap.GetHashCode()) + ".bmp");
                 FileStream s = new FileStream(Path.GetTempPath() + System.Convert.ToString(pBitmap.GetHashCode()) + ".bmp", FileMode.Open, FileAccess.Read, FileShare.Read);
                 XihSolutions.DotMSN.DataTransfer.P2PTransferSession session = handler.SendInvitation(msn.Owner.Mail, pContact.UIN, Path.GetTempPath() + System.Convert.ToString(pBitmap.GetHashCode()) + ".bmp", s);
 
@@ -842,8 +844,6 @@ namespace MsnPlugin
                 {
                     TransferItem ti = new TransferItem();
                     ti.handler = handler;
-                    if (File.Exists(Path.GetTempPath() + System.Convert.ToString(pBitmap.GetHashCode()) + ".bmp")) File.Delete(Path.GetTempPath() + System.Convert.ToString(pBitmap.GetHashCode()) + ".bmp");
-                    pBitmap.Save(Path.GetTempPath() + System.Convert.ToString(pBitmap.GetHashCode()) + ".bmp");
                     ti.stream = s;
                     ti.session = session;
                     ti.session.AutoCloseStream = true;
