@@ -1,6 +1,6 @@
 // Stand-in for the plugin list server (plugins.example), written for this project: it serves
 // the list the installer reads, made from the plugin DLLs the build put in default/ beside this
-// program, the DLLs themselves, and a blank icon.
+// program, the DLLs themselves, and a plain visible square for the icons.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -70,6 +70,8 @@ namespace StandIns
 				using (Bitmap b = new Bitmap(49, 49))
 				using (MemoryStream ms = new MemoryStream())
 				{
+					using (Graphics g = Graphics.FromImage(b))
+						g.Clear(Color.FromArgb(201, 214, 234));
 					b.Save(ms, ImageFormat.Png);
 					return ms.ToArray();
 				}
