@@ -273,6 +273,8 @@ namespace ECommunicator.Tests
 				Assert.True(TestProgram.WaitFor(() => m_messages.Count == 1));
 				Assert.Contains("wrong account or password", m_messages[0]);
 				Assert.Equal(ConnectState.Disconnected, p.State());
+				Button connect = (Button)TestProgram.Field<Controls.MainGUI>(mf, "m_gui").m_activeGui.Controls["btnConnect"];
+				Assert.True(TestProgram.WaitFor(() => connect.Text == "Connect" && connect.Enabled));
 				Assert.Equal(Status.Offline, p.GetMyStatus());
 
 				using (var key = Tools.UserAppDataRegistry)

@@ -113,7 +113,8 @@ namespace ECommunicator.Tests
 			LogInAs(alice, "");
 			Controls.MainGUI gui = TestProgram.Field<Controls.MainGUI>(m_form, "m_gui");
 			gui.ChangeGUI(typeof(SkypePlugin.Protocol).Assembly.GetType("ECPlugin.SetupControl"), null);
-			TestProgram.Field<Button>(gui.m_activeGui, "btnConnect").PerformClick();
+			Button connect = TestProgram.Field<Button>(gui.m_activeGui, "btnConnect");
+			connect.PerformClick();
 			Assert.True(TestProgram.WaitFor(() => p.State() == ConnectState.Connected && Contact(bob).Status == Status.Away && Contact(bob).Desc == "on the roof"
 				&& Contact(carol).Status == Status.Online && Contact(carol).Desc == "singing"));
 			Assert.Equal(Status.Online, p.GetMyStatus());
@@ -121,7 +122,13 @@ namespace ECommunicator.Tests
 			b.ChangeUserStatus(TUserStatus.cusOnline);
 			Assert.True(TestProgram.WaitFor(() => Contact(bob).Status == Status.Online));
 
-			p.Disconnect();
+			// The panel follows the attachment: it detaches and attaches again.
+			Assert.True(TestProgram.WaitFor(() => connect.Text == "Disconnect" && connect.Enabled));
+			connect.PerformClick();
+			Assert.True(TestProgram.WaitFor(() => p.State() == ConnectState.Disconnected && connect.Text == "Connect"));
+			connect.PerformClick();
+			Assert.True(TestProgram.WaitFor(() => p.State() == ConnectState.Connected && connect.Text == "Disconnect"));
+			connect.PerformClick();
 			Assert.True(TestProgram.WaitFor(() => p.State() == ConnectState.Disconnected));
 			TestProgram.Pump();
 			Assert.Empty(m_messages);

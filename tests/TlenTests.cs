@@ -277,9 +277,20 @@ namespace ECommunicator.Tests
 			StartProgram(bobId, "not the secret");
 			try
 			{
-				m_tlen.Connect();
+				Controls.MainGUI gui = TestProgram.Field<Controls.MainGUI>(m_form, "m_gui");
+				gui.ChangeGUI(typeof(Protocol).Assembly.GetType("ECPlugin.SetupControl"), null);
+				Button connect = TestProgram.Field<Button>(gui.m_activeGui, "btnConnect");
+				connect.PerformClick();
 				Assert.True(TestProgram.WaitFor(() => m_shown.Contains("Login failed")));
 				Assert.Equal(ConnectState.Disconnected, m_tlen.State());
+				Assert.True(TestProgram.WaitFor(() => connect.Text == "Connect" && connect.Enabled));
+
+				// No server: the panel is back on Connect too.
+				using (var key = Tools.UserAppDataRegistry)
+					key.SetValue("tlen.server", "127.0.0.1:1");
+				connect.PerformClick();
+				Assert.True(TestProgram.WaitFor(() => m_shown.Contains("Server failed to response")));
+				Assert.True(TestProgram.WaitFor(() => connect.Text == "Connect" && connect.Enabled));
 			}
 			finally
 			{

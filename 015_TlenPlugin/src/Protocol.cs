@@ -115,6 +115,7 @@ namespace TlenPlugin
 
         void tlen_ConnectingToServerFailedMiserably(object sender, EventArgs e)
         {
+            connecting = false;
             MyMessageBox.Show("Server failed to response", "Tlen");
         }
 

@@ -16,12 +16,17 @@ namespace ECPlugin
 
 		private System.Windows.Forms.Button btnImport;
 
+		private System.Windows.Forms.Timer m_timer;
+
 		private void InitializeComponent()
 		{
 			this.btnImport = new System.Windows.Forms.Button();
 			this.btnConnect = new System.Windows.Forms.Button();
 			this.doublePanel1 = new ECommunicator.PluginSDK.Controls.DoublePanel();
+			this.m_timer = new System.Windows.Forms.Timer();
 			base.SuspendLayout();
+			this.m_timer.Interval = 500;
+			this.m_timer.Tick += delegate { this.ShowState(); };
 			this.btnImport.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right);
 			this.btnImport.Location = new System.Drawing.Point(3, 3);
 			this.btnImport.Name = "btnImport";
@@ -58,12 +63,25 @@ namespace ECPlugin
 		}
 
 		/// <summary>
-		/// The button names what a click does now.
+		/// The button names what a click does now, and follows the protocol's state.
 		/// </summary>
 		public override void ControlLoad(PluginHost pHost, object pObject)
 		{
 			base.ControlLoad(pHost, pObject);
-			this.btnConnect.Text = ((Protocol)Host.GetProtocol.Invoke(Plugin.Name)).State() == ConnectState.Disconnected ? "Connect" : "Disconnect";
+			this.ShowState();
+			this.m_timer.Start();
+		}
+
+		public override void ControlUnload()
+		{
+			this.m_timer.Stop();
+		}
+
+		private void ShowState()
+		{
+			ConnectState state = ((Protocol)Host.GetProtocol.Invoke(Plugin.Name)).State();
+			this.btnConnect.Text = state == ConnectState.Connected ? "Disconnect" : state == ConnectState.Connecting ? "Connecting" : "Connect";
+			this.btnConnect.Enabled = state != ConnectState.Connecting;
 		}
 
 		private void btnConnect_Click(object sender, EventArgs e)
@@ -76,7 +94,7 @@ namespace ECPlugin
 				return;
 			}
 			protocol.Connect();
-			this.btnConnect.Text = "Disconnect";
+			this.ShowState();
 		}
 
 		private void btnImport_Click(object sender, EventArgs e)

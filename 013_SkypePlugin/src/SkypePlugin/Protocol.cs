@@ -733,6 +733,8 @@ namespace SkypePlugin
         public ConnectState State(){
             if (IsConnected())
                 return ConnectState.Connected;
+            else if (connecting)
+                return ConnectState.Connecting;
             else if (!IsConnected())
                 return ConnectState.Disconnected;
             else

@@ -15,12 +15,17 @@ namespace ECPlugin
 
 		private System.Windows.Forms.Button btnImport;
 
+		private System.Windows.Forms.Timer m_timer;
+
 		private void InitializeComponent()
 		{
 			this.btnImport = new System.Windows.Forms.Button();
 			this.btnConnect = new System.Windows.Forms.Button();
 			this.doublePanel1 = new ECommunicator.PluginSDK.Controls.DoublePanel();
+			this.m_timer = new System.Windows.Forms.Timer();
 			base.SuspendLayout();
+			this.m_timer.Interval = 500;
+			this.m_timer.Tick += delegate { ShowState((Protocol)Host.GetProtocol.Invoke("Tlen")); };
 			this.btnImport.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right);
 			this.btnImport.Location = new System.Drawing.Point(3, 3);
 			this.btnImport.Name = "btnImport";
@@ -60,14 +65,22 @@ namespace ECPlugin
 		{
 			base.ControlLoad(pHost, pObject);
 			ShowState((Protocol)Host.GetProtocol.Invoke("Tlen"));
+			this.m_timer.Start();
+		}
+
+		public override void ControlUnload()
+		{
+			this.m_timer.Stop();
 		}
 
 		/// <summary>
-		/// The button names what the next click does.
+		/// The button names what the next click does, and follows the protocol's state.
 		/// </summary>
 		private void ShowState(Protocol pProtocol)
 		{
-			this.btnConnect.Text = pProtocol.State() == ConnectState.Disconnected ? "Connect" : "Disconnect";
+			ConnectState state = pProtocol.State();
+			this.btnConnect.Text = state == ConnectState.Connected ? "Disconnect" : state == ConnectState.Connecting ? "Connecting" : "Connect";
+			this.btnConnect.Enabled = state != ConnectState.Connecting;
 		}
 
 		/// <summary>

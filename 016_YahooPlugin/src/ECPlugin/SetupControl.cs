@@ -16,12 +16,17 @@ namespace ECPlugin
 
 		private System.Windows.Forms.Button btnImport;
 
+		private System.Windows.Forms.Timer m_timer;
+
 		private void InitializeComponent()
 		{
 			this.btnImport = new System.Windows.Forms.Button();
 			this.btnConnect = new System.Windows.Forms.Button();
 			this.doublePanel1 = new ECommunicator.PluginSDK.Controls.DoublePanel();
+			this.m_timer = new System.Windows.Forms.Timer();
 			base.SuspendLayout();
+			this.m_timer.Interval = 500;
+			this.m_timer.Tick += delegate { this.ShowState(); };
 			this.btnImport.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right);
 			this.btnImport.Location = new System.Drawing.Point(3, 3);
 			this.btnImport.Name = "btnImport";
@@ -57,9 +62,30 @@ namespace ECPlugin
 			this.InitializeComponent();
 		}
 
+		public override void ControlLoad(PluginHost pHost, object pObject)
+		{
+			base.ControlLoad(pHost, pObject);
+			this.ShowState();
+			this.m_timer.Start();
+		}
+
+		public override void ControlUnload()
+		{
+			this.m_timer.Stop();
+		}
+
 		/// <summary>
-		/// Toggles the connection; after Connect the button stays disabled showing "Connecting"
-		/// until code outside this handler re-enables it.
+		/// The connect button follows the protocol's state.
+		/// </summary>
+		private void ShowState()
+		{
+			ConnectState state = ((Protocol)Host.GetProtocol.Invoke("Yahoo")).State();
+			this.btnConnect.Text = state == ConnectState.Connected ? "Disconnect" : state == ConnectState.Connecting ? "Connecting" : "Connect";
+			this.btnConnect.Enabled = state != ConnectState.Connecting;
+		}
+
+		/// <summary>
+		/// Toggles the connection; the button then follows the protocol's state.
 		/// </summary>
 		private void btnConnect_Click(object sender, EventArgs e)
 		{
@@ -73,8 +99,7 @@ namespace ECPlugin
 				return;
 			}
 			protocol.Connect();
-			this.btnConnect.Text = "Connecting";
-			this.btnConnect.Enabled = false;
+			this.ShowState();
 		}
 
 		private void btnImport_Click(object sender, EventArgs e)
