@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Windows.Forms;
 using ECommunicator.Controls;
 using ECommunicator.Forms;
 using ECommunicator.PluginSDK;
@@ -194,14 +195,29 @@ namespace ECommunicator.Tests
 			Assert.True(TestProgram.WaitFor(delegate { lock (got) return got.Contains(m_alice + ": hi bob"); }));
 		}
 
+		/// <summary>
+		/// The password the wizard stored is wrong: the setup panel shows it, the refusal leaves
+		/// the panel on Connect, and the password corrected there signs in.
+		/// </summary>
 		[Fact]
-		public void WrongPasswordFails()
+		public void WrongPasswordFailsAndIsCorrectedInTheSetupPanel()
 		{
 			Client(m_alice, "right").SendLogoff();
 			Start("wrong");
-			m_yahoo.Connect();
+			Controls.MainGUI gui = TestProgram.Field<Controls.MainGUI>(m_form, "m_gui");
+			gui.ChangeGUI(typeof(Plugin).Assembly.GetType("ECPlugin.SetupControl"), null);
+			TextBox password = TestProgram.Field<TextBox>(gui.m_activeGui, "tbPassword");
+			Button connect = TestProgram.Field<Button>(gui.m_activeGui, "btnConnect");
+			Assert.Equal("wrong", password.Text);
+			connect.PerformClick();
 			Assert.True(Shown("Login error. Reason: Bad password"));
 			Assert.Equal(ConnectState.Disconnected, m_yahoo.State());
+			Assert.True(TestProgram.WaitFor(() => connect.Text == "Connect" && connect.Enabled));
+
+			password.Text = "right";
+			TestProgram.Field<Button>(gui.m_activeGui, "btnSave").PerformClick();
+			connect.PerformClick();
+			Assert.True(TestProgram.WaitFor(() => m_yahoo.IsConnected() && connect.Text == "Disconnect"));
 		}
 	}
 }

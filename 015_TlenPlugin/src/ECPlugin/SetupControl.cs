@@ -5,7 +5,8 @@ using TlenPlugin;
 namespace ECPlugin
 {
 	/// <summary>
-	/// Tlen's setup panel: import the server's list and connect or disconnect.
+	/// Tlen's setup panel: account and password, save, import the server's list and connect or
+	/// disconnect.
 	/// </summary>
 	public class SetupControl : PluginControl
 	{
@@ -15,6 +16,16 @@ namespace ECPlugin
 
 		private System.Windows.Forms.Button btnImport;
 
+		private System.Windows.Forms.Label lblAccount;
+
+		private System.Windows.Forms.TextBox tbAccount;
+
+		private System.Windows.Forms.Label lblPassword;
+
+		private System.Windows.Forms.TextBox tbPassword;
+
+		private System.Windows.Forms.Button btnSave;
+
 		private System.Windows.Forms.Timer m_timer;
 
 		private void InitializeComponent()
@@ -22,12 +33,44 @@ namespace ECPlugin
 			this.btnImport = new System.Windows.Forms.Button();
 			this.btnConnect = new System.Windows.Forms.Button();
 			this.doublePanel1 = new ECommunicator.PluginSDK.Controls.DoublePanel();
+			this.lblAccount = new System.Windows.Forms.Label();
+			this.tbAccount = new System.Windows.Forms.TextBox();
+			this.lblPassword = new System.Windows.Forms.Label();
+			this.tbPassword = new System.Windows.Forms.TextBox();
+			this.btnSave = new System.Windows.Forms.Button();
 			this.m_timer = new System.Windows.Forms.Timer();
 			base.SuspendLayout();
+			this.lblAccount.AutoSize = true;
+			this.lblAccount.Location = new System.Drawing.Point(3, 6);
+			this.lblAccount.Name = "lblAccount";
+			this.lblAccount.Text = "Account";
+			this.tbAccount.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right);
+			this.tbAccount.Location = new System.Drawing.Point(3, 22);
+			this.tbAccount.Name = "tbAccount";
+			this.tbAccount.Size = new System.Drawing.Size(156, 20);
+			this.tbAccount.TabIndex = 1;
+			this.lblPassword.AutoSize = true;
+			this.lblPassword.Location = new System.Drawing.Point(3, 46);
+			this.lblPassword.Name = "lblPassword";
+			this.lblPassword.Text = "Password";
+			this.tbPassword.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right);
+			this.tbPassword.Location = new System.Drawing.Point(3, 62);
+			this.tbPassword.Name = "tbPassword";
+			this.tbPassword.PasswordChar = '*';
+			this.tbPassword.Size = new System.Drawing.Size(156, 20);
+			this.tbPassword.TabIndex = 2;
+			this.btnSave.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right);
+			this.btnSave.Location = new System.Drawing.Point(3, 88);
+			this.btnSave.Name = "btnSave";
+			this.btnSave.Size = new System.Drawing.Size(156, 23);
+			this.btnSave.TabIndex = 3;
+			this.btnSave.Text = "Save";
+			this.btnSave.UseVisualStyleBackColor = true;
+			this.btnSave.Click += new EventHandler(this.btnSave_Click);
 			this.m_timer.Interval = 500;
 			this.m_timer.Tick += delegate { ShowState((Protocol)Host.GetProtocol.Invoke("Tlen")); };
 			this.btnImport.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right);
-			this.btnImport.Location = new System.Drawing.Point(3, 3);
+			this.btnImport.Location = new System.Drawing.Point(3, 138);
 			this.btnImport.Name = "btnImport";
 			this.btnImport.Size = new System.Drawing.Size(156, 23);
 			this.btnImport.TabIndex = 6;
@@ -35,7 +78,7 @@ namespace ECPlugin
 			this.btnImport.UseVisualStyleBackColor = true;
 			this.btnImport.Click += new EventHandler(this.btnImport_Click);
 			this.btnConnect.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right);
-			this.btnConnect.Location = new System.Drawing.Point(3, 28);
+			this.btnConnect.Location = new System.Drawing.Point(3, 113);
 			this.btnConnect.Name = "btnConnect";
 			this.btnConnect.Size = new System.Drawing.Size(156, 23);
 			this.btnConnect.TabIndex = 7;
@@ -51,6 +94,11 @@ namespace ECPlugin
 			base.Controls.Add(this.doublePanel1);
 			base.Controls.Add(this.btnConnect);
 			base.Controls.Add(this.btnImport);
+			base.Controls.Add(this.btnSave);
+			base.Controls.Add(this.tbPassword);
+			base.Controls.Add(this.lblPassword);
+			base.Controls.Add(this.tbAccount);
+			base.Controls.Add(this.lblAccount);
 			base.Name = "SetupControl";
 			base.Size = new System.Drawing.Size(216, 373);
 			base.ResumeLayout(false);
@@ -64,6 +112,10 @@ namespace ECPlugin
 		public override void ControlLoad(PluginHost pHost, object pObject)
 		{
 			base.ControlLoad(pHost, pObject);
+			string account, password;
+			((Protocol)Host.GetProtocol.Invoke("Tlen")).LoadAccountAndPassword(out account, out password);
+			this.tbAccount.Text = account;
+			this.tbPassword.Text = password;
 			ShowState((Protocol)Host.GetProtocol.Invoke("Tlen"));
 			this.m_timer.Start();
 		}
@@ -83,8 +135,14 @@ namespace ECPlugin
 			this.btnConnect.Enabled = state != ConnectState.Connecting;
 		}
 
+		private void btnSave_Click(object sender, EventArgs e)
+		{
+			((Protocol)Host.GetProtocol.Invoke("Tlen")).SaveAccountAndPassword(this.tbAccount.Text.Trim(), this.tbPassword.Text);
+		}
+
 		/// <summary>
-		/// Toggles the connection; connecting without an account stored does nothing.
+		/// Toggles the connection with the account typed here; connecting without an account does
+		/// nothing.
 		/// </summary>
 		private void btnConnect_Click(object sender, EventArgs e)
 		{
@@ -95,6 +153,7 @@ namespace ECPlugin
 				this.btnConnect.Text = "Connect";
 				return;
 			}
+			this.btnSave_Click(sender, e);
 			protocol.Connect();
 			ShowState(protocol);
 		}
