@@ -157,6 +157,23 @@ namespace ECommunicator.Tests
 		}
 
 		[Fact]
+		public void ConferenceMessagesFromTheSameParticipantsShareOneWindow()
+		{
+			IPluginProtocol gg = Start("2001", "pw1");
+			Assert.True(TestProgram.WaitFor(gg.IsConnected));
+			GaduGadu bob = Other(2002, "pw2", new List<string>());
+			Dictionary<int, frmTabChat> windows = TestProgram.Field<Dictionary<int, frmTabChat>>(m_mf, "m_multiChats");
+			Func<frmTabChat, string> text = w => TestProgram.Field<csExWB.cEXWB>(TestProgram.Field<ChatBox>(w, "chatBox1"), "WB").DocumentSource;
+			List<Contact> room = new List<Contact> { new Contact { UIN = "2001" }, new Contact { UIN = "2003" } };
+			bob.SendMultiMessage("first line", room);
+			bob.SendMultiMessage("second line", room);
+			Assert.True(TestProgram.WaitFor(() => windows.Count == 1 && text(new List<frmTabChat>(windows.Values)[0]).Contains("second line")));
+
+			bob.SendMultiMessage("another room", new List<Contact> { new Contact { UIN = "2001" }, new Contact { UIN = "2004" } });
+			Assert.True(TestProgram.WaitFor(() => windows.Count == 2));
+		}
+
+		[Fact]
 		public void WrongPasswordIsRefusedWithThePluginsMessage()
 		{
 			IPluginProtocol gg = Start("2001", "wrong");

@@ -198,7 +198,8 @@ namespace ECommunicator.Tests
 			Assert.True(Rows().TrueForAll(r => r.State == 1));
 			Call("shrinkAllToolStripMenuItem_Click", null, EventArgs.Empty);
 			Assert.True(Rows().TrueForAll(r => r.State == 0));
-			Row("C01").State = 1;
+			Call("expandAllToolStripMenuItem_Click", null, EventArgs.Empty);
+			Row("C01").State = 0;
 
 			ToolStripMenuItem hide = TestProgram.Field<ToolStripMenuItem>(m_upc, "hideOfflineContactsToolStripMenuItem");
 			Call("hideOfflineContactsToolStripMenuItem_Click", hide, EventArgs.Empty);
@@ -206,11 +207,12 @@ namespace ECommunicator.Tests
 			Assert.Equal(0, Row("C00").GetHeight());
 			Call("hideOfflineContactsToolStripMenuItem_Click", hide, EventArgs.Empty);
 
-			m_upc.m_top = 200;
+			// Scrolled to the end of the list.
+			m_upc.m_top = int.MaxValue;
 			int top = m_upc.m_top;
 			Assert.True(top > 0);
 			Restart();
-			Assert.Equal(1, Row("C01").State);
+			Assert.Equal(0, Row("C01").State);
 			Assert.Equal(0, Row("C00").SortIndex);
 			Assert.InRange(m_upc.m_top, top - 1, top);
 

@@ -67,6 +67,14 @@ namespace ECommunicator.Classes
 			return list1.Exists(new ContactByContact(pContact).Match);
 		}
 
+		/// <summary>
+		/// Whether the conference window of this id has a popup shown.
+		/// </summary>
+		internal bool Contains(int pId)
+		{
+			return list3.Contains(pId);
+		}
+
 		public void Remove(Contact pContact)
 		{
 			// The lookup matches by UIN and protocol; an absent contact is ignored without error.

@@ -249,7 +249,7 @@ namespace ECommunicator.Forms
 				{
 					if (!f.Visible)
 						f.ShowToScreen();
-					if (!f.m_active)
+					if (!f.m_active && !Global.Popups.Contains(pId))
 						Global.Popups.Add2(pId, Tools.GetString("{0}: {1}", c.Name, pMessage), delegate { f.ShowToScreenAndActivateFocusTrue(); }, PopupLogo(f.OwnerProtocol));
 				});
 			};
@@ -607,6 +607,13 @@ namespace ECommunicator.Forms
 		{
 			if (InvokeRequired)
 				return (int)Invoke(new Int_StringStringContactListHandler(RequestMultiWindow), pTitle, pProtocol, pContacts);
+			// An open conference of the protocol with the same participants is the one asked for.
+			if (pContacts != null)
+				lock (m_multiChats)
+					foreach (frmTabChat open in m_multiChats.Values)
+						if (!open.IsDisposed && open.OwnerProtocol == pProtocol && open.m_talkers.Count == pContacts.Count
+							&& pContacts.TrueForAll(delegate(Contact c) { return open.HaveTalker(c.UIN, pProtocol); }))
+							return open.m_multiTag;
 			frmTabChat f = new frmTabChat(this);
 			f.OwnerProtocol = pProtocol;
 			f.Text = pTitle;
@@ -721,6 +728,13 @@ namespace ECommunicator.Forms
 		{
 			base.OnShown(e);
 			PlaceGui();
+			// The contact list's saved scroll position holds only once the list has its size.
+			Userlist.UserlistPluginControl list = m_gui.m_activeGui as Userlist.UserlistPluginControl;
+			if (list != null)
+			{
+				list.m_top = m_storage.GetInt(Userlist.UserlistPluginControl.C_LAST_TOP);
+				list.Invalidate();
+			}
 		}
 
 		/// <summary>
