@@ -73,6 +73,7 @@ namespace ECommunicator.Tests
 				m_aim.Disconnect();
 				TestProgram.Close(m_form);
 			}
+			TestProgram.RemoveProfiles();
 		}
 
 		[Fact]

@@ -51,6 +51,7 @@ namespace ECommunicator.Tests
 				TestProgram.Close(m_mf);
 			}
 			WebRequest.DefaultWebProxy = m_oldProxy;
+			TestProgram.RemoveProfiles();
 		}
 
 		/// <summary>

@@ -38,6 +38,7 @@ namespace ECommunicator.Tests
 				m_protocol.Disconnect();
 			if (m_form != null)
 				TestProgram.Close(m_form);
+			TestProgram.RemoveProfiles();
 		}
 
 		static string NewHandle(string pName)

@@ -30,7 +30,8 @@ namespace ECommunicator.Tests
 		}
 
 		/// <summary>
-		/// The profiles are machine-wide: the ones a test made go when it ends.
+		/// The profiles are machine-wide: the ones the tests made go when each test ends, and again
+		/// when a test class that closes its window in Dispose (after the test's end) has closed it.
 		/// </summary>
 		public static void RemoveProfiles()
 		{
@@ -45,7 +46,6 @@ namespace ECommunicator.Tests
 				{
 				}
 			}
-			s_profiles.Clear();
 		}
 
 		private static readonly List<string> s_profiles = new List<string>();

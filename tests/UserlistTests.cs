@@ -47,6 +47,7 @@ namespace ECommunicator.Tests
 		public void Dispose()
 		{
 			TestProgram.Close(m_mf);
+			TestProgram.RemoveProfiles();
 		}
 
 		object Call(string pName, params object[] pArgs)

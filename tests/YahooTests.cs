@@ -80,6 +80,7 @@ namespace ECommunicator.Tests
 				m_yahoo.Disconnect();
 				TestProgram.Close(m_form);
 			}
+			TestProgram.RemoveProfiles();
 		}
 
 		[Fact]
