@@ -124,19 +124,26 @@ namespace ECommunicator.Tests
 		}
 
 		[Fact]
-		public void SkinChooserSwitchesTheSkin()
+		public void SkinChooserSwitchesTheSkinAndKeepsItForAFileWithABadNumber()
 		{
+			TestProgram.Init();
 			string folder = Path.Combine(Tools.GetExePath(), "skins");
 			Directory.CreateDirectory(folder);
-			string file = Path.Combine(folder, "green.xml");
+			string file = Path.Combine(folder, "green.xml"), bad = Path.Combine(folder, "bad.xml");
 			File.WriteAllText(file, "<skin><BackColor1>#00FF00</BackColor1><AvaSize>40</AvaSize></skin>");
+			File.WriteAllText(bad, "<skin><AvaSize>4O</AvaSize></skin>");
 			Skin old = Global.Skin;
 			try
 			{
 				using (frmSkinChoose f = new frmSkinChoose())
 				{
-					TestProgram.Field<ListBox>(f, "m_list").SelectedIndex = 1;
-					typeof(frmSkinChoose).GetMethod("Apply", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+					ListBox list = TestProgram.Field<ListBox>(f, "m_list");
+					MethodInfo apply = typeof(frmSkinChoose).GetMethod("Apply", BindingFlags.NonPublic | BindingFlags.Instance);
+					list.SelectedIndex = list.Items.IndexOf("green");
+					apply.Invoke(f, null);
+					list.SelectedIndex = list.Items.IndexOf("bad");
+					apply.Invoke(f, null);
+					Assert.Equal("skin not loaded", TestProgram.Field<Label>(f, "m_info").Text);
 				}
 				Assert.Equal(Color.FromArgb(0, 255, 0).ToArgb(), Global.Skin.BackColor1.ToArgb());
 				using (var key = Tools.UserAppDataRegistry)
@@ -148,32 +155,7 @@ namespace ECommunicator.Tests
 				using (var key = Tools.UserAppDataRegistry)
 					key.SetValue("skin", string.Empty);
 				File.Delete(file);
-			}
-		}
-
-		[Fact]
-		public void SkinFileWithABadNumberIsNotLoadedAndTheSkinStays()
-		{
-			string folder = Path.Combine(Tools.GetExePath(), "skins");
-			Directory.CreateDirectory(folder);
-			string file = Path.Combine(folder, "bad.xml");
-			File.WriteAllText(file, "<skin><AvaSize>4O</AvaSize></skin>");
-			Skin old = Global.Skin;
-			try
-			{
-				using (frmSkinChoose f = new frmSkinChoose())
-				{
-					ListBox list = TestProgram.Field<ListBox>(f, "m_list");
-					list.SelectedIndex = list.Items.IndexOf("bad");
-					typeof(frmSkinChoose).GetMethod("Apply", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
-					Assert.Equal("skin not loaded", TestProgram.Field<Label>(f, "m_info").Text);
-				}
-				Assert.Same(old, Global.Skin);
-			}
-			finally
-			{
-				Global.Skin = old;
-				File.Delete(file);
+				File.Delete(bad);
 			}
 		}
 
