@@ -124,7 +124,7 @@ namespace ECommunicator.Tests
 		}
 
 		[Fact]
-		public void SkinChooserSwitchesTheSkinAndKeepsItForAFileWithABadNumber()
+		public void SkinChooserSwitchesTheSkinAndKeepsItForAFileWithABadNumberOrAnUnreadablePicture()
 		{
 			TestProgram.Init();
 			string folder = Path.Combine(Tools.GetExePath(), "skins");
@@ -132,6 +132,8 @@ namespace ECommunicator.Tests
 			string file = Path.Combine(folder, "green.xml"), bad = Path.Combine(folder, "bad.xml");
 			File.WriteAllText(file, "<skin><BackColor1>#00FF00</BackColor1><AvaSize>40</AvaSize></skin>");
 			File.WriteAllText(bad, "<skin><AvaSize>4O</AvaSize></skin>");
+			Directory.CreateDirectory(Path.Combine(folder, "icons"));
+			File.WriteAllText(Path.Combine(folder, "icons", "skin.png"), "not a picture");
 			Skin old = Global.Skin;
 			try
 			{
@@ -146,6 +148,8 @@ namespace ECommunicator.Tests
 					Assert.Equal("skin not loaded", TestProgram.Field<Label>(f, "m_info").Text);
 				}
 				Assert.Equal(Color.FromArgb(0, 255, 0).ToArgb(), Global.Skin.BackColor1.ToArgb());
+				// The icon menu's picture cannot be read: it is blank, as a missing one.
+				Assert.NotNull(Global.Skin.GetBitmap(@"icons\skin.png"));
 				using (var key = Tools.UserAppDataRegistry)
 					Assert.Equal(file, key.GetValue("skin"));
 			}
@@ -156,6 +160,7 @@ namespace ECommunicator.Tests
 					key.SetValue("skin", string.Empty);
 				File.Delete(file);
 				File.Delete(bad);
+				Directory.Delete(Path.Combine(folder, "icons"), true);
 			}
 		}
 

@@ -157,7 +157,8 @@ namespace ECommunicator.Tests
 			{
 				Assert.Same(Global.Skin.DefaultAvatar, mf.PluginHost.GetAvatar("ann", false));
 				Assert.True(TestProgram.WaitFor(() => mf.PluginHost.GetAvatar("ann", false) != Global.Skin.DefaultAvatar));
-				Assert.Equal(Global.Skin.AvaSize, mf.PluginHost.GetAvatar("ann", false).Width);
+				// The contact list draws it unscaled in the place of the default avatar.
+				Assert.Equal(Global.Skin.DefaultAvatar.Size, mf.PluginHost.GetAvatar("ann", false).Size);
 
 				mf.PluginHost.OpenChatWindow("ann", "TESTPROTO");
 				TestProgram.Pump();

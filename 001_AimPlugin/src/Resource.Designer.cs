@@ -148,7 +148,7 @@ namespace AimPlugin {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to &amp;Connect.
+        ///   Looks up a localized string similar to Connect.
         /// </summary>
         internal static string btnConnect {
             get {
@@ -157,7 +157,7 @@ namespace AimPlugin {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Co&amp;nnecting.
+        ///   Looks up a localized string similar to Connecting.
         /// </summary>
         internal static string btnConnecting {
             get {
@@ -166,7 +166,7 @@ namespace AimPlugin {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to &amp;Disconnect.
+        ///   Looks up a localized string similar to Disconnect.
         /// </summary>
         internal static string btnDisconnect {
             get {
@@ -175,7 +175,7 @@ namespace AimPlugin {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to &amp;Import.
+        ///   Looks up a localized string similar to Import.
         /// </summary>
         internal static string btnImport {
             get {
@@ -184,7 +184,7 @@ namespace AimPlugin {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to &amp;Save.
+        ///   Looks up a localized string similar to Save.
         /// </summary>
         internal static string btnSave {
             get {

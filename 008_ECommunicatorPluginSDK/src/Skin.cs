@@ -13,7 +13,7 @@ namespace ECommunicator.PluginSDK
 	/// <summary>
 	/// A skin: an XML file of colours, sizes, styles and bitmap names (relative to the file's
 	/// folder), or the built-in one. Each public field is read from the element of its name.
-	/// A bitmap that is missing is a blank placeholder of the size its element gives.
+	/// A bitmap that is missing or cannot be read is a blank placeholder of the size its element gives.
 	/// </summary>
 	public class Skin : IDisposable
 	{
@@ -123,8 +123,9 @@ namespace ECommunicator.PluginSDK
 				{
 					string file = m_folder == null ? null : Path.Combine(m_folder, rel);
 					if (file != null && File.Exists(file))
-						b = new Bitmap(file);
-					else
+						try { b = new Bitmap(file); }
+						catch (ArgumentException) { }
+					if (b == null)
 					{
 						b = new Bitmap(pWidth, pHeight);
 						using (Graphics g = Graphics.FromImage(b))

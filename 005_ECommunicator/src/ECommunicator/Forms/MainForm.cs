@@ -55,11 +55,11 @@ namespace ECommunicator.Forms
 		}
 
 		/// <summary>
-		/// A copy of the bitmap at the skin's avatar size.
+		/// A copy of the bitmap at the size of the skin's default avatar, the size the contact list draws.
 		/// </summary>
 		public static Bitmap MakeNewAva(Bitmap pBitmap)
 		{
-			return new Bitmap(pBitmap, Global.Skin.AvaSize, Global.Skin.AvaSize);
+			return new Bitmap(pBitmap, Global.Skin.DefaultAvatar.Size);
 		}
 
 		/// <summary>
