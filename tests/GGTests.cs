@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using ECommunicator.Controls;
 using ECommunicator.Forms;
@@ -23,6 +26,7 @@ namespace ECommunicator.Tests
 		readonly IWebProxy m_oldProxy = WebRequest.DefaultWebProxy;
 		readonly List<string> m_boxes = new List<string>();
 		readonly List<GaduGadu> m_others = new List<GaduGadu>();
+		readonly List<TcpListener> m_listeners = new List<TcpListener>();
 		MainForm m_mf;
 
 		public GGTests()
@@ -45,6 +49,8 @@ namespace ECommunicator.Tests
 				gg.AutoReconnecting = false;
 				gg.Disconnect();
 			}
+			foreach (TcpListener l in m_listeners)
+				l.Stop();
 			if (m_mf != null)
 			{
 				m_mf.PluginHost.GetProtocol("GG").Disconnect();
@@ -77,9 +83,17 @@ namespace ECommunicator.Tests
 		}
 
 		/// <summary>
-		/// A second GG client, the plugin's own.
+		/// A second GG client, the plugin's own, connected.
 		/// </summary>
 		GaduGadu Other(int pUin, string pPassword, List<string> pReceived)
+		{
+			GaduGadu gg = Client(pUin, pPassword, pReceived);
+			gg.Connect();
+			Assert.True(TestProgram.WaitFor(() => gg.isConnected));
+			return gg;
+		}
+
+		GaduGadu Client(int pUin, string pPassword, List<string> pReceived)
 		{
 			GaduGadu gg = new GaduGadu();
 			gg.GGUin = pUin;
@@ -89,9 +103,52 @@ namespace ECommunicator.Tests
 			gg.OnContactChange += delegate { };
 			gg.OnChatMessage += delegate(string pFrom, string pProtocol, string pMessage, DateTime pTime) { lock (pReceived) pReceived.Add(pFrom + ":" + pMessage); };
 			m_others.Add(gg);
-			gg.Connect();
-			Assert.True(TestProgram.WaitFor(() => gg.isConnected));
 			return gg;
+		}
+
+		/// <summary>
+		/// A listener of the test's own on a free port; its connections go to pServe one by one.
+		/// </summary>
+		int Listen(Action<Socket> pServe)
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			m_listeners.Add(l);
+			Thread t = new Thread(delegate()
+			{
+				try
+				{
+					while (true)
+						pServe(l.AcceptSocket());
+				}
+				catch (Exception)
+				{
+				}
+			});
+			t.IsBackground = true;
+			t.Start();
+			return ((IPEndPoint)l.LocalEndpoint).Port;
+		}
+
+		/// <summary>
+		/// GG's server lookup answered by the test instead of the stand-in, each time with pReply's text.
+		/// </summary>
+		void Lookup(Func<string> pReply)
+		{
+			int port = Listen(delegate(Socket s)
+			{
+				using (NetworkStream ns = new NetworkStream(s, true))
+				{
+					StreamReader r = new StreamReader(ns, Encoding.ASCII);
+					while (!string.IsNullOrEmpty(r.ReadLine()))
+					{
+					}
+					string body = pReply();
+					byte[] b = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n" + body);
+					ns.Write(b, 0, b.Length);
+				}
+			});
+			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
 		}
 
 		[Fact]
@@ -172,6 +229,69 @@ namespace ECommunicator.Tests
 
 			bob.SendMultiMessage("another room", new List<Contact> { new Contact { UIN = "2001" }, new Contact { UIN = "2004" } });
 			Assert.True(TestProgram.WaitFor(() => windows.Count == 2));
+		}
+
+		[Fact]
+		public void AStatusChosenBeforeConnectingIsTheOneContactsSee()
+		{
+			GaduGadu bob = Other(2002, "pw2", new List<string>());
+			Status seen = Status.Offline;
+			bob.OnContactChange += delegate(string pUin, string pDesc, Status pStatus, string pProtocol) { if (pUin == "2001") seen = pStatus; };
+			bob.AddUser(2001);
+			m_mf = TestProgram.Start(TestProgram.NewProfile("pw", typeof(GGPlugin.Plugin).Assembly), "pw");
+			IPluginProtocol gg = m_mf.PluginHost.GetProtocol("GG");
+			gg.SaveAccountAndPassword("2001", "pw1");
+			gg.SetStatus(Status.Away);
+			gg.Connect();
+			Assert.True(TestProgram.WaitFor(gg.IsConnected));
+			Assert.Equal(Status.Away, gg.GetMyStatus());
+			Assert.True(TestProgram.WaitFor(() => seen == Status.Away));
+		}
+
+		[Fact]
+		public void ASearchOnABrokenConnectionDropsIt()
+		{
+			Socket server = null;
+			int port = Listen(delegate(Socket s)
+			{
+				server = s;
+				s.Send(new byte[] { 1, 0, 0, 0, 4, 0, 0, 0, 0, 0, 0, 0 });
+				s.Receive(new byte[100]);
+				s.Send(new byte[] { 3, 0, 0, 0, 0, 0, 0, 0 });
+			});
+			Lookup(() => "0 0 127.0.0.1:" + port + " 127.0.0.1");
+			GaduGadu gg = Other(2001, "pw1", new List<string>());
+			server.LingerState = new LingerOption(true, 0);
+			server.Close();
+			gg.MakeSearch("FmNumber\02002\0");
+			Assert.False(gg.isConnected);
+		}
+
+		[Fact]
+		public void ALookupReplyWithoutAPortIsRetried()
+		{
+			int lookups = 0;
+			Lookup(() => { lookups++; return "0 0 127.0.0.1 127.0.0.1"; });
+			GaduGadu gg = Client(2001, "pw1", new List<string>());
+			gg.AutoReconnecting = true;
+			gg.Connect();
+			Assert.True(TestProgram.WaitFor(() => lookups >= 2));
+			Assert.False(gg.isConnected);
+		}
+
+		[Fact]
+		public void DisconnectDuringTheServerLookupStaysDisconnected()
+		{
+			int accepted = 0, lookups = 0;
+			int port = Listen(delegate(Socket s) { accepted++; });
+			ManualResetEvent answer = new ManualResetEvent(false);
+			Lookup(() => { lookups++; answer.WaitOne(); return "0 0 127.0.0.1:" + port + " 127.0.0.1"; });
+			GaduGadu gg = Client(2001, "pw1", new List<string>());
+			gg.Connect();
+			Assert.True(TestProgram.WaitFor(() => lookups == 1));
+			gg.Disconnect();
+			answer.Set();
+			Assert.False(TestProgram.WaitFor(() => accepted > 0, 1000));
 		}
 
 		[Fact]

@@ -139,7 +139,8 @@ namespace GGPlugin {
         /// <summary>
         /// Sends a raw search packet of type 20. Its length field of 5 plus the text covers the
         /// one-byte request kind and the four-byte sequence number that come before the text. It
-        /// does nothing while offline, and only a SocketException turns into a disconnect.
+        /// does nothing while offline, and only an IOException (a failed write) turns into a
+        /// disconnect.
         /// </summary>
         public void MakeSearch(string what)
         {
@@ -163,7 +164,7 @@ namespace GGPlugin {
                     bw.Flush();
                 }
             }
-            catch (SocketException e)
+            catch (IOException)
             {
                 isConnected = false;
                 AutoReconnect();
@@ -424,9 +425,12 @@ namespace GGPlugin {
                 return;
             }
 
+            // A Disconnect during the lookup has already dropped this attempt.
+            if (SocketState != ConnectState.Connecting) return;
+
             // The reply is expected to hold exactly four space-separated tokens, with the third
-            // being host:port; any other shape counts as a failed attempt and goes to
-            // AutoReconnect.
+            // being host:port; any other shape, or a host or port that cannot be connected to,
+            // counts as a failed attempt and goes to AutoReconnect.
             string[] t_message = data.Split(" ".ToCharArray(),StringSplitOptions.RemoveEmptyEntries);
 
             if (t_message.Length == 4)
@@ -447,7 +451,7 @@ namespace GGPlugin {
                         read_thread.Start();
                     }
                 }
-                catch (SocketException _se)
+                catch
                 {
                     isConnected = false;
 
@@ -610,7 +614,8 @@ namespace GGPlugin {
                                 switch (p_type)
                                 {
                                     // The server's welcome carries the seed for the password hash.
-                                    // The reply always asks for plain "available", plus the
+                                    // The reply asks for the status chosen before connecting (plain
+                                    // "available" unless Away or Invisible was chosen), plus the
                                     // friends-only bit when it is set.
                                     case 1:
                                         {
@@ -625,6 +630,8 @@ namespace GGPlugin {
                                             p.local_ip = 0;
                                             p.local_port = 0;
                                             p.status = 2; //gg_status_avail
+                                            if (cur_status == 5) p.status = 3; //gg_status_away
+                                            if (cur_status == 22) p.status = 20; //gg_status_invisible
                                             if (only_for_friends) p.status |= 0x8000;
                                             p.uin = (uint)GGUin;
                                             p.unknown1 = 0;
@@ -634,10 +641,11 @@ namespace GGPlugin {
                                         }
                                         break;
                                     case 3:
-                                        // The own status is stored as "available with description"
-                                        // even though the login asked for plain available;
+                                        // The own status is stored in its "with description" form,
+                                        // "available" unless Away or Invisible was chosen;
                                         // SetStatus and SetDescription send this value later.
-                                        cur_status = 4; //gg_status_avail_descr
+                                        if (cur_status != 5 && cur_status != 22)
+                                            cur_status = 4; //gg_status_avail_descr
                                         isConnected = true;
                                         break;
                                     // Login was refused. isConnected already raises
@@ -824,6 +832,8 @@ namespace GGPlugin {
                                             }
                                             else if (reply_type == 6)
                                             {
+                                                if (!long_msg_started)
+                                                    sb.Remove(0, sb.Length);
                                                 string part = enc.GetString(buf, current_packet_start + 1, (int)p_len - 1);
                                                 if (part.IndexOf('\0') != -1)
                                                     part = part.Substring(0, part.IndexOf('\0'));
@@ -949,6 +959,11 @@ namespace GGPlugin {
                 }
             }
             catch (NullReferenceException)
+            {
+                isConnected = false;
+            }
+            // Disconnect aborts the reader while still connecting; that is no failure to retry.
+            catch (ThreadAbortException)
             {
                 isConnected = false;
             }
@@ -1200,8 +1215,7 @@ namespace GGPlugin {
 
         /// <summary>
         /// Only the local code is changed here; the server hears about it through SetDescription,
-        /// which sends nothing while offline, so the new status waits for the next change after
-        /// connecting.
+        /// which sends nothing while offline, so a status chosen then is asked for at login.
         /// </summary>
         public void SetStatus(Status status)
         {
