@@ -311,6 +311,28 @@ namespace ECommunicator.Tests
 			return TestProgram.Field<GoControl>(pForm, "goControl1");
 		}
 
+		[Fact]
+		public void InviteRepeatedWhileTheQuestionIsUpOpensOneWindow()
+		{
+			MainForm mf = TestProgram.Start(TestProgram.NewProfile("pw", typeof(TestPlugin).Assembly), "pw");
+			int asked = 0;
+			// The contact invites again before the first question is answered; both are accepted.
+			MyMessageBox.QuestionBox = (q, yes, no) => { if (asked++ == 0) mf.PluginHost.HandleGame("7", "TESTPROTO", PluginSDK.Games.Go, "A", ""); yes(); };
+			try
+			{
+				mf.PluginHost.HandleGame("7", "TESTPROTO", PluginSDK.Games.Go, "A", "");
+				Assert.Equal(2, asked);
+				Assert.Single(Application.OpenForms.OfType<GoForm>());
+				Assert.NotNull(Window("TESTPROTO", "7"));
+			}
+			finally
+			{
+				foreach (GoForm f in Application.OpenForms.OfType<GoForm>().ToList())
+					f.Dispose();
+				TestProgram.Close(mf);
+			}
+		}
+
 		/// <summary>
 		/// The program (Alice) invites the second client (Bob) to go from the contact list's
 		/// menu. Bob's game windows are the program's own, kept under the protocol name "Bob"

@@ -23,9 +23,15 @@ namespace ECommunicator.Tests
 				Controls.MainGUI gui = TestProgram.Field<Controls.MainGUI>(mf, "m_gui");
 				Assert.IsType<Userlist.UserlistPluginControl>(gui.m_activeGui);
 				Assert.False(mf.Storage.GetBool(Consts.FIRST_RUN));
+				// A plugin replaced by another leaves the panel to the new one alone.
+				gui.ChangeGUI(typeof(Userlist.UserlistPluginControl), null);
+				Assert.False(gui.Controls.Contains(gui.m_mainGuiMenu));
 
 				gui.BackToMenu();
 				TestProgram.Pump();
+				// A menu narrower than one icon column still finds the icon under the pointer.
+				gui.Width = 40;
+				typeof(MainGUI.IconMenuControl).GetMethod("OnMouseMove", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(gui.m_mainGuiMenu, new object[] { new MouseEventArgs(MouseButtons.None, 0, 10, 10, 0) });
 				var items = TestProgram.Field<List<MainGUI.IconMenuElement>>(gui.m_mainGuiMenu, "m_menuList");
 				List<string> names = items.ConvertAll(i => i.Submenu ? i.SubmenuName : i.DisplayName);
 				Assert.Contains("setup", names);
@@ -171,6 +177,29 @@ namespace ECommunicator.Tests
 			Assert.Equal("Change profile", Tools.GetLocalString("change profile"));
 			Assert.Equal("History search", Tools.GetLocalString("History Search"));
 			Assert.Equal("not in the file", Tools.GetLocalString("not in the file"));
+		}
+
+		[Fact]
+		public void ImageEditorDrawsUnderThePointerAtTheEndOfALargeImage()
+		{
+			TestProgram.Init();
+			using (frmImageEditor f = new frmImageEditor(new Contact { Name = "Ann", UIN = "1", Protocol = "GG" }, null))
+			{
+				f.Show();
+				using (Bitmap picture = new Bitmap(2000, 1500))
+					f.SetupBitmap(picture);
+				TestProgram.Pump();
+				// Scrolled to the end of a received picture, then the window is enlarged.
+				foreach (ScrollBar sb in new ScrollBar[] { TestProgram.Field<HScrollBar>(f, "hScrollBar"), TestProgram.Field<VScrollBar>(f, "vScrollBar") })
+					sb.Value = sb.Maximum - sb.LargeChange + 1;
+				f.Size = new Size(f.Width + 40, f.Height + 40);
+				TestProgram.Pump();
+				Panel panel = TestProgram.Field<Panel>(f, "panel");
+				Point at = new Point(2000 - panel.Width + 10, 1500 - panel.Height + 10);
+				typeof(frmImageEditor).GetMethod("panel_MouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { panel, new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0) });
+				typeof(frmImageEditor).GetMethod("panel_MouseMove", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { panel, new MouseEventArgs(MouseButtons.Left, 0, 12, 10, 0) });
+				Assert.Equal(Color.White.ToArgb(), TestProgram.Field<Bitmap>(f, "m_bitmap").GetPixel(at.X + 1, at.Y).ToArgb());
+			}
 		}
 
 		[Fact]

@@ -152,9 +152,13 @@ namespace ECommunicator.Tests
 			Select("Bob");
 			m_upc.HandleKeyUp(new KeyEventArgs(Keys.Delete));
 			Assert.Equal(UserlistPluginControl.ListState.Delete, TestProgram.Field<UserlistPluginControl.ListState>(m_upc, "m_state"));
+			int last = List.Count - 1;
 			List.DeleteSelected();
 			Assert.Null(m_mf.GetContact("2", P));
 			Assert.DoesNotContain("Bob", Names());
+			// An index taken before the delete is past the end now; the list stays usable by others.
+			Assert.Throws<ArgumentOutOfRangeException>(() => List[last]);
+			Assert.True(System.Threading.Tasks.Task.Run(() => List.Count).Wait(2000));
 
 			Call("deleteAllToolStripMenuItem_Click", null, EventArgs.Empty);
 			Assert.Empty(m_mf.m_contacts);
@@ -167,10 +171,11 @@ namespace ECommunicator.Tests
 			Add("Ann", "1");
 			Add("Ann2", "a@x", "GG");
 			Add("Bob", "2");
-			Select("Ann", "Bob");
+			Select("Ann", "Ann2", "Bob");
 			Call("mergeToolStripMenuItem_Click", null, EventArgs.Empty);
 			Assert.Equal("Cannot merge", m_shown[m_shown.Count - 1]);
 			Assert.NotNull(Row("Ann"));
+			Assert.NotNull(Row("Ann2"));
 			Assert.NotNull(Row("Bob"));
 
 			Select("Ann");
@@ -243,6 +248,30 @@ namespace ECommunicator.Tests
 			Call("tbSearch_KeyDown", search, new KeyEventArgs(Keys.Escape));
 			Assert.Equal("", search.Text);
 			Assert.True(Row("Ann").IsVisible);
+		}
+
+		[Fact]
+		public void ChatSendBoxKeepsADraftForItsOwnTalker()
+		{
+			Add("Ann", "1");
+			Add("Bob", "2");
+			TextBox search = TestProgram.Field<TextBox>(m_upc, "tbSearch");
+			search.Visible = true;
+			Func<string, frmTabChat> open = delegate(string pUin)
+			{
+				search.Text = pUin == "1" ? "an" : "bo";
+				Call("tbSearch_KeyDown", search, new KeyEventArgs(Keys.Return));
+				frmTabChat f = TestProgram.Field<frmTabChat>(m_mf, "m_chat");
+				Assert.True(TestProgram.WaitFor(() => f.m_talker != null && f.m_talker.UIN == pUin), "no talker " + pUin);
+				return f;
+			};
+			frmTabChat chat = open("2");
+			TextBox box = TestProgram.Field<TextBox>(chat, "tbSendBox");
+			box.Text = "for Bob";
+			open("1");
+			Assert.Equal("", box.Text);
+			open("2");
+			Assert.Equal("for Bob", box.Text);
 		}
 
 		[Fact]

@@ -35,17 +35,14 @@ namespace Userlist
 		{
 			set
 			{
-                Monitor.Enter(this);
-				m_list[pIndex] = value;
-                Monitor.Exit(this);
+                lock (this)
+					m_list[pIndex] = value;
                 SortContacts();
 			}
 			get
 			{
-                Monitor.Enter(this);
-                MetaContact __ret = m_list[pIndex];
-                Monitor.Exit(this);
-                return __ret;
+                lock (this)
+                    return m_list[pIndex];
 			}
 		}
 
@@ -87,9 +84,8 @@ namespace Userlist
 
 		public void RemoveAt(int pIndex)
 		{
-            Monitor.Enter(this);
-			m_list.RemoveAt(pIndex);
-            Monitor.Exit(this);
+            lock (this)
+				m_list.RemoveAt(pIndex);
 			SortContacts();
 		}
 

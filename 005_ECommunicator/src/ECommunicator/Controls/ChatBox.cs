@@ -188,9 +188,9 @@ namespace ECommunicator.Controls
             {
                 try
                 {
-                    IHTMLElement ele = (IHTMLElement)what;
+                    IHTMLAnchorElement ele = (IHTMLAnchorElement)what;
                     Clipboard.Clear();
-                    Clipboard.SetText(ele.outerText);
+                    Clipboard.SetText(ele.href);
                 }
                 catch
                 {

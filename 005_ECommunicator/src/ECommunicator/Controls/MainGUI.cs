@@ -154,12 +154,13 @@ namespace ECommunicator.Controls
 			#endregion
 
 			#region dispose na pluginie
-			// The old plugin is removed and disposed without detaching pGui_Disposed, so its
-			// Disposed handler still runs and calls BackToMainMenu(true) while m_activeGui is set.
+			// The old plugin is unhooked before it is disposed, so its Disposed handler does not
+			// bring the menu back beside the new plugin.
 			if (m_activeGui != null)
 			{
 				Controls.Remove(m_activeGui);
 				m_activeGui.ControlUnload();
+				m_activeGui.Disposed -= pGui_Disposed;
 				m_activeGui.Dispose();
 				m_activeGui = null;
 			}

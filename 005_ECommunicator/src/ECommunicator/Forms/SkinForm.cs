@@ -169,11 +169,12 @@ namespace ECommunicator.Forms
         /// <param name="e">The <see cref="EventArgs"/> instance containing the event data.</param>
         void SkinForm_Resize(object sender, EventArgs e)
         {
-            // The old region is disposed before a new one is built. If the size is zero or no
-            // handle exists yet, no new region is assigned.
+            // The old region is disposed and detached before a new one is built. If the size is
+            // zero or no handle exists yet, the window is left with no region.
             if (Region != null)
             {
                 Region.Dispose();
+                Region = null;
             }
             if (Width != 0 && Height != 0 && IsHandleCreated)
             {

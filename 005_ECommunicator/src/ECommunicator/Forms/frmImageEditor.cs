@@ -329,7 +329,8 @@ namespace ECommunicator.Forms
         }
 
         /// <summary>
-        /// Clamps the scroll value to 0..bwidth for use as an image offset.
+        /// Clamps the scroll value to the view origin panel_Paint draws from, for use as an image
+        /// offset.
         /// </summary>
         private int hValue
         {
@@ -338,8 +339,8 @@ namespace ECommunicator.Forms
                 int result = hScrollBar.Value;
                 if (result < 0)
                     result = 0;
-                if (result > bwidth)
-                    result = bwidth;
+                if (result > bwidth - panel.Width)
+                    result = Math.Max(0, bwidth - panel.Width);
                 return result;
             }
         }
@@ -351,8 +352,8 @@ namespace ECommunicator.Forms
                 int result = vScrollBar.Value;
                 if (result < 0)
                     result = 0;
-                if (result > bheight)
-                    result = bheight;
+                if (result > bheight - panel.Height)
+                    result = Math.Max(0, bheight - panel.Height);
                 return result;
             }
         }

@@ -123,6 +123,9 @@ namespace ECommunicator.Forms
             set
             {
 
+                // A talker switched away from leaves the send box to the new talker's own draft.
+                bool _switched = _m_talker != null;
+
                 if ( _m_talker != null )
                 {
                     string _id = GetTalkerId();
@@ -152,6 +155,8 @@ namespace ECommunicator.Forms
                         tbSendBox.Text = m_textCache[value];
                         m_textCache.Remove( value );
                     }
+                    else if ( _switched )
+                        tbSendBox.Text = string.Empty;
 
                     string _id = GetTalkerId();
 
@@ -1072,9 +1077,9 @@ namespace ECommunicator.Forms
 
         private string GetTextInUtf()
         {
-            byte[] _bytes = Encoding.Default.GetBytes( tbSendBox.Text );
+            byte[] _bytes = Encoding.Unicode.GetBytes( tbSendBox.Text );
 
-            byte[] _utf8Bytes = Encoding.Convert( Encoding.Default, Encoding.UTF8, _bytes );
+            byte[] _utf8Bytes = Encoding.Convert( Encoding.Unicode, Encoding.UTF8, _bytes );
 
             return Encoding.UTF8.GetString( _utf8Bytes );
         }

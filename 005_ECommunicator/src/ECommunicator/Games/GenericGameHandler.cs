@@ -55,6 +55,14 @@ namespace ECommunicator.Games
                 if (s1 == "A")
                 {
                     MyMessageBox.QuestionBox("Play " + m_params.GetName() + " with " + uin + "?", delegate { 
+                        FORM open;
+                        // A window opened for the contact while the question was up is shown
+                        // rather than a second one.
+                        if (m_games.ContainsKey(proto) && m_games[proto].TryGetValue(uin, out open))
+                        {
+                            open.Show();
+                            return;
+                        }
                         FORM f = new FORM();
                         f.Setup(uin, proto, false);
                         // The protocol entry is checked again because the dialog may have been

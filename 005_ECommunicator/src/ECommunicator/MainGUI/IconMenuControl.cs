@@ -290,8 +290,8 @@ namespace ECommunicator.MainGUI
 		private int IconPerLine
 		{
 			// Counts only whole 49-pixel columns, e.g. a Width of 200 gives 4 and leaves 4 pixels
-			// unused.
-			get { return Width / 49; }
+			// unused; a control narrower than one column still has one.
+			get { return Math.Max(1, Width / 49); }
 		}
 
 		private Rectangle GetItemRect(int pIndex)
