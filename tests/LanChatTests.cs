@@ -178,6 +178,27 @@ namespace ECommunicator.Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void AMessageHandlerThatFailsLeavesTheReceivingOn()
+		{
+			ECommunicator.Plugins.LanChat lan = new ECommunicator.Plugins.LanChat(null, -1);
+			List<string> heard = new List<string>();
+			lan.OnNewMessage += delegate(string pFrom, string pText)
+			{
+				lock (heard)
+					heard.Add(pText);
+				if (pText == "first")
+					throw new InvalidOperationException("the handler fails");
+			};
+			using (LanPeer peer = new LanPeer())
+			{
+				peer.Send("Alice", "first");
+				Assert.True(TestProgram.WaitFor(() => { lock (heard) return heard.Contains("first"); }));
+				peer.Send("Alice", "second");
+				Assert.True(TestProgram.WaitFor(() => { lock (heard) return heard.Contains("second"); }));
+			}
+		}
 	}
 
 	/// <summary>

@@ -52,6 +52,8 @@ namespace ECommunicator.Plugins
             catch
             {
                 IsOk = false;
+                if (m_udp != null)
+                    m_udp.Close();
             }
         }
         #endregion
@@ -71,31 +73,42 @@ namespace ECommunicator.Plugins
         #region Private Methods
         private void aRecv(IAsyncResult result)
         {
-            IPEndPoint ip = new IPEndPoint(0, 0);            
-            byte[] data = m_udp.EndReceive(result, ref ip);
-            int nameLen = Math.Min(data.Length, 32);
-            int messLen = Math.Min(data.Length - nameLen, 512);
-            string uin = enc.GetString(data, 0, nameLen).Trim('\0');
-            string mess = enc.GetString(data, nameLen, messLen).Trim('\0');
-            string adr = Dns.GetHostName();
-            IPHostEntry ipEntry = Dns.GetHostEntry(adr);
-            foreach (IPAddress i in ipEntry.AddressList)
+            try
             {
-                if (i.GetHashCode() == ip.Address.GetHashCode())
-                {                    
-                    m_udp.BeginReceive(
-                        new AsyncCallback(aRecv),
-                        null
-                    );
-                    return;
+                IPEndPoint ip = new IPEndPoint(0, 0);            
+                byte[] data = m_udp.EndReceive(result, ref ip);
+                int nameLen = Math.Min(data.Length, 32);
+                int messLen = Math.Min(data.Length - nameLen, 512);
+                string uin = enc.GetString(data, 0, nameLen).Trim('\0');
+                string mess = enc.GetString(data, nameLen, messLen).Trim('\0');
+                string adr = Dns.GetHostName();
+                IPHostEntry ipEntry = Dns.GetHostEntry(adr);
+                foreach (IPAddress i in ipEntry.AddressList)
+                {
+                    if (i.GetHashCode() == ip.Address.GetHashCode())
+                    {                    
+                        m_udp.BeginReceive(
+                            new AsyncCallback(aRecv),
+                            null
+                        );
+                        return;
+                    }
                 }
+                if (m_newMessage != null)
+                    m_newMessage(uin, mess);
+                m_udp.BeginReceive(
+                    new AsyncCallback(aRecv),
+                    null
+                );
             }
-            if (m_newMessage != null)
-                m_newMessage(uin, mess);
-            m_udp.BeginReceive(
-                new AsyncCallback(aRecv),
-                null
-            );
+            catch
+            {
+                // A failed receive or a failing handler must not end the receiving.
+                m_udp.BeginReceive(
+                    new AsyncCallback(aRecv),
+                    null
+                );
+            }
         }
         #endregion
 
