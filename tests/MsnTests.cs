@@ -150,6 +150,13 @@ namespace ECommunicator.Tests
 				carol.Msn.Nameserver.AddNewContact(me);
 				Assert.True(TestProgram.WaitFor(() => mf.GetContact(carol.Mail, "Msn") != null));
 				Assert.Contains(carol.Mail, asked);
+
+				// With no conversation yet, a second message waits with the first for the answer
+				// to the invitation.
+				p.SendMessage(carol.Mail, "hello carol");
+				p.SendMessage(carol.Mail, "are you there");
+				Assert.True(TestProgram.WaitFor(() => carol.Heard.Count == 2));
+				Assert.Equal(new[] { me + ": hello carol", me + ": are you there" }, carol.Heard);
 				carol.Msn.Disconnect();
 
 				bob.Msn.Owner.Status = PresenceStatus.Busy;

@@ -548,7 +548,7 @@ namespace MsnPlugin
                 else
                 {
                     // A new conversation is opened only when no invitation to this contact is
-                    // already pending.
+                    // already pending; otherwise the text joins that invitation's queue.
                     if (!pMsg.Exists(pend => (pend.invitedUser == pUin)))
                     {
                         conv = msn.CreateConversation();
@@ -561,6 +561,8 @@ namespace MsnPlugin
                         convList.Add(conv);
                         pMsg.Add(new PendingMsg(conv, new TextMessage(pMessage), pUin));
                     }
+                    else
+                        pMsg.Find(pend => (pend.invitedUser == pUin)).t.Add(new TextMessage(pMessage));
                 }
             }
             catch { MyMessageBox.Show("There was error while sending message", this.GetName()); }
