@@ -54,14 +54,21 @@ namespace PluginInstaller
                 request.CachePolicy = new System.Net.Cache.RequestCachePolicy( System.Net.Cache.RequestCacheLevel.NoCacheNoStore );
                 request.Proxy = null;
 
-                response = (HttpWebResponse)request.GetResponse();
-
-                if( response.StatusCode == HttpStatusCode.OK )
+                // An icon that cannot be fetched is left out; the list is read on.
+                try
                 {
-                    _catInfo.icon = new Bitmap( response.GetResponseStream() );
-                }
+                    response = (HttpWebResponse)request.GetResponse();
 
-                response.Close();
+                    if( response.StatusCode == HttpStatusCode.OK )
+                    {
+                        _catInfo.icon = new Bitmap( response.GetResponseStream() );
+                    }
+
+                    response.Close();
+                }
+                catch( WebException )
+                {
+                }
             }
 
             obiekty[ 0 ] = list2;
@@ -88,14 +95,20 @@ namespace PluginInstaller
                     request.CachePolicy = new System.Net.Cache.RequestCachePolicy( System.Net.Cache.RequestCacheLevel.NoCacheNoStore );                                      
                     request.Proxy = null;
 
-                    response = (HttpWebResponse)request.GetResponse();
-
-                    if( response.StatusCode == HttpStatusCode.OK )
+                    try
                     {
-                        info.IconBitmap = new Bitmap( response.GetResponseStream() );
-                    }
+                        response = (HttpWebResponse)request.GetResponse();
 
-                    response.Close();
+                        if( response.StatusCode == HttpStatusCode.OK )
+                        {
+                            info.IconBitmap = new Bitmap( response.GetResponseStream() );
+                        }
+
+                        response.Close();
+                    }
+                    catch( WebException )
+                    {
+                    }
                 }
             }
 
@@ -113,21 +126,27 @@ namespace PluginInstaller
                     request.CachePolicy = new System.Net.Cache.RequestCachePolicy( System.Net.Cache.RequestCacheLevel.NoCacheNoStore );
                     request.Proxy = null;
 
-                    response = (HttpWebResponse)request.GetResponse();
-
-                    if( response.StatusCode == HttpStatusCode.OK )
+                    try
                     {
-                        try
-                        {
-                            info.IconBitmap = new Bitmap( response.GetResponseStream() );
-                        }
-                        catch( Exception )
-                        {
-                            info.IconBitmap = Resource.empty;
-                        }
-                    }
+                        response = (HttpWebResponse)request.GetResponse();
 
-                    response.Close();
+                        if( response.StatusCode == HttpStatusCode.OK )
+                        {
+                            try
+                            {
+                                info.IconBitmap = new Bitmap( response.GetResponseStream() );
+                            }
+                            catch( Exception )
+                            {
+                                info.IconBitmap = Resource.empty;
+                            }
+                        }
+
+                        response.Close();
+                    }
+                    catch( WebException )
+                    {
+                    }
 
                     i2.Add( info );
                 }
@@ -204,7 +223,7 @@ namespace PluginInstaller
                         {
                             while( xmlSubtreeReaderCats.Read() )
                             {
-                                if( xmlSubtreeReaderCats.Name == "cat" )
+                                if( xmlSubtreeReaderCats.NodeType == XmlNodeType.Element && xmlSubtreeReaderCats.Name == "cat" )
                                 {
                                     var tmpCat = new CategoryInfo();
 

@@ -64,7 +64,7 @@ namespace PluginInstaller
 
         void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            object[] res = (object[])e.Result;
+            object[] res = e.Error == null ? (object[])e.Result : null;
             if (res != null)
             {
                 catList = (List<CategoryInfo>)res[0];
@@ -153,18 +153,20 @@ namespace PluginInstaller
                         {
                             Directory.CreateDirectory(oldPlugPath);
                         }
-                        if (File.Exists(pathAndName + ".dll"))
-                        {
-                            File.Move(pathAndName + ".dll", pathAndName + System.Convert.ToString(DateTime.Now.Ticks) + ".dl_");
-                        }
-
-                        FileStream fs = File.Create(pathAndName + ".dll");
+                        // Each download goes to a file of its own in oldplugs: the working dll is
+                        // replaced only once the new one has arrived whole.
+                        FileStream fs = File.Create(oldPathAndName + ".dl_");
                         fs.Close();
 
                         WebClient wc = new WebClient();
                         wc.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                         wc.Proxy = null;
-                        wc.DownloadFile(((PluginInfo)e.Argument).Url[0], pathAndName + ".dll");
+                        wc.DownloadFile(((PluginInfo)e.Argument).Url[0], oldPathAndName + ".dl_");
+                        if (File.Exists(pathAndName + ".dll"))
+                        {
+                            File.Move(pathAndName + ".dll", pathAndName + System.Convert.ToString(DateTime.Now.Ticks) + ".dl_");
+                        }
+                        File.Move(oldPathAndName + ".dl_", pathAndName + ".dll");
                         if (plugList.Remove(((PluginInfo)e.Argument)))
                         {
                             pHost.UnregisterItem(((PluginInfo)e.Argument).Category, ((PluginInfo)e.Argument).Name);
@@ -181,9 +183,10 @@ namespace PluginInstaller
                             }
                             if (!File.Exists(path + ur))
                             {
-                                fs = File.Create(path + ur);
+                                fs = File.Create(oldPathAndName + ".dl_");
                                 fs.Close();
-                                wc.DownloadFile(((PluginInfo)e.Argument).Url[j], path + ur);
+                                wc.DownloadFile(((PluginInfo)e.Argument).Url[j], oldPathAndName + ".dl_");
+                                File.Move(oldPathAndName + ".dl_", path + ur);
 
                             }
                         }
