@@ -200,10 +200,11 @@ namespace ECommunicator.Tests
 			c.MessageStatus += delegate(ChatMessage pMessage, TChatMessageStatus pStatus) { got.Add(pMessage.FromHandle + ": " + pMessage.Body); };
 			Protocol p = Connect(alice, bob, carol);
 
-			((IPluginProtocol)p).StartMultiChat(new List<Contact> { Contact(bob), Contact(carol) });
+			int id = ((IPluginProtocol)p).StartMultiChat(new List<Contact> { Contact(bob), Contact(carol) });
 			var windows = TestProgram.Field<Dictionary<int, frmTabChat>>(m_form, "m_multiChats");
-			Assert.True(TestProgram.WaitFor(() => windows.Count == 1 && chat != null));
-			frmTabChat window = new List<frmTabChat>(windows.Values)[0];
+			frmTabChat window = windows[id];
+			Assert.True(TestProgram.WaitFor(() => chat != null && window.m_talkers.Count == 3));
+			Assert.Single(windows);
 			Assert.Equal("Skype", window.OwnerProtocol);
 			Assert.Equal(new[] { alice, bob, carol }, window.m_talkers.ConvertAll(t => t.UIN));
 
@@ -212,6 +213,19 @@ namespace ECommunicator.Tests
 			p.SendMultiMessage("hello both", window.m_talkers, window.m_multiTag);
 			Assert.True(TestProgram.WaitFor(() => got.Count == 2));
 			Assert.Equal(new[] { bob + ": hi all", alice + ": hello both" }, got);
+		}
+
+		[Fact]
+		public void ImportAndAConferenceBeforeTheFirstAttachDoNothing()
+		{
+			string bob = NewHandle("bob"), carol = NewHandle("carol");
+			Protocol p = Start(bob, carol);
+
+			p.Import();
+			int id = ((IPluginProtocol)p).StartMultiChat(new List<Contact> { Contact(bob), Contact(carol) });
+			Assert.False(m_form.PluginHost.MultiChatBox.OpenWindow(id));
+			TestProgram.Pump();
+			Assert.Empty(m_messages);
 		}
 
 		[Fact]

@@ -232,10 +232,15 @@ namespace SkypePlugin
                         ChatInfo cNew = new ChatInfo();
                         cNew.chat = pMessage.Chat;
                         cNew.oldType = pMessage.Chat.Type;
+                        // A group chat first seen through a message gets its conference window here.
+                        if (cNew.oldType == TChatType.chtMultiChat)
+                        {
+                            cNew.pID = host.MultiChatBox.RequestWindow("Skype conference", GetName(), null);
+                            foreach (User u in pMessage.Chat.Members)
+                                host.MultiChatBox.AddUser(cNew.pID, u.Handle);
+                        }
                         chats.Add(cNew);
                     }
-                    // A group chat registered here has no conference window, so its pID stays at
-                    // the default value.
                     if (pMessage.Chat.Type == TChatType.chtMultiChat)
                     {
                         ChatInfo ci = chats.Find(c => c.chat.Name == pMessage.Chat.Name);
@@ -543,6 +548,8 @@ namespace SkypePlugin
         
         public void Import()
         {
+            if (c == null)
+                return;
             foreach (User u in c)
             {
                 Contact cContact = new Contact();
@@ -619,11 +626,14 @@ namespace SkypePlugin
         }
 
         /// <summary>
-        /// The chat is built from the cached friends whose handles match the given UINs; this
-        /// always returns 0, so no chat entry is tied to the new chat.
+        /// The chat is built from the cached friends whose handles match the given UINs, and
+        /// tied to a new conference window, whose id is returned; before the first attach there
+        /// is no chat and no window (-1).
         /// </summary>
         int IPluginProtocol.StartMultiChat(List<Contact> pUins)
         {
+            if (c == null)
+                return -1;
             UserCollection uc = new UserCollectionClass();
 
             foreach (User u in c)
@@ -635,8 +645,12 @@ namespace SkypePlugin
                     }
             }
             Chat ch = skype.CreateChatMultiple(uc);
-   
-            return 0;
+            ChatInfo ci = new ChatInfo();
+            ci.chat = ch;
+            ci.oldType = ch.Type;
+            ci.pID = host.MultiChatBox.RequestWindow("Skype conference", GetName(), null);
+            chats.Add(ci);
+            return ci.pID;
         }
         
         public void SetDescription(string pDesc)
