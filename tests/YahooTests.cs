@@ -171,6 +171,100 @@ namespace ECommunicator.Tests
 			Assert.True(TestProgram.WaitFor(() => Buddy().Status == Status.Online));
 		}
 
+		/// <summary>
+		/// An offline message as long as the sender's packet can carry: the server's packet, with
+		/// the time added, is longer than one read of the socket (65536 bytes) and comes in two.
+		/// </summary>
+		[Fact]
+		public void PacketLongerThanOneReadArrivesWhole()
+		{
+			YahooProtocolHandler bob = Client(m_bob, "b");
+			bool added = false, away = false;
+			bob.UserAddResult += delegate { added = true; };
+			bob.ContactLoggedOff += delegate { away = true; };
+			YahooProtocolHandler alice = Client(m_alice, "a");
+			bob.SendAddBuddy(m_alice, "", "", "", "");
+			Assert.True(TestProgram.WaitFor(() => added));
+			alice.SendLogoff();
+			Assert.True(TestProgram.WaitFor(() => away));
+			string text = new string('x', 65487 - m_alice.Length - m_bob.Length);
+			bob.SendMessage(m_alice, text);
+
+			string got = null;
+			alice = new YahooProtocolHandler();
+			alice.MessageRecieved += delegate(string pWho, string pMessage, string pTime) { got = pMessage; };
+			alice.BeginConnection(m_alice, "a");
+			Assert.True(TestProgram.WaitFor(() => got != null));
+			Assert.Equal(text, got);
+		}
+
+		/// <summary>
+		/// Contacts added one after another: a contact of the host added at sign-in, then a buddy
+		/// who asked for authorization and was added back; the import brings the buddy in.
+		/// </summary>
+		[Fact]
+		public void BuddyAddedBackAfterAnotherAddIsImported()
+		{
+			string carol = Name("carol");
+			Client(carol, "c").SendLogoff();
+			Start("a");
+			m_form.PluginHost.AddContact(new Contact { UIN = carol, Name = carol, Protocol = "Yahoo" });
+			SignIn();
+			YahooProtocolHandler bob = Client(m_bob, "b");
+			bob.AuthorizationRequest += delegate(string pWho, string pMessage, ContactInfo pInfo) { bob.SendAuth(pWho, true, ""); };
+			bob.SendAddBuddy(m_alice, "", "", "", "");
+			Assert.True(Shown(m_bob + " accepted your authorization request"));
+
+			m_yahoo.ImportUserlist();
+			Assert.True(Shown("Contacts imported"));
+			Assert.NotNull(Buddy());
+		}
+
+		class Subscriber : Control
+		{
+			public int Calls;
+
+			public void Count(Enums.Result pResult, string pWho)
+			{
+				Calls++;
+			}
+		}
+
+		/// <summary>
+		/// Two windows on one event of the handler: each is called once, on its own thread.
+		/// </summary>
+		[Fact]
+		public void EachWindowOnAnEventIsCalledOnce()
+		{
+			using (Subscriber first = new Subscriber())
+			using (Subscriber second = new Subscriber())
+			{
+				first.Handle.ToString();
+				second.Handle.ToString();
+				YahooProtocolHandler bob = Client(m_bob, "b");
+				bob.UserAddResult += first.Count;
+				bob.UserAddResult += second.Count;
+				bob.SendAddBuddy(Name("nobody"), "", "", "", "");
+				Assert.True(TestProgram.WaitFor(() => second.Calls > 0));
+				TestProgram.Pump();
+				Assert.Equal(1, first.Calls);
+				Assert.Equal(1, second.Calls);
+			}
+		}
+
+		/// <summary>
+		/// Contact details where an empty field comes right before another one.
+		/// </summary>
+		[Fact]
+		public void ContactDetailsKeepTheFieldAfterAnEmptyOne()
+		{
+			ContactInfo info = new ContactInfo("<contact><yi>ann</yi><fn/><ln>Smith</ln><e0></e0><hp>123</hp></contact>");
+			Assert.Equal("ann", info.YahooId);
+			Assert.Equal("", info.FirstName);
+			Assert.Equal("Smith", info.LastName);
+			Assert.Equal("123", info.HomePhone);
+		}
+
 		[Fact]
 		public void ConferenceCarriesMessagesBothWays()
 		{

@@ -33,12 +33,13 @@ namespace YahooPlugin
             {
                 while (reader.Read())
                 {
-                    if (reader.NodeType == XmlNodeType.Element)
+                    // An empty element has no text node, so its field stays "" and the next
+                    // element is left for the loop.
+                    if (reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement)
                     {
                         if (reader.Name == "yi")
                         {
-                            // Moves to the element's text node. An empty element yields the value
-                            // of the next node instead.
+                            // Moves to the element's text node.
                             reader.Read();
                             YahooId = reader.Value;
                         }

@@ -18,12 +18,6 @@ namespace YahooPlugin
         public bool import = false; 
         private List<Contact> contactList = new List<Contact>();
         /// <summary>
-        /// Holds the contact from the most recent AddContact call so that a later Ok result from
-        /// UserAddResult can be added to contactList. Only one add is tracked at a time, so
-        /// overlapping adds all resolve to the last contact passed in.
-        /// </summary>
-        private Contact tmpC = new Contact();
-        /// <summary>
         /// Buffers status updates for buddies the host does not know yet. Import replays them once
         /// the contacts have been added to the host.
         /// </summary>
@@ -280,9 +274,10 @@ namespace YahooPlugin
                 {
                     if (result == Enums.Result.Ok)
                     {
-                        // tmpC is the contact from the last AddContact call, not necessarily the
-                        // contact named by who.
-                        contactList.Add(tmpC);
+                        // The host's contact named by who, or one made from who as the buddy list
+                        // makes them when the add did not come from the host.
+                        Contact added = Host.GetContactList.Invoke().Find(delegate(Contact c) { return c.UIN == who && c.Protocol == GetName(); });
+                        contactList.Add(added ?? new Contact { Name = who, UIN = who, Protocol = GetName() });
                     }
                 }
             }
@@ -388,7 +383,7 @@ namespace YahooPlugin
             }
             // Updates for buddies missing from the host are kept in stateList for Import. Entries
             // are never removed, so one buddy can build up several entries, and Import uses only
-            // the first match.
+            // the last, newest match.
             if (Host.GetContactList.Invoke().Find(delegate(Contact c) { return c.UIN == who && c.Protocol ==GetName();})==null)
             {
                 stateList.Add(new Entry(who,message,st));
@@ -586,7 +581,6 @@ namespace YahooPlugin
             if (!import)
             {
                 yahoo.SendAddBuddy(pContact.UIN, "", Host.Storage.GetString("yahoo.auth"), Host.Storage.GetString("yahoo.name"), Host.Storage.GetString("yahoo.surname"));
-                tmpC = pContact;
             }
         }
 
@@ -643,7 +637,7 @@ namespace YahooPlugin
                 foreach (Contact c in contactList)
                 {
                     Host.AddContact(c);
-                    entry = stateList.Find(delegate(Entry e) { return e.who == c.UIN; });
+                    entry = stateList.FindLast(delegate(Entry e) { return e.who == c.UIN; });
                     if (entry != null)
                     {
                         Host.ContactChange(entry.who, entry.message, entry.status, GetName());

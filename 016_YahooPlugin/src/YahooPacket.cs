@@ -166,6 +166,9 @@ namespace YahooPlugin
                 byte[] buffer = new byte[length];
                 packet.payLoadSize = (ushort)length;
                 Buffer.BlockCopy(bytes, 20, buffer, 0, length);
+                // Kept as the payload, so GetBytes writes the fields out again.
+                packet.payload = buffer;
+                packet.payLoadCount = 1;
                 List<string> list = new List<string>();
                 StringBuilder builder = new StringBuilder();
                 builder.Append("|");

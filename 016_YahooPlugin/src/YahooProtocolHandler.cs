@@ -368,7 +368,7 @@ namespace YahooPlugin {
 		/// <param name="oldName">The group that is going to be renamed </param>
 		/// <param name="newName">The new name of the group</param>
 		public void SendRenameGroup(string oldName, string newName) {
-			YahooPacket p = new YahooPacket(Enums.ServiceType.RejectContact, Enums.Status.Available, sessionID);
+			YahooPacket p = new YahooPacket(Enums.ServiceType.Groupname, Enums.Status.Available, sessionID);
 			p.AddPayload("1", user);
 			p.AddPayload("65", oldName);
 			p.AddPayload("67", newName);
@@ -641,6 +641,8 @@ namespace YahooPlugin {
 			{
 				
 				int recved = 0;
+				// The bytes of a packet not yet whole, put before the next read.
+				byte[] rest = new byte[0];
 				
 				DateTime pinger = DateTime.Now;
 
@@ -664,12 +666,17 @@ namespace YahooPlugin {
 						FireEvent<string>(Disconnected, user);
 						break;
 					}
-					byte[] final = new byte[recved];
-					Buffer.BlockCopy(buffer, 0, final, 0, final.Length);
+					byte[] final = new byte[rest.Length + recved];
+					Buffer.BlockCopy(rest, 0, final, 0, rest.Length);
+					Buffer.BlockCopy(buffer, 0, final, rest.Length, recved);
+					int used = 0;
 					foreach (YahooPacket p in YahooPacket.ExtractPackets(final))
 					{
+						used += 20 + p.header.lenght;
 						ProcessMessage(p);
 					}
+					rest = new byte[final.Length - used];
+					Buffer.BlockCopy(final, used, rest, 0, rest.Length);
 					buffer = new byte[65536];
 				}
 			}
@@ -1093,7 +1100,7 @@ namespace YahooPlugin {
 					{
 						//handle invalid things (i see no situation)
 						if (syncer != null && syncer.InvokeRequired)
-                        	syncer.BeginInvoke(eventToFire, new object[] { parameter });
+                        	syncer.BeginInvoke(dele, new object[] { parameter });
                         else
                             dele.DynamicInvoke(new object[] { parameter });
 					}
@@ -1116,7 +1123,7 @@ namespace YahooPlugin {
 					try
 					{
 						if (syncer != null && syncer.InvokeRequired)
-							syncer.Invoke(eventToFire, new object[] { parameter, parameter2 });
+							syncer.Invoke(dele, new object[] { parameter, parameter2 });
 						else
 							dele.DynamicInvoke(new object[] { parameter, parameter2});
 					}
@@ -1139,7 +1146,7 @@ namespace YahooPlugin {
 					try
 					{
 						if (syncer != null && syncer.InvokeRequired)
-							syncer.BeginInvoke(eventToFire, new object[] { parameter, parameter2, parameter3 });
+							syncer.BeginInvoke(dele, new object[] { parameter, parameter2, parameter3 });
 						else
 							dele.DynamicInvoke(new object[] { parameter, parameter2, parameter3 });
 					}
@@ -1162,7 +1169,7 @@ namespace YahooPlugin {
 					try
 					{
 						if (syncer != null && syncer.InvokeRequired)
-							syncer.BeginInvoke(eventToFire, new object[] { parameter, parameter2, parameter3, parameter4 });
+							syncer.BeginInvoke(dele, new object[] { parameter, parameter2, parameter3, parameter4 });
 						else
 							dele.DynamicInvoke(new object[] { parameter, parameter2, parameter3, parameter4 });
 					}
