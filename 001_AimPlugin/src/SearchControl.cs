@@ -18,6 +18,8 @@ namespace AimPlugin
             {
                 components.Dispose();
             }
+            if (disposing)
+                p.aim.SearchByEmailResults -= new SearchByEmailResultsHandler(aim_SearchByEmailResults);
             base.Dispose(disposing);
         }
 
