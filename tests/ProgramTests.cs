@@ -174,6 +174,26 @@ namespace ECommunicator.Tests
 		}
 
 		[Fact]
+		public void IncomingMessageShowsItsTextAsTypedAndPlaysTheCustomSoundAnotherProgramReads()
+		{
+			MainForm mf = TestProgram.Start(TestProgram.NewProfile("pw", typeof(TestPlugin).Assembly), "pw");
+			string sound = Path.GetTempFileName();
+			try
+			{
+				mf.Storage.SetValue("setup.msg.custom", sound);
+				using (new FileStream(sound, FileMode.Open, FileAccess.Read, FileShare.Read))
+					mf.PluginHost.AddChatMessage("42", "TESTPROTO", "Tom & Jerry <b>x</b> \"q\"", DateTime.Now);
+				Controls.ChatBox box = TestProgram.Field<Controls.ChatBox>(TestProgram.Field<frmTabChat>(mf, "m_chat"), "chatBox1");
+				Assert.True(TestProgram.WaitFor(() => box.Body().outerText.Contains("Tom & Jerry <b>x</b> \"q\"")), box.Body().outerText);
+			}
+			finally
+			{
+				TestProgram.Close(mf);
+				File.Delete(sound);
+			}
+		}
+
+		[Fact]
 		public void ConferenceMemberListThatEmptiesStillPaints()
 		{
 			// The list shown, then its last member leaves: the empty list is painted.

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using ECommunicator.Classes;
 using ECommunicator.Forms;
@@ -159,6 +163,31 @@ namespace ECommunicator.Tests
 				Assert.True(TestProgram.WaitFor(() => mf.PluginHost.GetAvatar("ann", false) != Global.Skin.DefaultAvatar));
 				// The contact list draws it unscaled in the place of the default avatar.
 				Assert.Equal(Global.Skin.DefaultAvatar.Size, mf.PluginHost.GetAvatar("ann", false).Size);
+
+				// A server that answers no avatar: the user queued behind the first is asked too.
+				List<string> asked = new List<string>();
+				TcpListener mute = new TcpListener(IPAddress.Loopback, 0);
+				mute.Start();
+				new Thread(delegate()
+				{
+					try
+					{
+						while (true)
+							using (TcpClient c = mute.AcceptTcpClient())
+								lock (asked)
+									asked.Add(new StreamReader(c.GetStream()).ReadLine());
+					}
+					catch (Exception)
+					{
+					}
+				}) { IsBackground = true }.Start();
+				using (var key = Tools.UserAppDataRegistry)
+					key.SetValue("avatars.server", "http://127.0.0.1:" + ((IPEndPoint)mute.LocalEndpoint).Port);
+				mf.PluginHost.GetAvatar("cid", false);
+				mf.PluginHost.GetAvatar("dan", false);
+				Assert.True(TestProgram.WaitFor(() => { lock (asked) return asked.Exists(l => l.Contains("u=dan")); }, 10000));
+				mute.Stop();
+				new WebServer().Start();
 
 				mf.PluginHost.OpenChatWindow("ann", "TESTPROTO");
 				TestProgram.Pump();

@@ -45,10 +45,14 @@ namespace ECommunicator.Classes {
 
                 if (!string.IsNullOrEmpty(user)) {
                     try {
-                        System.Drawing.Image img = null;
-                        while (img == null && Thread.CurrentThread.IsAlive) {
-                            img = SToolkit.Web.FetchImage(Tools.GetString("{0}/vbulletin/image.php?u={1}", (string)Tools.UserAppDataRegistry.GetValue("avatars.server", "http://community.example"), user), 5000);
-                            Thread.Sleep(1000);
+                        System.Drawing.Image img = SToolkit.Web.FetchImage(Tools.GetString("{0}/vbulletin/image.php?u={1}", (string)Tools.UserAppDataRegistry.GetValue("avatars.server", "http://community.example"), user), 5000);
+                        Thread.Sleep(1000);
+                        if (img == null) {
+                            // Tried again behind the users queued meanwhile, so one whose avatar
+                            // cannot be fetched holds up no other.
+                            lock (fetcherQ) {
+                                fetcherQ.Enqueue(user);
+                            }
                         }
                         if (img != null && img.Width > 1 && img.Height > 1) {
                             Bitmap ava = MainForm.MakeNewAva((Bitmap)img);

@@ -95,9 +95,8 @@ namespace ECommunicator.Classes
             // Padding each newline with spaces ends a bare link at the line break, because the
             // link patterns stop at a space and would otherwise run into the next line.
             pMessage = pMessage.Replace("\n", " \n ");
-            // Encoding runs before emoticons and links are turned into markup, so user text cannot
-            // inject tags while the generated tags stay intact.
-            pMessage = WebUtility.HtmlEncode(pMessage);
+            // Emots.Parse encodes the text as it turns emoticons into markup, before links are, so
+            // user text cannot inject tags while the generated tags stay intact.
             pMessage = Emots.Parse(pMessage);
             pMessage = LinkRegex2.Replace(pMessage, "http://$&");
             // This runs after the encoding step, so a link ends at the first space or "<", and

@@ -38,12 +38,15 @@ namespace ECommunicator.Classes
 				e.TextColor = Global.Skin.TextColor;
 			}
 
+			Font bold = null;
 			if (e.Item is ToolStripMenuItem && ((ToolStripMenuItem)e.Item).Checked)
 			{
 				// Checked menu items are drawn in bold.
-				e.TextFont = new Font(e.TextFont, FontStyle.Bold);
+				e.TextFont = bold = new Font(e.TextFont, FontStyle.Bold);
 			}
 			base.OnRenderItemText(e);
+			if (bold != null)
+				bold.Dispose();
 		}
 		protected override void OnRenderMenuItemBackground(ToolStripItemRenderEventArgs e)
 		{

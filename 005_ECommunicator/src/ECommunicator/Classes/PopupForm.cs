@@ -62,6 +62,13 @@ namespace ECommunicator.Classes
 		{
 		}
 
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing && Logo != null)
+				Logo.Dispose();
+			base.Dispose(disposing);
+		}
+
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			System.Drawing.Drawing2D.LinearGradientBrush front;

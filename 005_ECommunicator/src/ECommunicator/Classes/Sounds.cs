@@ -41,7 +41,7 @@ namespace ECommunicator.Classes
 			{
 				// A missing or locked file throws here; only the embedded resource lookup can give
 				// null.
-				stream = File.Open(fileName, FileMode.Open);
+				stream = File.OpenRead(fileName);
 			}
 			if (stream == null)
 				return;
@@ -55,8 +55,9 @@ namespace ECommunicator.Classes
 		private static void playData(object o)
 		{
 			byte[] data = (byte[])o;
-			// 5 is SND_ASYNC | SND_MEMORY: data is treated as a complete WAV file in memory.
-			PlaySound(data, IntPtr.Zero, 5);
+			// 4 is SND_MEMORY, played synchronously on this thread: data is treated as a complete
+			// WAV file in memory, and stays pinned until the sound has ended.
+			PlaySound(data, IntPtr.Zero, 4);
 			Thread.Sleep(3000);
 		}
 	}

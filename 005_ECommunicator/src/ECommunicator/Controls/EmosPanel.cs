@@ -88,6 +88,10 @@ namespace ECommunicator.Controls
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                main.Dispose();
+            }
             base.Dispose(disposing);
         }
 

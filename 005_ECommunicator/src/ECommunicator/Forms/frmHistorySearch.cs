@@ -124,6 +124,7 @@ namespace ECommunicator.Forms
             this.backgroundWorker1.WorkerReportsProgress = true;
             this.backgroundWorker1.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundWorker1_DoWork);
             this.backgroundWorker1.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.backgroundWorker1_ProgressChanged);
+            this.backgroundWorker1.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.backgroundWorker1_RunWorkerCompleted);
             // 
             // frmHistorySearch
             // 
@@ -143,7 +144,7 @@ namespace ECommunicator.Forms
         {
             // A search started while one is running is dropped, not queued.
             if (!backgroundWorker1.IsBusy)
-                backgroundWorker1.RunWorkerAsync();
+                backgroundWorker1.RunWorkerAsync(textBox1.Text);
         }
 
         void WB_DocumentComplete(object sender, csExWB.DocumentCompleteEventArgs e)
@@ -268,7 +269,7 @@ namespace ECommunicator.Forms
             // Progress 0 opens the wait window and 100 carries the results. Both are handled in
             // ProgressChanged.
             backgroundWorker1.ReportProgress(0); // show the frmWait
-            List<object[]> lo = Program.mf.Storage.SearchHistory(textBox1.Text);
+            List<object[]> lo = Program.mf.Storage.SearchHistory((string)e.Argument);
             backgroundWorker1.ReportProgress(100, lo);
         }
 
@@ -325,5 +326,18 @@ namespace ECommunicator.Forms
             #endregion
         }
 
+        private void backgroundWorker1_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+        {
+            // A search that failed never reports 100: its error closes the wait window here.
+            if (e.Error != null)
+            {
+                try
+                {
+                    m_frmWait.ForceClose();
+                }
+                catch { }
+                MyMessageBox.Show.Invoke(e.Error.Message, string.Empty);
+            }
+        }
     }
 }

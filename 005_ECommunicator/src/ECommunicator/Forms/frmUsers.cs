@@ -30,7 +30,9 @@ namespace ECommunicator.Forms
         internal void FitToUsers()
         {
             Height = GetContactList( ).Count * 22;
-            Region = System.Drawing.Region.FromHrgn( Win32.CreateRoundRectRgn( 0, 0, Width, Height, 15, 15 ) );
+            System.IntPtr hrgn = Win32.CreateRoundRectRgn( 0, 0, Width, Height, 15, 15 );
+            Region = System.Drawing.Region.FromHrgn( hrgn );
+            Region.ReleaseHrgn( hrgn );
             Invalidate();
         }
 
