@@ -1,5 +1,9 @@
 using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using ECommunicator.PluginSDK;
 using SToolkit;
@@ -45,6 +49,31 @@ namespace ECommunicator.Tests
 			Assert.Equal(true, day[0][0]);
 			Assert.Equal("hello there", day[0][2]);
 			Assert.Equal(when, DateTime.Parse((string)day[0][3], System.Globalization.CultureInfo.InvariantCulture));
+		}
+
+		[Fact]
+		public void ToolkitHashesAFileInFullAndShapesAPaletteBitmap()
+		{
+			string file = Path.GetTempFileName();
+			File.WriteAllText(file, "abc");
+			Assert.Equal("A9993E364706816ABA3E25717850C26C9CD0D89D", Crypt.ComputeSHA1Hash(file));
+			File.Delete(file);
+
+			// An 8bpp picture, transparent but for its one black pixel at (1, 0).
+			using (Bitmap b = new Bitmap(4, 2, PixelFormat.Format8bppIndexed))
+			{
+				ColorPalette palette = b.Palette;
+				palette.Entries[0] = Color.Fuchsia;
+				palette.Entries[1] = Color.Black;
+				b.Palette = palette;
+				BitmapData data = b.LockBits(new Rectangle(0, 0, 4, 2), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
+				byte[] pixels = new byte[data.Stride * 2];
+				pixels[1] = 1;
+				Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
+				b.UnlockBits(data);
+				using (GraphicsPath shape = Misc.CalculateControlGraphicsPath(b, Color.Fuchsia))
+					Assert.Equal(new RectangleF(1, 0, 1, 1), shape.GetBounds());
+			}
 		}
 
 		[Fact]

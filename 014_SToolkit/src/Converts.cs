@@ -15,7 +15,7 @@ namespace SToolkit
 			int objsize = Marshal.SizeOf(obj);
 			byte[] ret = new byte[objsize];
 			IntPtr buff = Marshal.AllocHGlobal(objsize);
-			Marshal.StructureToPtr(obj, buff, true);
+			Marshal.StructureToPtr(obj, buff, false);
 			Marshal.Copy(buff, ret, 0, objsize);
 			Marshal.FreeHGlobal(buff);
 			return ret;

@@ -119,9 +119,8 @@ namespace SToolkit
 				hasher.ComputeHash(fs);
 				for (int i = 0; i < hasher.Hash.Length; ++i)
 				{
-					// X1 gives uppercase and only one digit for bytes below 0x10, so the length
-					// varies up to 40.
-					result.AppendFormat("{0:X1}", hasher.Hash[i]);
+					// Two uppercase hex digits per byte, giving 40 characters.
+					result.AppendFormat("{0:X2}", hasher.Hash[i]);
 				}
 			}
 

@@ -55,7 +55,10 @@ namespace SToolkit
             int transStart = -1;
             Color pixelColour;
 
-            System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(new Rectangle(0, 0, width, height), System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
+            // Every format but 24bpp is locked as 32bpp ARGB, the 4 bytes a pixel the scan below
+            // steps.
+            System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(new Rectangle(0, 0, width, height), System.Drawing.Imaging.ImageLockMode.ReadOnly,
+                bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb ? bitmap.PixelFormat : System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             IntPtr ptr = bmpData.Scan0;
             // Only 24bpp is stepped as 3 bytes per pixel; every other format is stepped as 4 bytes
             // and read as B, G, R from the first three.

@@ -52,7 +52,13 @@ namespace SToolkit
                 byte[] buffer = new byte[msgLength];
                 ms.Position = 0;
                 using (GZipStream zip = new GZipStream(ms, CompressionMode.Decompress))
-                    zip.Read(buffer, 0, buffer.Length);
+                {
+                    // Read may return less than asked for, so it is repeated until the buffer is
+                    // full or the data ends.
+                    int read = 0, n;
+                    while (read < buffer.Length && (n = zip.Read(buffer, read, buffer.Length - read)) > 0)
+                        read += n;
+                }
 
                 return buffer;
             }

@@ -25,7 +25,12 @@ namespace SToolkit
                 req.Proxy = null;
                 HttpWebResponse res = (HttpWebResponse)req.GetResponse();
                 dataStream = res.GetResponseStream();
-                Image I = Image.FromStream(dataStream);
+                // The image reads its stream for as long as it lives, so it gets a copy in memory
+                // that stays open, and the response can be closed.
+                MemoryStream imageStream = new MemoryStream();
+                dataStream.CopyTo(imageStream);
+                imageStream.Position = 0;
+                Image I = Image.FromStream(imageStream);
                 dataStream.Close();
                 res.Close();
                 dataStream.Dispose();
