@@ -215,6 +215,9 @@ namespace ECommunicator.Tests
 
 				bob.LeaveChat(room);
 				Assert.True(TestProgram.WaitFor(() => !window.HaveTalker(bobId, "Tlen")));
+
+				// Presence for a room the program has no window for is let pass.
+				TestProgram.Field<MessageFromChatRecievedDelegate>(m_tlen.tlen, "ChatPresenceChanged")(bobId, "9999@c", "available", new FontParameters());
 			}
 			finally
 			{
@@ -257,11 +260,53 @@ namespace ECommunicator.Tests
 				SearchControl search = (SearchControl)m_tlen.GetSearchControl();
 				TestProgram.Field<TextBox>(search, "nickBox").Text = nick.ToUpper();
 				List<object[]> rows = null;
-				search.Search(delegate(List<object[]> pRows, object[] pMore) { rows = pRows; });
+				int pages = 0;
+				search.Search(delegate(List<object[]> pRows, object[] pMore) { rows = pRows; pages++; });
 				Assert.True(TestProgram.WaitFor(() => rows != null));
 				Assert.Equal(new[] { one.user, two.user }, rows.ConvertAll(r => (string)r[0]).ToArray());
 				Assert.Equal(nick + "one", rows[0][1]);
 				Assert.False(TestProgram.Field<Button>(search, "nextBtn").Enabled);
+
+				// A panel that is gone gets no part of the next panel's results.
+				search.Dispose();
+				SearchControl next = (SearchControl)m_tlen.GetSearchControl();
+				TestProgram.Field<TextBox>(next, "nickBox").Text = nick;
+				rows = null;
+				next.Search(delegate(List<object[]> pRows, object[] pMore) { rows = pRows; });
+				Assert.True(TestProgram.WaitFor(() => rows != null));
+				TestProgram.Pump();
+				Assert.Equal(1, pages);
+			}
+			finally
+			{
+				Close(one, two);
+			}
+		}
+
+		[Fact]
+		public void SearchFormShowsTheFirstPageAndLetsGoOnceClosed()
+		{
+			string nick = "form" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			TlenProtocolHandler one = Other(nick + "one"), two = Other(nick + "two");
+			StartProgram(NewId("alice"), "pw");
+			try
+			{
+				Connect();
+				SearchForm form = new SearchForm(m_form.PluginHost);
+				m_tlen.ShowForm(form);
+				Assert.True(form.Visible);
+				TestProgram.Field<TextBox>(form, "nickBox").Text = nick;
+				Button nextBtn = TestProgram.Field<Button>(form, "nextBtn");
+				nextBtn.PerformClick();
+				DataGridView grid = TestProgram.Field<DataGridView>(form, "dataGridView1");
+				Assert.True(TestProgram.WaitFor(() => !nextBtn.Enabled));
+				Assert.Equal(2, grid.Rows.Count);
+				Assert.Equal(new[] { nick + "one", nick + "two" }, new[] { grid.Rows[0].Cells["nick"].Value, grid.Rows[1].Cells["nick"].Value });
+				Assert.False(TestProgram.Field<Button>(form, "prevBtn").Enabled);
+
+				form.Close();
+				Delegate handlers = TestProgram.Field<Delegate>(m_tlen.tlen, "SearchResultRetrieved");
+				Assert.DoesNotContain(handlers.GetInvocationList(), h => h.Target == form);
 			}
 			finally
 			{

@@ -289,9 +289,11 @@ namespace TlenPlugin
 
         void tlen_ChatPresenceChanged(string fromWho, string roomID, string message, FontParameters parameters)
         {
-            // Assumes roomID belongs to an open chat; presence for an unknown room leaves chat
-            // null.
+            // Presence for a room with no open chat (closed, or still waiting for its ID) is
+            // ignored.
             ChatItem chat = chats.Find( delegate(ChatItem ci) { return ci.roomId == roomID; });
+            if (chat == null)
+                return;
             // The literal "unavailable" in message means the member left; any other value means
             // the member joined or is present.
             if (message == "unavailable")
@@ -527,7 +529,6 @@ namespace TlenPlugin
 
         internal void ShowForm(Form f)
         {
-            f = new Form();
             f.Show();
         }
 

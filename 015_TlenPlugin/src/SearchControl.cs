@@ -46,6 +46,7 @@ namespace TlenPlugin
 		{
 			if( disposing )
 			{
+				p.tlen.SearchResultRetrieved -= new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
 				if(components != null)
 				{
 					components.Dispose();

@@ -13,7 +13,6 @@ namespace TlenPlugin
     /// </summary>
     public class SearchForm : Form
     {
-        ResoultsDelegate rdel;
         public PluginHost Host;
         Protocol p;
         public SearchForm(PluginHost _h)
@@ -21,8 +20,8 @@ namespace TlenPlugin
             InitializeComponent();
             Host = _h;
             p = (Protocol)Host.GetProtocol("Tlen");
-            // This subscription makes the protocol object hold a reference to this form until the
-            // handler is removed again.
+            // This subscription makes the protocol object hold a reference to this form until
+            // Dispose removes the handler again.
             p.tlen.SearchResultRetrieved += new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
 
         }
@@ -31,6 +30,8 @@ namespace TlenPlugin
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+                p.tlen.SearchResultRetrieved -= new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
             if (disposing && (components != null))
             {
                 components.Dispose();
@@ -686,6 +687,12 @@ namespace TlenPlugin
             dataGridView1.Rows.Clear();
             foreach (TlenCatalogEntry te in catalogEntries)
             {
+                // The end marker is no person: it turns Next off, as no further page exists.
+                if (te.tlenId == "kuniec listy;)")
+                {
+                    nextBtn.Enabled = false;
+                    continue;
+                }
                 Bitmap state;
                 // Only "Away" gets the away icon. Every other value, including null, is shown as
                 // online.
@@ -707,11 +714,8 @@ namespace TlenPlugin
                     sex = "male";
                 else
                     sex = "female";
-                List<object[]> row = new List<object[]>();
-                row.Add(new object[] { te.imie, te.nazwisko });
-                List<object[]> row2 = new List<object[]>();
-                row2.Add(new object[] { te.wiek, te.miejscowosc });
-                rdel(row, new object[] { row2 });
+                dataGridView1.Rows.Add(state, te.imie, te.nazwisko, te.wiek, te.miejscowosc, te.nick, te.email,
+                    te.szkolaUczelnia, Helper.GetJobString(te.zawod), Helper.GetWhatAmILookingFormString(te.czegoSzukam), sex);
             }
         }
 
@@ -737,9 +741,10 @@ namespace TlenPlugin
 
         private void nextBtn_Click(object sender, EventArgs e)
         {
-            // Each step moves forward one batch of 20, so the third page asks for offset 40.
-            page += 20;
-            prevBtn.Enabled = true;
+            // With no page shown yet this starts the search at offset 0; after that each step
+            // moves forward one batch of 20, so the third page asks for offset 40.
+            if (dataGridView1.Rows.Count > 0) page += 20;
+            prevBtn.Enabled = page > 0;
             if (dataGridView1.Rows.Count > 0) dataGridView1.Rows.Clear();
             // This reuses the search handler, so the current filters and the connection check
             // apply to every page change.
