@@ -140,6 +140,11 @@ namespace ECommunicator.Tests
 			try
 			{
 				Contact contact = mf.GetContact(bob.getUID(), "EC");
+				// Offers whose size is no number, and a picture begun twice, are passed over.
+				int me = int.Parse(((Protocol)ec).ec.getUID());
+				foreach (Packet p in new[] { new Packet { id = 22, to = me, buf = "big", time = 1 }, new Packet { id = 22, to = me, buf = "5", time = 2 },
+					new Packet { id = 22, to = me, buf = "5", time = 2 }, new Packet { id = 31, to = me, buf = "a.txt", buf2 = "big", time = 3 } })
+					bob.socketSend(SToolkit.Converts.ObjectToByte(p));
 				frmImageEditor editor = new frmImageEditor(contact, ec);
 				Bitmap drawn = new Bitmap(40, 30);
 				using (Graphics g = Graphics.FromImage(drawn))
@@ -159,8 +164,12 @@ namespace ECommunicator.Tests
 					data[i] = (byte)(i * 7);
 				File.WriteAllBytes(yes, data);
 				File.WriteAllText(no, "no");
-				ec.SendFile(contact, yes);
-				Assert.True(TestProgram.WaitFor(() => MainForm.m_transfers.Count == 2 && MainForm.m_transfers[1].State == Transfer.TransferState.Completed));
+				// The file is open in another program while it is sent.
+				using (new FileStream(yes, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+				{
+					ec.SendFile(contact, yes);
+					Assert.True(TestProgram.WaitFor(() => MainForm.m_transfers.Count == 2 && MainForm.m_transfers[1].State == Transfer.TransferState.Completed));
+				}
 				Assert.Equal(100, MainForm.m_transfers[1].Progress);
 				Assert.True(TestProgram.WaitFor(() => received));
 				Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "yes.txt")));

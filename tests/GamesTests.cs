@@ -119,6 +119,16 @@ namespace ECommunicator.Tests
 			Assert.True(Drag(white, 3, 2, 4, 3, 5, 4, 6, 5));
 			Assert.True(At(white.whiteStones, 6, 5));
 			Assert.False(At(white.blackStones, 5, 4));
+
+			// After its first capture the king may go on in two directions; the second one's path
+			// is allowed as it stands.
+			black = Checkers(false, new Man(0, 7, true, true, 30, 31), Stone(2, 5, false), Stone(4, 3, false), Stone(4, 5, false), Stone(6, 5, false), Stone(1, 2, false));
+			Assert.True(Drag(black, 1, 2, 0, 1));
+			white.whiteStones = black.whiteStones;
+			white.blackStones = black.blackStones;
+			Assert.True(Drag(white, 0, 7, 1, 6, 2, 5, 3, 4, 4, 5, 5, 6, 6, 5, 7, 4));
+			Assert.True(At(white.whiteStones, 7, 4));
+			Assert.Equal(2, white.blackStones.Count);
 		}
 
 		[Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using ECommunicator.PluginSDK;
@@ -88,6 +89,15 @@ namespace ECommunicator.Tests
 			Assert.False(c.Match(null, "Tlen"));
 			Assert.True(c.Match((Contact)c.Clone()));
 			Assert.False(c.Match(new Contact { Name = "x", Protocol = "Tlen" }));
+
+			HashSet<ElveNex.SDK.CUser> users = new HashSet<ElveNex.SDK.CUser> { new ElveNex.SDK.CUser("Ann@Host", "Ann", "Tlen") };
+			Assert.False(users.Add(new ElveNex.SDK.CUser("ann@host", "Other", "TLEN")));
+		}
+
+		[Fact]
+		public void ElveNexTimeOfDayIsInMilliseconds()
+		{
+			Assert.InRange(ElveNex.SDK.Info.GetTime(true) - DateTime.Now.TimeOfDay.TotalMilliseconds, -2000, 2000);
 		}
 
 		[Fact]

@@ -112,7 +112,7 @@ namespace ElveNex.SDK
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (id == null ? 0 : id.ToLower().GetHashCode()) ^ (plugin_name == null ? 0 : plugin_name.ToLower().GetHashCode());
         }
         /// <summary>
         /// Contacts from different plugins, both with nonzero status, order by plugin name alone.

@@ -96,7 +96,7 @@ namespace ElveNex.SDK {
 			if (b) {
 				TimeSpan ts2 = DateTime.Now.ToUniversalTime() -
 							   DateTime.Today.ToUniversalTime();
-				return (int)ts2.TotalMilliseconds * 1000;
+				return (int)(ts2.TotalSeconds * 1000);
 			}
 			TimeSpan ts = (DateTime.Now.ToUniversalTime() -
 						   new DateTime(1970, 1, 1));

@@ -1660,11 +1660,12 @@ namespace CheckersGame
                     }
                     list.Add(new Point(x1, y1));
                     node.Nodes.Add(w.ToString() + x.ToString() + x1.ToString() + "," + y1.ToString());
-                    // Landing i lies i+1 squares behind the piece, and addP gets the i squares
-                    // crossed between the piece and that landing.
+                    // Landing i lies i+1 squares behind the piece, and a new addP gets the i
+                    // squares crossed between the piece and that landing, so that the calls below
+                    // cannot change the squares their sibling directions read.
                     for (int i = 0; i < jj; i++)
                     {
-	                    addP.Clear();
+	                    addP = new List<Point>();
 	                    for (int j = 1; j <= i; j++)
 	                    {
 	                        switch (direction)

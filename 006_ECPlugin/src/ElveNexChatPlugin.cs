@@ -123,7 +123,6 @@ namespace ECPlugin
                         break;
                 }
                 OnMyStatusChange.Invoke(0, m_last_opis, m_cur_status);
-                OnMyStatusChange.Invoke(0, m_last_opis, m_cur_status);
             }
         }
         public string getUID()
@@ -548,9 +547,12 @@ namespace ECPlugin
 
                                     break;
                                 case 22:
-
-                                    m_imagesToGet.Add(p.time, new MemoryStream(Int32.Parse(p.buf)));
-                                    OnRecvImageBegin.Invoke(p.from, p.time);
+                                    int imageSize;
+                                    if (int.TryParse(p.buf, out imageSize) && imageSize >= 0 && !m_imagesToGet.ContainsKey(p.time))
+                                    {
+                                        m_imagesToGet.Add(p.time, new MemoryStream(imageSize));
+                                        OnRecvImageBegin.Invoke(p.from, p.time);
+                                    }
                                     break;
                                 case 23:
 
@@ -617,7 +619,9 @@ namespace ECPlugin
                                 case 31:
                                     if (p.to == FILE_ASK)
                                     {
-                                        OnFileRecvStart(p.from, p.time, p.buf, long.Parse(p.buf2));
+                                        long fileSize;
+                                        if (long.TryParse(p.buf2, out fileSize))
+                                            OnFileRecvStart(p.from, p.time, p.buf, fileSize);
                                     }
                                     else if (p.to == FILE_YES)
                                     {
@@ -1123,7 +1127,7 @@ namespace ECPlugin
             using (MemoryStream ms = new MemoryStream())
             {
                 pBitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                o = ms.GetBuffer();
+                o = ms.ToArray();
             }
             m_imagesToSend.Add(b, o);
             p.time = b;
@@ -1181,7 +1185,7 @@ namespace ECPlugin
 
                 try
                 {
-                    FileStream fs = System.IO.File.Open(pFileName, FileMode.Open);
+                    FileStream fs = System.IO.File.Open(pFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     m_filesToSend.Add(b, fs);
                     FileInfo fileinfo = new FileInfo(pFileName);
                     Packet p = new Packet();

@@ -73,9 +73,8 @@ namespace ECommunicator.PluginSDK
 				{
 					m_cache.Add(arg, Crypt.HashMD5(arg));
 				}
+				ret = m_cache[arg];
 			}
-
-			ret = m_cache[arg];
 
 			// && binds tighter than ||, so this is true when the cached IDs agree or when UIN and
 			// Protocol both match ignoring case.
@@ -106,9 +105,8 @@ namespace ECommunicator.PluginSDK
 				{
 					m_cache.Add(arg, Crypt.HashMD5(arg));
 				}
+				return m_cache[arg];
 			}
-
-			return m_cache[arg];
 		}
 		#region ICloneable Members
 
