@@ -1134,8 +1134,8 @@ namespace ECPlugin
             p.buf = o.Length.ToString();
             p.buf2 = "picture.jpg";
             //send to contact
-            socketSend(Converts.ObjectToByte(p));
             OnSendImageStart.Invoke(p.time, p.to);
+            socketSend(Converts.ObjectToByte(p));
 
 
 
@@ -1195,8 +1195,8 @@ namespace ECPlugin
                     p.time = b;
                     p.from = FILE_ASK;
                     p.to = uid;
-                    socketSend(Converts.ObjectToByte(p));
                     OnFileSendStart(uid, b, pFileName);
+                    socketSend(Converts.ObjectToByte(p));
                 }
                 catch (Exception e)
                 {
