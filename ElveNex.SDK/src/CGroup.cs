@@ -12,10 +12,10 @@ namespace ElveNex.SDK
         private string name;
         private bool isShow;
 
-        public CGroup(string s, bool b)
+        public CGroup(string name, bool isShow)
         {
-            name = s;
-            isShow = b;
+            this.name = name;
+            this.isShow = isShow;
         }
         public string Name
         {

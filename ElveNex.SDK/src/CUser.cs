@@ -66,7 +66,7 @@ namespace ElveNex.SDK
             // LastOnline starts null, not empty, even though the chained assignment above set it.
             last_online = null;
             // CompareTo treats status "0" differently when plugins differ.
-            StatusID = "0";
+            StatusID = Statuses.OFFLINE;
         }
         public CUser(string display)
             : this()
@@ -127,7 +127,7 @@ namespace ElveNex.SDK
                 string otherlower = string.Format("{1}{0}{2}", other.plugin_name, this.StatusID, other.display).ToLower();
                 return thislower.CompareTo(otherlower);
             }
-            else if (this.StatusID == "0" || other.StatusID == "0")
+            else if (this.StatusID == Statuses.OFFLINE || other.StatusID == Statuses.OFFLINE)
             {
                 string thislower = string.Format("{1}{0}{2}", this.plugin_name, other.StatusID, this.display).ToLower();
                 string otherlower = string.Format("{1}{0}{2}", other.plugin_name, this.StatusID, other.display).ToLower();

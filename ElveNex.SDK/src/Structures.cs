@@ -39,7 +39,7 @@ namespace ElveNex.SDK {
 		}
 
 		public static string Compress(string text) {
-			byte[] buffer = Encoding.UTF8.GetBytes((text));
+			byte[] buffer = Encoding.UTF8.GetBytes(text);
 			MemoryStream ms = new MemoryStream();
 			using (GZipStream zip = new GZipStream(ms, CompressionMode.Compress, true)) {
 				zip.Write(buffer, 0, buffer.Length);
@@ -92,8 +92,8 @@ namespace ElveNex.SDK {
 			return GetTime(false);
 		}
 
-		public static int GetTime(bool b) {
-			if (b) {
+		public static int GetTime(bool sinceMidnight) {
+			if (sinceMidnight) {
 				TimeSpan ts2 = DateTime.Now.ToUniversalTime() -
 							   DateTime.Today.ToUniversalTime();
 				return (int)(ts2.TotalSeconds * 1000);
@@ -112,7 +112,7 @@ namespace ElveNex.SDK {
 	}
 
 	public class PluginEvents {
-		public getString getFocumAcc;
+		public getString getForumAcc;
 		public getString getForumPass;
 		public getString getEmail;
 
