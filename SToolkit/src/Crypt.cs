@@ -86,9 +86,9 @@ namespace SToolkit
 			if (string.IsNullOrEmpty(Value))
 				Value = "";
 
-			MD5CryptoServiceProvider x = new MD5CryptoServiceProvider();
+			MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
 			byte[] bs = encoding.GetBytes(Value);
-			bs = x.ComputeHash(bs);
+			bs = md5.ComputeHash(bs);
 			StringBuilder s = new StringBuilder();
 			foreach (byte b in bs)
 			{

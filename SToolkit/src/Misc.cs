@@ -62,20 +62,20 @@ namespace SToolkit
             IntPtr ptr = bmpData.Scan0;
             // Only 24bpp is stepped as 3 bytes per pixel; every other format is stepped as 4 bytes
             // and read as B, G, R from the first three.
-            int numProcessedBytes = bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb ? 3 : 4;
-            // Despite its name this is the padding at the end of each row. Example: width 10 at
+            int bytesPerPixel = bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb ? 3 : 4;
+            // The padding at the end of each row. Example: width 10 at
             // 24bpp with stride 32 gives 32 - 30 = 2 bytes.
-            int widthInBytes = bmpData.Stride - width * numProcessedBytes;
+            int rowPadding = bmpData.Stride - width * bytesPerPixel;
 
-            byte* numPtr = (byte*)((void*)ptr);
+            byte* pixel = (byte*)ptr;
             for (int y = 0; y <= height - 1; y++)
             {
                 for (int x = 0; x <= width - 1; x++)
                 {
                     // Pixel bytes are stored as blue, green, red in memory.
-                    int b = *(numPtr);              //BLUE
-                    int g = *(numPtr + 1);          //GREEN
-                    int r = *(numPtr + 2);          //RED
+                    int b = *(pixel);               //BLUE
+                    int g = *(pixel + 1);           //GREEN
+                    int r = *(pixel + 2);           //RED
                     pixelColour = Color.FromArgb(r, g, b);
 
                     // Each opaque run on a row becomes a rectangle one pixel high, from transStart
@@ -91,7 +91,7 @@ namespace SToolkit
                         // Here starts an opaque region
                         transStart = x;
                     }
-                    numPtr = numPtr + numProcessedBytes;
+                    pixel = pixel + bytesPerPixel;
                 }
                 // A run still open at the end of the row extends to the right edge.
                 if (transStart != -1)
@@ -99,7 +99,7 @@ namespace SToolkit
                     gp.AddRectangle(new Rectangle(transStart, y, width - transStart, 1));
                     transStart = -1;
                 }
-                numPtr = numPtr + widthInBytes;
+                pixel = pixel + rowPadding;
             }
             // The pointer is only valid while the bits are locked, so unlock after the whole scan.
             bitmap.UnlockBits(bmpData);

@@ -21,18 +21,15 @@ namespace SToolkit
                     zip.Write(buffer, 0, buffer.Length);
 
                 ms.Position = 0;
-                MemoryStream outStream = new MemoryStream();
-                {
-                    byte[] compressed = new byte[ms.Length];
-                    ms.Read(compressed, 0, compressed.Length);
-                    // Output layout is a 4-byte original length, then the gzip data; Decompress
-                    // depends on this.
-                    gzBuffer = new byte[compressed.Length + 4];
-                    Buffer.BlockCopy(compressed, 0, gzBuffer, 4, compressed.Length);
-                    // The prefix is in machine byte order (little-endian on x86). Example: a
-                    // 1000-byte input yields 1000 in bytes 0-3.
-                    Buffer.BlockCopy(BitConverter.GetBytes(buffer.Length), 0, gzBuffer, 0, 4);
-                }
+                byte[] compressed = new byte[ms.Length];
+                ms.Read(compressed, 0, compressed.Length);
+                // Output layout is a 4-byte original length, then the gzip data; Decompress
+                // depends on this.
+                gzBuffer = new byte[compressed.Length + 4];
+                Buffer.BlockCopy(compressed, 0, gzBuffer, 4, compressed.Length);
+                // The prefix is in machine byte order (little-endian on x86). Example: a
+                // 1000-byte input yields 1000 in bytes 0-3.
+                Buffer.BlockCopy(BitConverter.GetBytes(buffer.Length), 0, gzBuffer, 0, 4);
             }
 
             return gzBuffer;

@@ -30,11 +30,11 @@ namespace SToolkit
                 MemoryStream imageStream = new MemoryStream();
                 dataStream.CopyTo(imageStream);
                 imageStream.Position = 0;
-                Image I = Image.FromStream(imageStream);
+                Image image = Image.FromStream(imageStream);
                 dataStream.Close();
                 res.Close();
                 dataStream.Dispose();
-                return I;
+                return image;
             }
             catch (Exception e)
             {
