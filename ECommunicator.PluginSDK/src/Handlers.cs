@@ -121,7 +121,7 @@ namespace ECommunicator.PluginSDK
 	/// pCustom selects between a custom and a non-custom avatar for the same UIN.
 	/// </summary>
 	public delegate Bitmap AvatarHandler(string pUin, bool pCustom);
-	public delegate void TransferHandler(Transfer pTranfser);
+	public delegate void TransferHandler(Transfer pTransfer);
 	/// <summary>
 	/// Carries the timestamp with the message, so the handler does not have to stamp it on arrival.
 	/// </summary>

@@ -46,7 +46,7 @@ public sealed class Tools
 			// Each access opens a new writable handle, created if missing, which the caller must
 			// dispose.
 			var reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Torredor\ECommunicator", true);
-			if ((reg == null))
+			if (reg == null)
 				reg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Torredor\ECommunicator");
 
 			return reg;
@@ -124,7 +124,7 @@ public sealed class Tools
 			g.Dispose();
 			pIcon = n;
 		}
-		if ((pIcon.Width != 49 || pIcon.Height != 49))
+		if (pIcon.Width != 49 || pIcon.Height != 49)
 		{
 			var n = new Bitmap(pIcon, 49, 49);
 			pIcon.Dispose();
@@ -186,7 +186,7 @@ public sealed class Tools
 				// exceeds the limit, and that character is kept.
 				sb.AppendFormat("{0}", c);
 				var w = (int)pGraph.MeasureString(sb.ToString() + "...", pFont).Width;
-				if ((w > pWidth - pX - 4))
+				if (w > pWidth - pX - 4)
 					break;
 			}
 			pText = sb.ToString() + "...";
@@ -216,13 +216,13 @@ public sealed class Tools
 
 	public static void DrawRow(Graphics pG, int pX, int pY, int pWidth, int pTextX, string pName, Skin pSkin)
 	{
-		Bitmap shad = pSkin.GetBitmap(@"userlist\shadow_top.png");
-		Bitmap shad2 = pSkin.GetBitmap(@"userlist\shadow_bottom.png");
+		Bitmap topShadow = pSkin.GetBitmap(@"userlist\shadow_top.png");
+		Bitmap bottomShadow = pSkin.GetBitmap(@"userlist\shadow_bottom.png");
 
-		pG.DrawImage(shad, pX, pY, pWidth, shad.Height);
-		pG.DrawImage(shad2, pX, pY + shad.Height + 22, pWidth, shad2.Height);
+		pG.DrawImage(topShadow, pX, pY, pWidth, topShadow.Height);
+		pG.DrawImage(bottomShadow, pX, pY + topShadow.Height + 22, pWidth, bottomShadow.Height);
 
-		var r = new Rectangle(pX, pY + shad.Height, pWidth, 22);
+		var r = new Rectangle(pX, pY + topShadow.Height, pWidth, 22);
 		using (var lgb = new System.Drawing.Drawing2D.LinearGradientBrush(r, pSkin.GBackColor1, pSkin.GBackColor2, System.Drawing.Drawing2D.LinearGradientMode.Vertical))
 		{
 			pG.FillRectangle(lgb, r);
@@ -230,8 +230,8 @@ public sealed class Tools
 
 		// The text is centred on the middle of the 22 px band. With a 4 px top shadow and 20 px
 		// text height, it starts at pY + 4 - 10 + 11 = pY + 5.
-		int fh = (int)pG.MeasureString(pName, Skin.BigFont).Height / 2;
-		DrawText(pG, pName, Skin.BigFont, pX + pTextX, pY + shad.Height - fh + 11, false, pWidth, pSkin.TextColor, pSkin);
+		int halfHeight = (int)pG.MeasureString(pName, Skin.BigFont).Height / 2;
+		DrawText(pG, pName, Skin.BigFont, pX + pTextX, pY + topShadow.Height - halfHeight + 11, false, pWidth, pSkin.TextColor, pSkin);
 	}
 
 	/// <summary>
