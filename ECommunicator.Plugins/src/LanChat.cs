@@ -81,11 +81,10 @@ namespace ECommunicator.Plugins
                 int messLen = Math.Min(data.Length - nameLen, 512);
                 string uin = enc.GetString(data, 0, nameLen).Trim('\0');
                 string mess = enc.GetString(data, nameLen, messLen).Trim('\0');
-                string adr = Dns.GetHostName();
-                IPHostEntry ipEntry = Dns.GetHostEntry(adr);
-                foreach (IPAddress i in ipEntry.AddressList)
+                IPHostEntry ipEntry = Dns.GetHostEntry(Dns.GetHostName());
+                foreach (IPAddress address in ipEntry.AddressList)
                 {
-                    if (i.GetHashCode() == ip.Address.GetHashCode())
+                    if (address.GetHashCode() == ip.Address.GetHashCode())
                     {                    
                         m_udp.BeginReceive(
                             new AsyncCallback(aRecv),
@@ -118,8 +117,8 @@ namespace ECommunicator.Plugins
             if (IsOk)
                 if (s.Length > 0)
                     if (s.Length > 512)
-                        foreach (string i in Text.SplitToMany(s, 512))
-                            SendMessage(i);
+                        foreach (string part in Text.SplitToMany(s, 512))
+                            SendMessage(part);
                     else
                     {
                         byte[] data = enc.GetBytes(s);

@@ -7,17 +7,17 @@ namespace ECommunicator.Plugins
 {
     class LanChatPlugin : IPlugin
     {
-        LanChatProto lcp;
+        LanChatProto protocol;
         private PluginHost Host;
 
         public void Load(PluginHost pHost)
         {
             Host = pHost;
-            lcp = new LanChatProto(pHost);
+            protocol = new LanChatProto(pHost);
 
-            if (lcp.IsOk)
+            if (protocol.IsOk)
             {
-                pHost.RegisterHiddenProtocol((IPluginProtocol)lcp);
+                pHost.RegisterHiddenProtocol(protocol);
                 pHost.RegisterItem(
                     "icons\\lanchat.png", 
                     delegate(Rectangle r) { OpenChat(); }, 
@@ -29,7 +29,7 @@ namespace ECommunicator.Plugins
                     "LANchat", 
                     delegate { OpenChat(); }, 
                     ToggleChat, 
-                    delegate { return lcp.Enabled; }
+                    delegate { return protocol.Enabled; }
                 );                
             }
         }
@@ -37,10 +37,10 @@ namespace ECommunicator.Plugins
 
         public void OpenChat()
         {
-            lcp.Init2();
-            if (!Host.MultiChatBox.OpenWindow(lcp.m_id))
+            protocol.RequestWindow();
+            if (!Host.MultiChatBox.OpenWindow(protocol.m_id))
             {
-                lcp.m_id = -1;
+                protocol.m_id = -1;
                 OpenChat();
             }
         }
@@ -48,7 +48,7 @@ namespace ECommunicator.Plugins
 
         public void ToggleChat()
         {
-            lcp.Enabled = !lcp.Enabled;
+            protocol.Enabled = !protocol.Enabled;
         }
 
         public string QueryInfo()

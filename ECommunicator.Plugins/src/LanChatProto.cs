@@ -55,7 +55,7 @@ namespace ECommunicator.Plugins
             m_lanChat.OnNewMessage += new StringStringHandler(m_lanChat_OnNewMessage);
         }
 
-        public void Init2()
+        public void RequestWindow()
         {
             if (m_id == -1)
             {
@@ -63,12 +63,12 @@ namespace ECommunicator.Plugins
             }
         }
 
-        void m_lanChat_OnNewMessage(string p1, string p2)
+        void m_lanChat_OnNewMessage(string pSender, string pMessage)
         {
             if (Enabled)
             {
-                Init2();
-                Host.MultiChatBox.AddMessage(m_id, p1, p2);
+                RequestWindow();
+                Host.MultiChatBox.AddMessage(m_id, pSender, pMessage);
             }
         }
 
