@@ -12,11 +12,11 @@ namespace CheckersGame
         #region Fields
         private IContainer components;
         /// <summary>
-        /// Flattened capture paths for men (l) and kings (l2). CountLongestAndSet fills them and
-        /// FindAndSet empties them.
+        /// Flattened capture paths for men (manPaths) and kings (kingPaths). CountLongestAndSet fills
+        /// them and FindAndSet empties them.
         /// </summary>
-        List<string> l = new List<string>();
-        List<string> l2 = new List<string>();
+        List<string> manPaths = new List<string>();
+        List<string> kingPaths = new List<string>();
         #endregion
         #region Delegates
         public delegate void GoodMoveDelegate(List<Stone> white, List<Stone> black);
@@ -57,7 +57,7 @@ namespace CheckersGame
         /// <summary>
         /// Shared counter while walking capture trees. It is reset at each leaf and by FindAndSet.
         /// </summary>
-        private int dlg; //do obliczania max porzucanych kamieni na raz
+        private int jumpCount; //do obliczania max porzucanych kamieni na raz
         int currMouseX;
         int currMouseY;
 
@@ -256,13 +256,13 @@ namespace CheckersGame
             }
         }
 
-        private Stone GetClickedStone(int p, int p_2)
+        private Stone GetClickedStone(int x, int y)
         {
-            // 430 is offsetX plus 8 squares of 50 px. The column is (p − 30) / 50, so x 135 gives
+            // 430 is offsetX plus 8 squares of 50 px. The column is (x − 30) / 50, so x 135 gives
             // 2.
-            if (p < offsetX || p > 430)
+            if (x < offsetX || x > 430)
                 return null;
-            if (p_2 < offsetY || p_2 > 430)
+            if (y < offsetY || y > 430)
                 return null;
 
             // Only stones of the side this control plays can be picked.
@@ -271,7 +271,7 @@ namespace CheckersGame
                 foreach (Stone s in blackStones)
                 {
                     if (s != null)
-                        if (s.boardX == (p - offsetX) / 50 && s.boardY == (p_2 - offsetY) / 50)
+                        if (s.boardX == (x - offsetX) / 50 && s.boardY == (y - offsetY) / 50)
                             return s; 
                 }
             }
@@ -280,7 +280,7 @@ namespace CheckersGame
                 foreach (Stone s in whiteStones)
                 {
                     if (s != null)
-                        if (s.boardX == (p - offsetX) / 50 && s.boardY == (p_2 - offsetY) / 50)
+                        if (s.boardX == (x - offsetX) / 50 && s.boardY == (y - offsetY) / 50)
                             return s; 
                 }
             }
@@ -319,11 +319,11 @@ namespace CheckersGame
             }
         }
 
-        private void GetDraggingRect(int p, int p_2)
+        private void GetDraggingRect(int x, int y)
         {
             foreach (Rectangle r in bCoordTab)
             {
-                if (r.Contains(p, p_2))
+                if (r.Contains(x, y))
                 {
                     draggingRect = new Rectangle(r.X, r.Y, r.Width, r.Height);
                     // A square entered again is not appended a second time, so the course keeps
@@ -368,17 +368,17 @@ namespace CheckersGame
 
                         
                         // Order matters here. CheckIfCorrect cleared node, IfMustHit refills it,
-                        // CountLongestAndSet flattens it into l, and FindAndSet marks the
-                        // opponent's forced stones and empties l.
+                        // CountLongestAndSet flattens it into manPaths, and FindAndSet marks the
+                        // opponent's forced stones and empties it.
                         IfMustHit();
-                        CountLongestAndSet(node, l, false);
-                        FindAndSet(l, false);
+                        CountLongestAndSet(node, manPaths, false);
+                        FindAndSet(manPaths, false);
 
-                        // The same three steps for the opponent's kings, using dnode and l2, whose
-                        // entries carry the "{n}" count.
+                        // The same three steps for the opponent's kings, using dnode and kingPaths,
+                        // whose entries carry the "{n}" count.
                         IfDamkaMustHit();
-                        CountLongestAndSet(dnode, l2, true);
-                        FindAndSet(l2, true);
+                        CountLongestAndSet(dnode, kingPaths, true);
+                        FindAndSet(kingPaths, true);
 
                         draggedStone = null;
                         // White men crown on row 7 and black men on row 0; both lists are scanned.
@@ -533,10 +533,10 @@ namespace CheckersGame
                                         }
                                         s.forcedPath.Add(gg);
 
-                                        // pathLength takes dlg as CountLongestAndSet left it.
+                                        // pathLength takes jumpCount as CountLongestAndSet left it.
                                         // CheckIfCorrect compares these values between stones of
                                         // the side to move.
-                                        s.pathLength = dlg;
+                                        s.pathLength = jumpCount;
                                     }
                                 }
                             }
@@ -559,7 +559,7 @@ namespace CheckersGame
                                         }
                                         s.forcedPath.Add(gg);
 
-                                        s.pathLength = dlg;
+                                        s.pathLength = jumpCount;
                                     }
                                 }
                             }
@@ -569,21 +569,21 @@ namespace CheckersGame
 
                 //uaktualnianie
                 l.Clear();
-                // l and dlg are shared fields; both must start empty for the search after the next
-                // move.
-                dlg = 0;
+                // l (manPaths or kingPaths) and jumpCount are shared fields; both must start empty for
+                // the search after the next move.
+                jumpCount = 0;
                 
         }
 
         private void CountLongestAndSet(TreeNode node, List<string> l,bool damka)
         {
-            // Every child visited adds one to the shared dlg before descending, and a leaf records
-            // its path and resets dlg. The body always returns, so the loop runs at most once.
+            // Every child visited adds one to the shared jumpCount before descending, and a leaf records
+            // its path and resets jumpCount. The body always returns, so the loop runs at most once.
             while (node.Nodes.Count != 0)
             {
                 for (int i = 0; i < node.Nodes.Count; i++)
                 {
-                	dlg++;
+                	jumpCount++;
                 	CountLongestAndSet(node.Nodes[i], l, damka);
                 }
                 return;
@@ -597,9 +597,9 @@ namespace CheckersGame
                 }
                 else
                 {
-                    l.Add(node.FullPath +"{"+dlg.ToString()+"}");
+                    l.Add(node.FullPath +"{"+jumpCount.ToString()+"}");
                 }
-                dlg = 0;
+                jumpCount = 0;
             }
         }
 
