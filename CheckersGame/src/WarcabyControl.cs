@@ -444,7 +444,7 @@ namespace CheckersGame
                 {
                     // King entries end in "{n}" from CountLongestAndSet, and n rather than string
                     // length ranks king paths. For example "...:4,3{3}" gives 3.
-                    tab[i] = Convert.ToInt32(l[i].Substring(l[i].LastIndexOf('{') + 1, l[i].Length - l[i].LastIndexOf('{') - 2)); ;
+                    tab[i] = Convert.ToInt32(l[i].Substring(l[i].LastIndexOf('{') + 1, l[i].Length - l[i].LastIndexOf('{') - 2));
                 }
 
             }
@@ -484,14 +484,14 @@ namespace CheckersGame
                 List<string> elem = new List<string>();
                 // FullPath starts with the empty root text, so the first piece of the split is
                 // empty and is skipped below.
-                string[] poprzednia = korekta[i].Split('\\');
+                string[] jumps = korekta[i].Split('\\');
 
-                foreach (string el in poprzednia)
+                foreach (string el in jumps)
                 {
                     if(el!="")
                     {
-                        string[] pierwsza = el.Split(':');
-                        foreach (string el2 in pierwsza)
+                        string[] squares = el.Split(':');
+                        foreach (string el2 in squares)
                         {
                             // Squares are single digits 0 to 7, so "x,y" is packed as the
                             // characters at index 0 and 2. For example "4,3" becomes "43", and a
@@ -525,13 +525,13 @@ namespace CheckersGame
                                         // start, so duplicates are dropped.
                                         // "\2,5:3,4:4,3\4,3:5,2:6,1" yields
                                         // (2,5),(3,4),(4,3),(5,2),(6,1).
-                                        List<Point> gg = new List<Point>();
-                                        foreach (string dddd in finalna[i])
+                                        List<Point> path = new List<Point>();
+                                        foreach (string square in finalna[i])
                                         {
-                                            if (!gg.Contains(new Point(Convert.ToInt32(dddd[0].ToString()), Convert.ToInt32(dddd[1].ToString()))))
-                                                gg.Add(new Point(Convert.ToInt32(dddd[0].ToString()), Convert.ToInt32(dddd[1].ToString())));
+                                            if (!path.Contains(new Point(Convert.ToInt32(square[0].ToString()), Convert.ToInt32(square[1].ToString()))))
+                                                path.Add(new Point(Convert.ToInt32(square[0].ToString()), Convert.ToInt32(square[1].ToString())));
                                         }
-                                        s.forcedPath.Add(gg);
+                                        s.forcedPath.Add(path);
 
                                         // pathLength takes jumpCount as CountLongestAndSet left it.
                                         // CheckIfCorrect compares these values between stones of
@@ -551,13 +551,13 @@ namespace CheckersGame
                                     {
                                         s.isForced = true;
 
-                                        List<Point> gg = new List<Point>();
-                                        foreach (string dddd in finalna[i])
+                                        List<Point> path = new List<Point>();
+                                        foreach (string square in finalna[i])
                                         {
-                                            if (!gg.Contains(new Point(Convert.ToInt32(dddd[0].ToString()), Convert.ToInt32(dddd[1].ToString()))))
-                                                gg.Add(new Point(Convert.ToInt32(dddd[0].ToString()), Convert.ToInt32(dddd[1].ToString())));
+                                            if (!path.Contains(new Point(Convert.ToInt32(square[0].ToString()), Convert.ToInt32(square[1].ToString()))))
+                                                path.Add(new Point(Convert.ToInt32(square[0].ToString()), Convert.ToInt32(square[1].ToString())));
                                         }
-                                        s.forcedPath.Add(gg);
+                                        s.forcedPath.Add(path);
 
                                         s.pathLength = jumpCount;
                                     }
@@ -1388,7 +1388,7 @@ namespace CheckersGame
         /// sx,xy dla ktorej damki tworzymy stream 
         /// direction 0=SkosGT, 1=SkosDT, 2=SkosGD, 3=SkosDD
         /// </summary>
-        private void DamkaRekurencja(TreeNode node, int direction, int sx, int sy, List<Point> list, List<Point> addP)
+        private void DamkaRekurencja(TreeNode node, int direction, int sx, int sy, List<Point> list, List<Point> crossedSquares)
         {
             //tworzymy 4 listy dla przekatnych
             List<int> first = new List<int>();
@@ -1592,16 +1592,16 @@ namespace CheckersGame
             if (!nopossiblemove)
             {
                 //uaktualniamy ew. dane na liście do przeszukiwania
-                int jj = 0;
-                // jj counts the empty squares directly behind the captured piece. Each is a
+                int landings = 0;
+                // landings counts the empty squares directly behind the captured piece. Each is a
                 // possible landing square; none means no capture.
                 for (int i = foundedObstacle + 1; i < fin[direction].Count; i++)
                 {
                     if (fin[direction][i] != 0)
                         break;
-                    jj++;
+                    landings++;
                 }
-                if (jj == 0)
+                if (landings == 0)
                     return;
                 else
                 {
@@ -1647,12 +1647,12 @@ namespace CheckersGame
                     if (list.Exists(PointEquals(x1, y1)))
                         return;
 
-                    // addP carries the squares passed after the previous capture, so the text
+                    // crossedSquares carries the squares passed after the previous capture, so the text
                     // continues from where the king landed.
                     StringBuilder w = new StringBuilder();
-                    if (addP.Count != 0)
+                    if (crossedSquares.Count != 0)
                     {
-                        foreach (Point a in addP)
+                        foreach (Point a in crossedSquares)
                         {
                             w.Append(a.X.ToString() + "," + a.Y.ToString());
                             w.Append(":");
@@ -1660,20 +1660,20 @@ namespace CheckersGame
                     }
                     list.Add(new Point(x1, y1));
                     node.Nodes.Add(w.ToString() + x.ToString() + x1.ToString() + "," + y1.ToString());
-                    // Landing i lies i+1 squares behind the piece, and a new addP gets the i
+                    // Landing i lies i+1 squares behind the piece, and a new crossedSquares gets the i
                     // squares crossed between the piece and that landing, so that the calls below
                     // cannot change the squares their sibling directions read.
-                    for (int i = 0; i < jj; i++)
+                    for (int i = 0; i < landings; i++)
                     {
-	                    addP = new List<Point>();
+	                    crossedSquares = new List<Point>();
 	                    for (int j = 1; j <= i; j++)
 	                    {
 	                        switch (direction)
 	                        {
-	                            case 0: addP.Add(new Point(x1 + j, y1 - j)); break;
-	                            case 1: addP.Add(new Point(x1 + j, y1 + j)); break;
-	                            case 2: addP.Add(new Point(x1 - j, y1 + j)); break;
-	                            case 3: addP.Add(new Point(x1 - j, y1 - j)); break;
+	                            case 0: crossedSquares.Add(new Point(x1 + j, y1 - j)); break;
+	                            case 1: crossedSquares.Add(new Point(x1 + j, y1 + j)); break;
+	                            case 2: crossedSquares.Add(new Point(x1 - j, y1 + j)); break;
+	                            case 3: crossedSquares.Add(new Point(x1 - j, y1 - j)); break;
 	                        }
 	                    }
 	
@@ -1692,22 +1692,22 @@ namespace CheckersGame
 	                        if (direction == 0)
 	                        {
 	                            if (j != 2)
-	                                DamkaRekurencja(node.LastNode, j, (sx + foundedObstacle +i+1), (sy - foundedObstacle -i-1), temporaryList,addP);
+	                                DamkaRekurencja(node.LastNode, j, (sx + foundedObstacle +i+1), (sy - foundedObstacle -i-1), temporaryList,crossedSquares);
 	                        }
 	                        if (direction == 1)
 	                        {
 	                            if (j != 3)
-	                                DamkaRekurencja(node.LastNode, j, (sx + foundedObstacle +i+1), (sy + foundedObstacle +i+1), temporaryList,addP);
+	                                DamkaRekurencja(node.LastNode, j, (sx + foundedObstacle +i+1), (sy + foundedObstacle +i+1), temporaryList,crossedSquares);
 	                        }
 	                        if (direction == 2)
 	                        {
 	                            if (j != 0)
-	                                DamkaRekurencja(node.LastNode, j, (sx - foundedObstacle -i-1), (sy + foundedObstacle +i+1), temporaryList,addP);
+	                                DamkaRekurencja(node.LastNode, j, (sx - foundedObstacle -i-1), (sy + foundedObstacle +i+1), temporaryList,crossedSquares);
 	                        }
 	                        if (direction == 3)
 	                        {
 	                            if (j != 1)
-	                                DamkaRekurencja(node.LastNode, j, (sx - foundedObstacle -i-1), (sy - foundedObstacle -i-1), temporaryList,addP);
+	                                DamkaRekurencja(node.LastNode, j, (sx - foundedObstacle -i-1), (sy - foundedObstacle -i-1), temporaryList,crossedSquares);
 	                        }
 	                    }
 	                }
@@ -1847,7 +1847,7 @@ namespace CheckersGame
         /// <summary>
         /// konstruuje dziedzine od najglebszego streamu do drzewa (TreeNode)
         /// </summary>
-        private void CheckLongestHit(int sx, int sy, int sdirection, TreeNode node, Stone sss,List<Point> list)
+        private void CheckLongestHit(int sx, int sy, int sdirection, TreeNode node, Stone jumpedStone,List<Point> list)
         {
             //sprawdza bicie, rekurencyjnie bije dalej
             //sx, sy wspolrzedne dla ktorych sprawdzamy kolor, jesli wlasne to odwracamy
@@ -1887,12 +1887,12 @@ namespace CheckersGame
                 dirY2 = sy - 2;
             }
 
-            // On the first call, sss stands on the piece to be jumped and the caller already aimed
+            // On the first call, jumpedStone stands on the piece to be jumped and the caller already aimed
             // at it; the call returns only when neither coordinate matches. Later calls pass null
             // and inspect the adjacent square themselves.
-            if (sss != null)
+            if (jumpedStone != null)
             {
-                if (dirX != sss.boardX && dirY != sss.boardY)
+                if (dirX != jumpedStone.boardX && dirY != jumpedStone.boardY)
                     { return; }
             }
             else
