@@ -450,7 +450,7 @@ namespace ShipsGame
         {
             for (int j = 1; j <= 10; j++)
             {
-                bool f = false;
+                bool afloat = false;
 
                 for (int a = 0; a < 10; a++)
                 {
@@ -459,12 +459,12 @@ namespace ShipsGame
                         if (myShips[a, b].id == j)
                         {
                             if (!myShips[a, b].hit)
-                                f = true;
+                                afloat = true;
                         }
                     }
                 }
 
-                if (!f)
+                if (!afloat)
                 {
                     for (int a = 0; a < 10; a++)
                     {
@@ -551,20 +551,20 @@ namespace ShipsGame
         private void CheckIfEnd()
         {
             //rozmiar statkow na mojej planszy
-            int ilestatkow = 20;
-            int zajete = 0;
+            int shipCells = 20;
+            int hitCells = 0;
 
             //rozmiar statkow na przeciwniku
-            int enemyzzostatki = 20;
-            int enemyczywe = 0;
+            int enemyShipCells = 20;
+            int enemyHitCells = 0;
             foreach (Ship s in myShips)
             {
                 if (s.hit)
                 {
-                    zajete++;
+                    hitCells++;
                 }
             }
-            if (zajete == ilestatkow)
+            if (hitCells == shipCells)
             {
                 if (YouLoose != null)
                     YouLoose();
@@ -574,10 +574,10 @@ namespace ShipsGame
             {
                 if (e.hit)
                 {
-                    enemyczywe++;
+                    enemyHitCells++;
                 }
             }
-                if (enemyczywe == enemyzzostatki)
+                if (enemyHitCells == enemyShipCells)
                 {
                     if (YouWon != null)
                         YouWon();
@@ -1083,10 +1083,10 @@ namespace ShipsGame
                     }
                 }
             }
-            int[] al = new int[2];
-            al[0] = a;
-            al[1] = b;
-            return al;
+            int[] cell = new int[2];
+            cell[0] = a;
+            cell[1] = b;
+            return cell;
         }
     }
 }
