@@ -46,7 +46,7 @@ namespace ShipsGame
 
         public Who whoAmI;
 
-        public bool bardzoWaznaFlaga;
+        public bool canShoot;
 
         public delegate void ClikDelegate(int x, int y);
         public event ClikDelegate ClikEvent;
@@ -996,14 +996,14 @@ namespace ShipsGame
                     break;
 
                 // Firing: the enemy cell is not marked here. Its column and row are passed on only
-                // when ClikEvent has a subscriber and bardzoWaznaFlaga is set.
+                // when ClikEvent has a subscriber and canShoot is set.
                 case ShipKind.Null: //oznacza że statki zostały rozmieszczone i do przeciwnika można strzelać :)
                     int[] t = GetCoordinates(e.X, e.Y, Who.Enemy);
                     
                     // Clicks outside the enemy board's cells are ignored.
                     if(t[0] != 999 && t[1] != 999)
                     {
-                        if (ClikEvent != null && bardzoWaznaFlaga)
+                        if (ClikEvent != null && canShoot)
                         {
                             ClikEvent(t[0], t[1]);
                            

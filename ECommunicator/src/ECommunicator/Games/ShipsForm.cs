@@ -139,7 +139,7 @@ namespace ECommunicator.Games
 			EndGame();
 			Text = text;
 			hasEnded = true;
-			shipsControl1.bardzoWaznaFlaga = false;
+			shipsControl1.canShoot = false;
 			FullRepaint();
 		}
 
@@ -158,7 +158,7 @@ namespace ECommunicator.Games
 						else
 							Text = "Enemy move";
 				// The board passes shots on only while this flag is set.
-				shipsControl1.bardzoWaznaFlaga = imReady && youReady && yourMove;
+				shipsControl1.canShoot = imReady && youReady && yourMove;
 				FullRepaint();
 			}
 		}
