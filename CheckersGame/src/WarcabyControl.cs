@@ -685,17 +685,17 @@ namespace CheckersGame
                     {
                         if (l.Count == temporaryP.Count)
                         {
-                            int dg = l.Count;
+                            int unmatched = l.Count;
                             for (int i = 0; i < l.Count; i++)
                             {
                                 if (temporaryP[i].X == l[i].X)
                                     if (temporaryP[i].Y == l[i].Y)
                                     {
-                                        dg--;
+                                        unmatched--;
                                     }
 
                             }
-                            if (dg == 0)
+                            if (unmatched == 0)
                             {
                                 isok = true;
                             }
@@ -854,7 +854,7 @@ namespace CheckersGame
                     int difX = temporaryPoints[1].X - temporaryPoints[0].X;
                     int difY = temporaryPoints[1].Y - temporaryPoints[0].Y;
                     int N = 0;
-                    List<Point> nowe1 = new List<Point>();
+                    List<Point> courseTurns = new List<Point>();
                     for (int i = 1; i < temporaryPoints.Count; i++)
                     {
                         int difXn = temporaryPoints[i].X - temporaryPoints[i - 1].X;
@@ -862,7 +862,7 @@ namespace CheckersGame
                         if (difX != difXn || difY != difYn)
                         {
                             N++;
-                            nowe1.Add(new Point(temporaryPoints[i - 1].X, temporaryPoints[i - 1].Y));
+                            courseTurns.Add(new Point(temporaryPoints[i - 1].X, temporaryPoints[i - 1].Y));
                         }
                         difX = difXn;
                         difY = difYn;
@@ -873,7 +873,7 @@ namespace CheckersGame
                         difX = draggedStone.forcedPath[counter][1].X - draggedStone.forcedPath[counter][0].X;
                         difY = draggedStone.forcedPath[counter][1].Y - draggedStone.forcedPath[counter][0].Y;
                         int M = 0;
-                        List<Point> nowe2 = new List<Point>();
+                        List<Point> pathTurns = new List<Point>();
                         for (int i = 1; i < draggedStone.forcedPath[counter].Count; i++)
                         {
                             int difXn = draggedStone.forcedPath[counter][i].X - draggedStone.forcedPath[counter][i - 1].X;
@@ -881,13 +881,13 @@ namespace CheckersGame
                             if (difX != difXn || difY != difYn)
                             {
                                 M++;
-                                nowe2.Add(new Point(draggedStone.forcedPath[counter][i - 1].X, draggedStone.forcedPath[counter][i - 1].Y));
+                                pathTurns.Add(new Point(draggedStone.forcedPath[counter][i - 1].X, draggedStone.forcedPath[counter][i - 1].Y));
                             }
                             difX = difXn;
                             difY = difYn;
                         }
                         // A forced king must turn as many times as its stored path.
-                        if (nowe1.Count != nowe2.Count)
+                        if (courseTurns.Count != pathTurns.Count)
                         {
                             return false;
                         }
@@ -1158,19 +1158,19 @@ namespace CheckersGame
                         // black, when only the neighbour is on the board and it is black, or when
                         // neither is on the board. For example, white at (6,2) with black at (7,3)
                         // and (8,4) off the board gives [2], which is closed.
-                        bool[] final2 = new bool[4];
+                        bool[] closed = new bool[4];
                         for (int i = 0; i < 4; i++)
                         {
                             if (final[i].Count == 2 && final[i][0] == 2 && final[i][1] == 2)
-                                final2[i] = true;
+                                closed[i] = true;
                             if (final[i].Count == 1 && final[i][0] == 2)
-                                final2[i] = true;
+                                closed[i] = true;
                             if (final[i].Count == 0)
-                                final2[i] = true;
+                                closed[i] = true;
                         }
 
                         //jak jakieś potworki to przerwij
-                        if (!final2[1] || !final2[2])
+                        if (!closed[1] || !closed[2])
                             return;
 
 
@@ -1315,21 +1315,21 @@ namespace CheckersGame
                         final.Add(t3);
                         final.Add(t4);
 
-                        bool[] final2 = new bool[4];
+                        bool[] closed = new bool[4];
                         for (int i = 0; i < 4; i++)
                         {
                             // For black, a direction is closed by white stones (code 1), and t1
                             // and t4, the −y diagonals, are the ones tested.
                             if (final[i].Count == 2 && final[i][0] == 1 && final[i][1] == 1)
-                                final2[i] = true;
+                                closed[i] = true;
                             if (final[i].Count == 1 && final[i][0] == 1)
-                                final2[i] = true;
+                                closed[i] = true;
                             if (final[i].Count == 0)
-                                final2[i] = true;
+                                closed[i] = true;
                         }
 
                         //jak jakieś potworki to przerwij
-                        if (!final2[0] || !final2[3])
+                        if (!closed[0] || !closed[3])
                             return;
                     }
                     // Reached only when every black stone was closed. The event does not set
