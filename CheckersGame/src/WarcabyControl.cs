@@ -1618,30 +1618,30 @@ namespace CheckersGame
                     //tworzymy bajerki do zapisu
                     int difX = sx - x1;
                     int difY = sy - y1;
-                    StringBuilder x = new StringBuilder();
+                    StringBuilder approachText = new StringBuilder();
                     if (difX > 0 && difY > 0)
                         for (int i = 0; i < Math.Abs(difX); i++)
                         {
-                            x.Append(Convert.ToString(sx - i) + "," + Convert.ToString(sy - i));
-                            x.Append(":");
+                            approachText.Append(Convert.ToString(sx - i) + "," + Convert.ToString(sy - i));
+                            approachText.Append(":");
                         }
                     if (difX < 0 && difY > 0)
                         for (int i = 0; i < Math.Abs(difX); i++)
                         {
-                            x.Append(Convert.ToString(sx + i) + "," + Convert.ToString(sy - i));
-                            x.Append(":");
+                            approachText.Append(Convert.ToString(sx + i) + "," + Convert.ToString(sy - i));
+                            approachText.Append(":");
                         }
                     if (difX < 0 && difY < 0)
                         for (int i = 0; i < Math.Abs(difX); i++)
                         {
-                            x.Append(Convert.ToString(sx + i) + "," + Convert.ToString(sy + i));
-                            x.Append(":");
+                            approachText.Append(Convert.ToString(sx + i) + "," + Convert.ToString(sy + i));
+                            approachText.Append(":");
                         }
                     if (difX > 0 && difY < 0)
                         for (int i = 0; i < Math.Abs(difX); i++)
                         {
-                            x.Append(Convert.ToString(sx - i) + "," + Convert.ToString(sy + i));
-                            x.Append(":");
+                            approachText.Append(Convert.ToString(sx - i) + "," + Convert.ToString(sy + i));
+                            approachText.Append(":");
                         }
                     // A piece already captured earlier in this chain cannot be taken again.
                     if (list.Exists(PointEquals(x1, y1)))
@@ -1649,17 +1649,17 @@ namespace CheckersGame
 
                     // crossedSquares carries the squares passed after the previous capture, so the text
                     // continues from where the king landed.
-                    StringBuilder w = new StringBuilder();
+                    StringBuilder crossedText = new StringBuilder();
                     if (crossedSquares.Count != 0)
                     {
                         foreach (Point a in crossedSquares)
                         {
-                            w.Append(a.X.ToString() + "," + a.Y.ToString());
-                            w.Append(":");
+                            crossedText.Append(a.X.ToString() + "," + a.Y.ToString());
+                            crossedText.Append(":");
                         }
                     }
                     list.Add(new Point(x1, y1));
-                    node.Nodes.Add(w.ToString() + x.ToString() + x1.ToString() + "," + y1.ToString());
+                    node.Nodes.Add(crossedText.ToString() + approachText.ToString() + x1.ToString() + "," + y1.ToString());
                     // Landing i lies i+1 squares behind the piece, and a new crossedSquares gets the i
                     // squares crossed between the piece and that landing, so that the calls below
                     // cannot change the squares their sibling directions read.
