@@ -344,28 +344,28 @@ namespace ECommunicator.Forms
         }
 
         /// <summary>
-        /// Fires the specified t.
+        /// Fires the specified method.
         /// </summary>
-        /// <param name="t">The t.</param>
-        /// <param name="tab">The tab.</param>
-        public void Fire(Delegate t, params object[] tab)
+        /// <param name="pMethod">The method.</param>
+        /// <param name="pArgs">The arguments.</param>
+        public void Fire(Delegate pMethod, params object[] pArgs)
         {            
             // Off the UI thread, the delegate is queued and this returns at once. On the UI
             // thread, it runs synchronously.
             if (InvokeRequired)
             {
-                if (tab != null)
+                if (pArgs != null)
                 {
-                    BeginInvoke(t, tab);
+                    BeginInvoke(pMethod, pArgs);
                 }
                 else
                 {
-                    BeginInvoke(t);
+                    BeginInvoke(pMethod);
                 }
             }
             else
             {
-                t.DynamicInvoke(tab);
+                pMethod.DynamicInvoke(pArgs);
             }
         }
 
@@ -377,12 +377,12 @@ namespace ECommunicator.Forms
         {
         }
 
-        private void blah(object o)
+        private void TimerTick(object o)
         {
             m_timer_Tick(null, null);
         }
         private int opaq = 255;
-        private int where = -5;
+        private int opaqStep = -5;
         /// <summary>
         /// While a button is hovered, or after opaq has moved away from 255, the form is repainted
         /// every tick. The repaint is queued with BeginInvoke rather than run inside the tick. Once
@@ -741,11 +741,11 @@ namespace ECommunicator.Forms
                 Tools.DrawText(e.Graphics, m_activeButton.Caption, Skin.SmallFont, rr.X + m_activeButton.Button.Bitmap.Width / 2 - c, rr.Bottom, true, Width, Global.Skin.HintColor, Global.Skin);
                 // opaq moves by 5 each frame, is clamped to 0 to 255, and reverses direction at
                 // either end. For example, 255 goes to 250 and so on down to 0, then climbs back.
-                opaq += where;
+                opaq += opaqStep;
                 opaq = Tools.Clamp(opaq, 0, 255);
                 if (opaq == 0 || opaq == 255)
                 {
-                    where *= -1;
+                    opaqStep *= -1;
                 }
             }
         }
@@ -920,7 +920,7 @@ namespace ECommunicator.Forms
 
         private static void gb_Paint(object sender, PaintEventArgs e)
         {
-            int alfa = 10;
+            int textX = 10;
             GroupBox c = sender as GroupBox;
             e.Graphics.Clear(Global.Skin.BackColor1);
 
@@ -928,7 +928,7 @@ namespace ECommunicator.Forms
 
             using (SolidBrush b = new SolidBrush(Global.Skin.TextColor))
             {
-                e.Graphics.DrawString(c.Text, Skin.SmallFont, b, alfa, 0);
+                e.Graphics.DrawString(c.Text, Skin.SmallFont, b, textX, 0);
             }
         }
 
@@ -1045,15 +1045,14 @@ namespace ECommunicator.Forms
                 }
                 else
                 {
-                    int xx = 0;
+                    int x = 0;
                     for (int i = 0; i < tab.Length; i++)
                     {
-                        SizeF sf = e.Graphics.MeasureString(tab[i], Skin.BigFont);
                         using (SolidBrush b = new SolidBrush(Global.Skin.TextColor))
                         {
-                            e.Graphics.DrawString(tab[i], Skin.BigFont, b, e.Bounds.Left + xx, e.Bounds.Top);
+                            e.Graphics.DrawString(tab[i], Skin.BigFont, b, e.Bounds.Left + x, e.Bounds.Top);
                         }
-                        xx += 200;
+                        x += 200;
                     }
                 }
             }
