@@ -189,20 +189,20 @@ namespace ECommunicator.Forms
             if (!String.IsNullOrEmpty(pageListbox1.SelectedItem))
             {
                 // Tag is the result row stored by AddItem: [uin, proto, date string].
-                object[] t = pageListbox1.SelectedTag as object[];
+                object[] row = pageListbox1.SelectedTag as object[];
                 
-                string uin = (string)t[0];
-                string proto = (string)t[1];
+                string uin = (string)row[0];
+                string proto = (string)row[1];
                 // Invariant culture keeps parsing independent of the user's locale settings.
-                DateTime date = DateTime.Parse(t[2].ToString(),System.Globalization.CultureInfo.InvariantCulture);
+                DateTime date = DateTime.Parse(row[2].ToString(),System.Globalization.CultureInfo.InvariantCulture);
 
                 Contact from = Program.mf.GetContact(uin, proto);
                 string fromname = from == null ? uin : from.Name;
 
-                List<object[]> ser_h = Program.mf.Storage.GetHistory(uin, proto, date);
+                List<object[]> history = Program.mf.Storage.GetHistory(uin, proto, date);
 
                 // clear
-                if (ser_h.Count > 0)
+                if (history.Count > 0)
                 {
                     // The previous conversation is replaced, not appended. An empty result leaves
                     // the box blank.
@@ -211,19 +211,19 @@ namespace ECommunicator.Forms
                     // view.
                     IfacesEnumsStructsClasses.IHTMLElement container = chatBox1.CreateElement("div");
 
-                    for (int i = 0; i < ser_h.Count; i++)
+                    for (int i = 0; i < history.Count; i++)
                     {
                         IfacesEnumsStructsClasses.IHTMLElement element = null;
                         // History row layout: [sent flag, uin, text, date string]. Dates pass
                         // through ToLocalTime before display.
-                        bool s = Convert.ToBoolean(ser_h[i][0]);
-                        uin = Convert.ToString(ser_h[i][1]);
-                        string msg = Convert.ToString(ser_h[i][2]);
-                        date = DateTime.Parse((string)ser_h[i][3], System.Globalization.CultureInfo.InvariantCulture).ToLocalTime();
+                        bool sent = Convert.ToBoolean(history[i][0]);
+                        uin = Convert.ToString(history[i][1]);
+                        string msg = Convert.ToString(history[i][2]);
+                        date = DateTime.Parse((string)history[i][3], System.Globalization.CultureInfo.InvariantCulture).ToLocalTime();
 
                         // Sent messages use the profile name and send styles. Received ones use
                         // the contact's name, or the uin if the contact is unknown.
-                        if (s)
+                        if (sent)
                         {
                             element = Global.CreateChatElement(chatBox1.WB,
                                 Global.Skin.ProfileName, msg, date.ToString("u"),
@@ -257,7 +257,7 @@ namespace ECommunicator.Forms
 
         private void textBox1_KeyUp(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Return || e.KeyCode == Keys.Return)
+            if (e.KeyCode == Keys.Return)
             {
                 e.Handled = true;
                 searchClick();
@@ -269,8 +269,8 @@ namespace ECommunicator.Forms
             // Progress 0 opens the wait window and 100 carries the results. Both are handled in
             // ProgressChanged.
             backgroundWorker1.ReportProgress(0); // show the frmWait
-            List<object[]> lo = Program.mf.Storage.SearchHistory((string)e.Argument);
-            backgroundWorker1.ReportProgress(100, lo);
+            List<object[]> results = Program.mf.Storage.SearchHistory((string)e.Argument);
+            backgroundWorker1.ReportProgress(100, results);
         }
 
         frmWait m_frmWait = null;
@@ -287,11 +287,11 @@ namespace ECommunicator.Forms
 
             #region {SHOW RESULTS}
 
-            List<object []> lo = e.UserState as List<object []>;
+            List<object []> results = e.UserState as List<object []>;
 
             pageListbox1.StartUpdate();
             pageListbox1.ClearItems();
-            foreach (object[] o in lo)
+            foreach (object[] o in results)
             {
                 // Rows whose uin or proto is not a non-empty string are skipped.
                 if ((o[0] is string) && (o[1] is string))
