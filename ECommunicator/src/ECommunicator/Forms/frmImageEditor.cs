@@ -213,14 +213,14 @@ namespace ECommunicator.Forms
                 panel.Invalidate();
         }
 
-        void SetupImage(string p)
+        void SetupImage(string pPath)
         {
             try
             {
                 // Loading through a temporary bitmap and copying it lets the file be released when
                 // temp is disposed, because a GDI+ Bitmap built from a path keeps that file open
                 // for its lifetime.
-                System.Drawing.Bitmap temp = new System.Drawing.Bitmap(p);
+                System.Drawing.Bitmap temp = new System.Drawing.Bitmap(pPath);
                 killBitmap();
                 m_bitmap = new System.Drawing.Bitmap(temp);
                 temp.Dispose();
@@ -264,12 +264,11 @@ namespace ECommunicator.Forms
             DrawButtons(e.Graphics);
             DrawText(e.Graphics);
 
-            Graphics g = e.Graphics;
             String text = PluginSDK.Tools.GetString("{1}: {0}\n{2}", m_brushSize, PluginSDK.Tools.GetLocalString("brush size"),
                 PluginSDK.Tools.GetLocalString("Use mouse wheel to change"));
             // The brush-size hint is placed right of button 10, the last of the eleven tool
             // buttons, and lifted by the height of a button bitmap.
-            PluginSDK.Tools.DrawText(g, text, PluginSDK.Skin.BigFont, m_buttons[10].Button.GetRect(
+            PluginSDK.Tools.DrawText(e.Graphics, text, PluginSDK.Skin.BigFont, m_buttons[10].Button.GetRect(
                 Width, Height, GetLeftAdd(), GetTopAdd(), GetRightAdd(), GetBottomAdd()).Right + 5,
                 Height + GetBottomAdd() - m_buttons[0].Button.Bitmap.Height,
                 true, Width, Classes.Global.Skin.HintColor,Classes.Global.Skin);
@@ -371,16 +370,16 @@ namespace ECommunicator.Forms
                 e.Graphics.Clear(System.Drawing.Color.Black);
 
                 // Scroll values are turned into a view origin that keeps the panel showing only
-                // image pixels. With an 800-pixel image, a 705-pixel panel and a scroll of 96, w
+                // image pixels. With an 800-pixel image, a 705-pixel panel and a scroll of 96, x
                 // becomes 95.
-                int w = hValue;
-                int h = vValue;
+                int x = hValue;
+                int y = vValue;
 
                 // keep the visible view inside the image bounds
-                if (w + panel.Width > this.bwidth) w = this.bwidth - panel.Width;
-                if (h + panel.Height > this.bheight) h = this.bheight - panel.Height;
-                if (w < 0) w = 0;
-                if (h < 0) h = 0;
+                if (x + panel.Width > this.bwidth) x = this.bwidth - panel.Width;
+                if (y + panel.Height > this.bheight) y = this.bheight - panel.Height;
+                if (x < 0) x = 0;
+                if (y < 0) y = 0;
 
                 using (EditableBitmap temp = new EditableBitmap(m_bitmap))
                 {
@@ -390,7 +389,7 @@ namespace ECommunicator.Forms
                     // CreateView stays inside the bitmap.
                     if (width > this.bwidth) width = this.bwidth;
                     if (height > this.bheight) height = this.bheight;
-                    System.Drawing.Rectangle rect = new System.Drawing.Rectangle(w, h, width, height);
+                    System.Drawing.Rectangle rect = new System.Drawing.Rectangle(x, y, width, height);
 
                     using (EditableBitmap eb = temp.CreateView(rect))
                         e.Graphics.DrawImageUnscaled(eb.Bitmap, 0, 0);
@@ -468,7 +467,7 @@ namespace ECommunicator.Forms
                 adjustSBs();
                 PanelInvalidate();
             }
-            else if (e.KeyCode == Keys.Return || e.KeyCode == Keys.Return)
+            else if (e.KeyCode == Keys.Return)
             {
                 if (m_tool == ToolType.Select)
                 {
@@ -616,16 +615,13 @@ namespace ECommunicator.Forms
             using (System.Windows.Forms.ColorDialog dlg = new ColorDialog())
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
-                    
-                    {
-                        // A pick equal to the skin's BackColor1, which also fills the panel
-                        // outside the image, goes through MakeTrans first.
-                        if (dlg.Color == Classes.Global.Skin.BackColor1)
-                            colorPanel.BackColor = PluginSDK.Tools.MakeTrans(dlg.Color);
-                        else
-                            colorPanel.BackColor = dlg.Color;
-                        colorPanel.Invalidate();
-                    }
+                    // A pick equal to the skin's BackColor1, which also fills the panel
+                    // outside the image, goes through MakeTrans first.
+                    if (dlg.Color == Classes.Global.Skin.BackColor1)
+                        colorPanel.BackColor = PluginSDK.Tools.MakeTrans(dlg.Color);
+                    else
+                        colorPanel.BackColor = dlg.Color;
+                    colorPanel.Invalidate();
                 }
         }
 
