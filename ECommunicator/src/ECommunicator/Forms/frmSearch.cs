@@ -123,9 +123,9 @@ namespace ECommunicator.Forms
 
             // Row width covers one 21 px slot per protocol plus one extra. Three protocols give
             // 84.
-            int prCount = (m_mainForm.PluginHost.GetProtocols().Count + 1) * 21;
+            int rowWidth = (m_mainForm.PluginHost.GetProtocols().Count + 1) * 21;
 
-            Tools.DrawRow(e.Graphics, r.Left, Global.Skin.Margin.Top + 40, r.Width, prCount, m_activeProto, Global.Skin);
+            Tools.DrawRow(e.Graphics, r.Left, Global.Skin.Margin.Top + 40, r.Width, rowWidth, m_activeProto, Global.Skin);
             int x = 0;
             // Slot indices follow the enumeration order of GetProtocols().Values. m_activeItem is
             // found with the same order in SetActiveSearch.
@@ -203,8 +203,7 @@ namespace ECommunicator.Forms
                 // previous input.
                 if (!m_searchCache.ContainsKey(pProtocol.GetName()))
                 {
-                    ISearchControl scc = pProtocol.GetSearchControl();
-                    m_searchCache.Add(pProtocol.GetName(), scc);
+                    m_searchCache.Add(pProtocol.GetName(), pProtocol.GetSearchControl());
                 }
 
                 // The previous control is removed before switching so only one search control is
@@ -280,8 +279,7 @@ namespace ECommunicator.Forms
             // of base.WndProc. Every other message, and hit tests elsewhere, take the normal path.
             if (m.Msg == 0x0084)
             {
-                Point mp = MousePosition;
-                Point p = this.PointToClient(mp);
+                Point p = this.PointToClient(MousePosition);
                 Rectangle r = ButtonsRect;
                 if (r.Contains(p))
                 {
