@@ -168,7 +168,7 @@ namespace ECommunicator.Tests
 			frmTabChat chat = null;
 			Assert.True(TestProgram.WaitFor(() => (chat = TestProgram.Field<frmTabChat>(m_mf, "m_chat")) != null && TestProgram.Field<bool>(chat, "m_queueEmpty")));
 			TestProgram.Field<TextBox>(chat, "tbSendBox").Text = "hello Bob";
-			typeof(frmTabChat).GetMethod("textBox1_KeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(chat, new object[] { null, new KeyEventArgs(Keys.Enter) });
+			typeof(frmTabChat).GetMethod("tbSendBox_KeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(chat, new object[] { null, new KeyEventArgs(Keys.Enter) });
 			Assert.True(TestProgram.WaitFor(() => { lock (received) return received.Contains("2001:hello Bob"); }));
 
 			bob.SendMessage(2001, "hi Ala");

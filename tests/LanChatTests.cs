@@ -89,7 +89,7 @@ namespace ECommunicator.Tests
 		static void Type(frmTabChat pChat, string pText)
 		{
 			TestProgram.Field<TextBox>(pChat, "tbSendBox").Text = pText;
-			typeof(frmTabChat).GetMethod("textBox1_KeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pChat, new object[] { null, new KeyEventArgs(Keys.Enter) });
+			typeof(frmTabChat).GetMethod("tbSendBox_KeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pChat, new object[] { null, new KeyEventArgs(Keys.Enter) });
 		}
 
 		static void Click(frmTabChat pChat, string pButton)
@@ -110,7 +110,7 @@ namespace ECommunicator.Tests
 				int id = box.RequestWindow("conference", "CONF", new List<Contact> { new Contact { UIN = "7", Protocol = "CONF" } });
 				frmTabChat chat = Conference(mf, "CONF");
 				Assert.True(box.OpenWindow(id));
-				Click(chat, "mbtn3");
+				Click(chat, "ShowHideUsersClick");
 				frmUsers users = TestProgram.Field<frmUsers>(chat, "m_multiUsers");
 				box.AddUser(id, "8");
 				box.AddUser(id, "9");
@@ -127,7 +127,7 @@ namespace ECommunicator.Tests
 				Assert.Equal(new[] { "8", "9", "7" }, conf.m_to.ConvertAll(c => c.UIN));
 				Assert.Equal(id, conf.m_window);
 
-				Click(chat, "mbtn2");
+				Click(chat, "LeaveConferenceClick");
 				Assert.Equal(id, conf.m_left);
 				Assert.False(chat.Visible);
 			}

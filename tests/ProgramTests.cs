@@ -232,7 +232,7 @@ namespace ECommunicator.Tests
 				int id = mf.PluginHost.MultiChatBox.RequestWindow("room", "tlen", new List<Contact> { new Contact { UIN = "ann", Name = "Ann", Protocol = "tlen" } });
 				frmTabChat f = TestProgram.Field<Dictionary<int, frmTabChat>>(mf, "m_multiChats")[id];
 				f.Show();
-				typeof(frmTabChat).GetMethod("mbtn3", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+				typeof(frmTabChat).GetMethod("ShowHideUsersClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
 				TestProgram.Pump();
 				mf.PluginHost.MultiChatBox.DelUser(id, "ann");
 				TestProgram.Pump();

@@ -60,7 +60,7 @@ namespace ECommunicator.Forms
             this.tbSendBox.Name = "tbSendBox";
             this.tbSendBox.Size = new System.Drawing.Size( 483, 53 );
             this.tbSendBox.TabIndex = 0;
-            this.tbSendBox.KeyDown += new System.Windows.Forms.KeyEventHandler( this.textBox1_KeyDown );
+            this.tbSendBox.KeyDown += new System.Windows.Forms.KeyEventHandler( this.tbSendBox_KeyDown );
             // 
             // adPanel1
             // 

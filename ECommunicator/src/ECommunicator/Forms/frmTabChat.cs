@@ -323,7 +323,7 @@ namespace ECommunicator.Forms
             if ( m_talker != null )
             {
                 m_mainForm.AddIgnore( m_talker );
-                btn5();
+                CloseClick();
             }
 
         }
@@ -1089,7 +1089,7 @@ namespace ECommunicator.Forms
         /// </summary>
         /// <param name="sender">sender</param>
         /// <param name="e">event args</param>
-        private void textBox1_KeyDown( object sender, KeyEventArgs e )
+        private void tbSendBox_KeyDown( object sender, KeyEventArgs e )
         {
             #region Ctrl + Tab
             if ( !m_multi && e.Control && e.KeyCode == Keys.Tab )
@@ -1199,7 +1199,7 @@ namespace ECommunicator.Forms
                 }
             }
             #endregion
-        } // textBox1_KeyDown
+        } // tbSendBox_KeyDown
 
         /// <summary>
         /// Handles esc press logic
@@ -1392,20 +1392,20 @@ namespace ECommunicator.Forms
 
             if ( !m_multi )
             {
-                AddButton( new VoidHandler( btn1 ), PluginSDK.Tools.GetLocalString( "control panel" ), "chatform\\menu.png", false, true );
-                AddButton( new VoidHandler( btn2 ), PluginSDK.Tools.GetLocalString( "send file" ), "chatform\\file.png", false, true );
-                AddButton( new VoidHandler( btn3 ), PluginSDK.Tools.GetLocalString( "send picture" ), "chatform\\image.png", false, true );
+                AddButton( new VoidHandler( MenuClick ), PluginSDK.Tools.GetLocalString( "control panel" ), "chatform\\menu.png", false, true );
+                AddButton( new VoidHandler( SendFileClick ), PluginSDK.Tools.GetLocalString( "send file" ), "chatform\\file.png", false, true );
+                AddButton( new VoidHandler( SendPictureClick ), PluginSDK.Tools.GetLocalString( "send picture" ), "chatform\\image.png", false, true );
             }
             else
             {
                 AddButton( new VoidHandler( m_menu_ClearClick ), PluginSDK.Tools.GetLocalString( "clear chat" ), "chatform\\clear.png", false, true );
-                AddButton( new VoidHandler( mbtn2 ), PluginSDK.Tools.GetLocalString( "leave conference" ), "chatform\\leave.png", false, true );
-                AddButton( new VoidHandler( mbtn3 ), PluginSDK.Tools.GetLocalString( "show/hide users" ), "chatform\\users.png", false, true );
+                AddButton( new VoidHandler( LeaveConferenceClick ), PluginSDK.Tools.GetLocalString( "leave conference" ), "chatform\\leave.png", false, true );
+                AddButton( new VoidHandler( ShowHideUsersClick ), PluginSDK.Tools.GetLocalString( "show/hide users" ), "chatform\\users.png", false, true );
             }
 
-            AddButton( new VoidHandler( btn4 ), PluginSDK.Tools.GetLocalString( "emoticons" ), "chatform\\emot.png", false, true );
+            AddButton( new VoidHandler( EmoticonsClick ), PluginSDK.Tools.GetLocalString( "emoticons" ), "chatform\\emot.png", false, true );
 
-            AddButton( new VoidHandler( btn5 ), string.Empty, "common\\close.png", true, false );
+            AddButton( new VoidHandler( CloseClick ), string.Empty, "common\\close.png", true, false );
 
             int _a = ( m_multi ? 0 : m_talkers.Count - 1 ) * 23;
 
@@ -1440,7 +1440,7 @@ namespace ECommunicator.Forms
             }
         } // ApplySkin
 
-        private void mbtn2()
+        private void LeaveConferenceClick()
         {
             if ( m_mainForm.GetHiddenProtocol( OwnerProtocol ) != null )
                 return;
@@ -1461,7 +1461,7 @@ namespace ECommunicator.Forms
             }
         }
 
-        private void mbtn3()
+        private void ShowHideUsersClick()
         {
             if ( m_multiUsers == null )
             {
@@ -1502,7 +1502,7 @@ namespace ECommunicator.Forms
         /// <summary>
         /// On menu button click
         /// </summary>
-        private void btn1()
+        private void MenuClick()
         {
             if ( m_talker != null )
             {
@@ -1528,7 +1528,7 @@ namespace ECommunicator.Forms
         /// <summary>
         /// On attach button click
         /// </summary>
-        private void btn2()
+        private void SendFileClick()
         {
             if ( m_talker != null )
             {
@@ -1554,7 +1554,7 @@ namespace ECommunicator.Forms
         /// <summary>
         /// On send image button click
         /// </summary>
-        private void btn3()
+        private void SendPictureClick()
         {
             if ( m_talker != null )
             {
@@ -1567,7 +1567,7 @@ namespace ECommunicator.Forms
         /// <summary>
         /// On emoticons button click
         /// </summary>
-        private void btn4()
+        private void EmoticonsClick()
         {
             Global.Emots.Show( this.PointToClient( Control.MousePosition ), this, new StringHandler( insert_emot ) );
         }
@@ -1584,7 +1584,7 @@ namespace ECommunicator.Forms
         /// <summary>
         /// Generic close button callback
         /// </summary>
-        private void btn5()
+        private void CloseClick()
         {
             if ( m_multi )
             {
