@@ -14,7 +14,6 @@ using System.Drawing.Drawing2D;
 using System.Text;
 using System.ComponentModel;
 using System.Reflection;
-using core = ECommunicator.PluginSDK.Tools;
 
 namespace ECommunicator.Forms
 {
@@ -128,8 +127,6 @@ namespace ECommunicator.Forms
 
                 if ( _m_talker != null )
                 {
-                    string _id = GetTalkerId();
-
                     IfacesEnumsStructsClasses.IHTMLElement div = chatBox1.GetElementById( _m_talker.GetID() );
 
                     if ( div != null )
@@ -205,7 +202,7 @@ namespace ECommunicator.Forms
         /// <summary>
         /// Tmp newMessages queue
         /// </summary>
-        private Queue<object[]> tmp_q = new Queue<object[]>();
+        private Queue<object[]> m_queue = new Queue<object[]>();
 
         /// <summary>
         /// Queue state published
@@ -596,9 +593,9 @@ namespace ECommunicator.Forms
 
             m_state = MsgState.Two;
 
-            while ( tmp_q.Count > 0 )
+            while ( m_queue.Count > 0 )
             {
-                object[] _data = tmp_q.Dequeue();
+                object[] _data = m_queue.Dequeue();
 
                 AddTalker( ( Contact )_data[0], ( string )_data[1], ( DateTime )_data[2] );
 
@@ -614,12 +611,12 @@ namespace ECommunicator.Forms
 
         private Rectangle GetTalkerIconsRect( Contact pContact )
         {
-            List<Contact> requiredTentative = m_mainForm.m_contacts.FindAll( new ContactByName( pContact.Name ).Match );
+            List<Contact> sameName = m_mainForm.m_contacts.FindAll( new ContactByName( pContact.Name ).Match );
 
             int count;
 
-            if ( requiredTentative.Exists( new ContactByUinPlugin( pContact.UIN, pContact.Protocol ).Match ) )
-                count = requiredTentative.Count;
+            if ( sameName.Exists( new ContactByUinPlugin( pContact.UIN, pContact.Protocol ).Match ) )
+                count = sameName.Count;
             else
                 count = 1;
 
@@ -683,20 +680,20 @@ namespace ECommunicator.Forms
 
                 // draw protocol icons and basic friend's data
                 Rectangle _rect = GetTalkerIconsRect( m_talker );
-                Size _avsys = Size;
+                Size _avatarArea = Size;
 
-                _avsys.Width -= Global.Skin.Margin.Left;
+                _avatarArea.Width -= Global.Skin.Margin.Left;
 
                 Bitmap _avatar = PluginHost.GetAvatar( m_talker.Name, true );
 
                 if ( _avatar == Global.Skin.DefaultAvatar && string.Equals( m_talker.Protocol, "EC", StringComparison.InvariantCultureIgnoreCase ) )
                     _avatar = PluginHost.GetAvatar( m_talker.UIN, false );
 
-                Global.Skin.DrawMainAvatar( e.Graphics, _avsys, _avatar, m_talker.Name, Global.Skin.CaptionColor );
+                Global.Skin.DrawMainAvatar( e.Graphics, _avatarArea, _avatar, m_talker.Name, Global.Skin.CaptionColor );
 
-                List<Contact> requiredTentative = m_mainForm.m_contacts.FindAll( new ContactByName( m_talker.Name ).Match );
+                List<Contact> sameName = m_mainForm.m_contacts.FindAll( new ContactByName( m_talker.Name ).Match );
 
-                DrawIcons( e.Graphics, _rect, requiredTentative, m_talker );
+                DrawIcons( e.Graphics, _rect, sameName, m_talker );
             }
 
             DrawButtons( e.Graphics );
@@ -727,7 +724,7 @@ namespace ECommunicator.Forms
 
                             bool _newMessageState = _haveNewMessage && m_newMessages[m_talkers[ix].Name];
 
-                            if ( _haveContact && _haveNewMessage != false && _newMessageState != false )
+                            if ( _haveContact && _haveNewMessage && _newMessageState )
                                 _useNewMessage = true;
                             else if ( m_newMessages.ContainsKey( m_talkers[ix].GetID() ) && m_newMessages[m_talkers[ix].GetID()] )
                                 _useNewMessage = true;
@@ -757,11 +754,6 @@ namespace ECommunicator.Forms
                             using ( LinearGradientBrush lb = new LinearGradientBrush( _talker, _c1, _c2, LinearGradientMode.Vertical ) )
                             {
                                 e.Graphics.FillRectangle( lb, _talker );
-
-                                using ( Pen p = new Pen( _c1 ) )
-                                {
-                                }
-
                             }
 
                             Rectangle _i = GetTalkerIconsRect( m_talkers[ix] );
@@ -773,9 +765,9 @@ namespace ECommunicator.Forms
 
                             if ( _haveContact )
                             {
-                                List<Contact> requiredTentative = m_mainForm.m_contacts.FindAll( new ContactByName( m_talkers[ix].Name ).Match );
+                                List<Contact> sameName = m_mainForm.m_contacts.FindAll( new ContactByName( m_talkers[ix].Name ).Match );
 
-                                DrawIcons( e.Graphics, _i, requiredTentative, m_talkers[ix] );
+                                DrawIcons( e.Graphics, _i, sameName, m_talkers[ix] );
                             }
                             else
                             {
@@ -819,7 +811,7 @@ namespace ECommunicator.Forms
 
             if ( m_state == MsgState.One )
             {
-                tmp_q.Enqueue( new object[] { pContact, pMessage, pTimestamp } );
+                m_queue.Enqueue( new object[] { pContact, pMessage, pTimestamp } );
 
                 Monitor.Exit( NewMsgLock );
 
@@ -830,7 +822,7 @@ namespace ECommunicator.Forms
 
             if ( chatBox1.WB.InvokeRequired )
             {
-                BeginInvoke( new AddTalkderDelegate( AddTalker ), new object[] { pContact, pMessage, pTimestamp } );
+                BeginInvoke( new AddTalkerDelegate( AddTalker ), new object[] { pContact, pMessage, pTimestamp } );
             }
             else
             {
@@ -884,11 +876,11 @@ namespace ECommunicator.Forms
                 }
                 else
                 {
-                    bool _isContact = !m_mainForm.HasContact( pContact.UIN, pContact.Protocol );
+                    bool _isAnon = !m_mainForm.HasContact( pContact.UIN, pContact.Protocol );
 
                     IfacesEnumsStructsClasses.IHTMLElement chatDiv;
 
-                    if ( !_isContact )
+                    if ( !_isAnon )
                     {
                         pContact = m_mainForm.m_contacts.Find( new ContactByContact( pContact ).Match );
                         Contact _tentIsContact = m_talkers.Find( new ContactByName( pContact.Name ).Match );
@@ -954,7 +946,7 @@ namespace ECommunicator.Forms
 
                     if ( String.IsNullOrEmpty( pMessage ) )
                     {
-                        if ( !_isContact )
+                        if ( !_isAnon )
                         {
                             Contact _match = m_talkers.Find( new ContactByName( pContact.Name ).Match );
 
@@ -982,9 +974,9 @@ namespace ECommunicator.Forms
                     }
                     else
                     {
-                        string ix = _isContact ? pContact.GetID() : pContact.Name;
+                        string divId = _isAnon ? pContact.GetID() : pContact.Name;
 
-                        IfacesEnumsStructsClasses.IHTMLElement _div = chatBox1.GetElementById( ix );
+                        IfacesEnumsStructsClasses.IHTMLElement _div = chatBox1.GetElementById( divId );
 
                         chatDiv = Global.CreateChatElement( chatBox1.WB, pContact.Name, pMessage, pTimestamp.ToString( "u" ), Global.Skin.RecvNick, Global.Skin.RecvTime, Global.Skin.RecvMsg, "recv_chat" );
 
@@ -1026,7 +1018,7 @@ namespace ECommunicator.Forms
                         this.Invalidate();
 
                     // mark as new message..
-                    if ( !_isContact )
+                    if ( !_isAnon )
                     {
                         if ( !string.Equals( pContact.Name, m_talker.Name, StringComparison.InvariantCultureIgnoreCase ) )
                         {
@@ -1129,7 +1121,7 @@ namespace ECommunicator.Forms
                             e.Handled = true;
                             e.SuppressKeyPress = true;
 
-                            if ( tmp_q.Count == 0 && IsHandleCreated && m_queueEmpty )
+                            if ( m_queue.Count == 0 && IsHandleCreated && m_queueEmpty )
                             {
                                 // rschat send message
                                 if ( m_multi )
@@ -1236,7 +1228,7 @@ namespace ECommunicator.Forms
 
                         List<Contact> l = m_mainForm.m_contacts.FindAll( new ContactByName( m_talker.Name ).Match );
 
-                        Rectangle m_temp = GetTalkerIconsRect( m_talker );
+                        Rectangle _icons = GetTalkerIconsRect( m_talker );
 
                         int _p = 0;
                         int same = 0;
@@ -1247,9 +1239,7 @@ namespace ECommunicator.Forms
                                 same = i;
                             else
                             {
-                                IPluginProtocol z = PluginHost.GetProtocol( l[i].Protocol );
-
-                                Rectangle _q = new Rectangle( m_temp.X + _p * 21, m_temp.Y, 16, 16 );
+                                Rectangle _q = new Rectangle( _icons.X + _p * 21, _icons.Y, 16, 16 );
 
                                 if ( _q.Contains( e.X, e.Y ) )
                                 {
@@ -1263,9 +1253,7 @@ namespace ECommunicator.Forms
                             }
                         }
 
-                        IPluginProtocol x = PluginHost.GetProtocol( m_talker.Protocol );
-
-                        Rectangle t = new Rectangle( m_temp.X + _p * 21, m_temp.Y, 16, 16 );
+                        Rectangle t = new Rectangle( _icons.X + _p * 21, _icons.Y, 16, 16 );
 
                         if ( t.Contains( e.X, e.Y ) )
                         {
@@ -1536,15 +1524,15 @@ namespace ECommunicator.Forms
 
                 if ( currProtocol.IsConnected() )
                 {
-                    using ( OpenFileDialog m_ofd = new OpenFileDialog() )
+                    using ( OpenFileDialog ofd = new OpenFileDialog() )
                     {
-                        m_ofd.Filter = core.GetLocalString( "All files" ) + " (*.*)|*.*";
-                        m_ofd.CheckFileExists = m_ofd.CheckPathExists = true;
-                        m_ofd.Multiselect = false;
+                        ofd.Filter = Tools.GetLocalString( "All files" ) + " (*.*)|*.*";
+                        ofd.CheckFileExists = ofd.CheckPathExists = true;
+                        ofd.Multiselect = false;
 
-                        if ( m_ofd.ShowDialog() == DialogResult.OK )
+                        if ( ofd.ShowDialog() == DialogResult.OK )
                         {
-                            currProtocol.SendFile( m_talker, m_ofd.FileName );
+                            currProtocol.SendFile( m_talker, ofd.FileName );
                         }
                     }
                 }
@@ -1794,11 +1782,11 @@ namespace ECommunicator.Forms
 
             if ( b )
             {
-                ThreadPool.QueueUserWorkItem( new WaitCallback( setFocusOnTextBoxBitch ) );
+                ThreadPool.QueueUserWorkItem( new WaitCallback( SetFocusOnTextBox ) );
             }
         }
 
-        private void setFocusOnTextBoxBitch( Object o )
+        private void SetFocusOnTextBox( Object o )
         {
             Debug.WriteLine( MethodBase.GetCurrentMethod().Name, "frmTabChat" );
             while ( !tbSendBox.Visible )
@@ -1814,7 +1802,7 @@ namespace ECommunicator.Forms
 
                 Invoke( ( Bool_Handler )tbSendBox.Focus );
             } );
-        } // setFocusOnTextBoxBitch
+        } // SetFocusOnTextBox
 
         public bool NewTopMost
         {
@@ -1872,6 +1860,6 @@ namespace ECommunicator.Forms
             }
         }
 
-        delegate void AddTalkderDelegate( Contact pContact, string pMessage, DateTime pTimestamp );
+        delegate void AddTalkerDelegate( Contact pContact, string pMessage, DateTime pTimestamp );
     } // Form
 } // ECommunicator
