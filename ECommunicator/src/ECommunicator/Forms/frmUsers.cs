@@ -40,18 +40,18 @@ namespace ECommunicator.Forms
         {
             e.Graphics.Clear( Global.Skin.BackColor1 );
 
-            List<Contact> user = new List<Contact>( GetContactList( ) );
+            List<Contact> users = new List<Contact>( GetContactList( ) );
 
             int current = 0;
-            for ( int i = 0; i < user.Count; i++ )
+            for ( int i = 0; i < users.Count; i++ )
             {
                 Rectangle rec = new Rectangle( 0, current, Width, 22 );
-                using ( Drawing2D.LinearGradientBrush Brush =
+                using ( Drawing2D.LinearGradientBrush brush =
                     new Drawing2D.LinearGradientBrush( rec, Global.Skin.BackColor2, Global.Skin.BackColor1,
                     Drawing2D.LinearGradientMode.Vertical ) )
-                    e.Graphics.FillRectangle( Brush, rec );
+                    e.Graphics.FillRectangle( brush, rec );
 
-                Tools.DrawText( e.Graphics, user[ i ].Name, Skin.BigFont, 16, current + 3, false, Width, Global.Skin.TextColor, Global.Skin );
+                Tools.DrawText( e.Graphics, users[ i ].Name, Skin.BigFont, 16, current + 3, false, Width, Global.Skin.TextColor, Global.Skin );
 
                 current += 22;
             }
