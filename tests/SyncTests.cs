@@ -215,7 +215,7 @@ namespace ECommunicator.Tests
 			catch (Exception e) { ex = e; }
 			using (CrashForm f = new CrashForm())
 			{
-				f.Make("ECommunicator", "elrotor@mail.example", "report@mail.example", ex, ECommunicator.Program.V, (string)Tools.UserAppDataRegistry.GetValue("crashreports.server", "crashreports.example"));
+				f.Make("ECommunicator", "elrotor@mail.example", "report@mail.example", ex, ECommunicator.Program.VERSION, (string)Tools.UserAppDataRegistry.GetValue("crashreports.server", "crashreports.example"));
 				f.Show();
 				TestProgram.Field<Button>(f, "m_send").PerformClick();
 				Assert.Equal("Sent", TestProgram.Field<Button>(f, "m_send").Text);

@@ -17,7 +17,7 @@ namespace ECommunicator
 		/// The same string names the single-instance check and is passed to crash reporting as the
 		/// version.
 		/// </summary>
-		public const string V = "ECommunicator. Build 2008-05-27";
+		public const string VERSION = "ECommunicator. Build 2008-05-27";
 
 		public static Forms.MainForm mf = null;
 		public static Mutex mutex = null;
@@ -37,7 +37,7 @@ namespace ECommunicator
 				return;
 			}
 			// 2. program is not running
-			if (!SToolkit.Misc.CheckMutex(V, out mutex))
+			if (!SToolkit.Misc.CheckMutex(VERSION, out mutex))
 			{
 				MessageBox.Show("Program is already running!",
 					"Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -47,7 +47,7 @@ namespace ECommunicator
 			// new crash handler
 			CrashLog.Setup(AppDomain.CurrentDomain,
 				"ECommunicator",
-				"elrotor@mail.example", "report@mail.example", V, (string)Tools.UserAppDataRegistry.GetValue("crashreports.server", "crashreports.example"));
+				"elrotor@mail.example", "report@mail.example", VERSION, (string)Tools.UserAppDataRegistry.GetValue("crashreports.server", "crashreports.example"));
 			
 			// correct dir path (for files openinig)
 			System.IO.Directory.SetCurrentDirectory(Tools.GetExePath());
@@ -62,9 +62,9 @@ namespace ECommunicator
 			}
 
 			// A missing or empty registry value falls back to English.
-			string tmp = (string)Tools.UserAppDataRegistry.GetValue("language");
-			if (!string.IsNullOrEmpty(tmp))
-				Classes.Language.Init(tmp);
+			string language = (string)Tools.UserAppDataRegistry.GetValue("language");
+			if (!string.IsNullOrEmpty(language))
+				Classes.Language.Init(language);
 			else
 				Classes.Language.Init("english");
 			Tools.GetLocalString += Language.GetLocalString;
@@ -117,10 +117,8 @@ namespace ECommunicator
 					Forms.frmWizard wz = new Forms.frmWizard();
 					wz.ShowDialog();
 				}
-				int nowX = mf.Storage.GetInt("main.last.x");
-				int nowY = mf.Storage.GetInt("main.last.y");
-				mf.Left = nowX;
-				mf.Top = nowY;
+				mf.Left = mf.Storage.GetInt("main.last.x");
+				mf.Top = mf.Storage.GetInt("main.last.y");
 				Application.Run(mf);
 			}
 		}
