@@ -20,7 +20,7 @@ namespace ECommunicator.Classes {
         Queue<string> fetcherQ;
         readonly HashSet<string> m_asked = new HashSet<string>();
 
-        public void CacheElveNexAvatar(string p) {
+        public void CacheElveNexAvatar(string pUser) {
             if (fetcher == null) {
                 fetcher = new Thread(TryFetchAdd);
                 fetcher.IsBackground = true;
@@ -29,8 +29,8 @@ namespace ECommunicator.Classes {
             }
 
             lock (fetcherQ) {
-                if (m_asked.Add(p) && !m_dict.ContainsKey(p))
-                    fetcherQ.Enqueue(p);
+                if (m_asked.Add(pUser) && !m_dict.ContainsKey(pUser))
+                    fetcherQ.Enqueue(pUser);
             }
         }
 

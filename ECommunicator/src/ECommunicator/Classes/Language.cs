@@ -13,14 +13,14 @@ namespace ECommunicator.Classes
 		private static Dictionary<string, string> m_language;
 
 		//---------------------------------------------------------------------
-		public static void Init(string s)
+		public static void Init(string pName)
 		{
 			// Each Init replaces the whole table. The file is Languages/<name>.txt beside the
 			// executable, and a missing file throws.
 			m_language = new Dictionary<string, string>();
 
 			string fullpath = Path.Combine(Tools.GetExePath(), Tools.GetString(
-				"Languages/{0}.txt", s));
+				"Languages/{0}.txt", pName));
 
 			using (StreamReader sr = new StreamReader(File.OpenRead(fullpath)))
 			{
@@ -44,14 +44,14 @@ namespace ECommunicator.Classes
 						// The key is the text before the first '=' with all spaces removed,
 						// lower-cased; e.g. "Main Menu = Menu" maps "mainmenu" to "Menu". A
 						// repeated key throws on Add.
-						string s1 = l.Substring(0, l.IndexOf('=')).Replace(" ", 
+						string key = l.Substring(0, l.IndexOf('=')).Replace(" ", 
 							"").Trim();
 
-						string s2 = l.Substring(l.IndexOf('=') + 1).Trim();
+						string value = l.Substring(l.IndexOf('=') + 1).Trim();
 
-						if (!String.IsNullOrEmpty(s1) && !String.IsNullOrEmpty(s2))
+						if (!String.IsNullOrEmpty(key) && !String.IsNullOrEmpty(value))
 						{
-							m_language.Add(s1.ToLower(), s2);
+							m_language.Add(key.ToLower(), value);
 						}
 					}
 				}

@@ -30,12 +30,12 @@ namespace ECommunicator.Classes
 
 		private static void playMessage(string fileName)
 		{
-			string customTypeName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name.ToString();
+			string assemblyName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
 
 			Stream stream = null;
 			if (string.IsNullOrEmpty(fileName))
 			{
-				stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(customTypeName + ".Sounds.message.wav");
+				stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(assemblyName + ".Sounds.message.wav");
 			}
 			else
 			{
