@@ -85,12 +85,11 @@ namespace ECommunicator.Classes
 				{
 					if (i + pair.Key.Length <= pSource.Length)
 					{
-						string bitmap = pSource.Substring(i, pair.Key.Length);
-						if (String.Equals(bitmap, pair.Key, StringComparison.InvariantCultureIgnoreCase))
+						string text = pSource.Substring(i, pair.Key.Length);
+						if (String.Equals(text, pair.Key, StringComparison.InvariantCultureIgnoreCase))
 						{
 							matched = true;
-							string htmlfragment = String.Format("<img src=\"file://{0}\" />", pair.Value);
-							html.Append(htmlfragment);
+							html.Append(String.Format("<img src=\"file://{0}\" />", pair.Value));
 							// Skips the rest of the matched key, and the loop's i++ adds the last
 							// step. E.g. ":)" found at i=3 sets i to 4, so the next pass starts at
 							// 5.

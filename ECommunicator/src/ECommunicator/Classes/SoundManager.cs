@@ -43,7 +43,7 @@ namespace ECommunicator.Classes
 			return new Dictionary<string, string>(m_cache);
 		}
 		
-		public bool Set(string Name)
+		public bool IsSet(string Name)
 		{
 			return m_cache.ContainsKey(Name.ToLower());
 		}
