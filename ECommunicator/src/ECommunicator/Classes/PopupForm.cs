@@ -13,7 +13,7 @@ namespace ECommunicator.Classes
 	public sealed class PopupForm : Form
 	{
 		private ContactHandler OnClicked;
-		private IntHandler OnClicked2;
+		private IntHandler OnIdClicked;
 		private string Message;
 		private PopupManager Manager;
 		private System.Drawing.Bitmap Logo;
@@ -49,7 +49,7 @@ namespace ECommunicator.Classes
 
 		public PopupForm(IntHandler pClick, string pMsg, PopupManager pManager, System.Drawing.Bitmap pLogo) : this()
 		{
-			OnClicked2 = pClick;
+			OnIdClicked = pClick;
 			Message = pMsg;
 			Manager = pManager;
 			Logo = new System.Drawing.Bitmap(pLogo, 16, 16);
@@ -101,9 +101,9 @@ namespace ECommunicator.Classes
 					// nothing may touch the form after this returns.
 					Manager.Remove((Contact)Tag);
 				}
-				if (OnClicked2 != null)
+				if (OnIdClicked != null)
 				{
-					OnClicked2((int)Tag);
+					OnIdClicked((int)Tag);
 					Manager.Remove2((int)Tag);
 				}
 			}

@@ -8,19 +8,19 @@ namespace ECommunicator.Classes
 {
 	/// <summary>
 	/// Stacks popups right to left along the bottom of the primary screen's working area; contact
-	/// popups are tracked in list1, numeric-id popups in list3, and all forms in list2 in on-screen
+	/// popups are tracked in m_contacts, numeric-id popups in m_ids, and all forms in m_popups in on-screen
 	/// order.
 	/// </summary>
 	public sealed class PopupManager
 	{
-		private List<Contact> list1 = new List<Contact>();
-		private List<PopupForm> list2 = new List<PopupForm>();
-		private List<int> list3 = new List<int>();
+		private List<Contact> m_contacts = new List<Contact>();
+		private List<PopupForm> m_popups = new List<PopupForm>();
+		private List<int> m_ids = new List<int>();
 
 		public void Add(Contact pContact, string pMsg, ContactHandler pClick, System.Drawing.Bitmap pLogo)
 		{
 			// Only one popup per contact; a second Add for the same contact throws.
-			if (!list1.Exists(new ContactByContact(pContact).Match))
+			if (!m_contacts.Exists(new ContactByContact(pContact).Match))
 			{
 				PopupForm pop = new PopupForm(pClick, pMsg, this, pLogo);
 				pop.Tag = pContact;
@@ -30,12 +30,12 @@ namespace ECommunicator.Classes
 				// Icon width, 4 padding, text width and 32 for the logo; for example a 16 px icon
 				// and 100 px text give 152.
 				int width = Global.Skin.PopUpIcon.Width + 4 + (int)g.MeasureString(pMsg, Skin.BigFont).Width + 32;
-				int height = (int)Global.Skin.PopUpIcon.Height + 4;
+				int height = Global.Skin.PopUpIcon.Height + 4;
 
 				// Each existing popup shifts the new one left by its width, so popups sit side by
 				// side ending at the right edge.
 				int pos = Screen.PrimaryScreen.WorkingArea.Right - width;
-				foreach (PopupForm i in list2)
+				foreach (PopupForm i in m_popups)
 				{
 					pos -= i.Width;
 				}
@@ -52,8 +52,8 @@ namespace ECommunicator.Classes
 				Win32.ShowWindow(pop.Handle, Win32.WindowShowStyle.ShowNormalNoActivate);
 				Win32.SetWindowPos(pop.Handle, Win32.HWND_TOPMOST, pop.Location.X, pop.Location.Y, pop.Width, pop.Height, Win32.SWP_NOACTIVATE);
 
-				list1.Add(pContact);
-				list2.Add(pop);
+				m_contacts.Add(pContact);
+				m_popups.Add(pop);
 			}
 			else
 				throw new Exception("dwa razy ten sam popup?");
@@ -64,7 +64,7 @@ namespace ECommunicator.Classes
 		/// </summary>
 		internal bool Contains(Contact pContact)
 		{
-			return list1.Exists(new ContactByContact(pContact).Match);
+			return m_contacts.Exists(new ContactByContact(pContact).Match);
 		}
 
 		/// <summary>
@@ -72,25 +72,25 @@ namespace ECommunicator.Classes
 		/// </summary>
 		internal bool Contains(int pId)
 		{
-			return list3.Contains(pId);
+			return m_ids.Contains(pId);
 		}
 
 		public void Remove(Contact pContact)
 		{
 			// The lookup matches by UIN and protocol; an absent contact is ignored without error.
-			if (list1.Exists(new ContactByUinPlugin(pContact.UIN, pContact.Protocol).Match))
+			if (m_contacts.Exists(new ContactByUinPlugin(pContact.UIN, pContact.Protocol).Match))
 			{
 				PopupForm frm = null;
 				int x = -1;
-				for (int i = 0; i < list2.Count; i++)
+				for (int i = 0; i < m_popups.Count; i++)
 				{
 					// An exact type test skips popups whose Tag holds a numeric id.
-					if (list2[i].Tag.GetType() == typeof(Contact))
+					if (m_popups[i].Tag.GetType() == typeof(Contact))
 					{
-						Contact con = list2[i].Tag as Contact;
+						Contact con = m_popups[i].Tag as Contact;
 						if (con.Match(pContact))
 						{
-							frm = list2[i];
+							frm = m_popups[i];
 							x = i;
 							break;
 						}
@@ -99,13 +99,13 @@ namespace ECommunicator.Classes
 
 				// Popups to the left of the removed one move right by its width to close the gap.
 				int width = frm.ClientSize.Width;
-				for (int i = x + 1; i < list2.Count; i++)
+				for (int i = x + 1; i < m_popups.Count; i++)
 				{
-					list2[i].Left += width;
+					m_popups[i].Left += width;
 				}
 
-				list1.RemoveAll(new ContactByUinPlugin(pContact.UIN, pContact.Protocol).Match);
-				list2.Remove(frm);
+				m_contacts.RemoveAll(new ContactByUinPlugin(pContact.UIN, pContact.Protocol).Match);
+				m_popups.Remove(frm);
 				frm.Close();
 				frm.Dispose();
 				frm = null;
@@ -114,19 +114,19 @@ namespace ECommunicator.Classes
 
 		internal void Remove2(int pId)
 		{
-			if (list3.Contains(pId))
+			if (m_ids.Contains(pId))
 			{
 				PopupForm frm = null;
 				int x = -1;
-				for (int i = 0; i < list2.Count; i++)
+				for (int i = 0; i < m_popups.Count; i++)
 				{
 					// Only popups tagged with an int id are considered here.
-					if (list2[i].Tag.GetType() == typeof(int))
+					if (m_popups[i].Tag.GetType() == typeof(int))
 					{
-						int id = (int)list2[i].Tag;
+						int id = (int)m_popups[i].Tag;
 						if (id == pId)
 						{
-							frm = list2[i];
+							frm = m_popups[i];
 							x = i;
 							break;
 						}
@@ -134,13 +134,13 @@ namespace ECommunicator.Classes
 				}
 
 				int width = frm.ClientSize.Width;
-				for (int i = x + 1; i < list2.Count; i++)
+				for (int i = x + 1; i < m_popups.Count; i++)
 				{
-					list2[i].Left += width;
+					m_popups[i].Left += width;
 				}
 
-				list3.Remove(pId);
-				list2.Remove(frm);
+				m_ids.Remove(pId);
+				m_popups.Remove(frm);
 				frm.Close();
 				frm.Dispose();
 				frm = null;
@@ -153,17 +153,17 @@ namespace ECommunicator.Classes
 		/// </summary>
 		internal void Add2(int pId, string pMsg, IntHandler pClick, System.Drawing.Bitmap pLogo)
 		{
-			if (!list3.Contains(pId))
+			if (!m_ids.Contains(pId))
 			{
 				PopupForm pop = new PopupForm(pClick, pMsg, this, pLogo);
 				pop.Tag = pId;
 				System.Drawing.Bitmap b1 = new System.Drawing.Bitmap(1, 1);
 				System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(b1);
 				int width = Global.Skin.PopUpIcon.Width + 4 + (int)g.MeasureString(pMsg, Skin.BigFont).Width + 32;
-				int height = (int)Global.Skin.PopUpIcon.Height + 4;
+				int height = Global.Skin.PopUpIcon.Height + 4;
 
 				int pos = Screen.PrimaryScreen.WorkingArea.Right - width;
-				foreach (PopupForm i in list2)
+				foreach (PopupForm i in m_popups)
 				{
 					pos -= i.Width;
 				}
@@ -172,13 +172,13 @@ namespace ECommunicator.Classes
 				b1.Dispose();
 
 				pop.MinimumSize = pop.MaximumSize = pop.ClientSize = pop.Size = new System.Drawing.Size(width, height);
-				pop.Location = new System.Drawing.Point(pos, Screen.PrimaryScreen.WorkingArea.Bottom - (int)pop.Size.Height);
+				pop.Location = new System.Drawing.Point(pos, Screen.PrimaryScreen.WorkingArea.Bottom - pop.Size.Height);
 
 				Win32.ShowWindow(pop.Handle, Win32.WindowShowStyle.ShowNormalNoActivate);
 				Win32.SetWindowPos(pop.Handle, Win32.HWND_TOPMOST, pop.Location.X, pop.Location.Y, pop.Width, pop.Height, Win32.SWP_NOACTIVATE);
 
-				list3.Add(pId);
-				list2.Add(pop);
+				m_ids.Add(pId);
+				m_popups.Add(pop);
 			}
 			else
 				throw new Exception("dwa razy ten sam multi popup?");
