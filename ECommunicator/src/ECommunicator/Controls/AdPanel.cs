@@ -59,10 +59,10 @@ namespace ECommunicator.Controls
 		private string m_url = string.Empty;
 
 		//---------------------------------------------------------------------
-		internal void Set(Image i1, string u2)
+		internal void Set(Image pImage, string pUrl)
 		{
-			m_image = i1;
-			m_url = u2;
+			m_image = pImage;
+			m_url = pUrl;
 
 			if (m_image != null && !string.IsNullOrEmpty(m_url))
 			{

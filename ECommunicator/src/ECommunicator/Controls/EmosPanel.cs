@@ -22,7 +22,7 @@ namespace ECommunicator.Controls
         Dictionary<string, Rectangle> emots;
         Bitmap main;
         public StringHandler OnChoose;
-        Point mm;
+        Point mouse;
 
         public EmosPanel()
         {
@@ -140,7 +140,7 @@ namespace ECommunicator.Controls
             // Only the first rectangle under the pointer is outlined.
             foreach (KeyValuePair<string, Rectangle> item in emots)
             {
-                if (item.Value.Contains(mm))
+                if (item.Value.Contains(mouse))
                 {
                     e.Graphics.DrawRectangle(Pens.Tomato, item.Value);
                     return;
@@ -164,7 +164,7 @@ namespace ECommunicator.Controls
 
         private void panel1_MouseMove(object sender, MouseEventArgs e)
         {
-            mm = new Point(e.X, e.Y);
+            mouse = new Point(e.X, e.Y);
             // Every move repaints the whole panel so the hover outline follows the pointer.
             panel1.Invalidate();
         }

@@ -83,9 +83,9 @@ namespace ECommunicator.Controls
 			}
 		}
 
-		void m_mainGuiMenu_UpdateBackButton(int pInt)
+		void m_mainGuiMenu_UpdateBackButton(int pLevels)
 		{
-			button1.Visible = pInt > 0;
+			button1.Visible = pLevels > 0;
 		}
 		
 
