@@ -18,13 +18,13 @@ namespace ECommunicator.Controls
 			ElroTor.CrashLog.Debug.WriteLine("applyskin", "chatbox");
             // Placeholders are replaced literally, not through string.Format, so braces in the
             // skin's CSS need no escaping.
-            StringBuilder x = new StringBuilder(Resources.main);
-            x.Replace("{0}", Global.Skin.BodyStyle);
-            x.Replace("{1}", Global.Skin.SendStyle);
-            x.Replace("{2}", Global.Skin.RecvStyle);
-            x.Replace("{3}", Global.Skin.LinkStyle);
+            StringBuilder html = new StringBuilder(Resources.main);
+            html.Replace("{0}", Global.Skin.BodyStyle);
+            html.Replace("{1}", Global.Skin.SendStyle);
+            html.Replace("{2}", Global.Skin.RecvStyle);
+            html.Replace("{3}", Global.Skin.LinkStyle);
             ActivateEvents();
-            WB.LoadHtmlIntoBrowser(x.ToString());
+            WB.LoadHtmlIntoBrowser(html.ToString());
             this.contextMenuStrip1.Renderer = MenuRenderer.Instance;
 			ElroTor.CrashLog.Debug.WriteLine("apply skin done", "chatbox");
         }
@@ -36,10 +36,10 @@ namespace ECommunicator.Controls
             WB.ActivateHTMLEvents(HTMLEventType.HTMLEVENT_CLICK, evts);
         }
 
-        internal IHTMLElement GetElementById(string p)
+        internal IHTMLElement GetElementById(string pId)
         {
             IHTMLDocument3 doc = WB.WebbrowserObject.Document as IHTMLDocument3;
-            return doc.getElementById(p);
+            return doc.getElementById(pId);
         }
 
         internal IHTMLElement Body()
@@ -47,9 +47,9 @@ namespace ECommunicator.Controls
             return (WB.WebbrowserObject.Document as IHTMLDocument2).body;
         }
 
-        internal IHTMLElement CreateElement(string p)
+        internal IHTMLElement CreateElement(string pTagName)
         {
-            return (WB.WebbrowserObject.Document as IHTMLDocument2).createElement(p);
+            return (WB.WebbrowserObject.Document as IHTMLDocument2).createElement(pTagName);
         }
 
         internal void AppendChild(IHTMLElement ne)
@@ -59,7 +59,6 @@ namespace ECommunicator.Controls
 
         void WB_HTMLEvent(object sender, HTMLEventArgs e)
         {
-            string s = WB.DocumentSource;
             // Every click is cancelled, not only anchor clicks, so the browser never navigates the
             // chat page itself. Anchors are opened in a new window below.
             e.Cancel = true;
