@@ -23,9 +23,9 @@ namespace ECommunicator.Plugins {
                     Tools.GetString("{0}/synch/get.php?a={1}&p={2}", (string)Tools.UserAppDataRegistry.GetValue("synch.server", "http://messenger.example"), SToolkit.Text.UrlEncode(a), SToolkit.Text.UrlEncode(p)),
                     5000);
                 if (!string.IsNullOrEmpty(res)) {
-                    byte[] ress = Convert.FromBase64String(res);
-                    byte[] ukurta = SToolkit.Text.Decompress(ress);
-                    res = Encoding.UTF8.GetString(ukurta);
+                    byte[] compressed = Convert.FromBase64String(res);
+                    byte[] decompressed = SToolkit.Text.Decompress(compressed);
+                    res = Encoding.UTF8.GetString(decompressed);
                     using (StringReader sr = new StringReader(res)) {
                         List<Contact> lcon = (List<Contact>)xmlSer.Deserialize(sr);
                         foreach (Contact con in lcon) {

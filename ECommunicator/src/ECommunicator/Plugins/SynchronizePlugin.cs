@@ -160,14 +160,14 @@ namespace ECommunicator.Plugins {
         bool m_activeSend = false;
         
 
-        private void DrawList(Dictionary<string, List<Contact>> pDict, ref int pInt, ref int pTop, bool pSend, System.Drawing.Graphics pG) {
+        private void DrawList(Dictionary<string, List<Contact>> pDict, ref int pIndex, ref int pTop, bool pSend, System.Drawing.Graphics pG) {
             Bitmap removeBmp = Global.Skin.GetBitmap("transfers\\remove.png");
             Bitmap sendingBmp = Global.Skin.GetBitmap(pSend ? "transfers\\sending.png" : "transfers\\receiving.png");
-            int removeH = (int)removeBmp.Height / 2;
-            int sendingH = (int)sendingBmp.Height / 2;
+            int removeH = removeBmp.Height / 2;
+            int sendingH = sendingBmp.Height / 2;
             foreach (KeyValuePair<string, List<Contact>> kvp in pDict) {
-                pInt++;
-                if (pInt >= m_top) {
+                pIndex++;
+                if (pIndex >= m_top) {
                     if (pTop + 22 > button1.Top) {
                         break;
                     }
@@ -178,7 +178,7 @@ namespace ECommunicator.Plugins {
                     pG.DrawImageUnscaled(sendingBmp, Global.Skin.AvaX - 3, pTop + 11 - sendingH);
 
                     SizeF tS = pG.MeasureString(kvp.Key, Skin.BigFont);
-                    Tools.DrawText(pG, kvp.Key, Skin.BigFont, sendingBmp.Width + Global.Skin.AvaX, pTop + 11 - (float)tS.Height / 2f, false, this.Width - Global.Skin.AvaX - removeBmp.Width, Global.Skin.TextColor, Global.Skin);
+                    Tools.DrawText(pG, kvp.Key, Skin.BigFont, sendingBmp.Width + Global.Skin.AvaX, pTop + 11 - tS.Height / 2f, false, this.Width - Global.Skin.AvaX - removeBmp.Width, Global.Skin.TextColor, Global.Skin);
 
                     pG.DrawImageUnscaled(removeBmp, this.Width - Global.Skin.AvaX - removeBmp.Width, pTop + 11 - removeH);
                     pTop += 22;
@@ -273,7 +273,7 @@ namespace ECommunicator.Plugins {
             if (!string.IsNullOrEmpty(m_activeKey)) {
                 int mouseActive = e.Y / 22;
                 Bitmap removeBmp = Global.Skin.GetBitmap("transfers\\remove.png");
-                int removeH = (int)removeBmp.Height / 2;
+                int removeH = removeBmp.Height / 2;
                 Rectangle mouseRect = new Rectangle(this.Width - Global.Skin.AvaX - removeBmp.Width, 22 * mouseActive + 11 - removeH, removeBmp.Width, removeBmp.Height);
                 if (mouseRect.Contains(e.X, e.Y)) {
                     this.Cursor = Cursors.Hand;
