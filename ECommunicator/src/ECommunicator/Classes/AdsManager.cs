@@ -11,9 +11,9 @@ namespace ECommunicator.Classes
     {
         public static readonly AdsManager Instance = new AdsManager();
 
-        public delegate void Add(System.Drawing.Image image, string link);
-        public Add OnLeft;
-        public Add OnRight;
+        public delegate void BannerHandler(System.Drawing.Image image, string link);
+        public BannerHandler OnLeft;
+        public BannerHandler OnRight;
 
         private string link1, link2;
         private Image image1, image2;
@@ -29,53 +29,53 @@ namespace ECommunicator.Classes
         {
             while (Thread.CurrentThread.IsAlive)
             {
-                Image pImage1, pImage2;
-                string pTXT1, pTXT2;
+                Image newImage1, newImage2;
+                string newLink1, newLink2;
                 string server = (string)ECommunicator.PluginSDK.Tools.UserAppDataRegistry.GetValue("ads.server", "http://ads.example");
                 // Each fetch waits up to 5000 ms, so one pass can block for about 20 seconds
                 // before any handler fires.
-                pImage1 = SToolkit.Web.FetchImage(server + "/banner.php?action=img&id=1", 5000);
-                pTXT1 = SToolkit.Web.FetchPage(server + "/banner.php?action=url&id=1", 5000);
+                newImage1 = SToolkit.Web.FetchImage(server + "/banner.php?action=img&id=1", 5000);
+                newLink1 = SToolkit.Web.FetchPage(server + "/banner.php?action=url&id=1", 5000);
 
-                pImage2 = SToolkit.Web.FetchImage(server + "/banner.php?action=img&id=2", 5000);
-                pTXT2 = SToolkit.Web.FetchPage(server + "/banner.php?action=url&id=2", 5000);
+                newImage2 = SToolkit.Web.FetchImage(server + "/banner.php?action=img&id=2", 5000);
+                newLink2 = SToolkit.Web.FetchPage(server + "/banner.php?action=url&id=2", 5000);
 
 
                 // A banner is replaced only when both its image and its link arrived; otherwise
                 // the previous pair stays shown.
-                if (pImage1 != null && !String.IsNullOrEmpty(pTXT1))
+                if (newImage1 != null && !String.IsNullOrEmpty(newLink1))
                 {
-                    Image k = image1;
-                    image1 = pImage1;
+                    Image oldImage = image1;
+                    image1 = newImage1;
 
-                    link1 = pTXT1;
+                    link1 = newLink1;
                     if (OnLeft != null)
                         OnLeft(image1, link1);
                     // The old image is disposed only after the handler has received the new one.
-                    if (k !=null)
+                    if (oldImage !=null)
                     {
-                        k.Dispose();
-                        k = null;
+                        oldImage.Dispose();
+                        oldImage = null;
                     }
                 }
-                if (pImage2 != null && !String.IsNullOrEmpty(pTXT2))
+                if (newImage2 != null && !String.IsNullOrEmpty(newLink2))
                 {
-                    Image k = image2;
-                    image2 = pImage2;
+                    Image oldImage = image2;
+                    image2 = newImage2;
 
-                    link2 = pTXT2;
+                    link2 = newLink2;
                     if (OnRight != null)
-                        OnRight(image2, pTXT2);
-                    if (k != null)
+                        OnRight(image2, newLink2);
+                    if (oldImage != null)
                     {
-                        k.Dispose();
-                        k = null;
+                        oldImage.Dispose();
+                        oldImage = null;
                     }
                 }
                 
                 // When either image failed, the loop retries after 100 ms instead of waiting a
                 // minute.
-                if (pImage1 != null && pImage2 != null)
+                if (newImage1 != null && newImage2 != null)
                     Thread.Sleep(TimeSpan.FromSeconds(60));
                 else
                     Thread.Sleep(100);
