@@ -55,8 +55,7 @@ namespace ElroTor.CrashLog
         {
             if (e.ExceptionObject != null)
             {
-                Exception ex = (Exception)e.ExceptionObject;
-                Handle(ex);
+                Handle((Exception)e.ExceptionObject);
             }
         }
 
