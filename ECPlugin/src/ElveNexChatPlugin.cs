@@ -216,7 +216,7 @@ namespace ECPlugin
 
             isImport = true;
             Packet p = new Packet();
-            p.id = 21;
+            p.id = (int)Packets.IMPORT;
             this.socketSend(Converts.ObjectToByte(p));
         }
         #region events
@@ -506,11 +506,11 @@ namespace ECPlugin
                                         catch (System.Runtime.Serialization.SerializationException) { MyMessageBox.Show("Import failed", "EC"); }
                                     }
                                     break;
-                                case 25:
+                                case (int)Packets.CLI_IMG_ASK:
 
                                     OnRecvImageStart.Invoke(p.from, p.time);
                                     break;
-                                case 26:
+                                case (int)Packets.CLI_IMG_OK:
 
                                     if (p.to == 1)
                                     {
@@ -546,7 +546,7 @@ namespace ECPlugin
                                     }
 
                                     break;
-                                case 22:
+                                case (int)Packets.CLI_IMG_START:
                                     int imageSize;
                                     if (int.TryParse(p.buf, out imageSize) && imageSize >= 0 && !m_imagesToGet.ContainsKey(p.time))
                                     {
@@ -554,7 +554,7 @@ namespace ECPlugin
                                         OnRecvImageBegin.Invoke(p.from, p.time);
                                     }
                                     break;
-                                case 23:
+                                case (int)Packets.CLI_IMG_REST:
 
                                     if (m_imagesToGet.ContainsKey(p.time) && p.to >= 0 && p.to <= 1024)
                                     {
@@ -568,7 +568,7 @@ namespace ECPlugin
                                         OnRecvImageUpdate.Invoke(p.time, (int)d2);
                                     }
                                     break;
-                                case 24:
+                                case (int)Packets.CLI_IMG_DONE:
 
                                     if (m_imagesToGet.ContainsKey(p.time))
                                     {
@@ -583,7 +583,7 @@ namespace ECPlugin
 
                                     }
                                     break;
-                                case 28:
+                                case (int)Packets.MSG_MULTI:
 
 
                                     List<Contact> contacts = new List<Contact>();
@@ -613,10 +613,10 @@ namespace ECPlugin
 
 
                                     break;
-                                case 30:
+                                case (int)Packets.GAME_PACKET:
                                     OnGamePacket.Invoke(p.from.ToString(), "EC", (Games)p.to, p.buf, p.buf2);
                                     break;
-                                case 31:
+                                case (int)Packets.FILE_START:
                                     if (p.to == FILE_ASK)
                                     {
                                         long fileSize;
@@ -670,7 +670,7 @@ namespace ECPlugin
                                         }
                                     }
                                     break;
-                                case 32:
+                                case (int)Packets.FILE_WORK:
 
                                     if (m_filesToGet.ContainsKey(p.time) && p.to >= 0 && p.to <= 1024)
                                     {
@@ -689,7 +689,7 @@ namespace ECPlugin
                                         }
                                     }
                                     break;
-                                case 33:
+                                case (int)Packets.FILE_END:
                                     Debug.WriteLine(p.time, "file recv done");
                                     if (m_filesToGet.ContainsKey(p.time))
                                     {
@@ -910,7 +910,7 @@ namespace ECPlugin
 
             Packet p = new Packet();
             p.time = time;
-            p.id = 22;
+            p.id = (int)Packets.CLI_IMG_START;
             p.to = uin;
             p.buf = image.Length.ToString();
             p.buf2 = "picture.jpg";
@@ -918,7 +918,7 @@ namespace ECPlugin
 
             socketSend(Converts.ObjectToByte(p));
 
-            p.id = 23;
+            p.id = (int)Packets.CLI_IMG_REST;
             byte[] b1, b2;
             b1 = new byte[512];
             b2 = new byte[512];
@@ -961,7 +961,7 @@ namespace ECPlugin
             if (m_imagesToSend.ContainsKey(p.time))
             {
                 p.time = time;
-                p.id = 24;
+                p.id = (int)Packets.CLI_IMG_DONE;
                 p.buf = "picture.jpg";
 
                 socketSend(Converts.ObjectToByte(p));
@@ -972,7 +972,7 @@ namespace ECPlugin
             else
             {
                 OnSendImageUpdate.Invoke(time, -1);
-                p.id = 26;
+                p.id = (int)Packets.CLI_IMG_OK;
                 p.from = 3;
                 socketSend(Converts.ObjectToByte(p));
             }
@@ -991,7 +991,7 @@ namespace ECPlugin
                 {
                     Packet p = new Packet();
                     p.time = b;
-                    p.id = 28;
+                    p.id = (int)Packets.MSG_MULTI;
                     p.buf = pMessage;
                     p.to = o;
                     StringBuilder sb = new StringBuilder();
@@ -1037,7 +1037,7 @@ namespace ECPlugin
         public void SendGamePacket(int userUid, int gameId, string buf1, string buf2)
         {
             Packet p = new Packet();
-            p.id = 30;
+            p.id = (int)Packets.GAME_PACKET;
             p.from = gameId;
             p.to = userUid;
             p.buf = buf1;
@@ -1059,7 +1059,7 @@ namespace ECPlugin
         {
             Packet p = new Packet();
             m_startOffset = 0;
-            p.id = 13;
+            p.id = (int)Packets.CLI_SEARCH;
             p.to = 0;
             try
             {
@@ -1076,7 +1076,7 @@ namespace ECPlugin
             m_search.Clear();
             Packet p = new Packet();
             m_startOffset = 0;
-            p.id = 13;
+            p.id = (int)Packets.CLI_SEARCH;
             p.to = 1;
             p.buf = str_to_ent(pNick);
 
@@ -1120,7 +1120,7 @@ namespace ECPlugin
                 return;
 
             Packet p = new Packet();
-            p.id = 25;
+            p.id = (int)Packets.CLI_IMG_ASK;
             p.from = Convert.ToInt32(_uin);
             p.to = c;
             byte[] o;
@@ -1153,7 +1153,7 @@ namespace ECPlugin
         internal void ReceiveImage(int pUin, int pTime, bool pAccept)
         {
             Packet p = new Packet();
-            p.id = 26;
+            p.id = (int)Packets.CLI_IMG_OK;
             p.to = pUin;
             p.time = pTime;
             p.from = pAccept ? 1 : 0;
@@ -1170,7 +1170,7 @@ namespace ECPlugin
 
 
             Packet p = new Packet();
-            p.id = 26;
+            p.id = (int)Packets.CLI_IMG_OK;
             p.to = pOne;
             p.from = 2;
             p.time = pTwo;
@@ -1189,7 +1189,7 @@ namespace ECPlugin
                     m_filesToSend.Add(b, fs);
                     FileInfo fileinfo = new FileInfo(pFileName);
                     Packet p = new Packet();
-                    p.id = 31;
+                    p.id = (int)Packets.FILE_START;
                     p.buf = Path.GetFileName(pFileName);
                     p.buf2 = fileinfo.Length.ToString();
                     p.time = b;
@@ -1211,7 +1211,7 @@ namespace ECPlugin
             if (isConnected)
             {
                 Packet p = new Packet();
-                p.id = 31;
+                p.id = (int)Packets.FILE_START;
                 p.from = FILE_CANCEL_SEND;
                 p.time = pId;
                 p.to = pUid;
@@ -1226,7 +1226,7 @@ namespace ECPlugin
             if (m_filesToGet.ContainsKey(pId))
                 return;
             Packet p = new Packet();
-            p.id = 31;
+            p.id = (int)Packets.FILE_START;
             p.time = pId;
             p.to = pUin;
 
@@ -1271,7 +1271,7 @@ namespace ECPlugin
                 if (isConnected)
                 {
                     Packet p = new Packet();
-                    p.id = 31;
+                    p.id = (int)Packets.FILE_START;
                     p.from = FILE_CANCEL_RECV;
                     p.time = pId;
                     p.to = pUin;
@@ -1289,7 +1289,7 @@ namespace ECPlugin
             FileStream fs = m_filesToSend[id];
             Packet p = new Packet();
             p.time = id;
-            p.id = 32;
+            p.id = (int)Packets.FILE_WORK;
             p.to = uin;
             byte[] b1 = new byte[512], b2 = new byte[512];
 
@@ -1333,7 +1333,7 @@ namespace ECPlugin
                 OnFileSendEnd(id);
                 if (isConnected)
                 {
-                    p.id = 33;
+                    p.id = (int)Packets.FILE_END;
                     p.time = id;
                     p.to = uin;
                     socketSend(Converts.ObjectToByte(p));
@@ -1350,7 +1350,7 @@ namespace ECPlugin
             if (isConnected)
             {
                 Packet p = new Packet();
-                p.id = 30;
+                p.id = (int)Packets.GAME_PACKET;
                 p.from = (int)gameType;
                 p.to = int.Parse(uin);
                 p.buf = s1;
@@ -1365,7 +1365,7 @@ namespace ECPlugin
             m_search.Clear();
             Packet p = new Packet();
             m_startOffset = 0;
-            p.id = 13;
+            p.id = (int)Packets.CLI_SEARCH;
             p.to = 2;
             p.buf = pEmail;
 
