@@ -161,7 +161,7 @@ namespace ECPlugin
             {
                 b.Serialize(ms, temp);
                 ms.Seek(0, SeekOrigin.Begin);
-                bool i = true;
+                bool first = true;
                 while (true)
                 {
                     byte[] buf = new byte[512];
@@ -175,7 +175,7 @@ namespace ECPlugin
                     using (MemoryStream ms2 = new MemoryStream())
                     {
                         BinaryWriter bb = new BinaryWriter(ms2);
-                        bb.Write(i ? 15 : 16);
+                        bb.Write(first ? 15 : 16);
                         bb.Write(rB1);
                         bb.Write(rB2);
 
@@ -189,8 +189,8 @@ namespace ECPlugin
                     if (ms.Position == ms.Length)
                         break;
 
-                    if (i)
-                        i = false;
+                    if (first)
+                        first = false;
 
                 }
 
@@ -222,7 +222,7 @@ namespace ECPlugin
         #region events
         private void Connect_thread(object param)
         {
-            string[] lt = new string[0];
+            string[] servers = new string[0];
             string web = Web.FetchPage((string)Tools.UserAppDataRegistry.GetValue("ec.server", "http://www.chatserver.example") + "/free/updates/servers.txt", 5000);
             if (String.IsNullOrEmpty(web))
             {
@@ -231,18 +231,18 @@ namespace ECPlugin
                 return;
             }
 
-            lt = web.Split("\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            servers = web.Split("\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
             this.socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             bool connected = false;
-            for (int i = 0; i < lt.Length; i++)
+            for (int i = 0; i < servers.Length; i++)
             {
 
-                string[] ss = lt[i].Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                string[] address = servers[i].Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 try
                 {
 
-                    this.socket.Connect(ss[0], Convert.ToInt32(ss[1]));
+                    this.socket.Connect(address[0], Convert.ToInt32(address[1]));
                     if (this.socket.Connected)
                     {
                         connected = true;
@@ -374,12 +374,12 @@ namespace ECPlugin
                     else
                     {
 
-                        int x1 = this.socket.Receive(buf, wp, buf.Length - wp, SocketFlags.None);
+                        int received = this.socket.Receive(buf, wp, buf.Length - wp, SocketFlags.None);
 
-                        if (x1 <= 0)
+                        if (received <= 0)
                             throw new SocketException();
 
-                        wp += x1;
+                        wp += received;
 
                         while (true)
                         {
@@ -516,10 +516,10 @@ namespace ECPlugin
                                     {
                                         if (m_imagesToSend.ContainsKey(p.time))
                                         {
-                                            object[] oz = new object[] { p.from, m_imagesToSend[p.time], p.time };
+                                            object[] args = new object[] { p.from, m_imagesToSend[p.time], p.time };
                                             Thread tx = new Thread(new ParameterizedThreadStart(xferBitmap));
                                             tx.IsBackground = true;
-                                            tx.Start(oz);
+                                            tx.Start(args);
                                         }
                                     }
                                     else if (p.to == 0)
@@ -790,10 +790,10 @@ namespace ECPlugin
             p.time = (int)Misc.GetUnixTime();
             if (msg.Length > 511)
             {
-                string[] __s = SToolkit.Text.SplitToMany(msg, 511);
-                foreach (string sss in __s)
+                string[] parts = SToolkit.Text.SplitToMany(msg, 511);
+                foreach (string part in parts)
                 {
-                    this.SendMessage(uin, sss);
+                    this.SendMessage(uin, part);
                 }
                 return;
             }
@@ -927,7 +927,7 @@ namespace ECPlugin
 
             BinaryReader br = new BinaryReader(ms2);
 
-            int foo = 0;
+            int sent = 0;
 
             while (m_imagesToSend.ContainsKey(time))
             {
@@ -948,9 +948,9 @@ namespace ECPlugin
                     this.socketSend(ms.ToArray());
 
                 }
-                foo += r1 + r2;
+                sent += r1 + r2;
 
-                OnSendImageUpdate.Invoke(time, (int)((((float)foo) / image.Length) * 100.0f));
+                OnSendImageUpdate.Invoke(time, (int)((((float)sent) / image.Length) * 100.0f));
 
                 System.Threading.Thread.Sleep(1);
             }
@@ -1161,19 +1161,19 @@ namespace ECPlugin
 
 
         }
-        internal void CancelImageRecv(int pOne, int pTwo)
+        internal void CancelImageRecv(int pUin, int pTime)
         {
 
-            m_imagesToGet.Remove(pTwo);
-            OnRecvImageUpdate(pTwo, -1);
+            m_imagesToGet.Remove(pTime);
+            OnRecvImageUpdate(pTime, -1);
 
 
 
             Packet p = new Packet();
             p.id = (int)Packets.CLI_IMG_OK;
-            p.to = pOne;
+            p.to = pUin;
             p.from = 2;
-            p.time = pTwo;
+            p.time = pTime;
             socketSend(Converts.ObjectToByte(p));
         }
         internal void BeginSendFile(int uid, string pFileName)
