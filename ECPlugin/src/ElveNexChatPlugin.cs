@@ -982,18 +982,18 @@ namespace ECPlugin
         {
             if (!isConnected)
                 return;
-            int b = (int)Misc.GetUnixTime();
+            int time = (int)Misc.GetUnixTime();
 
-            int o;
+            int uin;
             foreach (Contact c in pList)
             {
-                if (int.TryParse(c.UIN, out o))
+                if (int.TryParse(c.UIN, out uin))
                 {
                     Packet p = new Packet();
-                    p.time = b;
+                    p.time = time;
                     p.id = (int)Packets.MSG_MULTI;
                     p.buf = pMessage;
-                    p.to = o;
+                    p.to = uin;
                     StringBuilder sb = new StringBuilder();
                     foreach (Contact d in pList)
                     {
@@ -1110,28 +1110,28 @@ namespace ECPlugin
         }
         internal void SendPicture(Contact pContact, Bitmap pBitmap)
         {
-            int c = -1;
-            if (!int.TryParse(pContact.UIN, out c))
+            int uin = -1;
+            if (!int.TryParse(pContact.UIN, out uin))
                 return;
 
-            int b = (int)Misc.GetUnixTime();
+            int time = (int)Misc.GetUnixTime();
 
-            if (m_imagesToSend.ContainsKey(b) || c == -1)
+            if (m_imagesToSend.ContainsKey(time) || uin == -1)
                 return;
 
             Packet p = new Packet();
             p.id = (int)Packets.CLI_IMG_ASK;
             p.from = Convert.ToInt32(_uin);
-            p.to = c;
-            byte[] o;
+            p.to = uin;
+            byte[] jpeg;
             using (MemoryStream ms = new MemoryStream())
             {
                 pBitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                o = ms.ToArray();
+                jpeg = ms.ToArray();
             }
-            m_imagesToSend.Add(b, o);
-            p.time = b;
-            p.buf = o.Length.ToString();
+            m_imagesToSend.Add(time, jpeg);
+            p.time = time;
+            p.buf = jpeg.Length.ToString();
             p.buf2 = "picture.jpg";
             //send to contact
             OnSendImageStart.Invoke(p.time, p.to);
@@ -1178,24 +1178,24 @@ namespace ECPlugin
         }
         internal void BeginSendFile(int uid, string pFileName)
         {
-            int b = (int)Misc.GetUnixTime();
-            if (!m_filesToSend.ContainsKey(b))
+            int time = (int)Misc.GetUnixTime();
+            if (!m_filesToSend.ContainsKey(time))
             {
 
 
                 try
                 {
                     FileStream fs = System.IO.File.Open(pFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                    m_filesToSend.Add(b, fs);
+                    m_filesToSend.Add(time, fs);
                     FileInfo fileinfo = new FileInfo(pFileName);
                     Packet p = new Packet();
                     p.id = (int)Packets.FILE_START;
                     p.buf = Path.GetFileName(pFileName);
                     p.buf2 = fileinfo.Length.ToString();
-                    p.time = b;
+                    p.time = time;
                     p.from = FILE_ASK;
                     p.to = uid;
-                    OnFileSendStart(uid, b, pFileName);
+                    OnFileSendStart(uid, time, pFileName);
                     socketSend(Converts.ObjectToByte(p));
                 }
                 catch (Exception e)

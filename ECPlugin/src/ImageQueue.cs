@@ -12,6 +12,6 @@ namespace ECPlugin
         public String filename;
         public int crc;
         public Int64 fsize;
-        public ImageQueue(Contact _u, String _s, int _i, Int64 _fsize) { user = _u; filename = _s; crc = _i; fsize = _fsize; }
+        public ImageQueue(Contact pUser, String pFilename, int pCrc, Int64 pFileSize) { user = pUser; filename = pFilename; crc = pCrc; fsize = pFileSize; }
     }
 }
