@@ -151,9 +151,7 @@ namespace ECPlugin
                 sb.AppendLine();
             }
 
-            byte[] test = ASCIIEncoding.UTF8.GetBytes(sb.ToString());
-            byte[] buf1 = Text.Compress(test);
-            string temp = Convert.ToBase64String(buf1);
+            string temp = Convert.ToBase64String(Text.Compress(ASCIIEncoding.UTF8.GetBytes(sb.ToString())));
 
             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter b = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
 
@@ -343,8 +341,7 @@ namespace ECPlugin
         }
         private void BeginReceive(object parameterek)
         {
-            DateTime x = DateTime.Now;
-            TimeSpan timer = x.ToUniversalTime() - new DateTime(1970, 1, 1);
+            TimeSpan timer = DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1);
 
             try
             {
@@ -354,9 +351,7 @@ namespace ECPlugin
                     bool available = socket.Poll(1000, SelectMode.SelectRead);
                     if (available == false)
                     {
-                        DateTime xx = DateTime.Now;
-
-                        if ((xx.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds - timer.TotalSeconds > 60)
+                        if ((DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds - timer.TotalSeconds > 60)
                         {
                             if (SocketState == ConnectState.Connecting)
                             {
@@ -411,7 +406,6 @@ namespace ECPlugin
                             rp += size;
 
 
-                            CUser friend = new CUser();
                             switch (p.id)
                             {
                                 case 123: this.sendPing(); break;
@@ -564,8 +558,7 @@ namespace ECPlugin
 
                                         m_imagesToGet[p.time].Write(temp, 0, p.to);
 
-                                        float d2 = (((float)m_imagesToGet[p.time].Position) / m_imagesToGet[p.time].Capacity) * 100.0f;
-                                        OnRecvImageUpdate.Invoke(p.time, (int)d2);
+                                        OnRecvImageUpdate.Invoke(p.time, (int)((((float)m_imagesToGet[p.time].Position) / m_imagesToGet[p.time].Capacity) * 100.0f));
                                     }
                                     break;
                                 case (int)Packets.CLI_IMG_DONE:
@@ -630,8 +623,8 @@ namespace ECPlugin
                                             Thread t = new Thread(new ParameterizedThreadStart(FileTransfer));
                                             t.IsBackground = true;
                                             object[] os = new object[2];
-                                            os[0] = (int)p.from;
-                                            os[1] = (int)p.time;
+                                            os[0] = p.from;
+                                            os[1] = p.time;
                                             t.Start(os);
                                         }
                                     }
@@ -684,8 +677,7 @@ namespace ECPlugin
                                             long size2 = (long)s[1];
                                             fs.Write(temp, 0, p.to);
 
-                                            float d2 = (((float)fs.Position) / size2) * 100.0f;
-                                            OnFileRecvUpdate(p.time, (int)d2);
+                                            OnFileRecvUpdate(p.time, (int)((((float)fs.Position) / size2) * 100.0f));
                                         }
                                     }
                                     break;
@@ -814,8 +806,7 @@ namespace ECPlugin
                 p.from = uin;
             }
             catch (FormatException) { return; }
-            byte[] buf = SToolkit.Converts.ObjectToByte(p);
-            socketSend(buf);
+            socketSend(SToolkit.Converts.ObjectToByte(p));
 
 
 
@@ -844,8 +835,7 @@ namespace ECPlugin
         }
         private void sendPing()
         {
-            byte[] buf = Converts.ObjectToByte(new Packet() { id = 123 });
-            socketSend(buf);
+            socketSend(Converts.ObjectToByte(new Packet() { id = 123 }));
 
         }
         public void Init()
@@ -873,15 +863,13 @@ namespace ECPlugin
                 this.m_last_opis = what;
             }
             p.buf = this.m_last_opis;
-            byte[] buf = Converts.ObjectToByte(p);
-            socketSend(buf);
+            socketSend(Converts.ObjectToByte(p));
         }
         public void UnregisterUser(int pUIN)
         {
             try
             {
-                byte[] buf = Converts.ObjectToByte(new Packet() { id = 14, from = pUIN });
-                socketSend(buf);
+                socketSend(Converts.ObjectToByte(new Packet() { id = 14, from = pUIN }));
             }
             catch { }
         }
@@ -1050,8 +1038,7 @@ namespace ECPlugin
         {
             m_search.Clear();
             m_startOffset += 10;
-            byte[] w = SToolkit.Converts.ObjectToByte(p);
-            socketSend(w);
+            socketSend(SToolkit.Converts.ObjectToByte(p));
 
 
         }
