@@ -96,7 +96,7 @@ namespace ECommunicator.Tests
 				mf.SearchByUin(uin, "EC");
 				frmSearch search = TestProgram.Field<frmSearch>(mf, "m_search");
 				Controls.PageListbox results = TestProgram.Field<Controls.PageListbox>(search, "lvResults");
-				Assert.True(TestProgram.WaitFor(() => results.IndexOf(uin + "\t" + bobName + "\t" + Protocol.conv(PresenceStatuses.away) + "\t") >= 0));
+				Assert.True(TestProgram.WaitFor(() => results.IndexOf(uin + "\t" + bobName + "\t" + Protocol.StatusText(PresenceStatuses.away) + "\t") >= 0));
 				search.Dispose();
 
 				((Protocol)ec).ExportUserlist();

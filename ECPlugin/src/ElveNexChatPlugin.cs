@@ -442,7 +442,7 @@ namespace ECPlugin
                                     object[] objs = new object[3];
                                     objs[0] = p.from.ToString();
                                     objs[1] = p.buf;
-                                    objs[2] = Protocol.conv((PresenceStatuses)p.to);
+                                    objs[2] = Protocol.StatusText((PresenceStatuses)p.to);
                                     m_search.Add(objs);
                                     break;
                                 case 9:

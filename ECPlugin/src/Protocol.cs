@@ -30,7 +30,7 @@ namespace ECPlugin
 		/// <summary>
 		/// What the search results show for a status.
 		/// </summary>
-		public static string conv(PresenceStatuses pStatus)
+		public static string StatusText(PresenceStatuses pStatus)
 		{
 			return Tools.GetLocalString(pStatus.ToString());
 		}
