@@ -110,8 +110,8 @@ namespace GGPlugin {
         {
             List<Contact> tlist = new List<Contact>(400);
 
-            uint status;
-            status = 15;
+            uint type;
+            type = 15;
 
             while (users.Count > 0)
             {
@@ -119,10 +119,10 @@ namespace GGPlugin {
                 users.RemoveAt(0);
                 // The type switches to 16 right after the last contact is taken, so the 16 lands
                 // on the final batch whatever its size.
-                if (users.Count == 0) status = 16;
+                if (users.Count == 0) type = 16;
                 if (tlist.Count == 400 || users.Count == 0)
                 {
-                    AskUserlist(tlist, status);
+                    AskUserlist(tlist, type);
                     tlist.Clear();
                 }
             }
@@ -159,7 +159,7 @@ namespace GGPlugin {
                     bw.Write((uint)20);
                     bw.Write((uint)(5 + b.Length));
                     bw.Write((byte)3);
-                    bw.Write((uint)(++s_seq));
+                    bw.Write(++s_seq);
                     bw.Write(b);
                     bw.Flush();
                 }
@@ -279,18 +279,18 @@ namespace GGPlugin {
             for (int i=0; i<pList.Count;i++)
             {
                 Contact c = pList[i];
-                string cs= String.Format("{0};{0};{0};{0};0;{1};{2};;0;;0;;0;0\r\n", c.Name, c.GroupColor??"", c.UIN);
-                if (sb.Length + cs.Length > 2000)
+                string line= String.Format("{0};{0};{0};{0};0;{1};{2};;0;;0;;0;0\r\n", c.Name, c.GroupColor??"", c.UIN);
+                if (sb.Length + line.Length > 2000)
                 {
                     SendUserlist(firstpkt, sb.ToString());
                     if (firstpkt)
                         firstpkt = false;
                     sb.Remove(0, sb.Length);
-                    sb.Append(cs);
+                    sb.Append(line);
                 }
                 else
                 {
-                    sb.Append(cs);
+                    sb.Append(line);
                 }
 
                 // The remainder is flushed on the last contact, so the final chunk always goes out
@@ -515,14 +515,14 @@ namespace GGPlugin {
         /// UIN in non_friends and 3 otherwise. A UIN that does not parse is sent as 0. This method
         /// has no catch of its own, so socket errors go back to the caller.
         /// </summary>
-        private void AskUserlist(List<Contact> lista, uint what)
+        private void AskUserlist(List<Contact> lista, uint type)
         {
             lock (send_lock)
             {
                 NetworkStream net = new NetworkStream(socket);
                 BinaryWriter bw = new BinaryWriter(net);
 
-                bw.Write(what);
+                bw.Write(type);
                 bw.Write((uint)(5 * lista.Count));
 
                 foreach (Contact c in lista)
@@ -673,7 +673,7 @@ namespace GGPlugin {
                                         break;
                                     case 17:
                                         {
-                                            bool first = false;
+                                            bool done = false;
                                             int readed = 0;
                                             int tmpcur = current_packet_start;
                                             int packet_end = current_packet_start + (int)p_len;
@@ -682,7 +682,7 @@ namespace GGPlugin {
                                             // many text bytes follow. The loop stops when the byte
                                             // count reaches p_len or when an entry would run past
                                             // the end of the packet.
-                                            while (!first && tmpcur + 14 <= packet_end)
+                                            while (!done && tmpcur + 14 <= packet_end)
                                             {
                                                 // Only the low 24 bits carry the UIN; the top byte
                                                 // of this field is masked off.
@@ -701,7 +701,7 @@ namespace GGPlugin {
                                                 }
                                                 tmpcur += 14;
                                                 if (readed >= p_len)
-                                                    first = true;
+                                                    done = true;
                                                 OnContactChange(p_uin.ToString(), p_desc, gg2ever(p_status), "GG");
                                             }
                                         }
