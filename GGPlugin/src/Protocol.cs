@@ -130,16 +130,16 @@ namespace GGPlugin
         /// </summary>
         public void AddContact(Contact pContact)
         {
-            UInt32 tmp;
-            if (UInt32.TryParse(pContact.UIN, out tmp))
-                gg.AddUser(tmp);
+            UInt32 uin;
+            if (UInt32.TryParse(pContact.UIN, out uin))
+                gg.AddUser(uin);
         }
 
         public void RemoveContact(Contact pContact)
         {
-            UInt32 tmp;
-            if (UInt32.TryParse(pContact.UIN, out tmp))
-                gg.DeleteUser(tmp);
+            UInt32 uin;
+            if (UInt32.TryParse(pContact.UIN, out uin))
+                gg.DeleteUser(uin);
         }
 
         public Bitmap GetStatusIcon(Status pStatus, string pDesc)
@@ -149,9 +149,9 @@ namespace GGPlugin
 
         public void SendMessage(string pUin, string pMessage)
         {
-            uint tmp;
-            if (uint.TryParse(pUin, out tmp))
-                gg.SendMessage(tmp, pMessage);
+            uint uin;
+            if (uint.TryParse(pUin, out uin))
+                gg.SendMessage(uin, pMessage);
         }
 
         public bool IsConnected()
@@ -171,8 +171,7 @@ namespace GGPlugin
 
         public int StartMultiChat(List<Contact> pUins)
         {
-            int id = Host.MultiChatBox.RequestWindow("GG", "GG", pUins);
-            return id;
+            return Host.MultiChatBox.RequestWindow("GG", "GG", pUins);
         }
 
         /// <summary>
@@ -236,15 +235,15 @@ namespace GGPlugin
         }
 
         /// <summary>
-        /// A non-numeric account is stored as 0, because TryParse leaves tmp at 0 when it fails.
+        /// A non-numeric account is stored as 0, because TryParse leaves uin at 0 when it fails.
         /// Numbers above Int32.MaxValue also fail to parse, even though AddContact accepts UINs up
         /// to UInt32.MaxValue.
         /// </summary>
         public void SaveAccountAndPassword(string pAccount, string pPassword)
         {
-            int tmp = 0;
-            Int32.TryParse(pAccount, out tmp);
-            Host.Storage.SetValue(GGConsts.C_UIN, tmp);
+            int uin = 0;
+            Int32.TryParse(pAccount, out uin);
+            Host.Storage.SetValue(GGConsts.C_UIN, uin);
             Host.Storage.SetValue(GGConsts.C_PASSWORD, pPassword);
         }
 
