@@ -490,14 +490,14 @@ namespace GGPlugin {
                     }
                     else
                     {
-                        byte[] _arr = Misc.StructureToByteArray(_rest);
+                        byte[] body = Misc.StructureToByteArray(_rest);
                         Misc.Packets.gg_packet g = new Misc.Packets.gg_packet();
                         g.type = type;
-                        g.length = (uint)_arr.Length;
-                        byte[] pack = Misc.StructureToByteArray(g);
-                        packet = new byte[pack.Length + _arr.Length];
-                        Array.Copy(pack, 0, packet, 0, pack.Length);
-                        Array.Copy(_arr, 0, packet, pack.Length, _arr.Length);
+                        g.length = (uint)body.Length;
+                        byte[] header = Misc.StructureToByteArray(g);
+                        packet = new byte[header.Length + body.Length];
+                        Array.Copy(header, 0, packet, 0, header.Length);
+                        Array.Copy(body, 0, packet, header.Length, body.Length);
                     }
                     if (socket != null && packet != null)
                         socket.Send(packet, SocketFlags.None);
