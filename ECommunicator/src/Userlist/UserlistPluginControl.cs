@@ -436,7 +436,7 @@ namespace Userlist
             }
             // The saved top, in pixels, is accepted when it is at least 0. Any other value falls
             // back to 0. The m_top setter then clamps it against the pixel range.
-            int pLast_Top = Host.Storage.GetInt("userlist.lasttop");
+            int pLast_Top = Host.Storage.GetInt(C_LAST_TOP);
             if (pLast_Top >= 0)
             {
                 this.m_top = pLast_Top;
@@ -448,7 +448,7 @@ namespace Userlist
             // The "userlist.states" format is Base64 over compressed data. It holds an Int32
             // count, then for each entry a string key (the Display), a byte State, an Int32
             // SortIndex and a bool AlwaysOnTop. This is the same layout ControlUnload writes.
-            string states = Host.Storage.GetString("userlist.states");
+            string states = Host.Storage.GetString(C_STATES);
             if (!string.IsNullOrEmpty(states))
             {
                 byte[] pRec = Convert.FromBase64String(states);
@@ -497,7 +497,7 @@ namespace Userlist
             // rows by them.
             this.m_list.SortContacts();
             this.tbSearch.Select();
-            this.hideOfflineContactsToolStripMenuItem.Checked = Host.Storage.GetBool("userlist.hide_offline");
+            this.hideOfflineContactsToolStripMenuItem.Checked = Host.Storage.GetBool(Consts.C_HIDE_OFFLINE);
             this.CalculateItemsY(true, true);
         }
 
@@ -559,7 +559,7 @@ namespace Userlist
             ECommunicator.Forms.MainForm.m_transfers.ForEach(t => t.ChangeHandler = null);
             if (Host != null)
             {
-                Host.Storage.SetValue("userlist.lasttop", this.m_top);
+                Host.Storage.SetValue(C_LAST_TOP, this.m_top);
                 Dictionary<string, object[]> dictionary = new Dictionary<string, object[]>();
                 if (this.m_list != null)
                 {
@@ -592,7 +592,7 @@ namespace Userlist
                     }
                     writer.Flush();
                     byte[] pRec = SToolkit.Text.Compress(serializationStream.ToArray());
-                    Host.Storage.SetValue("userlist.states", Convert.ToBase64String(pRec));
+                    Host.Storage.SetValue(C_STATES, Convert.ToBase64String(pRec));
                 }
                 Host.OnContactAdd -= new ContactHandler(this.Host_OnContactAdd);
                 Host.OnContactRemove -= new ContactHandler(this.Host_OnContactRemove);
@@ -2100,7 +2100,7 @@ namespace Userlist
         {
             (sender as ToolStripMenuItem).Checked = !(sender as ToolStripMenuItem).Checked;
             base.BeginInvoke(new VoidHandler(this.Invalidate));
-            Host.Storage.SetValue("userlist.hide_offline", (sender as ToolStripMenuItem).Checked);
+            Host.Storage.SetValue(Consts.C_HIDE_OFFLINE, (sender as ToolStripMenuItem).Checked);
         }
 
         internal void DeleteSelected()
@@ -2435,7 +2435,7 @@ namespace Userlist
                         }
                         pGraph.DrawImageUnscaled(bitmap3, (pX + pWidth) - skin.AvaX - skin.Arrow.Width + (skin.Arrow.Width / 2) - (bitmap3.Width / 2), pY + 30);
                         pGraph.DrawImageUnscaled(image, pX + this.Host.Host.GetSkin().AvaX, pY + 5);
-                        Tools.DrawText(pGraph, this.Display, Skin.BigFont, (float) (pX + 0x39), (float) (pY + 6), false, (rectangle.Width + pX) - skin.AvaX - skin.Arrow.Width, skin.TextColor, ECommunicator.Classes.Global.Skin);
+                        Tools.DrawText(pGraph, this.Display, Skin.BigFont, pX + C_BIG_LEFT, pY + C_DISPLAY_TOP, false, (rectangle.Width + pX) - skin.AvaX - skin.Arrow.Width, skin.TextColor, ECommunicator.Classes.Global.Skin);
                         // The "EC" description takes priority. Other protocols are used only when
                         // there is no "EC" contact, and then the first non-empty description is
                         // shown.
@@ -2444,7 +2444,7 @@ namespace Userlist
                             string desc = this.Contacts["EC"].Desc;
                             if (!string.IsNullOrEmpty(desc))
                             {
-                                Tools.DrawText(pGraph, desc, Skin.SmallFont, (float) (pX + 0x39), (float) (pY + 30), true, (rectangle.Width + pX) - skin.AvaX - skin.Arrow.Width - 14, skin.TextColor, ECommunicator.Classes.Global.Skin);
+                                Tools.DrawText(pGraph, desc, Skin.SmallFont, pX + C_BIG_LEFT, pY + C_DESC_TOP, true, (rectangle.Width + pX) - skin.AvaX - skin.Arrow.Width - 14, skin.TextColor, ECommunicator.Classes.Global.Skin);
                             }
                         }
                         else
@@ -2453,7 +2453,7 @@ namespace Userlist
                             {
                                 if (!string.IsNullOrEmpty(contact2.Desc))
                                 {
-                                    Tools.DrawText(pGraph, contact2.Desc, Skin.SmallFont, (float) (pX + 0x39), (float) (pY + 30), true, (rectangle.Width + pX) - skin.AvaX - skin.Arrow.Width - 14, skin.TextColor, ECommunicator.Classes.Global.Skin);
+                                    Tools.DrawText(pGraph, contact2.Desc, Skin.SmallFont, pX + C_BIG_LEFT, pY + C_DESC_TOP, true, (rectangle.Width + pX) - skin.AvaX - skin.Arrow.Width - 14, skin.TextColor, ECommunicator.Classes.Global.Skin);
                                     break;
                                 }
                             }
@@ -2605,7 +2605,7 @@ namespace Userlist
                         // The drop-down is 175 px wide. It opens to the right of the row, or to
                         // the left if it would reach the right edge of the primary screen's
                         // working area.
-                        int width = 0xaf;
+                        int width = UserSetup.C_WIDTH;
                         this.m_dropDown.Region = Region.FromHrgn(ECommunicator.Classes.Win32.CreateRoundRectRgn(0, 0, width, this.m_userSetup.H + 3, ECommunicator.Classes.Global.Skin.Corner, ECommunicator.Classes.Global.Skin.Corner));
                         if ((point2.X + width) >= Screen.PrimaryScreen.WorkingArea.Width)
                         {
@@ -2634,7 +2634,7 @@ namespace Userlist
                     // Protocol icons are 16 px apart, plus a 2 px gap, starting 10 px from the
                     // left and 51 px from the top. For example, the third protocol starts at left
                     // + 46.
-                    pOutRect = new Rectangle((pRect.Left + 10) + (num * 2) + (num * 0x10), 0x33 + pRect.Top, 0x10, 0x10);
+                    pOutRect = new Rectangle((pRect.Left + C_PROTO_LEFT) + (num * C_PROTO_STEP) + (num * C_PROTO_SIZE), C_PROTO_TOP + pRect.Top, C_PROTO_SIZE, C_PROTO_SIZE);
                     if (pOutRect.Contains(pX, pY))
                     {
                         return protocol;
@@ -2651,7 +2651,7 @@ namespace Userlist
             private bool IsMouseOverName(Rectangle pRect, int pX, int pY, out Rectangle pOutRect)
             {
                 Skin skin = this.Host.Host.GetSkin();
-                pOutRect = new Rectangle(pRect.Left + 0x39, pRect.Top + 6, (pRect.Width - (pRect.Left + 0x39)) - skin.Arrow.Width - skin.AvaX, 0x10);
+                pOutRect = new Rectangle(pRect.Left + C_BIG_LEFT, pRect.Top + C_DISPLAY_TOP, (pRect.Width - (pRect.Left + C_BIG_LEFT)) - skin.Arrow.Width - skin.AvaX, 16);
                 return pOutRect.Contains(pX, pY);
             }
 
@@ -2665,7 +2665,7 @@ namespace Userlist
             private bool IsMouseOverDelete(Rectangle pRect, int pX, int pY)
             {
                 Skin skin = this.Host.Host.GetSkin();
-                Bitmap newBitmap = skin.GetBitmap("transfers\\remove.png");
+                Bitmap newBitmap = skin.GetBitmap(C_RemoveBitmap);
                 Rectangle rectangle = new Rectangle((pRect.Width - skin.AvaX) - skin.Arrow.Width, (-48 + pRect.Y) + 0x33, newBitmap.Width, newBitmap.Height);
                 return rectangle.Contains(pX, pY);
             }
@@ -2746,7 +2746,7 @@ namespace Userlist
                 if (this.Selected)
                 {
                     Skin skin = this.Host.Host.GetSkin();
-                    Bitmap image = skin.GetBitmap("transfers\\remove.png");
+                    Bitmap image = skin.GetBitmap(C_RemoveBitmap);
                     pGraph.DrawImageUnscaled(image, (pX + pWidth) - skin.AvaX - skin.Arrow.Width, (-48 + pY) + 0x33);
                 }
             }
@@ -2928,7 +2928,7 @@ namespace Userlist
 
                     case Transfer.TransferState.Denied:
                     case Transfer.TransferState.Completed:
-                        bitmap3 = skin.GetBitmap("transfers\\remove.png");
+                        bitmap3 = skin.GetBitmap(C_RemoveBitmap);
                         break;
 
                     case Transfer.TransferState.Pending:
