@@ -651,7 +651,7 @@ namespace Userlist
                         break;
                     }
                 }
-                Thread.Sleep(0x11);
+                Thread.Sleep(17);
             }
         }
 
@@ -2037,7 +2037,7 @@ namespace Userlist
             if (this.m_list.SelectedCount() > 0)
             {
                 Color backColor = item.BackColor;
-                Color color2 = Color.FromArgb((int) backColor.A, Tools.Clamp(backColor.R - 40, 0, 0xff), Tools.Clamp(backColor.G - 40, 0, 0xff), Tools.Clamp(backColor.B - 40, 0, 0xff));
+                Color color2 = Color.FromArgb(backColor.A, Tools.Clamp(backColor.R - 40, 0, 255), Tools.Clamp(backColor.G - 40, 0, 255), Tools.Clamp(backColor.B - 40, 0, 255));
                 string pColor = Tools.GetString("{1};{0}", new object[] { ColorTranslator.ToHtml(color2), ColorTranslator.ToHtml(backColor) });
                 for (int i = 0; i < this.m_list.Count; i++)
                 {
@@ -2059,7 +2059,7 @@ namespace Userlist
                 if (itemAtCursor != null)
                 {
                     Color color4 = item.BackColor;
-                    Color color5 = Color.FromArgb((int) color4.A, Tools.Clamp(color4.R - 40, 0, 0xff), Tools.Clamp(color4.G - 40, 0, 0xff), Tools.Clamp(color4.B - 40, 0, 0xff));
+                    Color color5 = Color.FromArgb(color4.A, Tools.Clamp(color4.R - 40, 0, 255), Tools.Clamp(color4.G - 40, 0, 255), Tools.Clamp(color4.B - 40, 0, 255));
                     string text5 = Tools.GetString("{1};{0}", new object[] { ColorTranslator.ToHtml(color5), ColorTranslator.ToHtml(color4) });
                     foreach (Contact contact2 in itemAtCursor.Contacts.Values)
                     {
@@ -2276,10 +2276,10 @@ namespace Userlist
             public const int C_SMALL_AVATAR_TOP = 5;
             public const int C_SMALL_DISPLAY_LEFT = 40;
             public const int C_PROTO_LEFT = 10;
-            public const int C_PROTO_TOP = 0x33;
-            public const int C_PROTO_SIZE = 0x10;
-            public const int C_AVATAR_SIZE = 0x28;
-            public const int C_BIG_LEFT = 0x39;
+            public const int C_PROTO_TOP = 51;
+            public const int C_PROTO_SIZE = 16;
+            public const int C_AVATAR_SIZE = 40;
+            public const int C_BIG_LEFT = 57;
             public const int C_DISPLAY_TOP = 6;
             public const int C_DESC_TOP = 30;
             public const int C_PROTO_STEP = 2;
@@ -2321,9 +2321,9 @@ namespace Userlist
                 byte state = this.State;
                 if (state == 0)
                 {
-                    return 0x16;
+                    return 22;
                 }
-                return 0x32;
+                return 50;
             }
 
             /// <summary>
@@ -2411,7 +2411,7 @@ namespace Userlist
                             bitmap2 = skin.GetBitmap("userlist\\statuses\\offline.png");
                         }
                         pGraph.DrawImageUnscaled(bitmap2, pX + this.Host.Host.GetSkin().AvaX, (pY + 5) - 2);
-                        Tools.DrawText(pGraph, this.Display, Skin.BigFont, (float) ((pX + 0x19) + skin.AvaX), (pY + (this.GetHeight() / 2)) - (pGraph.MeasureString(this.Display, Skin.BigFont).Height / 2f), false, rectangle.Width - (skin.AvaX + skin.Arrow.Width), skin.TextColor, ECommunicator.Classes.Global.Skin);
+                        Tools.DrawText(pGraph, this.Display, Skin.BigFont, (pX + 25) + skin.AvaX, (pY + (this.GetHeight() / 2)) - (pGraph.MeasureString(this.Display, Skin.BigFont).Height / 2f), false, rectangle.Width - (skin.AvaX + skin.Arrow.Width), skin.TextColor, ECommunicator.Classes.Global.Skin);
                         break;
                     }
                     default:
@@ -2464,9 +2464,9 @@ namespace Userlist
                 }
                 if (this.State == 0)
                 {
-                    // -48 + 0x33 puts the arrow 3 px below the row top. IsMouseOverArrow and the
+                    // -48 + 51 puts the arrow 3 px below the row top. IsMouseOverArrow and the
                     // delete icon use the same offset.
-                    pGraph.DrawImageUnscaled(skin.Arrow, ((pX + pWidth) - skin.AvaX) - skin.Arrow.Width, (-48 + pY) + 0x33);
+                    pGraph.DrawImageUnscaled(skin.Arrow, ((pX + pWidth) - skin.AvaX) - skin.Arrow.Width, (-48 + pY) + 51);
                 }
                 else
                 {
@@ -2475,12 +2475,12 @@ namespace Userlist
                     using (Bitmap bitmap4 = new Bitmap(skin.Arrow))
                     {
                         bitmap4.RotateFlip(RotateFlipType.Rotate90FlipNone);
-                        pGraph.DrawImageUnscaled(bitmap4, ((pX + pWidth) - skin.AvaX) - skin.Arrow.Width, (-48 + pY) + 0x33);
+                        pGraph.DrawImageUnscaled(bitmap4, ((pX + pWidth) - skin.AvaX) - skin.Arrow.Width, (-48 + pY) + 51);
                     }
                 }
                 if (this.Selected)
                 {
-                    using (SolidBrush brush2 = new SolidBrush(Color.FromArgb(200, 0xff, 0xff, 0xff)))
+                    using (SolidBrush brush2 = new SolidBrush(Color.FromArgb(200, 255, 255, 255)))
                     {
                         pGraph.FillRectangle(brush2, rectangle);
                     }
@@ -2658,7 +2658,7 @@ namespace Userlist
             public virtual bool IsMouseOverArrow(Rectangle pRect, int pX, int pY)
             {
                 Skin skin = ECommunicator.Classes.Global.Skin;
-                Rectangle rectangle = new Rectangle((pRect.Width - skin.AvaX) - skin.Arrow.Width, (-48 + pRect.Y) + 0x33, skin.Arrow.Width, skin.Arrow.Height);
+                Rectangle rectangle = new Rectangle((pRect.Width - skin.AvaX) - skin.Arrow.Width, (-48 + pRect.Y) + 51, skin.Arrow.Width, skin.Arrow.Height);
                 return rectangle.Contains(pX, pY);
             }
 
@@ -2666,7 +2666,7 @@ namespace Userlist
             {
                 Skin skin = this.Host.Host.GetSkin();
                 Bitmap newBitmap = skin.GetBitmap(C_RemoveBitmap);
-                Rectangle rectangle = new Rectangle((pRect.Width - skin.AvaX) - skin.Arrow.Width, (-48 + pRect.Y) + 0x33, newBitmap.Width, newBitmap.Height);
+                Rectangle rectangle = new Rectangle((pRect.Width - skin.AvaX) - skin.Arrow.Width, (-48 + pRect.Y) + 51, newBitmap.Width, newBitmap.Height);
                 return rectangle.Contains(pX, pY);
             }
 
@@ -2747,7 +2747,7 @@ namespace Userlist
                 {
                     Skin skin = this.Host.Host.GetSkin();
                     Bitmap image = skin.GetBitmap(C_RemoveBitmap);
-                    pGraph.DrawImageUnscaled(image, (pX + pWidth) - skin.AvaX - skin.Arrow.Width, (-48 + pY) + 0x33);
+                    pGraph.DrawImageUnscaled(image, (pX + pWidth) - skin.AvaX - skin.Arrow.Width, (-48 + pY) + 51);
                 }
             }
         }
@@ -2783,7 +2783,7 @@ namespace Userlist
 
             public override int GetHeight()
             {
-                return 0x16;
+                return 22;
             }
 
             /// <summary>
@@ -2808,7 +2808,7 @@ namespace Userlist
                 }
                 using (SolidBrush brush2 = new SolidBrush(skin.TextColor))
                 {
-                    Tools.DrawText(pGraph, this.Item.Name, Skin.BigFont, (float) ((pX + 0x19) + skin.AvaX), (float) ((pY + 5) - 2), false, (pWidth - (pX + skin.AvaX - 3)) - 0x12, skin.TextColor, ECommunicator.Classes.Global.Skin);
+                    Tools.DrawText(pGraph, this.Item.Name, Skin.BigFont, (pX + 25) + skin.AvaX, (pY + 5) - 2, false, (pWidth - (pX + skin.AvaX - 3)) - 18, skin.TextColor, ECommunicator.Classes.Global.Skin);
                 }
                 Bitmap image = null;
                 if (this.Item.State())
@@ -2820,7 +2820,7 @@ namespace Userlist
                     image = skin.GetBitmap("userlist\\statuses\\offline.png");
                 }
                 pGraph.DrawImageUnscaled(image, pX + skin.AvaX, (pY + 5) - 2);
-                pGraph.DrawImageUnscaled(skin.Arrow, ((pX + pWidth) - skin.AvaX) - skin.Arrow.Width, (-48 + pY) + 0x33);
+                pGraph.DrawImageUnscaled(skin.Arrow, ((pX + pWidth) - skin.AvaX) - skin.Arrow.Width, (-48 + pY) + 51);
             }
         }
 
@@ -2844,7 +2844,7 @@ namespace Userlist
 
             public override int GetHeight()
             {
-                return 0x16;
+                return 22;
             }
 
             public override void Draw(Graphics pGraph, int pX, int pY, int pWidth)
@@ -2859,7 +2859,7 @@ namespace Userlist
                     // The progress fill is Progress percent of the row width. For example, 25 out
                     // of 200 px is 50 px.
                     Rectangle rectangle2 = new Rectangle(rectangle.X, rectangle.Y, (int) ((this.Tag.Progress / 100f) * rectangle.Width), rectangle.Height);
-                    using (SolidBrush brush2 = new SolidBrush(Color.FromArgb(0xff, ECommunicator.Classes.Global.Skin.BackColor2)))
+                    using (SolidBrush brush2 = new SolidBrush(Color.FromArgb(255, ECommunicator.Classes.Global.Skin.BackColor2)))
                     {
                         pGraph.FillRectangle(brush2, rectangle2);
                     }
@@ -2914,10 +2914,10 @@ namespace Userlist
                     }
                 }
                 str = Tools.GetString("({0}%) {1}", new object[] { this.Tag.Progress, str });
-                pGraph.DrawImage(image, pX + skin.AvaX, (pY + 11) - 9, 0x10, 0x10);
+                pGraph.DrawImage(image, pX + skin.AvaX, (pY + 11) - 9, 16, 16);
                 using (SolidBrush brush3 = new SolidBrush(skin.TextColor))
                 {
-                    Tools.DrawText(pGraph, str, Skin.BigFont, (float) ((pX + 0x19) + skin.AvaX), (float) ((pY + 5) - 2), false, (pWidth - (pX + skin.AvaX)) - 0x10, skin.TextColor, ECommunicator.Classes.Global.Skin);
+                    Tools.DrawText(pGraph, str, Skin.BigFont, (pX + 25) + skin.AvaX, (pY + 5) - 2, false, (pWidth - (pX + skin.AvaX)) - 16, skin.TextColor, ECommunicator.Classes.Global.Skin);
                 }
                 Bitmap bitmap3 = null;
                 switch (this.Tag.State)
@@ -2942,7 +2942,7 @@ namespace Userlist
             private Rectangle GetIconRect(int pX, int pY, int pWidth)
             {
                 Skin skin = this.Host.Host.GetSkin();
-                return new Rectangle((pX + pWidth) - 0x10 - skin.AvaX, (pY + 11) - 8, 0x10, 0x10);
+                return new Rectangle((pX + pWidth) - 16 - skin.AvaX, (pY + 11) - 8, 16, 16);
             }
 
             internal override void DrawShadow(Graphics pGraph, int pX, int pY, int pWidth)
