@@ -19,7 +19,7 @@ namespace Userlist
 	{
 		public int Count
 		{
-            get { Monitor.Enter(this); int __ret = m_list.Count; Monitor.Exit(this);return __ret; }
+            get { Monitor.Enter(this); int count = m_list.Count; Monitor.Exit(this);return count; }
 		}
 
         private ECommunicator.PluginSDK.PluginHost Host;
@@ -275,12 +275,12 @@ namespace Userlist
             // under the first contact's name and colour.
             foreach (KeyValuePair<string, string> pair in newContacts)
             {
-                Contact void_Contact = new Contact();
-                void_Contact.UIN = pair.Value;
-                void_Contact.Protocol = pair.Key;
-                void_Contact.GroupColor = first.GetColorString();
-                void_Contact.Name = first.Display;
-                this.Host.AddContact(void_Contact);
+                Contact contact = new Contact();
+                contact.UIN = pair.Value;
+                contact.Protocol = pair.Key;
+                contact.GroupColor = first.GetColorString();
+                contact.Name = first.Display;
+                this.Host.AddContact(contact);
             }
 
 
@@ -371,9 +371,9 @@ namespace Userlist
             this.m_list.InsertRange(0, transferList);
         }
 
-        internal void AddRange(List<MetaContact> m_rolledItems)
+        internal void AddRange(List<MetaContact> pItems)
         {
-            this.m_list.AddRange(m_rolledItems);
+            this.m_list.AddRange(pItems);
         }
 
         internal List<MetaContact> GetCopy()

@@ -23,7 +23,7 @@ namespace Userlist
         private ToolStripMenuItem checkersToolStripMenuItem;
         private ToolStripMenuItem shipsToolStripMenuItem;
         private ToolStripMenuItem goToolStripMenuItem;
-        private bool old_checked;
+        private bool m_oldHideOffline;
         public ToolStripMenuItem hideOfflineContactsToolStripMenuItem;
         private ToolStripSeparator toolStripMenuItem1;
         private ToolStripMenuItem copyDescriptionToClipboardToolStripMenuItem;
@@ -48,7 +48,7 @@ namespace Userlist
         private ToolStripMenuItem newContactToolStripMenuItem;
         private ToolStripMenuItem deleteAllToolStripMenuItem;
         private bool m_scrollDirection;
-        private int bla;
+        private int m_slowTicks;
         private bool m_ignoreStateClick;
         private bool m_ignoreFirst;
         private MetaContact m_itemAtCursor;
@@ -114,13 +114,13 @@ namespace Userlist
                 }
                 else if ((value == AnimState.Rolling) && base.IsHandleCreated)
                 {
-                    // SPID is the pixel step for each painted frame. It is reset to 3 here because
+                    // m_animStep is the pixel step for each painted frame. It is reset to 3 here because
                     // Finishing raises it by one on every frame.
-                    this.SPID = 3;
+                    this.m_animStep = 3;
                     Cursor.Hide();
                     this.tbSearch.Text = string.Empty;
                     this.tbSearch.Visible = false;
-                    this.old_checked = this.hideOfflineContactsToolStripMenuItem.Checked;
+                    this.m_oldHideOffline = this.hideOfflineContactsToolStripMenuItem.Checked;
                     if (this.hideOfflineContactsToolStripMenuItem.Checked)
                     {
                         this.hideOfflineContactsToolStripMenuItem.Checked = false;
@@ -132,19 +132,19 @@ namespace Userlist
         /// <summary>
         /// This is the Idle half of the Rolling setup. It must run on the UI thread.
         /// </summary>
-        private void ChangeSearchBox(bool WhatWhat)
+        private void ChangeSearchBox(bool pVisible)
         {
-            this.tbSearch.Visible = WhatWhat;
-            this.hideOfflineContactsToolStripMenuItem.Checked = this.old_checked;
+            this.tbSearch.Visible = pVisible;
+            this.hideOfflineContactsToolStripMenuItem.Checked = this.m_oldHideOffline;
         }
 
         private IntPtr m_handle = IntPtr.Zero;
         private int m_scrollSpeed = 1;
         /// <summary>
-        /// SPID is the number of pixels a row moves toward its target in each paint while the list
+        /// m_animStep is the number of pixels a row moves toward its target in each paint while the list
         /// is animating.
         /// </summary>
-        private int SPID = 3;
+        private int m_animStep = 3;
         public static bool StopUpdate;
         private List<MetaContact> m_rolledItems = new List<MetaContact>();
         /// <summary>
@@ -436,10 +436,10 @@ namespace Userlist
             }
             // The saved top, in pixels, is accepted when it is at least 0. Any other value falls
             // back to 0. The m_top setter then clamps it against the pixel range.
-            int pLast_Top = Host.Storage.GetInt(C_LAST_TOP);
-            if (pLast_Top >= 0)
+            int lastTop = Host.Storage.GetInt(C_LAST_TOP);
+            if (lastTop >= 0)
             {
-                this.m_top = pLast_Top;
+                this.m_top = lastTop;
             }
             else
             {
@@ -622,11 +622,11 @@ namespace Userlist
                     }
                     if (this.m_scrollSpeed <= 10)
                     {
-                        this.bla--;
-                        if (this.bla <= 0)
+                        this.m_slowTicks--;
+                        if (this.m_slowTicks <= 0)
                         {
                             this.m_scrollSpeed--;
-                            this.bla = 10;
+                            this.m_slowTicks = 10;
                         }
                     }
                     else
@@ -724,7 +724,7 @@ namespace Userlist
         /// each row is drawn at its ActScreenY. Drawing stops after the first row that extends past
         /// NewHeight.
         /// </summary>
-        private void DrawCode(Graphics g, MyPaint paint)
+        private void DrawRows(Graphics g, MyPaint paint)
         {
             List<MetaContact> copy = this.m_list.GetCopy();
             int num = 0;
@@ -763,11 +763,11 @@ namespace Userlist
         {
             int num = 0;
             int num2 = this.RolledItemsHeight;
-            this.DrawCode(e.Graphics, delegate (Graphics g, Rectangle r, MetaContact item)
+            this.DrawRows(e.Graphics, delegate (Graphics g, Rectangle r, MetaContact item)
                 {
                     item.DrawShadow(g, r.Left, r.Top, r.Width);
                 });
-            this.DrawCode(e.Graphics, delegate (Graphics g, Rectangle r, MetaContact item)
+            this.DrawRows(e.Graphics, delegate (Graphics g, Rectangle r, MetaContact item)
                 {
                     item.Draw(g, r.Left, r.Top, r.Width);
                     if (this.m_state == ListState.Delete)
@@ -775,8 +775,8 @@ namespace Userlist
                         item.DrawDelete(g, r.Left, r.Top, r.Width);
                     }
                 });
-            // While animating, each row's ActScreenY moves by SPID toward ScreenY and never
-            // overshoots. For example, with ActScreenY 100, ScreenY 92 and SPID 3, the frames go
+            // While animating, each row's ActScreenY moves by m_animStep toward ScreenY and never
+            // overshoots. For example, with ActScreenY 100, ScreenY 92 and m_animStep 3, the frames go
             // 97, 94, 92.
             if (this.m_animState != AnimState.Idle)
             {
@@ -786,7 +786,7 @@ namespace Userlist
                 {
                     if (this.m_list[num3].ActScreenY > this.m_list[num3].ScreenY)
                     {
-                        this.m_list[num3].ActScreenY -= this.SPID;
+                        this.m_list[num3].ActScreenY -= this.m_animStep;
                         if (this.m_list[num3].ActScreenY < this.m_list[num3].ScreenY)
                         {
                             this.m_list[num3].ActScreenY = this.m_list[num3].ScreenY;
@@ -794,7 +794,7 @@ namespace Userlist
                     }
                     else if (this.m_list[num3].ActScreenY < this.m_list[num3].ScreenY)
                     {
-                        this.m_list[num3].ActScreenY += this.SPID;
+                        this.m_list[num3].ActScreenY += this.m_animStep;
                         if (this.m_list[num3].ActScreenY > this.m_list[num3].ScreenY)
                         {
                             this.m_list[num3].ActScreenY = this.m_list[num3].ScreenY;
@@ -809,7 +809,7 @@ namespace Userlist
                 }
                 if (this.m_animState == AnimState.Finishing)
                 {
-                    this.SPID++;
+                    this.m_animStep++;
                 }
                 Point point = base.PointToClient(Control.MousePosition);
                 // When there is no drop point, the first check stays true if the cursor is below
@@ -1938,7 +1938,7 @@ namespace Userlist
                     ToolStripItem item;
                     item = this.conferenceToolStripMenuItem.DropDownItems.Add(pair.Key);
                     item.Image = Host.GetProtocol(pair.Key).GetStatusIcon(Status.Online, string.Empty);
-                    item.Click += new EventHandler(this.item_Click);
+                    item.Click += new EventHandler(this.conference_item_Click);
                     item.Tag = pair.Value;
                     this.toolStripMenuItem2.Visible = this.conferenceToolStripMenuItem.Visible = true;
                 }
@@ -2014,7 +2014,7 @@ namespace Userlist
         /// The menu item's text is the protocol key, and its Tag is the list of selected contacts
         /// for that protocol.
         /// </summary>
-        private void item_Click(object sender, EventArgs e)
+        private void conference_item_Click(object sender, EventArgs e)
         {
             ToolStripItem item = sender as ToolStripItem;
             IPluginProtocol protocol = Host.GetProtocol(item.Text);
@@ -2037,15 +2037,15 @@ namespace Userlist
             if (this.m_list.SelectedCount() > 0)
             {
                 Color backColor = item.BackColor;
-                Color color2 = Color.FromArgb(backColor.A, Tools.Clamp(backColor.R - 40, 0, 255), Tools.Clamp(backColor.G - 40, 0, 255), Tools.Clamp(backColor.B - 40, 0, 255));
-                string pColor = Tools.GetString("{1};{0}", new object[] { ColorTranslator.ToHtml(color2), ColorTranslator.ToHtml(backColor) });
+                Color darkColor = Color.FromArgb(backColor.A, Tools.Clamp(backColor.R - 40, 0, 255), Tools.Clamp(backColor.G - 40, 0, 255), Tools.Clamp(backColor.B - 40, 0, 255));
+                string colorPair = Tools.GetString("{1};{0}", new object[] { ColorTranslator.ToHtml(darkColor), ColorTranslator.ToHtml(backColor) });
                 for (int i = 0; i < this.m_list.Count; i++)
                 {
                     if (this.m_list[i].Selected)
                     {
                         foreach (Contact contact in this.m_list[i].Contacts.Values)
                         {
-                            Host.ContactChangeGroupName(contact.UIN, contact.Protocol, pColor);
+                            Host.ContactChangeGroupName(contact.UIN, contact.Protocol, colorPair);
                         }
                     }
                 }
@@ -2058,12 +2058,12 @@ namespace Userlist
                 MetaContact itemAtCursor = this.GetItemAtCursor((point = base.PointToClient((Point)this.contextMenuStrip.Tag)).X, point.Y);
                 if (itemAtCursor != null)
                 {
-                    Color color4 = item.BackColor;
-                    Color color5 = Color.FromArgb(color4.A, Tools.Clamp(color4.R - 40, 0, 255), Tools.Clamp(color4.G - 40, 0, 255), Tools.Clamp(color4.B - 40, 0, 255));
-                    string text5 = Tools.GetString("{1};{0}", new object[] { ColorTranslator.ToHtml(color5), ColorTranslator.ToHtml(color4) });
+                    Color backColor = item.BackColor;
+                    Color darkColor = Color.FromArgb(backColor.A, Tools.Clamp(backColor.R - 40, 0, 255), Tools.Clamp(backColor.G - 40, 0, 255), Tools.Clamp(backColor.B - 40, 0, 255));
+                    string colorPair = Tools.GetString("{1};{0}", new object[] { ColorTranslator.ToHtml(darkColor), ColorTranslator.ToHtml(backColor) });
                     foreach (Contact contact2 in itemAtCursor.Contacts.Values)
                     {
-                        Host.ContactChangeGroupName(contact2.UIN, contact2.Protocol, text5);
+                        Host.ContactChangeGroupName(contact2.UIN, contact2.Protocol, colorPair);
                     }
                     this.m_list.SortContacts();
                     base.Invalidate();
@@ -2696,13 +2696,13 @@ namespace Userlist
             /// </summary>
             public static int CompareOnline(MetaContact l, MetaContact r)
             {
-                bool a = ((l.AlwaysOnTop || l.IsOnline) || l.IsAway);
-                bool flag2 = ((r.AlwaysOnTop || r.IsOnline) || r.IsAway);
-                if (a && !flag2)
+                bool lFirst = ((l.AlwaysOnTop || l.IsOnline) || l.IsAway);
+                bool rFirst = ((r.AlwaysOnTop || r.IsOnline) || r.IsAway);
+                if (lFirst && !rFirst)
                 {
                     return -1;
                 }
-                if (!a && flag2)
+                if (!lFirst && rFirst)
                 {
                     return 1;
                 }
