@@ -1876,7 +1876,7 @@ namespace Userlist
             }
             // Enter opens a chat only when exactly one real contact is visible. If none or several
             // are visible, nothing happens. The contact is chosen the same way as on double click.
-            if ((e.KeyCode == Keys.Return) || (e.KeyCode == Keys.Return))
+            if (e.KeyCode == Keys.Return)
             {
                 e.Handled = true;
                 e.SuppressKeyPress = true;
@@ -1974,8 +1974,7 @@ namespace Userlist
                         {
                             ToolStripItem item2;
                             this.toolStripMenuItem2.Visible = this.copyDescriptionToClipboardToolStripMenuItem.Visible = true;
-                            string text1 = Tools.GetString("{0}: {1}", new object[] { pair2.Key, str });
-                            item2 = this.copyDescriptionToClipboardToolStripMenuItem.DropDownItems.Add(text1);
+                            item2 = this.copyDescriptionToClipboardToolStripMenuItem.DropDownItems.Add(Tools.GetString("{0}: {1}", new object[] { pair2.Key, str }));
                             item2.Tag = pair2.Value.Desc;
                             item2.Image = Host.GetProtocol(pair2.Key).GetStatusIcon(Status.Online, string.Empty);
                             item2.Click += new EventHandler(this.desc_item_Click);
@@ -2123,8 +2122,7 @@ namespace Userlist
         internal void UpdateTransfers()
         {
             TimeSpan span = new TimeSpan(DateTime.Now.Ticks);
-            TimeSpan span2 = span - this.last_update;
-            if (span2.TotalSeconds > 1.0)
+            if ((span - this.last_update).TotalSeconds > 1.0)
             {
                 base.BeginInvoke(new VoidHandler(this.Invalidate));
                 this.last_update = span;
@@ -2318,8 +2316,7 @@ namespace Userlist
                         return 0;
                     }
                 }
-                byte state = this.State;
-                if (state == 0)
+                if (this.State == 0)
                 {
                     return 22;
                 }
@@ -2594,8 +2591,7 @@ namespace Userlist
                             this.m_dropDown.Items.Add(this.m_host);
                         }
                         this.m_userSetup.Setup(this);
-                        Point p = new Point(pRect.Right, pRect.Top);
-                        Point point2 = this.Host.PointToScreen(p);
+                        Point point2 = this.Host.PointToScreen(new Point(pRect.Right, pRect.Top));
                         // Each show replaces the rounded Region, and the old one is disposed
                         // first.
                         if (this.m_dropDown.Region != null)
