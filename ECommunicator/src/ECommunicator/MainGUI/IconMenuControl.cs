@@ -132,12 +132,12 @@ namespace ECommunicator.MainGUI
 			}
 		}
 
-		private IntHandler db;
+		private IntHandler m_updateBackButton;
 
 		public event IntHandler UpdateBackButton
 		{
-			add { db += value; }
-			remove { db -= value; }
+			add { m_updateBackButton += value; }
+			remove { m_updateBackButton -= value; }
 		}
 
 		protected override void OnMouseClick(MouseEventArgs e)
@@ -159,7 +159,7 @@ namespace ECommunicator.MainGUI
 									);
 							}
 							m_levels.Push(m_activeList);
-							db(m_activeList.Count);
+							m_updateBackButton(m_activeList.Count);
 							m_activeList = m_activeList[i].List;
 							MyInvalidate();
 						}
@@ -272,11 +272,11 @@ namespace ECommunicator.MainGUI
 					{
 						x = Width - 2 * halfText;
 					}
-					int hight = top + bm.Height;
+					int height = top + bm.Height;
 
 					Tools.DrawText(e.Graphics, m_activeItem.DisplayName, PluginSDK.Skin.SmallFont,
 					   x,
-					   hight,
+					   height,
 					   true,
 					   2 * Width,
 					   Classes.Global.Skin.HintColor,
@@ -403,14 +403,14 @@ namespace ECommunicator.MainGUI
 			return (m_levels.Count > 0);
 		}
 
-		internal void DeleteItem(string pPatrent, string pName)
+		internal void DeleteItem(string pParent, string pName)
 		{
 			// An unknown parent falls back to the top level. Only non-group items are removed, and
 			// they match on the localized DisplayName, ignoring case.
 			List<IconMenuElement> root = m_menuList;
-			if (!String.IsNullOrEmpty(pPatrent))
+			if (!String.IsNullOrEmpty(pParent))
 			{
-				IconMenuElement element = GetGroup(m_menuList, pPatrent);
+				IconMenuElement element = GetGroup(m_menuList, pParent);
 				if (element != null)
 				{
 					root = element.List;

@@ -22,7 +22,7 @@ namespace ECommunicator.MainGUI.Plugins
             m_host = pHost;
             m_form = pForm;
             pHost.RegisterItem(new BitmapReturner(logo),
-                new IconMenuHandler(onClick), (Type)null, "ignore list", (string)null, (object)null);
+                new IconMenuHandler(onClick), null, "ignore list", null, null);
         }
 
         private void onClick(System.Drawing.Rectangle pBounds)
