@@ -183,8 +183,7 @@ namespace ECommunicator.Games
 			StringWriter sw = new StringWriter();
 			xs.Serialize(sw, list);
 			string str = MiscTools.Compress(sw.ToString());
-			List<string> l = MiscTools.SplitToMany(str, 510);
-			return l;
+			return MiscTools.SplitToMany(str, 510);
 		}
 
 		private void CheckStatus()
