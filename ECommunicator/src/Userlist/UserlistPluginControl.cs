@@ -193,15 +193,15 @@ namespace Userlist
             List<Transfer> transfers = ECommunicator.Forms.MainForm.m_transfers;
             if (base.IsHandleCreated)
             {
-                int num = 0;
+                int transferRows = 0;
                 for (int i = 0; i < this.m_list.Count; i++)
                 {
                     if (this.m_list[i] is TransferContact)
                     {
-                        num++;
+                        transferRows++;
                     }
                 }
-                if (transfers.Count != num)
+                if (transfers.Count != transferRows)
                 {
                     while ((this.m_list.Count > 0) && (this.m_list[0] is TransferContact))
                     {
@@ -288,28 +288,28 @@ namespace Userlist
                 // does it get a new meta contact of its own.
                 for (int i = 0; i < this.m_list.Count; i++)
                 {
-                    MetaContact contact2 = this.m_list[i];
-                    if (string.Equals(contact2.Display, pContact.Name, StringComparison.InvariantCultureIgnoreCase))
+                    MetaContact meta = this.m_list[i];
+                    if (string.Equals(meta.Display, pContact.Name, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        this.TryToAdd(contact2, pContact);
+                        this.TryToAdd(meta, pContact);
                         base.Invalidate();
                         return;
                     }
-                    foreach (Contact contact3 in contact2.Contacts.Values)
+                    foreach (Contact member in meta.Contacts.Values)
                     {
-                        if (string.Equals(contact3.Name, pContact.Name, StringComparison.InvariantCultureIgnoreCase))
+                        if (string.Equals(member.Name, pContact.Name, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            this.TryToAdd(contact2, pContact);
+                            this.TryToAdd(meta, pContact);
                             base.Invalidate();
                             return;
                         }
                     }
                 }
-                MetaContact contact4 = new MetaContact(this);
-                contact4.Display = pContact.Name;
-                contact4.Contacts = new Dictionary<string, Contact>();
-                contact4.Contacts.Add(pContact.Protocol, pContact);
-                this.m_list.Add(contact4);
+                MetaContact newMeta = new MetaContact(this);
+                newMeta.Display = pContact.Name;
+                newMeta.Contacts = new Dictionary<string, Contact>();
+                newMeta.Contacts.Add(pContact.Protocol, pContact);
+                this.m_list.Add(newMeta);
                 base.Invalidate();
             }
         }
@@ -395,7 +395,7 @@ namespace Userlist
             ECommunicator.Forms.MainForm.m_transfers.ForEach(t => t.ChangeHandler = new VoidHandler(this.UpdateTransfers));
             // These are the group colour presets, as HTML hex values without the leading '#'.
             // Their order gives the "color N" menu numbering, starting at 1.
-            string[] strArray = new string[] { "89a451 ", "648e51", "aeae50", "967141", "b4884f", "72a9ac", "6489b5", "6365c0", "7479b5", "7f60a3", "9e5fa2", "9a506b", "aa4b4b", "9a9a9a", "4e545d", "383838" };
+            string[] colors = new string[] { "89a451 ", "648e51", "aeae50", "967141", "b4884f", "72a9ac", "6489b5", "6365c0", "7479b5", "7f60a3", "9e5fa2", "9a506b", "aa4b4b", "9a9a9a", "4e545d", "383838" };
             ToolStripMenuItem item = new ToolStripMenuItem();
             item.Text = "Default";
             item.BackColor = Host.GetSkin().BackColor2;
@@ -406,14 +406,14 @@ namespace Userlist
             this.groupSelectedToolStripMenuItem.DropDown.Items.Add(item);
             this.groupSelectedToolStripMenuItem.DropDown.Items.Add("-");
             int num = 1;
-            foreach (string str in strArray)
+            foreach (string color in colors)
             {
-                ToolStripMenuItem item2 = new ToolStripMenuItem();
-                item2.BackColor = ColorTranslator.FromHtml("#" + str);
-                item2.Text = Tools.GetString("{1} {0}", new object[] { num++, Tools.GetLocalString("color") });
-                item2.Tag = item2.BackColor;
-                item2.Click += new EventHandler(this.color_item_Click);
-                this.groupSelectedToolStripMenuItem.DropDown.Items.Add(item2);
+                ToolStripMenuItem colorItem = new ToolStripMenuItem();
+                colorItem.BackColor = ColorTranslator.FromHtml("#" + color);
+                colorItem.Text = Tools.GetString("{1} {0}", new object[] { num++, Tools.GetLocalString("color") });
+                colorItem.Tag = colorItem.BackColor;
+                colorItem.Click += new EventHandler(this.color_item_Click);
+                this.groupSelectedToolStripMenuItem.DropDown.Items.Add(colorItem);
             }
             base.MyContainer = this.components;
             base.MyContainer.Add(this.contextMenuStrip);
@@ -427,12 +427,12 @@ namespace Userlist
             {
                 this.Host_OnContactAdd(contact);
             }
-            FixedContact contact2 = null;
+            FixedContact fixedContact = null;
             foreach (ECommunicator.Forms.MainForm.FixedItem fixedItem in ECommunicator.Forms.MainForm.FixedItems)
             {
-                contact2 = new FixedContact();
-                contact2.Item = fixedItem;
-                this.m_list.Add(contact2);
+                fixedContact = new FixedContact();
+                fixedContact.Item = fixedItem;
+                this.m_list.Add(fixedContact);
             }
             // The saved top, in pixels, is accepted when it is at least 0. Any other value falls
             // back to 0. The m_top setter then clamps it against the pixel range.
@@ -572,10 +572,10 @@ namespace Userlist
                 {
                     if (!string.IsNullOrEmpty(this.m_list[i].Display))
                     {
-                        object[] objArray2 = new object[] { this.m_list[i].State, this.m_list[i].SortIndex, this.m_list[i].AlwaysOnTop };
+                        object[] values = new object[] { this.m_list[i].State, this.m_list[i].SortIndex, this.m_list[i].AlwaysOnTop };
                         if (!dictionary.ContainsKey(this.m_list[i].Display))
                         {
-                            dictionary.Add(this.m_list[i].Display, objArray2);
+                            dictionary.Add(this.m_list[i].Display, values);
                         }
                     }
                 }
@@ -1159,11 +1159,11 @@ namespace Userlist
         {
             if (this.m_manualScroll)
             {
-                int num = this.GetHeightUpTo(this.m_list.Count) - this.NewHeight;
+                int range = this.GetHeightUpTo(this.m_list.Count) - this.NewHeight;
                 int y = Cursor.Position.Y;
                 int height = Screen.PrimaryScreen.WorkingArea.Height;
-                float num2 = ((float) y) / ((float) height);
-                this.m_top = (int) (num * num2);
+                float fraction = ((float) y) / height;
+                this.m_top = (int) (range * fraction);
                 base.Invalidate();
             }
             else
@@ -1179,11 +1179,11 @@ namespace Userlist
                 if (((e.Button == MouseButtons.Left) && (this.m_animState == AnimState.Idle)) && (this.m_rollTimer != null))
                 {
                     Point point = new Point(e.X, e.Y);
-                    int num4 = point.X - this.m_rollStart.X;
-                    int num5 = point.Y - this.m_rollStart.Y;
+                    int dx = point.X - this.m_rollStart.X;
+                    int dy = point.Y - this.m_rollStart.Y;
                     // Moving more than 5 px on both axes before the hold timer fires cancels the
                     // drag and switches to manual scrolling until mouse up.
-                    if ((Math.Abs(num4) > 5) && (Math.Abs(num5) > 5))
+                    if ((Math.Abs(dx) > 5) && (Math.Abs(dy) > 5))
                     {
                         this.m_rollTimer.Stop();
                         this.m_rollTimer = null;
@@ -1196,10 +1196,10 @@ namespace Userlist
                 // picks the hand cursor over the row's active parts.
                 if (((e.Button == MouseButtons.None) && (this.m_animState == AnimState.Idle)) && !IsCtrlPressed())
                 {
-                    int num6;
-                    if (((num6 = this.GetIndexAtCursor(e.X, e.Y)) != -1) && this.IsContactVisible(num6))
+                    int index;
+                    if (((index = this.GetIndexAtCursor(e.X, e.Y)) != -1) && this.IsContactVisible(index))
                     {
-                        this.m_list[num6].SetHover();
+                        this.m_list[index].SetHover();
                         if (this.HandleItemClick(e.X, e.Y, true))
                         {
                             this.Cursor = Cursors.Default;
