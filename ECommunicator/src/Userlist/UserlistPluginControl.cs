@@ -2860,9 +2860,9 @@ namespace Userlist
                         pGraph.FillRectangle(brush2, rectangle2);
                     }
                 }
-                string str = "unknown";
-                Contact pContact = this.Host.Host.FindContact(this.Tag.Uin, this.Tag.Protocol);
-                string str2 = string.IsNullOrEmpty(this.Tag.Filename) ? Tools.GetLocalString("picture") : Path.GetFileName(this.Tag.Filename);
+                string text = "unknown";
+                Contact contact = this.Host.Host.FindContact(this.Tag.Uin, this.Tag.Protocol);
+                string fileName = string.IsNullOrEmpty(this.Tag.Filename) ? Tools.GetLocalString("picture") : Path.GetFileName(this.Tag.Filename);
                 Skin skin = this.Host.Host.GetSkin();
                 Bitmap image = null;
                 if (this.Tag.Side == Transfer.TransferSide.Receiving)
@@ -2871,19 +2871,19 @@ namespace Userlist
                     switch (this.Tag.State)
                     {
                         case Transfer.TransferState.Transfering:
-                            str = Tools.GetString("{0} {2} {1}", new object[] { str2, (pContact == null) ? this.Tag.Uin : pContact.Name, Tools.GetLocalString("from") });
+                            text = Tools.GetString("{0} {2} {1}", new object[] { fileName, (contact == null) ? this.Tag.Uin : contact.Name, Tools.GetLocalString("from") });
                             break;
 
                         case Transfer.TransferState.Completed:
-                            str = Tools.GetString("[R] {0} {2} {1}", new object[] { str2, (pContact == null) ? this.Tag.Uin : pContact.Name, Tools.GetLocalString("from") });
+                            text = Tools.GetString("[R] {0} {2} {1}", new object[] { fileName, (contact == null) ? this.Tag.Uin : contact.Name, Tools.GetLocalString("from") });
                             break;
 
                         case Transfer.TransferState.Denied:
-                            str = Tools.GetString("[C] {0} {2} {1}", new object[] { str2, (pContact == null) ? this.Tag.Uin : pContact.Name, Tools.GetLocalString("from") });
+                            text = Tools.GetString("[C] {0} {2} {1}", new object[] { fileName, (contact == null) ? this.Tag.Uin : contact.Name, Tools.GetLocalString("from") });
                             break;
 
                         case Transfer.TransferState.Pending:
-                            str = Tools.GetString("[W] {0} {2} {1}", new object[] { str2, (pContact == null) ? this.Tag.Uin : pContact.Name, Tools.GetLocalString("from") });
+                            text = Tools.GetString("[W] {0} {2} {1}", new object[] { fileName, (contact == null) ? this.Tag.Uin : contact.Name, Tools.GetLocalString("from") });
                             break;
                     }
                 }
@@ -2893,27 +2893,27 @@ namespace Userlist
                     switch (this.Tag.State)
                     {
                         case Transfer.TransferState.Transfering:
-                            str = Tools.GetString("{0} {2} {1}", new object[] { str2, (pContact == null) ? this.Tag.Uin : pContact.Name, Tools.GetLocalString("to") });
+                            text = Tools.GetString("{0} {2} {1}", new object[] { fileName, (contact == null) ? this.Tag.Uin : contact.Name, Tools.GetLocalString("to") });
                             break;
 
                         case Transfer.TransferState.Completed:
-                            str = Tools.GetString("[S] {0} {2} {1}", new object[] { str2, (pContact == null) ? this.Tag.Uin : pContact.Name, Tools.GetLocalString("to") });
+                            text = Tools.GetString("[S] {0} {2} {1}", new object[] { fileName, (contact == null) ? this.Tag.Uin : contact.Name, Tools.GetLocalString("to") });
                             break;
 
                         case Transfer.TransferState.Denied:
-                            str = Tools.GetString("[C] {0} {2} {1}", new object[] { str2, (pContact == null) ? this.Tag.Uin : pContact.Name, Tools.GetLocalString("to") });
+                            text = Tools.GetString("[C] {0} {2} {1}", new object[] { fileName, (contact == null) ? this.Tag.Uin : contact.Name, Tools.GetLocalString("to") });
                             break;
 
                         case Transfer.TransferState.Pending:
-                            str = Tools.GetString("[W] {0} {2} {1}", new object[] { str2, (pContact == null) ? this.Tag.Uin : pContact.Name, Tools.GetLocalString("to") });
+                            text = Tools.GetString("[W] {0} {2} {1}", new object[] { fileName, (contact == null) ? this.Tag.Uin : contact.Name, Tools.GetLocalString("to") });
                             break;
                     }
                 }
-                str = Tools.GetString("({0}%) {1}", new object[] { this.Tag.Progress, str });
+                text = Tools.GetString("({0}%) {1}", new object[] { this.Tag.Progress, text });
                 pGraph.DrawImage(image, pX + skin.AvaX, (pY + 11) - 9, 16, 16);
                 using (SolidBrush brush3 = new SolidBrush(skin.TextColor))
                 {
-                    Tools.DrawText(pGraph, str, Skin.BigFont, (pX + 25) + skin.AvaX, (pY + 5) - 2, false, (pWidth - (pX + skin.AvaX)) - 16, skin.TextColor, ECommunicator.Classes.Global.Skin);
+                    Tools.DrawText(pGraph, text, Skin.BigFont, (pX + 25) + skin.AvaX, (pY + 5) - 2, false, (pWidth - (pX + skin.AvaX)) - 16, skin.TextColor, ECommunicator.Classes.Global.Skin);
                 }
                 Bitmap bitmap3 = null;
                 switch (this.Tag.State)
