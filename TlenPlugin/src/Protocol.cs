@@ -25,7 +25,7 @@ namespace TlenPlugin
         /// contacts created by a first-time import, because those contacts did not exist when their
         /// presence arrived.
         /// </summary>
-        private List<object[]> tmpList = new List<object[]>();
+        private List<object[]> presenceUpdates = new List<object[]>();
         /// <summary>
         /// Open group chats; a ChatItem whose roomId is still "" is waiting for the server to
         /// assign its room.
@@ -67,7 +67,7 @@ namespace TlenPlugin
                 // Presence and open chats from an earlier session are dropped before a new login
                 // starts.
                 currentStatus = Status.Offline;
-                tmpList.Clear();
+                presenceUpdates.Clear();
                 chats.Clear();
                 // Makes State() report Connecting until tlen_Connected or tlen_LoginFailed clears
                 // it.
@@ -178,15 +178,14 @@ namespace TlenPlugin
         /// encodes as "%u0105", the hex after "%u" is parsed, and "&amp;#261;" is written;
         /// characters it leaves as one character are copied unchanged.
         /// </summary>
-        private string test(string s)
+        private string ToHtmlEntities(string s)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            char c; string newChar;
+            string newChar;
 
             foreach ( char ch in s)
             {
-                c = ch;
-                newChar = HttpUtility.UrlEncodeUnicode(c.ToString());
+                newChar = HttpUtility.UrlEncodeUnicode(ch.ToString());
 
                 if (newChar.Length > 1)
                     sb.AppendFormat("&#{0};", int.Parse(newChar.Substring(2),
@@ -219,7 +218,7 @@ namespace TlenPlugin
         {
         }
 
-        void tlen_RoomIDRetrieved(string who)
+        void tlen_RoomIDRetrieved(string roomId)
         {
             // Room IDs are matched to chats by order only: the first chat still without a room
             // takes the ID, so StartMultiChat requests are assumed to be answered in the order
@@ -227,7 +226,7 @@ namespace TlenPlugin
             ChatItem item = chats.Find( delegate(ChatItem ci) { return ci.roomId == ""; });
             if (item != null)
             {
-                item.roomId = who;
+                item.roomId = roomId;
                 // Invitations can only be sent once the room exists, so members collected at
                 // StartMultiChat are invited here.
                 foreach (Contact con in item.chatMembers)
@@ -251,11 +250,11 @@ namespace TlenPlugin
         }
         void tlen_MailNotification(string fromWho, string subject, string content, string url)
         {
-            PopupWindow.PopupForm pOpis = new PopupWindow.PopupForm(host.GetSkin().BackColor1,
+            PopupWindow.PopupForm popup = new PopupWindow.PopupForm(host.GetSkin().BackColor1,
                 host.GetSkin().TextColor, fromWho, "", subject, content, url);
             // The popup is created on this event's thread but animated through host.BeginInvoke so
             // it runs on the UI thread.
-            host.BeginInvoke(new PopupWindow.PopupForm.VoidDelegate(pOpis.Animate), null);
+            host.BeginInvoke(new PopupWindow.PopupForm.VoidDelegate(popup.Animate), null);
         }
 
         void tlen_LoginFailed(object sender, EventArgs e)
@@ -412,7 +411,7 @@ namespace TlenPlugin
             host.ContactChange(who, statusAndDescription.description, realStatus, GetName());
             // Kept so a later first-time import can apply presence to contacts that did not exist
             // yet.
-            tmpList.Add(new object[] { who, statusAndDescription.description, realStatus });
+            presenceUpdates.Add(new object[] { who, statusAndDescription.description, realStatus });
         }
 
         void tlen_Connected(object sender, EventArgs e)
@@ -481,7 +480,7 @@ namespace TlenPlugin
                         // host.
                         if (firstTime)
                         {
-                            foreach (object[] item in tmpList)
+                            foreach (object[] item in presenceUpdates)
                             {
                                 if (cont.id == (string)item[0])
                                     host.ContactChange((string)item[0], (string)item[1]
@@ -617,7 +616,7 @@ namespace TlenPlugin
             MyMessageBox.Show("Not implemented", "Tlen");
         }
 
-        public void SendFile(Contact pContant, string pFileName)
+        public void SendFile(Contact pContact, string pFileName)
         {
             MyMessageBox.Show("Not implemented", "Tlen");
         }
