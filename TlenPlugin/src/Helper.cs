@@ -14,7 +14,7 @@ namespace TlenPlugin
 		/// <summary>
 		/// Both the unset value and any value outside the listed cases give an empty string.
 		/// </summary>
-		public static string GetWhatAmILookingFormString(WhatAmILookingFor param)
+		public static string GetWhatAmILookingForString(WhatAmILookingFor param)
 		{
 			switch (param)
 			{

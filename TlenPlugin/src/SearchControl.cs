@@ -476,7 +476,7 @@ namespace TlenPlugin
 							c.email + " " +
 							c.szkolaUczelnia + " " +
 							Helper.GetJobString(c.zawod) + " " +
-							Helper.GetWhatAmILookingFormString(c.czegoSzukam) + " " +
+							Helper.GetWhatAmILookingForString(c.czegoSzukam) + " " +
 							temp});
 				else
 					nextBtn.Enabled = false;

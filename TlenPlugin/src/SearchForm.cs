@@ -715,7 +715,7 @@ namespace TlenPlugin
                 else
                     sex = "female";
                 dataGridView1.Rows.Add(state, te.imie, te.nazwisko, te.wiek, te.miejscowosc, te.nick, te.email,
-                    te.szkolaUczelnia, Helper.GetJobString(te.zawod), Helper.GetWhatAmILookingFormString(te.czegoSzukam), sex);
+                    te.szkolaUczelnia, Helper.GetJobString(te.zawod), Helper.GetWhatAmILookingForString(te.czegoSzukam), sex);
             }
         }
 
