@@ -50,7 +50,7 @@ namespace TlenPlugin
 
 		}
 
-		public delegate void DelegatTakiO(TlenCatalogEntry e);
+		public delegate void PopulateDelegate(TlenCatalogEntry e);
 		public delegate void Dele();
 		public void ShowWindow()
 		{
@@ -69,7 +69,7 @@ namespace TlenPlugin
 				// Populate may be called from a non-UI thread; it re-queues itself asynchronously
 				// on the form's thread and returns at once, so the labels are not yet updated when
 				// it returns.
-				this.BeginInvoke(new DelegatTakiO(Populate), new object[] {myEntry});
+				this.BeginInvoke(new PopulateDelegate(Populate), new object[] {myEntry});
 				return;
 			}
 			// One bold font shared by every filled label, derived from the job label's current
