@@ -37,8 +37,8 @@ namespace TlenPlugin
 		private System.Windows.Forms.TextBox cityBox;
 		private System.Windows.Forms.Label loginLbl;
 		private System.Windows.Forms.TextBox surBox;
-		private ResoultsDelegate rdel;
-		private Protocol p;
+		private ResoultsDelegate endSearch;
+		private Protocol protocol;
 
 		public PluginHost Host;
 	
@@ -46,7 +46,7 @@ namespace TlenPlugin
 		{
 			if( disposing )
 			{
-				p.tlen.SearchResultRetrieved -= new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
+				protocol.tlen.SearchResultRetrieved -= new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
 				if(components != null)
 				{
 					components.Dispose();
@@ -423,15 +423,15 @@ namespace TlenPlugin
 		/// The host must already have a protocol registered as "Tlen" and castable to Protocol; the
 		/// constructor subscribes to its search results.
 		/// </summary>
-		public SearchControl(PluginHost _h)
+		public SearchControl(PluginHost pHost)
 		{
 			//
 			// Required for Windows Form Designer support
 			//
 			InitializeComponent();
-			Host=_h;
-			p = (Protocol) Host.GetProtocol("Tlen");
-			p.tlen.SearchResultRetrieved += new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
+			Host=pHost;
+			protocol = (Protocol) Host.GetProtocol("Tlen");
+			protocol.tlen.SearchResultRetrieved += new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
 
 			// Index 0 of every combo is the catch-all choice, so a new panel puts no limit on
 			// those fields.
@@ -448,24 +448,24 @@ namespace TlenPlugin
 		/// </summary>
 		private void tlen_SearchResultRetrieved(List<TlenCatalogEntry> catalogEntries)
 		{
-			List<object[]> lst = new List<object[]>();
+			List<object[]> rows = new List<object[]>();
 			List<object[]> dummy = new List<object[]>();
-			string temp;
+			string sex;
 			foreach(TlenCatalogEntry c in catalogEntries)
 			{
 				// Sex code "0" means not set and gives an empty word; "1" gives male; any other
 				// value, "2" included, gives female.
 				if(c.stanPosiadaniaPenisa == "0")
-					temp = "";
+					sex = "";
 				else if(c.stanPosiadaniaPenisa == "1")
-					temp = "male";
+					sex = "male";
 				else
-					temp = "female";
+					sex = "female";
 
 				// An entry with this id marks the end of the list; it is not shown, and it turns
 				// Next off because no further page exists.
 				if(c.tlenId != "kuniec listy;)")
-					lst.Add(new object[]{c.tlenId, 
+					rows.Add(new object[]{c.tlenId, 
 							c.nick,
 							c.stanOnline + " " +
 							c.imie + " " + 
@@ -477,13 +477,13 @@ namespace TlenPlugin
 							c.szkolaUczelnia + " " +
 							Helper.GetJobString(c.zawod) + " " +
 							Helper.GetWhatAmILookingForString(c.czegoSzukam) + " " +
-							temp});
+							sex});
 				else
 					nextBtn.Enabled = false;
 			}
 			// The second list is always empty. The callback is called even when no entries came
 			// back.
-			rdel(lst, dummy);
+			endSearch(rows, dummy);
 		}
 
 		/// <summary>
@@ -615,17 +615,17 @@ namespace TlenPlugin
 		/// </summary>
 		public void Search(ResoultsDelegate pEndSearch)
 		{
-			rdel = pEndSearch;
-			if(p.connected)
+			endSearch = pEndSearch;
+			if(protocol.connected)
 			{
 				if(loginBox.Text!="")
 				{
-					p.tlen.SearchByTlenId(loginBox.Text);
+					protocol.tlen.SearchByTlenId(loginBox.Text);
 					nextBtn.Enabled = false;
 				}
 				else
 				{
-					p.tlen.Search(MakeCatalogEntry(), page);
+					protocol.tlen.Search(MakeCatalogEntry(), page);
 					nextBtn.Enabled = true;
 				}
 			}
@@ -643,7 +643,7 @@ namespace TlenPlugin
 			// page is a result offset, not a page number: the second page starts at 20.
 			page += 20;
 			prevBtn.Enabled = true;
-			Search(rdel);
+			Search(endSearch);
 		}
 
 		private void prevBtn_Click(object sender, EventArgs e)
@@ -657,7 +657,7 @@ namespace TlenPlugin
 			if(page == 0)
 				prevBtn.Enabled = false;
 				
-			Search(rdel);
+			Search(endSearch);
 		}
 
 		/// <summary>
@@ -665,9 +665,9 @@ namespace TlenPlugin
 		/// </summary>
 		public void SearchByUin(ResoultsDelegate pEndSearch, string pUin)
 		{
-			rdel = pEndSearch;
-			if(p.connected)
-				p.tlen.SearchByTlenId(pUin);
+			endSearch = pEndSearch;
+			if(protocol.connected)
+				protocol.tlen.SearchByTlenId(pUin);
 			else
 				MyMessageBox.Show("Please connect first", "Tlen");
 		}

@@ -14,15 +14,15 @@ namespace TlenPlugin
     public class SearchForm : Form
     {
         public PluginHost Host;
-        Protocol p;
-        public SearchForm(PluginHost _h)
+        Protocol protocol;
+        public SearchForm(PluginHost pHost)
         {
             InitializeComponent();
-            Host = _h;
-            p = (Protocol)Host.GetProtocol("Tlen");
+            Host = pHost;
+            protocol = (Protocol)Host.GetProtocol("Tlen");
             // This subscription makes the protocol object hold a reference to this form until
             // Dispose removes the handler again.
-            p.tlen.SearchResultRetrieved += new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
+            protocol.tlen.SearchResultRetrieved += new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
 
         }
         private IContainer components = null;
@@ -31,7 +31,7 @@ namespace TlenPlugin
         protected override void Dispose(bool disposing)
         {
             if (disposing)
-                p.tlen.SearchResultRetrieved -= new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
+                protocol.tlen.SearchResultRetrieved -= new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
             if (disposing && (components != null))
             {
                 components.Dispose();
@@ -559,19 +559,19 @@ namespace TlenPlugin
 
         private void searchBtn_Click(object sender, EventArgs e)
         {
-            if (p.connected)
+            if (protocol.connected)
             {
                 // A non-empty ID overrides every other field. nextBtn is disabled because only the
                 // catalog search receives an offset.
                 if (loginBox.Text != "")
                 {
-                    p.tlen.SearchByTlenId(loginBox.Text);
+                    protocol.tlen.SearchByTlenId(loginBox.Text);
                     nextBtn.Enabled = false;
                 }
                 else
                 {
                     // page is sent as the starting offset of the batch to return.
-                    p.tlen.Search(MakeCatalogEntry(), page);
+                    protocol.tlen.Search(MakeCatalogEntry(), page);
                     nextBtn.Enabled = true;
                 }
             }
@@ -755,7 +755,7 @@ namespace TlenPlugin
         {
             // Removing a new delegate instance works because C# delegates compare equal when they
             // have the same target and method.
-            p.tlen.SearchResultRetrieved -= new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
+            protocol.tlen.SearchResultRetrieved -= new SearchResultRetrievedDelegate(tlen_SearchResultRetrieved);
         }
 
         private void addBtn_Click(object sender, EventArgs e)
