@@ -97,7 +97,7 @@ namespace TlenPlugin
 			}
 			m_state = State.Available;
 			m_description = "";
-			Send("<iq type='set' id='auth'><query xmlns='jabber:iq:auth'><username>" + T(user) + "</username><password>" + T(pPassword) + "</password></query></iq>");
+			Send("<iq type='set' id='auth'><query xmlns='jabber:iq:auth'><username>" + EncodeText(user) + "</username><password>" + EncodeText(pPassword) + "</password></query></iq>");
 			bool online = false;
 			try
 			{
@@ -146,8 +146,8 @@ namespace TlenPlugin
 						{
 							TlenContact c = new TlenContact();
 							c.id = i.GetAttribute("jid");
-							c.name = i.GetAttribute("name") == "" ? null : D(i.GetAttribute("name"));
-							c.group = i["group"] == null ? null : D(i["group"].InnerText);
+							c.name = i.GetAttribute("name") == "" ? null : DecodeText(i.GetAttribute("name"));
+							c.group = i["group"] == null ? null : DecodeText(i["group"].InnerText);
 							c.subscriptionType = i.GetAttribute("subscription");
 							contacts.Add(c);
 						}
@@ -181,7 +181,7 @@ namespace TlenPlugin
 						case "":
 							int state = e["show"] == null ? -1 : Array.IndexOf(m_shows, e["show"].InnerText);
 							Fire(ContactStatusOrDescriptionChanged, from, new StatusAndDescription(state < 0 ? State.Available : (State)state,
-								e["status"] == null ? "" : D(e["status"].InnerText)));
+								e["status"] == null ? "" : DecodeText(e["status"].InnerText)));
 							break;
 						default:
 							Fire(SubscriptionRequest, from, SubscriptionRequestType.Unsubscribe);
@@ -193,7 +193,7 @@ namespace TlenPlugin
 					m.from = from;
 					m.TypeOfMessage = e.GetAttribute("type") == "normal" ? MessageType.Normal : MessageType.Chat;
 					m.messageID = e.GetAttribute("id");
-					m.messageBody = e["body"] == null ? "" : D(e["body"].InnerText);
+					m.messageBody = e["body"] == null ? "" : DecodeText(e["body"].InnerText);
 					m.date = e["x"] == null ? "" : e["x"].GetAttribute("stamp");
 					Fire(MessageRecieved, m);
 					break;
@@ -206,10 +206,10 @@ namespace TlenPlugin
 						Fire(ChatPresenceChanged, e.GetAttribute("u"), from, e.GetAttribute("s"), new FontParameters());
 					break;
 				case "m":
-					Fire(MessageFromChatRecieved, e.GetAttribute("u"), from, D(e["b"].InnerText), new FontParameters());
+					Fire(MessageFromChatRecieved, e.GetAttribute("u"), from, DecodeText(e["b"].InnerText), new FontParameters());
 					break;
 				case "n":
-					Fire(MailNotification, D(e.GetAttribute("f")), D(e.GetAttribute("s")), D(e.GetAttribute("c")), D(e.GetAttribute("u")));
+					Fire(MailNotification, DecodeText(e.GetAttribute("f")), DecodeText(e.GetAttribute("s")), DecodeText(e.GetAttribute("c")), DecodeText(e.GetAttribute("u")));
 					break;
 			}
 		}
@@ -223,7 +223,7 @@ namespace TlenPlugin
 			foreach (XmlElement f in pItem.SelectNodes("*"))
 			{
 				FieldInfo fi = typeof(TlenCatalogEntry).GetField(f.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-				string v = D(f.InnerText);
+				string v = DecodeText(f.InnerText);
 				if (fi != null)
 					fi.SetValue(c, fi.FieldType.IsEnum ? Enum.ToObject(fi.FieldType, int.Parse(v)) : (object)v);
 			}
@@ -237,22 +237,22 @@ namespace TlenPlugin
 
 		public void AddContact(string pId, string pName, string pGroup)
 		{
-			Send("<iq type='set' id='SetRoster'><query xmlns='jabber:iq:roster'><item jid='" + A(pId) + "' name='" + T(pName) + "'><group>" + T(pGroup) + "</group></item></query></iq>");
+			Send("<iq type='set' id='SetRoster'><query xmlns='jabber:iq:roster'><item jid='" + EscapeXml(pId) + "' name='" + EncodeText(pName) + "'><group>" + EncodeText(pGroup) + "</group></item></query></iq>");
 		}
 
 		public void MakeSubscriptionRequest(string pWho)
 		{
-			Send("<presence to='" + A(pWho) + "' type='subscribe'/>");
+			Send("<presence to='" + EscapeXml(pWho) + "' type='subscribe'/>");
 		}
 
 		public void MakeSubscriptionResponse(bool pGrant, string pWho)
 		{
-			Send("<presence to='" + A(pWho) + "' type='" + (pGrant ? "subscribed" : "unsubscribed") + "'/>");
+			Send("<presence to='" + EscapeXml(pWho) + "' type='" + (pGrant ? "subscribed" : "unsubscribed") + "'/>");
 		}
 
 		public void SendMessage(string pBody, string pTo, MessageType pType)
 		{
-			Send("<message to='" + A(pTo) + "' type='" + (pType == MessageType.Chat ? "chat" : "normal") + "'><body>" + T(pBody) + "</body></message>");
+			Send("<message to='" + EscapeXml(pTo) + "' type='" + (pType == MessageType.Chat ? "chat" : "normal") + "'><body>" + EncodeText(pBody) + "</body></message>");
 		}
 
 		public void ChangeState(State pState)
@@ -269,7 +269,7 @@ namespace TlenPlugin
 
 		private void SendPresence()
 		{
-			Send("<presence><show>" + m_shows[(int)m_state] + "</show><status>" + T(m_description) + "</status></presence>");
+			Send("<presence><show>" + m_shows[(int)m_state] + "</show><status>" + EncodeText(m_description) + "</status></presence>");
 		}
 
 		/// <summary>
@@ -282,22 +282,22 @@ namespace TlenPlugin
 
 		public void SendChatInvitation(string pRoom, string pUin)
 		{
-			Send("<p to='" + A(pRoom) + "' tp='i' u='" + A(pUin) + "'/>");
+			Send("<p to='" + EscapeXml(pRoom) + "' tp='i' u='" + EscapeXml(pUin) + "'/>");
 		}
 
 		public void AcceptChatInvitation(string pRoom)
 		{
-			Send("<p to='" + A(pRoom) + "' tp='j'/>");
+			Send("<p to='" + EscapeXml(pRoom) + "' tp='j'/>");
 		}
 
 		public void SendChatMessage(string pRoom, string pMessage)
 		{
-			Send("<m to='" + A(pRoom) + "'><b>" + T(pMessage) + "</b></m>");
+			Send("<m to='" + EscapeXml(pRoom) + "'><b>" + EncodeText(pMessage) + "</b></m>");
 		}
 
 		public void LeaveChat(string pRoom)
 		{
-			Send("<p to='" + A(pRoom) + "' tp='l'/>");
+			Send("<p to='" + EscapeXml(pRoom) + "' tp='l'/>");
 		}
 
 		/// <summary>
@@ -338,7 +338,7 @@ namespace TlenPlugin
 				object v = f.GetValue(pEntry);
 				string s = v is Enum ? Convert.ToInt32(v).ToString() : (string)v;
 				if (!string.IsNullOrEmpty(s) && s != "0")
-					q.AppendFormat("<{0}>{1}</{0}>", f.Name.ToLower(), T(s));
+					q.AppendFormat("<{0}>{1}</{0}>", f.Name.ToLower(), EncodeText(s));
 			}
 			return "<iq type='get' id='" + pId + "' to='tuba'><query xmlns='jabber:iq:search' offset='" + pOffset + "'>" + q + "</query></iq>";
 		}
@@ -364,17 +364,17 @@ namespace TlenPlugin
 			}
 		}
 
-		private static string A(string pValue)
+		private static string EscapeXml(string pValue)
 		{
 			return SecurityElement.Escape(pValue ?? "");
 		}
 
-		private static string T(string pText)
+		private static string EncodeText(string pText)
 		{
 			return HttpUtility.UrlEncode(pText ?? "");
 		}
 
-		private static string D(string pText)
+		private static string DecodeText(string pText)
 		{
 			return HttpUtility.UrlDecode(pText);
 		}
