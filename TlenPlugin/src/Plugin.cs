@@ -28,13 +28,13 @@ namespace TlenPlugin
 		{
 			// One Protocol instance is shared between the status icon registration and the
 			// protocol registration.
-			Protocol pr = new Protocol();
+			Protocol protocol = new Protocol();
 			
 			// register proper user icons used for print in chat
-			pHost.RegisterItem(new BitmapReturner(pr.GetStatusBitmap), null, typeof(ECPlugin.SetupControl), Name, "", null);
+			pHost.RegisterItem(new BitmapReturner(protocol.GetStatusBitmap), null, typeof(ECPlugin.SetupControl), Name, "", null);
 			
 			// register protocol class
-			pHost.RegisterProtocol(pr);
+			pHost.RegisterProtocol(protocol);
 		}
 
 
