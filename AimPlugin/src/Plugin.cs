@@ -17,9 +17,9 @@ namespace AimPlugin
 
 		public void Load(PluginHost pHost)
 		{
-			Protocol pr = new Protocol();
-			pHost.RegisterItem(new BitmapReturner(pr.GetStatusBitmap), null, typeof(ECPlugin.SetupControl), Name, "", null);
-			pHost.RegisterProtocol(pr);
+			Protocol protocol = new Protocol();
+			pHost.RegisterItem(new BitmapReturner(protocol.GetStatusBitmap), null, typeof(ECPlugin.SetupControl), Name, "", null);
+			pHost.RegisterProtocol(protocol);
 		}
 
 		public string QueryInfo()
