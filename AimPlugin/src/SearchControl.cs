@@ -19,7 +19,7 @@ namespace AimPlugin
                 components.Dispose();
             }
             if (disposing)
-                p.aim.SearchByEmailResults -= new SearchByEmailResultsHandler(aim_SearchByEmailResults);
+                protocol.aim.SearchByEmailResults -= new SearchByEmailResultsHandler(aim_SearchByEmailResults);
             base.Dispose(disposing);
         }
 
@@ -57,16 +57,16 @@ namespace AimPlugin
         private TextBox tbEmail;
         #endregion VisualComponents
 
-        ResoultsDelegate rdel;
+        ResoultsDelegate endSearch;
         PluginHost Host;
-        Protocol p;
-        public SearchControl(PluginHost _h)
+        Protocol protocol;
+        public SearchControl(PluginHost pHost)
             : base()
         {
             InitializeComponent();
 
-            Host = _h;
-            p = (Protocol)Host.GetProtocol("AIM");
+            Host = pHost;
+            protocol = (Protocol)Host.GetProtocol("AIM");
         }
 
         /// <summary>
@@ -74,20 +74,20 @@ namespace AimPlugin
         /// </summary>
         void Listen()
         {
-            p.aim.SearchByEmailResults -= new SearchByEmailResultsHandler(aim_SearchByEmailResults);
-            p.aim.SearchByEmailResults += new SearchByEmailResultsHandler(aim_SearchByEmailResults);
+            protocol.aim.SearchByEmailResults -= new SearchByEmailResultsHandler(aim_SearchByEmailResults);
+            protocol.aim.SearchByEmailResults += new SearchByEmailResultsHandler(aim_SearchByEmailResults);
         }
 
         void aim_SearchByEmailResults(Session sess, string email, string[] results)
         {
-            List<object[]> lo = new List<object[]>();
+            List<object[]> rows = new List<object[]>();
             foreach (string s in results)
             {
-                lo.Add(new object[] { s });
+                rows.Add(new object[] { s });
             }
             // Results go to whichever delegate the latest Search or SearchByUin stored, each
             // address as a one-column row.
-            rdel(lo, null);
+            endSearch(rows, null);
         }
 
         #region ISearchControl Members
@@ -99,13 +99,13 @@ namespace AimPlugin
 
         public void Search(ResoultsDelegate pEndSearch)
         {
-            rdel = pEndSearch;
+            endSearch = pEndSearch;
             // When offline, no search is sent and pEndSearch is never called, so the caller gets
             // no results callback.
-            if (p.aim.LoggedIn)
+            if (protocol.aim.LoggedIn)
             {
                 Listen();
-                p.aim.SearchUsersByEmail(tbEmail.Text);
+                protocol.aim.SearchUsersByEmail(tbEmail.Text);
             }
             else
                 MyMessageBox.Show("Please connect first", "Aim");
@@ -121,11 +121,11 @@ namespace AimPlugin
         /// </summary>
         public void SearchByUin(ResoultsDelegate pEndSearch, string pUin)
         {
-            rdel = pEndSearch;
-            if (p.aim.LoggedIn)
+            endSearch = pEndSearch;
+            if (protocol.aim.LoggedIn)
             {
                 Listen();
-                p.aim.SearchUsersByEmail(pUin);
+                protocol.aim.SearchUsersByEmail(pUin);
             }
             else
                 MyMessageBox.Show("Please connect first", "Aim");
