@@ -143,7 +143,7 @@ namespace AimPlugin
             {
                 // Gives a percentage from 0 to 100. Float division avoids integer truncation; for
                 // example, 512 of 2048 bytes gives 25.
-                cp.transfer.Progress = (int)((float)BytesTransfered / (float)BytesTotal * 100);
+                cp.transfer.Progress = (int)((float)BytesTransfered / BytesTotal * 100);
             }
         }
 
@@ -519,16 +519,16 @@ namespace AimPlugin
             host.ContactChange(null, "", Status.Online, GetName());
             // Host contacts stored under this protocol but missing from the server list are added
             // to it once login completes. This lets the server list catch up with the local one.
-            List<Contact> children = host.GetContactList().FindAll(c => c.Protocol == GetName());
-            List<Contact> nlist = new List<Contact>();
-            foreach (Contact item in children)
+            List<Contact> contacts = host.GetContactList().FindAll(c => c.Protocol == GetName());
+            List<Contact> missing = new List<Contact>();
+            foreach (Contact item in contacts)
             {
                 if (!blist.Exists(c => c.Name == item.UIN))
                 {
-                    nlist.Add(item);
+                    missing.Add(item);
                 }
             }
-            foreach (Contact item in nlist)
+            foreach (Contact item in missing)
             {
                 AddContact(item);
             }
@@ -721,8 +721,8 @@ namespace AimPlugin
             // The name ends in whole seconds since 1970-01-01, counted from local time. For
             // example, 1000000000 seconds appends "1000000000". Two calls within the same second
             // produce the same room name.
-            TimeSpan t_s = DateTime.Now - new DateTime(1970, 1, 1);
-            string chatname = "!aol://2719:10-4-chat" + Convert.ToString((ulong)t_s.TotalSeconds);
+            TimeSpan sinceEpoch = DateTime.Now - new DateTime(1970, 1, 1);
+            string chatname = "!aol://2719:10-4-chat" + Convert.ToString((ulong)sinceEpoch.TotalSeconds);
 
             ChatRoom room = new ChatRoom(chatname);
            
@@ -819,14 +819,14 @@ namespace AimPlugin
                 }), null, GetName());
         }
 
-        public void SendFile(Contact pContant, string pFileName)
+        public void SendFile(Contact pContact, string pFileName)
         {
-            Cookie c = aim.SendFileProxied(pContant.UIN, pFileName);
+            Cookie c = aim.SendFileProxied(pContact.UIN, pFileName);
             host.AddTransfer(new ObjectHandler(o =>
             {
                 aim.CancelFileTransfer(c);
             }),
-            null, Transfer.TransferSide.Sending, pContant.UIN, pFileName, new TransferHandler(t =>
+            null, Transfer.TransferSide.Sending, pContact.UIN, pFileName, new TransferHandler(t =>
             {
                 CookiePath cp = new CookiePath();
                 cp.cookie = c;
