@@ -41,12 +41,12 @@ namespace TlenPlugin
 		/// <summary>
 		/// Fills only name and surname; Populate sets the rest.
 		/// </summary>
-		public UserInfoForm(TlenCatalogEntry _e)
+		public UserInfoForm(TlenCatalogEntry entry)
 		{
 			InitializeComponent();
 
-			NameTxtLbl.Text = _e.imie;
-			SurnameTxtLbl.Text = _e.nazwisko;
+			NameTxtLbl.Text = entry.imie;
+			SurnameTxtLbl.Text = entry.nazwisko;
 
 		}
 
