@@ -13,7 +13,7 @@ namespace YahooPlugin
         }
 
         /// <summary>
-        /// Wire service codes. ContructHeader sends only the low byte, so BadThingHappenedPacket
+        /// Wire service codes. ConstructHeader sends only the low byte, so BadThingHappenedPacket
         /// (0x7d1) cannot be written out unchanged.
         /// </summary>
         public enum ServiceType

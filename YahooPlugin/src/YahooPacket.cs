@@ -60,8 +60,7 @@ namespace YahooPlugin
                 start += 20 + yh.lenght;
                 byte[] dst = new byte[20 + yh.lenght];
                 Buffer.BlockCopy(buffer, 0, dst, 0, dst.Length);
-                YahooPacket pak = PacketFromBytes(dst);
-                list.Add(pak);
+                list.Add(PacketFromBytes(dst));
                 // Rebuilds the working buffer from the unconsumed tail so the next header always
                 // starts at index 0.
                 buffer = new byte[bytes.Length - start];
@@ -108,12 +107,12 @@ namespace YahooPlugin
         /// </summary>
         public string GetDataFromField(string field)
         {
-            DataField field2 = this.payloadData.Find(s => s.Field == field);
-            if (field2 == null)
+            DataField found = this.payloadData.Find(s => s.Field == field);
+            if (found == null)
             {
                 return "empty";
             }
-            return field2.Data;
+            return found.Data;
         }
 
         /// <summary>
@@ -127,21 +126,18 @@ namespace YahooPlugin
             byte[] buffer = new byte[4];
             Buffer.BlockCopy(bytes, 0, buffer, 0, 4);
             header.packetID = Encoding.UTF8.GetString(buffer);
-            // Only byte 5 is read as the version, matching ContructHeader, which writes 0 at byte
+            // Only byte 5 is read as the version, matching ConstructHeader, which writes 0 at byte
             // 4 and 15 at byte 5.
-            Enums.Version num = (Enums.Version)bytes[5];
-            header.version = num;
-            uint num2 = BitConverter.ToUInt16(new byte[] { bytes[11], bytes[10] }, 0);
-            Enums.ServiceType type = (Enums.ServiceType)((int)num2);
-            header.serviceType = type;
-            num2 = BitConverter.ToUInt32(new byte[] { bytes[15], bytes[14], bytes[13], bytes[12] }, 0);
-            Enums.Status status = (Enums.Status)((int)num2);
-            header.status = status;
+            header.version = (Enums.Version)bytes[5];
+            uint value = BitConverter.ToUInt16(new byte[] { bytes[11], bytes[10] }, 0);
+            header.serviceType = (Enums.ServiceType)((int)value);
+            value = BitConverter.ToUInt32(new byte[] { bytes[15], bytes[14], bytes[13], bytes[12] }, 0);
+            header.status = (Enums.Status)((int)value);
             buffer = new byte[2];
             Buffer.BlockCopy(bytes, 8, buffer, 0, 2);
-            byte num3 = buffer[0];
+            byte swap = buffer[0];
             buffer[0] = buffer[1];
-            buffer[1] = num3;
+            buffer[1] = swap;
             header.lenght = BitConverter.ToUInt16(buffer, 0);
             buffer = new byte[4];
             Buffer.BlockCopy(bytes, 0x10, buffer, 0, 4);
@@ -155,12 +151,12 @@ namespace YahooPlugin
         /// </summary>
         public static YahooPacket PacketFromBytes(byte[] bytes)
         {
-            YahooHeader header1 = ExtractHeader(bytes);
-            YahooPacket packet = new YahooPacket(header1.serviceType, header1.status, header1.sessionID);
-            packet.header = header1;
+            YahooHeader header = ExtractHeader(bytes);
+            YahooPacket packet = new YahooPacket(header.serviceType, header.status, header.sessionID);
+            packet.header = header;
             // Example: header length 100 but only 60 payload bytes after the header gives length
             // 60.
-            int length = Math.Min((int)header1.lenght, bytes.Length - 20);
+            int length = Math.Min(header.lenght, bytes.Length - 20);
             if (length > 0)
             {
                 byte[] buffer = new byte[length];
@@ -169,7 +165,7 @@ namespace YahooPlugin
                 // Kept as the payload, so GetBytes writes the fields out again.
                 packet.payload = buffer;
                 packet.payLoadCount = 1;
-                List<string> list = new List<string>();
+                List<string> segments = new List<string>();
                 StringBuilder builder = new StringBuilder();
                 builder.Append("|");
                 // Stops one byte early so buffer[i + 1] stays in range. A lone 0xC0 not followed
@@ -184,7 +180,7 @@ namespace YahooPlugin
                             // Each 0xC0 0x80 pair closes one segment. Bytes after the last
                             // separator are never added, so an unterminated trailing field is
                             // lost.
-                            list.Add(builder.ToString());
+                            segments.Add(builder.ToString());
                             builder.Remove(0, builder.Length);
                             builder.Append("|");
                         }
@@ -198,31 +194,31 @@ namespace YahooPlugin
                         builder.Append(buffer[i] + "|");
                     }
                 }
-                List<string> list2 = new List<string>();
-                List<byte[]> list3 = new List<byte[]>();
-                int num2 = 0;
-                foreach (string str in list)
+                List<string> texts = new List<string>();
+                List<byte[]> segmentBytes = new List<byte[]>();
+                int index = 0;
+                foreach (string segment in segments)
                 {
-                    string[] strArray = str.Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
-                    byte[] buffer2 = new byte[strArray.Length];
-                    num2 = 0;
-                    foreach (string str2 in strArray)
+                    string[] values = segment.Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
+                    byte[] segmentData = new byte[values.Length];
+                    index = 0;
+                    foreach (string value in values)
                     {
-                        buffer2[num2] = Convert.ToByte(str2);
-                        num2++;
+                        segmentData[index] = Convert.ToByte(value);
+                        index++;
                     }
-                    list3.Add(buffer2);
+                    segmentBytes.Add(segmentData);
                 }
-                list2.Clear();
-                foreach (byte[] buffer3 in list3)
+                texts.Clear();
+                foreach (byte[] segmentData in segmentBytes)
                 {
-                    list2.Add(Encoding.UTF8.GetString(buffer3));
+                    texts.Add(Encoding.UTF8.GetString(segmentData));
                 }
                 // Segments pair up as key, value, key, value. An odd final segment has no value
                 // and is skipped.
-                for (num2 = 0; num2 < (list2.Count - 1); num2 += 2)
+                for (index = 0; index < (texts.Count - 1); index += 2)
                 {
-                    packet.payloadData.Add(new DataField(list2[num2], list2[num2 + 1]));
+                    packet.payloadData.Add(new DataField(texts[index], texts[index + 1]));
                 }
             }
             return packet;
@@ -246,9 +242,7 @@ namespace YahooPlugin
 
         public static YahooPacket CreateAuthPacket(string username)
         {
-            int stype = 0x57;
-            int status = 0;
-            YahooPacket packet = new YahooPacket((Enums.ServiceType)stype, (Enums.Status)status, new byte[4]);
+            YahooPacket packet = new YahooPacket(Enums.ServiceType.Auth, Enums.Status.Available, new byte[4]);
             packet.AddPayload("1", username);
             return packet;
         }
@@ -258,7 +252,7 @@ namespace YahooPlugin
         /// </summary>
         public byte[] GetBytes()
         {
-            this.ContructHeader();
+            this.ConstructHeader();
             byte[] dst = new byte[20 + this.payLoadSize];
             Buffer.BlockCopy(this.headerBytes, 0, dst, 0, 20);
             if (this.payLoadCount > 0)
@@ -272,13 +266,13 @@ namespace YahooPlugin
         /// Writes the 20-byte header: "YMSG" at 0, version at 5, payload length at 8, service at
         /// 10, status at 12 and session at 16, with multi-byte values big-endian.
         /// </summary>
-        private void ContructHeader()
+        private void ConstructHeader()
         {
             byte[] buffer = new byte[20];
             byte[] bytes = Encoding.ASCII.GetBytes("YMSG");
             Buffer.BlockCopy(bytes, 0, buffer, 0, 4);
             buffer[4] = 0;
-            buffer[5] = 15;
+            buffer[5] = (byte)Enums.Version.Fifteen;
             bytes = BitConverter.GetBytes(this.payLoadSize);
             Array.Reverse(bytes);
             Buffer.BlockCopy(bytes, 0, buffer, 8, 2);
@@ -304,14 +298,14 @@ namespace YahooPlugin
             // sent empty.
             data = data ?? string.Empty;
             int byteCount = Encoding.UTF8.GetByteCount(id);
-            int num2 = Encoding.UTF8.GetByteCount(data);
-            byte[] dst = new byte[(num2 + byteCount) + 4];
+            int dataCount = Encoding.UTF8.GetByteCount(data);
+            byte[] dst = new byte[(dataCount + byteCount) + 4];
             Buffer.BlockCopy(Encoding.UTF8.GetBytes(id), 0, dst, 0, byteCount);
             dst[byteCount] = 0xc0;
             dst[byteCount + 1] = 0x80;
-            Buffer.BlockCopy(Encoding.UTF8.GetBytes(data), 0, dst, byteCount + 2, num2);
-            dst[(byteCount + 2) + num2] = 0xc0;
-            dst[(byteCount + 3) + num2] = 0x80;
+            Buffer.BlockCopy(Encoding.UTF8.GetBytes(data), 0, dst, byteCount + 2, dataCount);
+            dst[(byteCount + 2) + dataCount] = 0xc0;
+            dst[(byteCount + 3) + dataCount] = 0x80;
             return dst;
         }
 
@@ -322,16 +316,16 @@ namespace YahooPlugin
         public void AddPayload(string id, string data)
         {
             byte[] src = this.ConstructPayload(id, data);
-            int num = 0;
+            int size = 0;
             if (this.payLoadCount == 0)
             {
-                num = src.Length;
+                size = src.Length;
             }
             else
             {
-                num = this.payload.Length + src.Length;
+                size = this.payload.Length + src.Length;
             }
-            byte[] dst = new byte[num];
+            byte[] dst = new byte[size];
             if (this.payLoadCount != 0)
             {
                 Buffer.BlockCopy(this.payload, 0, dst, 0, this.payload.Length);
