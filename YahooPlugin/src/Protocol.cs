@@ -110,9 +110,9 @@ namespace YahooPlugin
             yahoo.FileTranferProposition+=new YahooProtocolHandler.ConferenceLogonLogoffDelegate(yahoo_FileTranferProposition);
         }
 
-        void yahoo_FileTranferProposition(string room, string who)
+        void yahoo_FileTranferProposition(string who, string key)
         {
-            yahoo.SendFirstFileTransferResponse(room,who);
+            yahoo.SendFirstFileTransferResponse(who,key);
         }
 
         void yahoo_UnreadMail(string howMany)
@@ -145,10 +145,10 @@ namespace YahooPlugin
         void yahoo_ContactInforRequest(string who)
         {
             MyMessageBox.QuestionBox.Invoke(who + " is requesting your yahoo contact details. Do you wan't to send them to this user?", 
-                delegate() { yahoo.SendMyInfo(ContrstructContactInfo(), who); }, null);
+                delegate() { yahoo.SendMyInfo(ConstructContactInfo(), who); }, null);
         }
 
-        private ContactInfo ContrstructContactInfo()
+        private ContactInfo ConstructContactInfo()
         {
             return new ContactInfo
             {
@@ -477,7 +477,7 @@ namespace YahooPlugin
 
         void yph_LoginError(Enums.YahooLoginErrorStatus errorStatus)
         {
-            string temp="";
+            string reason="";
             bool noerr=false;
             // Cleared first so the message box below is not shown while State still says
             // connecting.
@@ -490,32 +490,32 @@ namespace YahooPlugin
                     }
                 case Enums.YahooLoginErrorStatus.BadUsername:
                     {
-                        temp = "Bad username";
+                        reason = "Bad username";
                         break;
                     }
                 case Enums.YahooLoginErrorStatus.BadPassword:
                     {
-                        temp = "Bad password";
+                        reason = "Bad password";
                         break;
                     }
                 case Enums.YahooLoginErrorStatus.AccountLocked:
                     {
-                        temp = "Your account is locked";
+                        reason = "Your account is locked";
                         break;
                     }
                 case Enums.YahooLoginErrorStatus.SocketError:
                     {
-                        temp = "Socket error";
+                        reason = "Socket error";
                         break;
                     }
                 case Enums.YahooLoginErrorStatus.DuplicateLogin:
                     {
-                        temp = "You've tried to do duplicate login";
+                        reason = "You've tried to do duplicate login";
                         break;
                     }
                 case Enums.YahooLoginErrorStatus.ConnectionError:
                     {
-                        temp = "Connection error";
+                        reason = "Connection error";
                         break;
                     }
                 case Enums.YahooLoginErrorStatus.SomethingFuckedUp:
@@ -537,10 +537,10 @@ namespace YahooPlugin
                         break;
                     }
             }
-            // LoginOk and SomethingFuckedUp leave temp empty, so they show "Login error. Reason: "
+            // LoginOk and SomethingFuckedUp leave reason empty, so they show "Login error. Reason: "
             // with no reason after it.
             if(!noerr)
-            MyMessageBox.Show.Invoke("Login error. Reason: "+temp, "Yahoo");
+            MyMessageBox.Show.Invoke("Login error. Reason: "+reason, "Yahoo");
             connected = false;
         }
 
@@ -670,28 +670,28 @@ namespace YahooPlugin
         {
             // If no conference matches this window handle, nothing is sent.
             ChatItem item=chats.Find(delegate(ChatItem c) { return c.handle == pConferenceWindowId; });
-            List<string> temp=new List<string>();
+            List<string> uins=new List<string>();
             foreach (Contact c in pUins)
             {
-                temp.Add(c.UIN);
+                uins.Add(c.UIN);
             }
             if (item != null)
             {
-                yahoo.SendConferenceMessage(temp.ToArray(), item.room, pMessage);
+                yahoo.SendConferenceMessage(uins.ToArray(), item.room, pMessage);
             }
         }
 
         int IPluginProtocol.StartMultiChat(List<Contact> pUins)
         {
-            List<string> temp = new List<string>();
+            List<string> uins = new List<string>();
             foreach (Contact c in pUins)
             {
-                temp.Add(c.UIN);
+                uins.Add(c.UIN);
             }
             ChatItem item=new ChatItem();
             // The room name comes back from the invitation call and keys all later conference
             // events for this chat. The invitation text is read from storage each time.
-            item.room=yahoo.SendConferenceInvitation(temp.ToArray(), Host.Storage.GetString("yahoo.conf"));
+            item.room=yahoo.SendConferenceInvitation(uins.ToArray(), Host.Storage.GetString("yahoo.conf"));
             item.handle = Host.MultiChatBox.RequestWindow("Yahoo conference", GetName(), null);
             item.InvitedChatMembers = pUins;
             chats.Add(item);
@@ -744,14 +744,14 @@ namespace YahooPlugin
         public void EndMultiChat(int pId, List<Contact> pUins)
         {
             ChatItem item = chats.Find(delegate(ChatItem c) { return c.handle == pId; });            
-            List<string> temp = new List<string>();
+            List<string> uins = new List<string>();
             foreach (Contact c in pUins)
             {
-                temp.Add(c.UIN);
+                uins.Add(c.UIN);
             }
             if (item != null)
             {
-                yahoo.SendConferenceLogoff(item.room, temp.ToArray());
+                yahoo.SendConferenceLogoff(item.room, uins.ToArray());
                 // The room is removed only after the logoff is sent, and only if the handle was
                 // found. An unknown handle does nothing.
                 chats.Remove(item);

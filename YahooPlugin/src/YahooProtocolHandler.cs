@@ -800,14 +800,14 @@ namespace YahooPlugin {
 						{// start packet
 							groupnames[group] = packet.payloadData[i].Data;
 							int ii = i + 1;
-							List<List<DataField>> grps = new List<List<DataField>>();
+							List<List<DataField>> buddies = new List<List<DataField>>();
 							while (ii < packet.payloadData.Count && packet.payloadData[ii].Field != "65")
 							{// get database :x				
-								List<DataField> s = new List<DataField>();
+								List<DataField> buddy = new List<DataField>();
 								if (packet.payloadData[ii].Field == "7" && !flagged)
 								{
 									int jj = ii + 1;
-									s.Add(packet.payloadData[ii]);
+									buddy.Add(packet.payloadData[ii]);
 									while (jj < packet.payloadData.Count && packet.payloadData[jj].Field != "7" && packet.payloadData[jj].Field != "65")
 									{
 										// if there is pseudo buddy 'ignored' with '320' - stop and get ignore list
@@ -817,16 +817,16 @@ namespace YahooPlugin {
 											flagged = true;
 											break;
 										}
-										s.Add(packet.payloadData[jj]);
+										buddy.Add(packet.payloadData[jj]);
 										jj++;
 									}
 									ii = jj - 1;
-									grps.Add(s);
+									buddies.Add(buddy);
 
 								}
 								ii++;
 							}
-							users[group] = grps;
+							users[group] = buddies;
 							group++;
 							i = ii - 1;
 						}
