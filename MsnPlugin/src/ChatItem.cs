@@ -7,7 +7,7 @@ namespace MsnPlugin
     /// </summary>
     class ChatItem
     {
-        public XihSolutions.DotMSN.Conversation c;
+        public XihSolutions.DotMSN.Conversation conversation;
         public int pID;
     }
 }

@@ -5,20 +5,20 @@ namespace MsnPlugin
 {
     class PendingMsg
     {
-        public XihSolutions.DotMSN.Conversation c;
-        public List<XihSolutions.DotMSN.TextMessage> t;
+        public XihSolutions.DotMSN.Conversation conversation;
+        public List<XihSolutions.DotMSN.TextMessage> texts;
         public string invitedUser;
 
         /// <summary>
-        /// Starts the queue with the first message; later ones go in list t until invitedUser joins
-        /// conversation c.
+        /// Starts the queue with the first message; later ones go in list texts until invitedUser joins
+        /// the conversation.
         /// </summary>
-        public PendingMsg(XihSolutions.DotMSN.Conversation _c, XihSolutions.DotMSN.TextMessage _t, string s)
+        public PendingMsg(XihSolutions.DotMSN.Conversation _conversation, XihSolutions.DotMSN.TextMessage _text, string _invitedUser)
         {
-            c = _c;
-            t = new List<XihSolutions.DotMSN.TextMessage>();
-            t.Add(_t);
-            invitedUser = s;
+            conversation = _conversation;
+            texts = new List<XihSolutions.DotMSN.TextMessage>();
+            texts.Add(_text);
+            invitedUser = _invitedUser;
         }
     }
 }

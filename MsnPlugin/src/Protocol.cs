@@ -562,7 +562,7 @@ namespace MsnPlugin
                         pMsg.Add(new PendingMsg(conv, new TextMessage(pMessage), pUin));
                     }
                     else
-                        pMsg.Find(pend => (pend.invitedUser == pUin)).t.Add(new TextMessage(pMessage));
+                        pMsg.Find(pend => (pend.invitedUser == pUin)).texts.Add(new TextMessage(pMessage));
                 }
             }
             catch { MyMessageBox.Show("There was error while sending message", this.GetName()); }
@@ -581,7 +581,7 @@ namespace MsnPlugin
             SBMessageHandler sb = (SBMessageHandler)sender;
             if (sb.Contacts.Count >= 2)
             {
-                ChatItem con = chats.Find(c => c.c.Switchboard == sb);
+                ChatItem con = chats.Find(c => c.conversation.Switchboard == sb);
                 if (con != null) host.MultiChatBox.AddMessage(con.pID, e.Sender.Mail, e.Message.Text);
             }
             else
@@ -595,7 +595,7 @@ namespace MsnPlugin
         private void Switchboard_AllContactsLeft(object sender, EventArgs e)
         {
             SBMessageHandler sb = (SBMessageHandler)sender;
-            ChatItem c = chats.Find(c2 => c2.c.Switchboard == sb);
+            ChatItem c = chats.Find(c2 => c2.conversation.Switchboard == sb);
             if (c != null)
             {
                 chats.Remove(c);
@@ -608,7 +608,7 @@ namespace MsnPlugin
         private void Switchboard_ContactLeft(object sender, ContactEventArgs e)
         {
             SBMessageHandler sb = (SBMessageHandler)sender;
-            ChatItem c = chats.Find(c2 => c2.c.Switchboard == sb);
+            ChatItem c = chats.Find(c2 => c2.conversation.Switchboard == sb);
             if (c != null)
             {
                 host.MultiChatBox.DelUser(c.pID, e.Contact.Mail);
@@ -624,12 +624,12 @@ namespace MsnPlugin
             if (sb.Contacts.Count >= 2)
             {
 
-                ChatItem c = chats.Find(ci => ci.c.Switchboard == sb);
+                ChatItem c = chats.Find(ci => ci.conversation.Switchboard == sb);
                 if (c == null)
                 {
                     c = new ChatItem();
                     c.pID = host.MultiChatBox.RequestWindow("MSN conference", GetName(), null);
-                    c.c = convList.Find(conv => conv.Switchboard == sb);
+                    c.conversation = convList.Find(conv => conv.Switchboard == sb);
                     chats.Add(c);
                     foreach (XihSolutions.DotMSN.Contact user in sb.Contacts.Values)
                     {
@@ -650,12 +650,12 @@ namespace MsnPlugin
             // When the invited contact joins, each queued text is resent through SendMessage
             // before the entry is removed. At that point the conversation is in convList with that
             // single contact, so SendMessage finds it and sends directly instead of queuing again.
-            PendingMsg pm = pMsg.Find(pm2 => pm2.c.Switchboard == sb);
+            PendingMsg pm = pMsg.Find(pm2 => pm2.conversation.Switchboard == sb);
             if (pm != null)
             {
-                if (pm.t.Count != 0)
+                if (pm.texts.Count != 0)
                 {
-                    foreach (TextMessage t in pm.t)
+                    foreach (TextMessage t in pm.texts)
                     {
                         this.SendMessage(pm.invitedUser, t.Text);
                     }
@@ -680,15 +680,15 @@ namespace MsnPlugin
             if (msn.Connected == true)
             {
                 import = true;
-                foreach (XihSolutions.DotMSN.Contact cfrow in msn.ContactList.Forward)
+                foreach (XihSolutions.DotMSN.Contact msnContact in msn.ContactList.Forward)
                 {
                     
                     
                     Contact c = new Contact();                
-                    c.UIN = cfrow.Mail;
-                    c.Name = cfrow.Name;
+                    c.UIN = msnContact.Mail;
+                    c.Name = msnContact.Name;
                     c.Protocol = GetName();
-                    c.Status = GetEcStatus(cfrow.Status);
+                    c.Status = GetEcStatus(msnContact.Status);
                     host.AddContact(c);
                 }
                 import = false;
@@ -701,9 +701,9 @@ namespace MsnPlugin
         /// The host has only Online, Away and Offline. Busy, BRB, Idle, Lunch and Phone map to
         /// Away; Hidden, Unknown and anything else map to Offline.
         /// </summary>
-        private static Status GetEcStatus(XihSolutions.DotMSN.PresenceStatus c)
+        private static Status GetEcStatus(XihSolutions.DotMSN.PresenceStatus status)
         {
-            switch (c)
+            switch (status)
             {
                 case PresenceStatus.Away:
                     return Status.Away;
@@ -740,7 +740,7 @@ namespace MsnPlugin
             ChatItem c = chats.Find(c2 => c2.pID == pConferenceWindowId);
             if (c != null)
             {
-                c.c.Switchboard.SendTextMessage(new TextMessage(pMessage));
+                c.conversation.Switchboard.SendTextMessage(new TextMessage(pMessage));
                 return;
             }
 
@@ -758,19 +758,19 @@ namespace MsnPlugin
             {
                 conv.Invite(c.UIN);
             }
-            ChatItem c2 = new ChatItem();
-            c2.pID = host.MultiChatBox.RequestWindow("MSN conversation", GetName(), null);
+            ChatItem chat = new ChatItem();
+            chat.pID = host.MultiChatBox.RequestWindow("MSN conversation", GetName(), null);
             conv.Switchboard.ContactJoined += new ContactChangedEventHandler(Switchboard_ContactJoined);
             conv.Switchboard.ContactLeft += new ContactChangedEventHandler(Switchboard_ContactLeft);
             conv.Switchboard.AllContactsLeft += new SBChangedEventHandler(Switchboard_AllContactsLeft);
             conv.Switchboard.TextMessageReceived += new TextMessageReceivedEventHandler(Switchboard_TextMessageReceived);
             conv.Messenger.TransferInvitationReceived += new XihSolutions.DotMSN.DataTransfer.MSNSLPInvitationReceivedEventHandler(Messenger_TransferInvitationReceived);
             convList.Add(conv);
-            c2.c = conv;
-            host.MultiChatBox.OpenWindow(c2.pID);
-            chats.Add(c2);
+            chat.conversation = conv;
+            host.MultiChatBox.OpenWindow(chat.pID);
+            chats.Add(chat);
 
-            return c2.pID;
+            return chat.pID;
         }
 
         public void SetDescription(string pDesc)
@@ -813,7 +813,7 @@ namespace MsnPlugin
         {
             ChatItem chat = chats.Find(c => c.pID == pId);
             if (chat != null)
-                chat.c.Switchboard.Close();
+                chat.conversation.Switchboard.Close();
         }
 
         public Status GetMyStatus()
