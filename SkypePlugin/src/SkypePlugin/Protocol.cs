@@ -16,7 +16,7 @@ namespace SkypePlugin
         public SkypeClass cSkype;
         public Skype skype;
 
-        private UserCollection c;
+        private UserCollection friends;
 
         public bool Attached = false;
         public bool IsOnline = false;
@@ -57,9 +57,9 @@ namespace SkypePlugin
                 }
                 try
                 {
-                    if (!((IClient)((ISkype)skype).Client).IsRunning)
+                    if (!skype.Client.IsRunning)
                     {
-                        ((IClient)((ISkype)skype).Client).Start(true, true);
+                        skype.Client.Start(true, true);
                     }
                 }
                 catch (Exception)
@@ -112,7 +112,7 @@ namespace SkypePlugin
             Attached = WasAttached = false;
             connecting = false;
 
-            ((IClient)cSkype.Client).Shutdown();
+            cSkype.Client.Shutdown();
             host.ContactChange(null, "", Status.Offline, GetName());
         }
 
@@ -138,7 +138,7 @@ namespace SkypePlugin
                     // with its own conference window, and every current member is added to it.
                     if (ci.oldType == TChatType.chtDialog && pChat.Type == TChatType.chtMultiChat)
                     {
-                        bool removed = chats.Remove(ci);
+                        chats.Remove(ci);
                         ChatInfo cNew = new ChatInfo();
                         cNew.chat = pChat;
                         cNew.oldType = pChat.Type;
@@ -310,19 +310,19 @@ namespace SkypePlugin
                 connecting = false;
                 host.ContactChange(null, "", ECommunicator.PluginSDK.Status.Online, GetName());
 
-                // The friend list is cached in c, and Import and StartMultiChat read it later, so
+                // The friend list is cached in friends, and Import and StartMultiChat read it later, so
                 // they depend on an attach having succeeded first.
-                c = cSkype.Friends;
+                friends = cSkype.Friends;
                 // This list holds the client's current friends and is used only to tell which host
                 // contacts are missing from them.
-                List<Contact> bad = new List<Contact>();
-                foreach (User u in c)
+                List<Contact> friendContacts = new List<Contact>();
+                foreach (User u in friends)
                 {
                     Contact cc = new Contact();
                     cc.UIN = u.Handle;
                     cc.Name = u.DisplayName;
                     cc.Protocol = GetName();
-                    bad.Add(cc);
+                    friendContacts.Add(cc);
                 }
                 // Host contacts of this protocol that are not among the client's friends are sent
                 // to AddContact, which asks the client to add each one.
@@ -330,7 +330,7 @@ namespace SkypePlugin
                 List<Contact> toAdd = new List<Contact>();
                 foreach (Contact item in ecList)
                 {
-                    if (!bad.Exists(con => { return con.UIN == item.UIN; }))
+                    if (!friendContacts.Exists(con => { return con.UIN == item.UIN; }))
                     {
                         toAdd.Add(item);
                     }
@@ -548,9 +548,9 @@ namespace SkypePlugin
         
         public void Import()
         {
-            if (c == null)
+            if (friends == null)
                 return;
-            foreach (User u in c)
+            foreach (User u in friends)
             {
                 Contact cContact = new Contact();
                 cContact.Protocol = "Skype";
@@ -571,9 +571,9 @@ namespace SkypePlugin
         /// Presence is reduced to three host states: do not disturb, not available and SkypeOut all
         /// map to Away, and unknown or unlisted values map to Offline.
         /// </summary>
-        static Status GetEcStatus(TOnlineStatus var)
+        static Status GetEcStatus(TOnlineStatus status)
         {
-            switch (var)
+            switch (status)
             {
                 case TOnlineStatus.olsAway:
                     return Status.Away;
@@ -632,11 +632,11 @@ namespace SkypePlugin
         /// </summary>
         int IPluginProtocol.StartMultiChat(List<Contact> pUins)
         {
-            if (c == null)
+            if (friends == null)
                 return -1;
             UserCollection uc = new UserCollectionClass();
 
-            foreach (User u in c)
+            foreach (User u in friends)
             {
                 foreach (Contact cc in pUins)
                     if (u.Handle == cc.UIN)

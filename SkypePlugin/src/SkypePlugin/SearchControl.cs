@@ -8,9 +8,9 @@ namespace SkypePlugin
 {
 	public partial class SearchControl : UserControl, ISearchControl
 	{
-		ResoultsDelegate rdel;
+		ResoultsDelegate endSearch;
 		public PluginHost Host;
-		Protocol p;
+		Protocol protocol;
 		bool searchByUin;
 		string pUin;
 
@@ -18,16 +18,16 @@ namespace SkypePlugin
 		{
 			InitializeComponent();
 			Host = pHost;
-			p = (Protocol)Host.GetProtocol("Skype");
-			p.skype.AsyncSearchUsersFinished += skype_AsyncSearchUsersFinished;
+			protocol = (Protocol)Host.GetProtocol("Skype");
+			protocol.skype.AsyncSearchUsersFinished += skype_AsyncSearchUsersFinished;
 		}
 
 		public void SearchByUin(ResoultsDelegate pEndSearch, string pUin)
 		{
-			rdel = pEndSearch;
+			endSearch = pEndSearch;
 			this.pUin = pUin;
 			searchByUin = true;
-			if (p.Attached) p.skype.AsyncSearchUsers(pUin);
+			if (protocol.Attached) protocol.skype.AsyncSearchUsers(pUin);
 			else MyMessageBox.Show("Please connect first", "Skype");
 		}
 
@@ -109,7 +109,7 @@ namespace SkypePlugin
 				}
 			}
 			// Called even when no user passed, with an empty list.
-			rdel(results, null);
+			endSearch(results, null);
 		}
 
 		public void Reset()
@@ -124,9 +124,9 @@ namespace SkypePlugin
 		}
 		public void Search(ResoultsDelegate pEndSearch)
 		{
-			rdel = pEndSearch;
+			endSearch = pEndSearch;
 			searchByUin = false;
-			if (p.Attached) p.skype.AsyncSearchUsers(tbNick.Text);
+			if (protocol.Attached) protocol.skype.AsyncSearchUsers(tbNick.Text);
 			else MyMessageBox.Show("Please connect first", "Skype");
 		}
 		public UserControl GetControl() { return this; }
