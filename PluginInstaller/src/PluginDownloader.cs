@@ -28,14 +28,14 @@ namespace PluginInstaller
 
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-            List<PluginInfo> list = new List<PluginInfo>();
-            List<CategoryInfo> list2 = new List<CategoryInfo>();
+            List<PluginInfo> plugins = new List<PluginInfo>();
+            List<CategoryInfo> categories = new List<CategoryInfo>();
 
             if( response.StatusCode == HttpStatusCode.OK )
             {
                 object[] result = ReadXml( new XmlTextReader( response.GetResponseStream() ) { XmlResolver = null } );
-                list = (List<PluginInfo>)result[ 0 ];
-                list2 = (List<CategoryInfo>)result[ 1 ];
+                plugins = (List<PluginInfo>)result[ 0 ];
+                categories = (List<CategoryInfo>)result[ 1 ];
             }
             else
             {
@@ -48,9 +48,9 @@ namespace PluginInstaller
             var obiekty = new object[3];
 
             //load icons
-            foreach( var _catInfo in list2 )
+            foreach( var catInfo in categories )
             {
-                request = (HttpWebRequest)HttpWebRequest.Create( _catInfo.iconUrl );
+                request = (HttpWebRequest)HttpWebRequest.Create( catInfo.iconUrl );
                 request.CachePolicy = new System.Net.Cache.RequestCachePolicy( System.Net.Cache.RequestCacheLevel.NoCacheNoStore );
                 request.Proxy = null;
 
@@ -61,7 +61,7 @@ namespace PluginInstaller
 
                     if( response.StatusCode == HttpStatusCode.OK )
                     {
-                        _catInfo.icon = new Bitmap( response.GetResponseStream() );
+                        catInfo.icon = new Bitmap( response.GetResponseStream() );
                     }
 
                     response.Close();
@@ -71,15 +71,14 @@ namespace PluginInstaller
                 }
             }
 
-            obiekty[ 0 ] = list2;
+            obiekty[ 0 ] = categories;
 
-            var localPlugins = new List<PluginInfo>();
-            localPlugins = GetLocalPluginList2();
+            var localPlugins = GetLocalPluginList();
 
             //create list with updated info
             foreach( var info in localPlugins )
             {
-                var found = list.Find( i => i.Equals( info ) );
+                var found = plugins.Find( i => i.Equals( info ) );
                 if( found != null )
                 {
 
@@ -116,9 +115,9 @@ namespace PluginInstaller
 
 
             //create list of new plugins, load new icons
-            var i2 = new List<PluginInfo>();
+            var newPlugins = new List<PluginInfo>();
 
-            foreach( var info in list )
+            foreach( var info in plugins )
             {
                 if( localPlugins.Find( p => p == info ) == null )
                 {
@@ -148,15 +147,15 @@ namespace PluginInstaller
                     {
                     }
 
-                    i2.Add( info );
+                    newPlugins.Add( info );
                 }
             }
-            obiekty[ 2 ] = i2;
+            obiekty[ 2 ] = newPlugins;
 
             return obiekty;
         }
 
-        private static List<PluginInfo> GetLocalPluginList2()
+        private static List<PluginInfo> GetLocalPluginList()
         {
             List<PluginInfo> pluginList = new List<PluginInfo>();
 
@@ -185,12 +184,9 @@ namespace PluginInstaller
                     {
                         PluginInfo pluginInfo = new PluginInfo();
 
-                        var name = Assembly.LoadFile( file.FullName ).GetName().Name;
+                        pluginInfo.AssemblyName = Assembly.LoadFile( file.FullName ).GetName().Name;
 
-                        pluginInfo.AssemblyName = name;
-
-                        var version = Assembly.LoadFile( file.FullName ).GetName().Version;
-                        pluginInfo.Version = version;
+                        pluginInfo.Version = Assembly.LoadFile( file.FullName ).GetName().Version;
 
                         pluginInfo.diskPath = Assembly.LoadFile( file.FullName ).Location;
 
@@ -255,7 +251,7 @@ namespace PluginInstaller
                     //parse items
                     else if( reader.NodeType == XmlNodeType.Element && reader.Name == "item" )
                     {
-                        PluginInfo PluginInfo = new PluginInfo();
+                        PluginInfo pluginInfo = new PluginInfo();
 
                         using( var xmlSubtreeReader = reader.ReadSubtree() )
                         {
@@ -273,58 +269,58 @@ namespace PluginInstaller
                                                 {
                                                     if( xmlSubtreeReader.Value == "exe" )
                                                     {
-                                                        PluginInfo.isExe = true;
+                                                        pluginInfo.isExe = true;
                                                     }
                                                     else if( xmlSubtreeReader.Value == "link" )
                                                     {
-                                                        PluginInfo.isUrl = true;
+                                                        pluginInfo.isUrl = true;
                                                     }
                                                 }
                                             }
                                             xmlSubtreeReader.Read();
-                                            PluginInfo.Name = xmlSubtreeReader.Value;
+                                            pluginInfo.Name = xmlSubtreeReader.Value;
                                             break;
                                         }
                                         case "description":
                                         {
                                             xmlSubtreeReader.Read();
-                                            PluginInfo.Description = xmlSubtreeReader.Value;
+                                            pluginInfo.Description = xmlSubtreeReader.Value;
                                             break;
                                         }
                                         case "version":
                                         {
                                             xmlSubtreeReader.Read();
-                                            PluginInfo.Version = new Version( xmlSubtreeReader.Value );
+                                            pluginInfo.Version = new Version( xmlSubtreeReader.Value );
                                             break;
                                         }
                                         case "category":
                                         {
                                             xmlSubtreeReader.Read();
-                                            PluginInfo.Category = xmlSubtreeReader.Value;
+                                            pluginInfo.Category = xmlSubtreeReader.Value;
                                             break;
                                         }
                                         case "url":
                                         {
                                             xmlSubtreeReader.Read();
-                                            PluginInfo.Url = xmlSubtreeReader.Value.Split( "|".ToCharArray() );
+                                            pluginInfo.Url = xmlSubtreeReader.Value.Split( "|".ToCharArray() );
                                             break;
                                         }
                                         case "iconurl":
                                         {
                                             xmlSubtreeReader.Read();
-                                            PluginInfo.IconUrl = xmlSubtreeReader.Value;
+                                            pluginInfo.IconUrl = xmlSubtreeReader.Value;
                                             break;
                                         }
                                         case "author":
                                         {
                                             xmlSubtreeReader.Read();
-                                            PluginInfo.Author = xmlSubtreeReader.Value;
+                                            pluginInfo.Author = xmlSubtreeReader.Value;
                                             break;
                                         }
                                         case "assembly":
                                         {
                                             xmlSubtreeReader.Read();
-                                            PluginInfo.AssemblyName = xmlSubtreeReader.Value;
+                                            pluginInfo.AssemblyName = xmlSubtreeReader.Value;
                                             break;
                                         }
                                     }
@@ -332,7 +328,7 @@ namespace PluginInstaller
                             }
                         }
 
-                        pluginList.Add( PluginInfo );
+                        pluginList.Add( pluginInfo );
                     }
                 }
             }

@@ -176,17 +176,17 @@ namespace PluginInstaller
                         }
                         for (int j = 1; j < ((PluginInfo)e.Argument).Url.Length; j++)
                         {
-                            string ur = ((PluginInfo)e.Argument).Url[j].Substring(((PluginInfo)e.Argument).Url[j].LastIndexOf("/"), ((PluginInfo)e.Argument).Url[j].Length - ((PluginInfo)e.Argument).Url[j].LastIndexOf("/"));
-                            if (!IsInsideFolder(path, path + ur))
+                            string fileName = ((PluginInfo)e.Argument).Url[j].Substring(((PluginInfo)e.Argument).Url[j].LastIndexOf("/"), ((PluginInfo)e.Argument).Url[j].Length - ((PluginInfo)e.Argument).Url[j].LastIndexOf("/"));
+                            if (!IsInsideFolder(path, path + fileName))
                             {
-                                throw new InvalidDataException("Invalid plugin file name: " + ur);
+                                throw new InvalidDataException("Invalid plugin file name: " + fileName);
                             }
-                            if (!File.Exists(path + ur))
+                            if (!File.Exists(path + fileName))
                             {
                                 fs = File.Create(oldPathAndName + ".dl_");
                                 fs.Close();
                                 wc.DownloadFile(((PluginInfo)e.Argument).Url[j], oldPathAndName + ".dl_");
-                                File.Move(oldPathAndName + ".dl_", path + ur);
+                                File.Move(oldPathAndName + ".dl_", path + fileName);
 
                             }
                         }
@@ -254,13 +254,13 @@ namespace PluginInstaller
 
             if (!registeredItems.Exists(s => (s == "catRemove")))
             {
-                pHost.RegisterGroup("Installer", "Remove", GetRecyclerIcon, RecyclerClik);
+                pHost.RegisterGroup("Installer", "Remove", GetRecyclerIcon, RecyclerClick);
                 
                 registeredItems.Add("catRemove");
             }
         }
 
-        void RecyclerClik(System.Drawing.Rectangle rect)
+        void RecyclerClick(System.Drawing.Rectangle rect)
         {
 
             foreach (PluginInfo pi in localPlugList)
@@ -285,8 +285,8 @@ namespace PluginInstaller
                     PluginInfo pi = localPlugList.Find(p => (p.AssemblyName == (String)sender));
                     String path = pi.diskPath;
                     String bak = Path.Combine(Path.Combine(Path.GetDirectoryName(path), "oldplugs"), Path.GetFileName(path));
-                    String bbb = path.Substring(0,path.Length - 4);
-                    File.Move(path, bbb + System.Convert.ToString(DateTime.Now.Ticks) + ".dl_");
+                    String pathWithoutExtension = path.Substring(0,path.Length - 4);
+                    File.Move(path, pathWithoutExtension + System.Convert.ToString(DateTime.Now.Ticks) + ".dl_");
                     localPlugList.Remove(pi);
                     plugList.Add(pi);
                     pHost.UnregisterItem("Remove", pi.Name);
