@@ -53,12 +53,12 @@ namespace YahooPlugin
                 yh = ExtractHeader(buffer);
                 // Stops when the declared payload runs past the remaining bytes, so no partial
                 // frame becomes a packet.
-                if (20 + yh.lenght > buffer.Length)
+                if (20 + yh.length > buffer.Length)
                 {
                     break;
                 }
-                start += 20 + yh.lenght;
-                byte[] dst = new byte[20 + yh.lenght];
+                start += 20 + yh.length;
+                byte[] dst = new byte[20 + yh.length];
                 Buffer.BlockCopy(buffer, 0, dst, 0, dst.Length);
                 list.Add(PacketFromBytes(dst));
                 // Rebuilds the working buffer from the unconsumed tail so the next header always
@@ -138,7 +138,7 @@ namespace YahooPlugin
             byte swap = buffer[0];
             buffer[0] = buffer[1];
             buffer[1] = swap;
-            header.lenght = BitConverter.ToUInt16(buffer, 0);
+            header.length = BitConverter.ToUInt16(buffer, 0);
             buffer = new byte[4];
             Buffer.BlockCopy(bytes, 0x10, buffer, 0, 4);
             header.sessionID = buffer;
@@ -156,7 +156,7 @@ namespace YahooPlugin
             packet.header = header;
             // Example: header length 100 but only 60 payload bytes after the header gives length
             // 60.
-            int length = Math.Min(header.lenght, bytes.Length - 20);
+            int length = Math.Min(header.length, bytes.Length - 20);
             if (length > 0)
             {
                 byte[] buffer = new byte[length];

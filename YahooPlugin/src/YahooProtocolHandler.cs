@@ -575,28 +575,28 @@ namespace YahooPlugin {
 						if (YahooPacket.ExtractHeader(buffer).serviceType == Enums.ServiceType.Auth)
 						{
 							//do crypto
-							YahooPacket responcee = YahooPacket.PacketFromBytes(recv);
-							sessionID = responcee.header.sessionID;
+							YahooPacket response = YahooPacket.PacketFromBytes(recv);
+							sessionID = response.header.sessionID;
 							StringBuilder first;
 							StringBuilder second;
 							first = new StringBuilder(1024);
 							second = new StringBuilder(1024);
 							MakeCosTam(2,
-								new string[]{responcee.payloadData.Find( delegate(DataField s) { return s.Field == "94"; }).Data, pass},
+								new string[]{response.payloadData.Find( delegate(DataField s) { return s.Field == "94"; }).Data, pass},
 								first, second);
 
-							responcee = new YahooPacket(Enums.ServiceType.AuthResp, Enums.Status.AuthRespNormal, sessionID);
-							responcee.AddPayload("6", first.ToString());
-							responcee.AddPayload("96", second.ToString());
-							responcee.AddPayload("0", user);
-							responcee.AddPayload("2", "1");
-							responcee.AddPayload("192", "-1");
-							responcee.AddPayload("2", "1");
-							responcee.AddPayload("1", user);
-							responcee.AddPayload("135", "8.1.0.249");
-							responcee.AddPayload("148", "360");
+							response = new YahooPacket(Enums.ServiceType.AuthResp, Enums.Status.AuthRespNormal, sessionID);
+							response.AddPayload("6", first.ToString());
+							response.AddPayload("96", second.ToString());
+							response.AddPayload("0", user);
+							response.AddPayload("2", "1");
+							response.AddPayload("192", "-1");
+							response.AddPayload("2", "1");
+							response.AddPayload("1", user);
+							response.AddPayload("135", "8.1.0.249");
+							response.AddPayload("148", "360");
 
-							socket.Send(responcee.GetBytes());
+							socket.Send(response.GetBytes());
 							
 							read_thread = new Thread(ReadFunc);
 							read_thread.IsBackground = true;
@@ -672,7 +672,7 @@ namespace YahooPlugin {
 					int used = 0;
 					foreach (YahooPacket p in YahooPacket.ExtractPackets(final))
 					{
-						used += 20 + p.header.lenght;
+						used += 20 + p.header.length;
 						ProcessMessage(p);
 					}
 					rest = new byte[final.Length - used];
