@@ -240,7 +240,7 @@ namespace ECommunicator.Tests
 			public void SetDescription(string pDesc) { }
 			public Status GetMyStatus() { return Status.Online; }
 			public void SendPicture(Contact pContact, Bitmap pBitmap) { }
-			public void SendFile(Contact pContant, string pFileName) { }
+			public void SendFile(Contact pContact, string pFileName) { }
 			public void SendGamePacket(string uin, PluginSDK.Games gameType, string s1, string s2) { }
 			public bool ShowInWizard() { return false; }
 			public bool CanRegisterNewAccount() { return false; }

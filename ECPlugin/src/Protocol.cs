@@ -277,10 +277,10 @@ namespace ECPlugin
 			ec.SendPicture(pContact, pBitmap);
 		}
 
-		public void SendFile(Contact pContant, string pFileName)
+		public void SendFile(Contact pContact, string pFileName)
 		{
 			int uin;
-			if (int.TryParse(pContant.UIN, out uin))
+			if (int.TryParse(pContact.UIN, out uin))
 				ec.BeginSendFile(uin, pFileName);
 		}
 

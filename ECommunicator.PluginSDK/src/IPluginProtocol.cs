@@ -36,7 +36,7 @@ namespace ECommunicator.PluginSDK
 		Status GetMyStatus();
 		string GetMyDescription();
 		void SendPicture(Contact pContact, Bitmap pBitmap);
-		void SendFile(Contact pContant, string pFileName);
+		void SendFile(Contact pContact, string pFileName);
 		/// <summary>
 		/// The game kind and two strings here match the parameters of GameHandler.
 		/// </summary>

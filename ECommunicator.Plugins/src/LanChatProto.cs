@@ -131,7 +131,7 @@ namespace ECommunicator.Plugins
         public void SendPicture(Contact pContact, Bitmap pBitmap)
         { }
 
-        public void SendFile(Contact pContant, string pFileName)
+        public void SendFile(Contact pContact, string pFileName)
         { }
 
         public ConnectState State()

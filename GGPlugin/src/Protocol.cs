@@ -210,7 +210,7 @@ namespace GGPlugin
             MyMessageBox.Show("Not supported", "GG");
         }
 
-        public void SendFile(Contact pContant, string pFileName)
+        public void SendFile(Contact pContact, string pFileName)
         {
             MyMessageBox.Show("Not supported", "GG");
         }

@@ -868,13 +868,13 @@ namespace MsnPlugin
         /// and shareable for reading, before the host shows the transfer. Exceptions from opening
         /// the file or from the invitation are not caught and reach the caller.
         /// </summary>
-        public void SendFile(Contact pContant, string pFileName)
+        public void SendFile(Contact pContact, string pFileName)
         {
-            XihSolutions.DotMSN.DataTransfer.MSNSLPHandler handler = msn.GetMSNSLPHandler(pContant.UIN);
+            XihSolutions.DotMSN.DataTransfer.MSNSLPHandler handler = msn.GetMSNSLPHandler(pContact.UIN);
             FileStream s = new FileStream(pFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-            XihSolutions.DotMSN.DataTransfer.P2PTransferSession session = handler.SendInvitation(msn.Owner.Mail, pContant.UIN, Path.GetFileName(pFileName), s);
+            XihSolutions.DotMSN.DataTransfer.P2PTransferSession session = handler.SendInvitation(msn.Owner.Mail, pContact.UIN, Path.GetFileName(pFileName), s);
 
-            host.AddTransfer(delegate { session.AbortTransfer(); }, null, Transfer.TransferSide.Sending, pContant.UIN, Path.GetFileName(pFileName), delegate(Transfer t)
+            host.AddTransfer(delegate { session.AbortTransfer(); }, null, Transfer.TransferSide.Sending, pContact.UIN, Path.GetFileName(pFileName), delegate(Transfer t)
             {
                 TransferItem ti = new TransferItem();
                 ti.handler = handler;

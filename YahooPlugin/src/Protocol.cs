@@ -772,7 +772,7 @@ namespace YahooPlugin
         {
         }
 
-        public void SendFile(Contact pContant, string pFileName)
+        public void SendFile(Contact pContact, string pFileName)
         {
         }
 

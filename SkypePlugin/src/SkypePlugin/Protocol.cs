@@ -726,7 +726,7 @@ namespace SkypePlugin
            
         }
 
-        public void SendFile(Contact pContant, string pFileName)
+        public void SendFile(Contact pContact, string pFileName)
         {
             try
             {
@@ -735,7 +735,7 @@ namespace SkypePlugin
                 // The dialog opens on the file's folder only while connected; when not connected
                 // nothing happens and no message is shown.
                 if(IsConnected())
-                    skype.Client.OpenFileTransferDialog(pContant.UIN, Path.GetDirectoryName(pFileName));
+                    skype.Client.OpenFileTransferDialog(pContact.UIN, Path.GetDirectoryName(pFileName));
             }
             catch 
             {
