@@ -761,8 +761,8 @@ namespace Userlist
         /// </summary>
         protected override void OnPaint(PaintEventArgs e)
         {
-            int num = 0;
-            int num2 = this.RolledItemsHeight;
+            int rolledTop = 0;
+            int rolledHeight = this.RolledItemsHeight;
             this.DrawRows(e.Graphics, delegate (Graphics g, Rectangle r, MetaContact item)
                 {
                     item.DrawShadow(g, r.Left, r.Top, r.Width);
@@ -780,31 +780,31 @@ namespace Userlist
             // 97, 94, 92.
             if (this.m_animState != AnimState.Idle)
             {
-                int num3;
+                int offset;
                 this.CalculateItemsY(false, true);
-                for (num3 = 0; num3 < this.m_list.Count; num3++)
+                for (offset = 0; offset < this.m_list.Count; offset++)
                 {
-                    if (this.m_list[num3].ActScreenY > this.m_list[num3].ScreenY)
+                    if (this.m_list[offset].ActScreenY > this.m_list[offset].ScreenY)
                     {
-                        this.m_list[num3].ActScreenY -= this.m_animStep;
-                        if (this.m_list[num3].ActScreenY < this.m_list[num3].ScreenY)
+                        this.m_list[offset].ActScreenY -= this.m_animStep;
+                        if (this.m_list[offset].ActScreenY < this.m_list[offset].ScreenY)
                         {
-                            this.m_list[num3].ActScreenY = this.m_list[num3].ScreenY;
+                            this.m_list[offset].ActScreenY = this.m_list[offset].ScreenY;
                         }
                     }
-                    else if (this.m_list[num3].ActScreenY < this.m_list[num3].ScreenY)
+                    else if (this.m_list[offset].ActScreenY < this.m_list[offset].ScreenY)
                     {
-                        this.m_list[num3].ActScreenY += this.m_animStep;
-                        if (this.m_list[num3].ActScreenY > this.m_list[num3].ScreenY)
+                        this.m_list[offset].ActScreenY += this.m_animStep;
+                        if (this.m_list[offset].ActScreenY > this.m_list[offset].ScreenY)
                         {
-                            this.m_list[num3].ActScreenY = this.m_list[num3].ScreenY;
+                            this.m_list[offset].ActScreenY = this.m_list[offset].ScreenY;
                         }
                     }
-                    // num ends up at the bottom edge of the row just before the drop point. The
-                    // dragged rows are drawn below it.
-                    if ((num3 == (MetaContact.BreakOutIndex - 1)) && (MetaContact.BreakOutIndex >= 0))
+                    // rolledTop ends up at the bottom edge of the row just before the drop point.
+                    // The dragged rows are drawn below it.
+                    if ((offset == (MetaContact.BreakOutIndex - 1)) && (MetaContact.BreakOutIndex >= 0))
                     {
-                        num = (this.m_list[num3].ScreenY - this.m_top) + this.m_list[num3].GetHeight();
+                        rolledTop = (this.m_list[offset].ScreenY - this.m_top) + this.m_list[offset].GetHeight();
                     }
                 }
                 if (this.m_animState == AnimState.Finishing)
@@ -814,21 +814,21 @@ namespace Userlist
                 Point point = base.PointToClient(Control.MousePosition);
                 // When there is no drop point, the first check stays true if the cursor is below
                 // the top edge. The dragged rows are then drawn flush with the bottom of the
-                // visible area. Otherwise they are drawn 10 px below num.
-                if ((num == 0) && (MetaContact.BreakOutIndex == -1) && (point.Y > 0))
+                // visible area. Otherwise they are drawn 10 px below rolledTop.
+                if ((rolledTop == 0) && (MetaContact.BreakOutIndex == -1) && (point.Y > 0))
                 {
-                    num = this.NewHeight - num2;
+                    rolledTop = this.NewHeight - rolledHeight;
                 }
                 else
                 {
-                    num += 10;
+                    rolledTop += 10;
                 }
-                num3 = 0;
+                offset = 0;
                 for (int i = 0; i < this.m_rolledItems.Count; i++)
                 {
-                    this.m_rolledItems[i].Draw(e.Graphics, 0, num + num3, base.Width);
-                    num3 += this.m_rolledItems[i].GetHeight();
-                    if (num3 > this.NewHeight)
+                    this.m_rolledItems[i].Draw(e.Graphics, 0, rolledTop + offset, base.Width);
+                    offset += this.m_rolledItems[i].GetHeight();
+                    if (offset > this.NewHeight)
                     {
                         break;
                     }
