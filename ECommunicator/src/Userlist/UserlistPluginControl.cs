@@ -1056,7 +1056,7 @@ namespace Userlist
             this.m_rollTimer = null;
             if ((this.m_list.SelectedCount() == 0) || this.m_itemAtCursor.Selected)
             {
-                int num;
+                int i;
                 // Both positions are reset from the current layout first, so the Rolling offsets
                 // are animated from where the rows stand now.
                 this.CalculateItemsY(true, true);
@@ -1073,17 +1073,17 @@ namespace Userlist
                 {
                     // Only real contacts are dragged. Selected transfer and fixed rows stay where
                     // they are.
-                    for (num = 0; num < this.m_list.Count; num++)
+                    for (i = 0; i < this.m_list.Count; i++)
                     {
-                        if (this.IsRealContact(this.m_list[num]) && this.m_list[num].Selected)
+                        if (this.IsRealContact(this.m_list[i]) && this.m_list[i].Selected)
                         {
-                            this.m_rolledItems.Add(this.m_list[num]);
+                            this.m_rolledItems.Add(this.m_list[i]);
                         }
                     }
-                    for (num = 0; num < this.m_rolledItems.Count; num++)
+                    for (i = 0; i < this.m_rolledItems.Count; i++)
                     {
-                        this.m_list.Remove(this.m_rolledItems[num]);
-                        this.m_rolledItems[num].Selected = true;
+                        this.m_list.Remove(this.m_rolledItems[i]);
+                        this.m_rolledItems[i].Selected = true;
                     }
                 }
                 // The drop point is the index under the cursor, measured before the rows were
@@ -1168,7 +1168,7 @@ namespace Userlist
             }
             else
             {
-                int num7;
+                int rowIndex;
                 // This covers the first move after a drag was dropped outside the control. It arms
                 // m_ignoreStateClick so the click that follows does not act on a row.
                 if ((((e.Button == MouseButtons.Left) && (this.m_state == ListState.Delete)) && (this.m_ignoreFirst && (e.X >= 0))) && (e.X < base.Width))
@@ -1221,9 +1221,9 @@ namespace Userlist
                         this.m_ignoreFirst = true;
                         this.m_ignoreStateClick = false;
                         MetaContact.BreakOutIndex = -1;
-                        for (num7 = 0; num7 < this.m_rolledItems.Count; num7++)
+                        for (rowIndex = 0; rowIndex < this.m_rolledItems.Count; rowIndex++)
                         {
-                            this.m_rolledItems[num7].Selected = true;
+                            this.m_rolledItems[rowIndex].Selected = true;
                         }
                         this.m_list.AddRange(this.m_rolledItems);
                         this.m_rolledItems.Clear();
@@ -1233,8 +1233,8 @@ namespace Userlist
                         base.Invalidate();
                         return;
                     }
-                    num7 = this.GetIndexAtCursor(e.X, e.Y);
-                    MetaContact.BreakOutIndex = num7;
+                    rowIndex = this.GetIndexAtCursor(e.X, e.Y);
+                    MetaContact.BreakOutIndex = rowIndex;
                     // Dragging within 50 px of the top or bottom edge of the visible area starts
                     // scrolling that way at speed 5.
                     if (e.Y < 50)
@@ -1270,48 +1270,48 @@ namespace Userlist
                 {
                     int breakOutIndex = MetaContact.BreakOutIndex;
                     MetaContact.BreakOutIndex = -1;
-                    int num2 = 0;
+                    int i = 0;
                     // This handles a drop in the middle of the list. For example, with
                     // breakOutIndex 3, two dragged rows and a list of 6, rows 0-2 keep 0-2, the
                     // dragged rows get 3-4, and the old rows 3-5 become 5-7. A drop on the last
                     // row, or on no row, falls through to the branches below.
                     if ((breakOutIndex != -1) && ((breakOutIndex + 1) != this.m_list.Count))
                     {
-                        num2 = 0;
-                        while (num2 < breakOutIndex)
+                        i = 0;
+                        while (i < breakOutIndex)
                         {
-                            this.m_list[num2].SortIndex = num2;
-                            num2++;
+                            this.m_list[i].SortIndex = i;
+                            i++;
                         }
-                        for (num2 = 0; num2 < this.m_rolledItems.Count; num2++)
+                        for (i = 0; i < this.m_rolledItems.Count; i++)
                         {
-                            this.m_rolledItems[num2].SortIndex = breakOutIndex + num2;
+                            this.m_rolledItems[i].SortIndex = breakOutIndex + i;
                         }
-                        for (num2 = breakOutIndex; num2 < this.m_list.Count; num2++)
+                        for (i = breakOutIndex; i < this.m_list.Count; i++)
                         {
-                            this.m_list[num2].SortIndex = num2 + this.m_rolledItems.Count;
+                            this.m_list[i].SortIndex = i + this.m_rolledItems.Count;
                         }
                     }
                     else if (e.Y < 0)
                     {
-                        for (num2 = 0; num2 < this.m_rolledItems.Count; num2++)
+                        for (i = 0; i < this.m_rolledItems.Count; i++)
                         {
-                            this.m_rolledItems[num2].SortIndex = num2;
+                            this.m_rolledItems[i].SortIndex = i;
                         }
-                        for (num2 = 0; num2 < this.m_list.Count; num2++)
+                        for (i = 0; i < this.m_list.Count; i++)
                         {
-                            this.m_list[num2].SortIndex = this.m_rolledItems.Count + num2;
+                            this.m_list[i].SortIndex = this.m_rolledItems.Count + i;
                         }
                     }
                     else
                     {
-                        for (num2 = 0; num2 < this.m_list.Count; num2++)
+                        for (i = 0; i < this.m_list.Count; i++)
                         {
-                            this.m_list[num2].SortIndex = num2;
+                            this.m_list[i].SortIndex = i;
                         }
-                        for (num2 = 0; num2 < this.m_rolledItems.Count; num2++)
+                        for (i = 0; i < this.m_rolledItems.Count; i++)
                         {
-                            this.m_rolledItems[num2].SortIndex = this.m_list.Count + num2;
+                            this.m_rolledItems[i].SortIndex = this.m_list.Count + i;
                         }
                     }
                     // The dragged rows start their settle animation from where the gap was. With
@@ -1321,10 +1321,10 @@ namespace Userlist
                     {
                         heightUpTo = this.GetHeightUpTo(this.m_list.Count);
                     }
-                    for (num2 = 0; num2 < this.m_rolledItems.Count; num2++)
+                    for (i = 0; i < this.m_rolledItems.Count; i++)
                     {
-                        this.m_rolledItems[num2].ScreenY = this.m_rolledItems[num2].ActScreenY = heightUpTo;
-                        heightUpTo += this.m_rolledItems[num2].GetHeight();
+                        this.m_rolledItems[i].ScreenY = this.m_rolledItems[i].ActScreenY = heightUpTo;
+                        heightUpTo += this.m_rolledItems[i].GetHeight();
                     }
                     this.m_list.AddRange(this.m_rolledItems);
                     this.m_rolledItems.Clear();
