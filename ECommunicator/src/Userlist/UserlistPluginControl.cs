@@ -525,12 +525,12 @@ namespace Userlist
             {
                 return false;
             }
-            int num = 0;
+            int rowTop = 0;
             for (int i = 0; i < this.m_list.Count; i++)
             {
                 if (this.m_list[i].GetHeight() != 0)
                 {
-                    Rectangle rectangle = new Rectangle(0, num - this.m_top, base.Width, this.m_list[i].GetHeight());
+                    Rectangle rectangle = new Rectangle(0, rowTop - this.m_top, base.Width, this.m_list[i].GetHeight());
                     if ((rectangle.Bottom > this.NewHeight) || (i > pIndex))
                     {
                         break;
@@ -543,7 +543,7 @@ namespace Userlist
                         }
                         return false;
                     }
-                    num += rectangle.Height;
+                    rowTop += rectangle.Height;
                 }
             }
             return false;
@@ -709,12 +709,12 @@ namespace Userlist
         {
             get
             {
-                int num = 0;
+                int height = 0;
                 for (int i = 0; i < this.m_rolledItems.Count; i++)
                 {
-                    num += this.m_rolledItems[i].GetHeight();
+                    height += this.m_rolledItems[i].GetHeight();
                 }
-                return num;
+                return height;
             }
         }
 
@@ -727,7 +727,7 @@ namespace Userlist
         private void DrawRows(Graphics g, MyPaint paint)
         {
             List<MetaContact> copy = this.m_list.GetCopy();
-            int num = 0;
+            int rowTop = 0;
             for (int i = 0; i < copy.Count; i++)
             {
                 Rectangle rectangle;
@@ -735,7 +735,7 @@ namespace Userlist
                 {
                     if (this.m_animState == AnimState.Idle)
                     {
-                        rectangle = new Rectangle(0, num - this.m_top, base.Width, copy[i].GetHeight());
+                        rectangle = new Rectangle(0, rowTop - this.m_top, base.Width, copy[i].GetHeight());
                     }
                     else
                     {
@@ -747,7 +747,7 @@ namespace Userlist
                     }
                     if (rectangle.Bottom <= this.NewHeight)
                     {
-                        num += rectangle.Height;
+                        rowTop += rectangle.Height;
                         continue;
                     }
                     return;
@@ -856,16 +856,16 @@ namespace Userlist
         private bool HandleItemClick(int pMX, int pMY, bool pSimulate)
         {
             Rectangle rectangle;
-            int num = 0;
-            bool flag = true;
+            int rowTop = 0;
+            bool missedActivePart = true;
             for (int i = 0; i < this.m_list.Count; i++)
             {
                 if (this.m_list[i].GetHeight() != 0)
                 {
-                    rectangle = new Rectangle(0, num - this.m_top, base.Width, this.m_list[i].GetHeight());
+                    rectangle = new Rectangle(0, rowTop - this.m_top, base.Width, this.m_list[i].GetHeight());
                     if ((rectangle.Bottom >= 0) && rectangle.Contains(pMX, pMY))
                     {
-                        flag = this.m_list[i].Click(pMX, pMY, rectangle, pSimulate, this.m_state);
+                        missedActivePart = this.m_list[i].Click(pMX, pMY, rectangle, pSimulate, this.m_state);
                         // A real click without Ctrl clears all selections after the row has
                         // handled it. A Ctrl click toggles the row's selection instead.
                         if (!IsCtrlPressed() && !pSimulate)
@@ -879,10 +879,10 @@ namespace Userlist
                     {
                         break;
                     }
-                    num += rectangle.Height;
+                    rowTop += rectangle.Height;
                 }
             }
-            return flag;
+            return missedActivePart;
         }
 
         /// <summary>
@@ -894,12 +894,12 @@ namespace Userlist
         private void HandleRealDoubleClick(int pMX, int pMY)
         {
             Rectangle rectangle;
-            int num = 0;
+            int rowTop = 0;
             for (int i = 0; i < this.m_list.Count; i++)
             {
                 if (this.m_list[i].GetHeight() != 0)
                 {
-                    rectangle = new Rectangle(0, num - this.m_top, base.Width, this.m_list[i].GetHeight());
+                    rectangle = new Rectangle(0, rowTop - this.m_top, base.Width, this.m_list[i].GetHeight());
                     if (rectangle.Contains(pMX, pMY) && (rectangle.Bottom >= 0))
                     {
                         if (this.m_list[i] is TransferContact)
@@ -912,19 +912,19 @@ namespace Userlist
                         }
                         else
                         {
-                            foreach (Contact contact2 in this.m_list[i].Contacts.Values)
+                            foreach (Contact contact in this.m_list[i].Contacts.Values)
                             {
-                                if ((contact2.Status != Status.Offline) && Host.GetProtocols().ContainsKey(contact2.Protocol))
+                                if ((contact.Status != Status.Offline) && Host.GetProtocols().ContainsKey(contact.Protocol))
                                 {
-                                    Host.OpenChatWindow(contact2.UIN, contact2.Protocol);
+                                    Host.OpenChatWindow(contact.UIN, contact.Protocol);
                                     return;
                                 }
                             }
-                            foreach (Contact contact3 in this.m_list[i].Contacts.Values)
+                            foreach (Contact contact in this.m_list[i].Contacts.Values)
                             {
-                                if (Host.GetProtocols().ContainsKey(contact3.Protocol))
+                                if (Host.GetProtocols().ContainsKey(contact.Protocol))
                                 {
-                                    Host.OpenChatWindow(contact3.UIN, contact3.Protocol);
+                                    Host.OpenChatWindow(contact.UIN, contact.Protocol);
                                     return;
                                 }
                             }
@@ -932,7 +932,7 @@ namespace Userlist
                     }
                     if (rectangle.Bottom <= this.NewHeight)
                     {
-                        num += rectangle.Height;
+                        rowTop += rectangle.Height;
                         continue;
                     }
                     return;
@@ -1017,12 +1017,12 @@ namespace Userlist
         /// </summary>
         private int GetIndexAtCursor(int pX, int pY)
         {
-            int num = 0;
+            int rowTop = 0;
             for (int i = 0; i < this.m_list.Count; i++)
             {
                 if (this.m_list[i].GetHeight() != 0)
                 {
-                    Rectangle rectangle = new Rectangle(0, num - this.m_top, base.Width, this.m_list[i].GetHeight());
+                    Rectangle rectangle = new Rectangle(0, rowTop - this.m_top, base.Width, this.m_list[i].GetHeight());
                     if (rectangle.Contains(pX, pY) && (rectangle.Bottom >= 0))
                     {
                         return i;
@@ -1031,7 +1031,7 @@ namespace Userlist
                     {
                         break;
                     }
-                    num += rectangle.Height;
+                    rowTop += rectangle.Height;
                 }
             }
             return -1;
@@ -1343,22 +1343,22 @@ namespace Userlist
         /// </summary>
         private int GetHeightUpTo(int pIndex)
         {
-            int num = 0;
+            int height = 0;
             for (int i = 0; (i < pIndex) && (i < this.m_list.Count); i++)
             {
-                num += this.m_list[i].GetHeight();
+                height += this.m_list[i].GetHeight();
             }
-            return num;
+            return height;
         }
 
         private int GetHeightFromTo(int pStart, int pEnd)
         {
-            int num = 0;
+            int height = 0;
             for (int i = pStart; (i < this.m_list.Count) && (i < pEnd); i++)
             {
-                num += this.m_list[i].GetHeight();
+                height += this.m_list[i].GetHeight();
             }
-            return num;
+            return height;
         }
 
         private void InitializeComponent()
