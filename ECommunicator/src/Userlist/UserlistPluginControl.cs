@@ -83,16 +83,16 @@ namespace Userlist
                     {
                         while (Thread.CurrentThread.IsAlive)
                         {
-                            bool flag = true;
+                            bool settled = true;
                             for (int i = 0; i < this.m_list.Count; i++)
                             {
                                 if (this.m_list[i].ScreenY != this.m_list[i].ActScreenY)
                                 {
-                                    flag = false;
+                                    settled = false;
                                     break;
                                 }
                             }
-                            if (flag)
+                            if (settled)
                             {
                                 this.m_animState = AnimState.Idle;
                                 break;
@@ -266,11 +266,11 @@ namespace Userlist
             if (pContact == null)
             {
                 StringBuilder builder = new StringBuilder();
-                int num = 0;
+                int number = 0;
                 do
                 {
                     builder.Remove(0, builder.Length);
-                    builder.AppendFormat("New contact ({0})", num++);
+                    builder.AppendFormat("New contact ({0})", number++);
                 }
                 while (this.IsContactByDisplay(builder.ToString()));
                 MetaContact info = new MetaContact(this);
@@ -405,12 +405,12 @@ namespace Userlist
             item.Click += new EventHandler(this.color_item_Click);
             this.groupSelectedToolStripMenuItem.DropDown.Items.Add(item);
             this.groupSelectedToolStripMenuItem.DropDown.Items.Add("-");
-            int num = 1;
+            int index = 1;
             foreach (string color in colors)
             {
                 ToolStripMenuItem colorItem = new ToolStripMenuItem();
                 colorItem.BackColor = ColorTranslator.FromHtml("#" + color);
-                colorItem.Text = Tools.GetString("{1} {0}", new object[] { num++, Tools.GetLocalString("color") });
+                colorItem.Text = Tools.GetString("{1} {0}", new object[] { index++, Tools.GetLocalString("color") });
                 colorItem.Tag = colorItem.BackColor;
                 colorItem.Click += new EventHandler(this.color_item_Click);
                 this.groupSelectedToolStripMenuItem.DropDown.Items.Add(colorItem);
@@ -451,8 +451,8 @@ namespace Userlist
             string states = Host.Storage.GetString(C_STATES);
             if (!string.IsNullOrEmpty(states))
             {
-                byte[] pRec = Convert.FromBase64String(states);
-                byte[] buffer = SToolkit.Text.Decompress(pRec);
+                byte[] compressed = Convert.FromBase64String(states);
+                byte[] buffer = SToolkit.Text.Decompress(compressed);
                 using (MemoryStream serializationStream = new MemoryStream(buffer))
                 using (BinaryReader reader = new BinaryReader(serializationStream))
                 {
@@ -475,19 +475,19 @@ namespace Userlist
                     {
                         dictionary.Clear();
                     }
-                    for (num = 0; num < this.m_list.Count; num++)
+                    for (index = 0; index < this.m_list.Count; index++)
                     {
-                        object[] objArray;
+                        object[] values;
                         // Saved states apply only to real contacts, matched by Display. A name
                         // with no saved entry keeps its defaults.
-                        if (this.IsRealContact(this.m_list[num]) && dictionary.TryGetValue(this.m_list[num].Display, out objArray))
+                        if (this.IsRealContact(this.m_list[index]) && dictionary.TryGetValue(this.m_list[index].Display, out values))
                         {
                             // Only states 0 and 1 exist, so the stored byte is reduced modulo 2.
-                            this.m_list[num].State = (byte) (((byte) objArray[0]) % 2);
-                            this.m_list[num].SortIndex = (int) objArray[1];
-                            if (objArray.Length > 2)
+                            this.m_list[index].State = (byte) (((byte) values[0]) % 2);
+                            this.m_list[index].SortIndex = (int) values[1];
+                            if (values.Length > 2)
                             {
-                                this.m_list[num].AlwaysOnTop = (bool) objArray[2];
+                                this.m_list[index].AlwaysOnTop = (bool) values[2];
                             }
                         }
                     }
@@ -591,8 +591,8 @@ namespace Userlist
                         writer.Write((bool) pair.Value[2]);
                     }
                     writer.Flush();
-                    byte[] pRec = SToolkit.Text.Compress(serializationStream.ToArray());
-                    Host.Storage.SetValue(C_STATES, Convert.ToBase64String(pRec));
+                    byte[] compressed = SToolkit.Text.Compress(serializationStream.ToArray());
+                    Host.Storage.SetValue(C_STATES, Convert.ToBase64String(compressed));
                 }
                 Host.OnContactAdd -= new ContactHandler(this.Host_OnContactAdd);
                 Host.OnContactRemove -= new ContactHandler(this.Host_OnContactRemove);
@@ -2173,16 +2173,16 @@ namespace Userlist
 
         private string CheckSortIndexCmd(string s)
         {
-            bool flag = true;
+            bool inOrder = true;
             for (int i = 0; i < this.m_list.Count; i++)
             {
                 if (this.m_list[i].SortIndex != i)
                 {
-                    flag = false;
+                    inOrder = false;
                     break;
                 }
             }
-            return ("Sort index is " + flag.ToString());
+            return ("Sort index is " + inOrder.ToString());
         }
 
         private string RefreshCmd(string s)
