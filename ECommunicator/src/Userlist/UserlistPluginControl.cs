@@ -1651,9 +1651,9 @@ namespace Userlist
                         (this.textBox.Tag as MetaContact).Display = this.textBox.Text;
                         // The new name is passed to each member contact so the host keeps the same
                         // name for all of them.
-                        foreach (Contact contact4 in (this.textBox.Tag as MetaContact).Contacts.Values)
+                        foreach (Contact contact in (this.textBox.Tag as MetaContact).Contacts.Values)
                         {
-                            Host.ContactChangeName(contact4.UIN, contact4.Protocol, this.textBox.Text);
+                            Host.ContactChangeName(contact.UIN, contact.Protocol, this.textBox.Text);
                         }
                     }
                     else if (this.textBox.Tag.GetType() == typeof(Contact))
@@ -1782,10 +1782,10 @@ namespace Userlist
                     MetaContact contact = this.m_list[j];
                     while (contact.Contacts.Count > 0)
                     {
-                        foreach (Contact contact2 in contact.Contacts.Values)
+                        foreach (Contact member in contact.Contacts.Values)
                         {
-                            Host.RemoveContact(contact2);
-                            contact.Contacts.Remove(contact2.Protocol);
+                            Host.RemoveContact(member);
+                            contact.Contacts.Remove(member.Protocol);
                             break;
                         }
                     }
@@ -1846,13 +1846,13 @@ namespace Userlist
             if (this.tbSearch.Visible)
             {
                 this.m_top = 0;
-                string str = this.tbSearch.Text.ToLower();
+                string searchText = this.tbSearch.Text.ToLower();
                 for (int i = 0; i < this.m_list.Count; i++)
                 {
                     MetaContact contact = this.m_list[i];
                     if (this.IsRealContact(contact))
                     {
-                        if (!string.IsNullOrEmpty(this.tbSearch.Text) && !contact.Display.ToLower().Contains(str))
+                        if (!string.IsNullOrEmpty(this.tbSearch.Text) && !contact.Display.ToLower().Contains(searchText))
                         {
                             contact.IsVisible = false;
                         }
@@ -1905,11 +1905,11 @@ namespace Userlist
                         return;
                     }
                 }
-                foreach (Contact contact2 in this.m_list[index].Contacts.Values)
+                foreach (Contact contact in this.m_list[index].Contacts.Values)
                 {
-                    if (Host.GetProtocols().ContainsKey(contact2.Protocol))
+                    if (Host.GetProtocols().ContainsKey(contact.Protocol))
                     {
-                        Host.OpenChatWindow(contact2.UIN, contact2.Protocol);
+                        Host.OpenChatWindow(contact.UIN, contact.Protocol);
                         return;
                     }
                 }
@@ -1923,7 +1923,7 @@ namespace Userlist
         private void contextMenuStrip_Opening(object sender, CancelEventArgs e)
         {
             Point point;
-            int num2;
+            int uinNumber;
             this.contextMenuStrip.Tag = Cursor.Position;
             this.conferenceToolStripMenuItem.DropDownItems.Clear();
             this.toolStripMenuItem2.Visible = this.conferenceToolStripMenuItem.Visible = false;
@@ -1963,27 +1963,27 @@ namespace Userlist
                 {
                     this.renameContactToolStripMenuItem.Visible = true;
                 }
-                foreach (KeyValuePair<string, Contact> pair2 in itemAtCursor.Contacts)
+                foreach (KeyValuePair<string, Contact> pair in itemAtCursor.Contacts)
                 {
-                    if (pair2.Value.Desc != null)
+                    if (pair.Value.Desc != null)
                     {
                         // Line breaks are flattened only in the menu text. The Tag keeps the raw
                         // description for the clipboard.
-                        string str = pair2.Value.Desc.Replace('\n', ' ').Replace('\r', ' ').Trim();
-                        if (!string.IsNullOrEmpty(str))
+                        string desc = pair.Value.Desc.Replace('\n', ' ').Replace('\r', ' ').Trim();
+                        if (!string.IsNullOrEmpty(desc))
                         {
-                            ToolStripItem item2;
+                            ToolStripItem item;
                             this.toolStripMenuItem2.Visible = this.copyDescriptionToClipboardToolStripMenuItem.Visible = true;
-                            item2 = this.copyDescriptionToClipboardToolStripMenuItem.DropDownItems.Add(Tools.GetString("{0}: {1}", new object[] { pair2.Key, str }));
-                            item2.Tag = pair2.Value.Desc;
-                            item2.Image = Host.GetProtocol(pair2.Key).GetStatusIcon(Status.Online, string.Empty);
-                            item2.Click += new EventHandler(this.desc_item_Click);
+                            item = this.copyDescriptionToClipboardToolStripMenuItem.DropDownItems.Add(Tools.GetString("{0}: {1}", new object[] { pair.Key, desc }));
+                            item.Tag = pair.Value.Desc;
+                            item.Image = Host.GetProtocol(pair.Key).GetStatusIcon(Status.Online, string.Empty);
+                            item.Click += new EventHandler(this.desc_item_Click);
                         }
                     }
                 }
                 // Games are offered only when the row has an "EC" contact with a UIN that is not
                 // empty, parses as an int, and is not offline.
-                if (itemAtCursor.Contacts.ContainsKey("EC") && (!string.IsNullOrEmpty(itemAtCursor.Contacts["EC"].UIN) && ((itemAtCursor.Contacts["EC"].Status != Status.Offline) && int.TryParse(itemAtCursor.Contacts["EC"].UIN, out num2))))
+                if (itemAtCursor.Contacts.ContainsKey("EC") && (!string.IsNullOrEmpty(itemAtCursor.Contacts["EC"].UIN) && ((itemAtCursor.Contacts["EC"].Status != Status.Offline) && int.TryParse(itemAtCursor.Contacts["EC"].UIN, out uinNumber))))
                 {
                     this.toolStripMenuItem1.Visible = this.playGameToolStripMenuItem.Visible = true;
                 }
@@ -2019,9 +2019,9 @@ namespace Userlist
             IPluginProtocol protocol = Host.GetProtocol(item.Text);
             if (protocol != null)
             {
-                List<Contact> pContacts = item.Tag as List<Contact>;
-                int pChatID = protocol.StartMultiChat(pContacts);
-                Host.MultiChatBox.OpenWindow(pChatID);
+                List<Contact> contacts = item.Tag as List<Contact>;
+                int chatId = protocol.StartMultiChat(contacts);
+                Host.MultiChatBox.OpenWindow(chatId);
             }
         }
 
@@ -2060,9 +2060,9 @@ namespace Userlist
                     Color backColor = item.BackColor;
                     Color darkColor = Color.FromArgb(backColor.A, Tools.Clamp(backColor.R - 40, 0, 255), Tools.Clamp(backColor.G - 40, 0, 255), Tools.Clamp(backColor.B - 40, 0, 255));
                     string colorPair = Tools.GetString("{1};{0}", new object[] { ColorTranslator.ToHtml(darkColor), ColorTranslator.ToHtml(backColor) });
-                    foreach (Contact contact2 in itemAtCursor.Contacts.Values)
+                    foreach (Contact contact in itemAtCursor.Contacts.Values)
                     {
-                        Host.ContactChangeGroupName(contact2.UIN, contact2.Protocol, colorPair);
+                        Host.ContactChangeGroupName(contact.UIN, contact.Protocol, colorPair);
                     }
                     this.m_list.SortContacts();
                     base.Invalidate();
@@ -2083,8 +2083,8 @@ namespace Userlist
             if (indexAtCursor != -1)
             {
                 int heightUpTo = this.GetHeightUpTo(indexAtCursor);
-                Rectangle pRect = new Rectangle(0, heightUpTo - this.m_top, base.Width, this.m_list[indexAtCursor].GetHeight());
-                this.m_list[indexAtCursor].ChangeName(pRect);
+                Rectangle rowRect = new Rectangle(0, heightUpTo - this.m_top, base.Width, this.m_list[indexAtCursor].GetHeight());
+                this.m_list[indexAtCursor].ChangeName(rowRect);
             }
         }
 
@@ -2121,11 +2121,11 @@ namespace Userlist
         /// </summary>
         internal void UpdateTransfers()
         {
-            TimeSpan span = new TimeSpan(DateTime.Now.Ticks);
-            if ((span - this.last_update).TotalSeconds > 1.0)
+            TimeSpan now = new TimeSpan(DateTime.Now.Ticks);
+            if ((now - this.last_update).TotalSeconds > 1.0)
             {
                 base.BeginInvoke(new VoidHandler(this.Invalidate));
-                this.last_update = span;
+                this.last_update = now;
             }
         }
 
