@@ -2360,28 +2360,28 @@ namespace Userlist
             {
                 Rectangle rectangle = new Rectangle(pX, pY, pWidth, this.GetHeight());
                 Skin skin = this.Host.Host.GetSkin();
-                Color color = ECommunicator.Classes.Global.Skin.GBackColor1;
-                Color color2 = ECommunicator.Classes.Global.Skin.GBackColor2;
+                Color topColor = ECommunicator.Classes.Global.Skin.GBackColor1;
+                Color bottomColor = ECommunicator.Classes.Global.Skin.GBackColor2;
                 string[] groupColor = this.GetGroupColor();
                 if (groupColor != null)
                 {
-                    color = ColorTranslator.FromHtml(groupColor[0]);
-                    color2 = ColorTranslator.FromHtml(groupColor[1]);
+                    topColor = ColorTranslator.FromHtml(groupColor[0]);
+                    bottomColor = ColorTranslator.FromHtml(groupColor[1]);
                 }
-                using (LinearGradientBrush brush = new LinearGradientBrush(rectangle, color, color2, LinearGradientMode.Vertical))
+                using (LinearGradientBrush brush = new LinearGradientBrush(rectangle, topColor, bottomColor, LinearGradientMode.Vertical))
                 {
                     pGraph.FillRectangle(brush, rectangle);
-                    using (Pen pen = new Pen(color))
+                    using (Pen pen = new Pen(topColor))
                     {
                         pGraph.DrawLine(pen, rectangle.Left, rectangle.Top, rectangle.Right, rectangle.Top);
                     }
                 }
                 // The avatar looked up by Display is used first. If that gives the default avatar,
                 // the "EC" contact's UIN is tried.
-                Bitmap image = this.Host.Host.GetAvatar(this.Display, true);
-                if ((image == ECommunicator.Classes.Global.Skin.DefaultAvatar) && this.Contacts.ContainsKey("EC"))
+                Bitmap avatar = this.Host.Host.GetAvatar(this.Display, true);
+                if ((avatar == ECommunicator.Classes.Global.Skin.DefaultAvatar) && this.Contacts.ContainsKey("EC"))
                 {
-                    image = this.Host.Host.GetAvatar(this.Contacts["EC"].UIN, false);
+                    avatar = this.Host.Host.GetAvatar(this.Contacts["EC"].UIN, false);
                 }
                 // Collapsed rows show a large status icon and a vertically centred name. Expanded
                 // rows show the avatar, the name, a description, a small status icon and an info
@@ -2390,48 +2390,48 @@ namespace Userlist
                 {
                     case 0:
                     {
-                        Bitmap bitmap2;
+                        Bitmap statusIcon;
                         if (this.IsIgnored)
                         {
-                            bitmap2 = skin.GetBitmap("userlist\\statuses\\ignore.png");
+                            statusIcon = skin.GetBitmap("userlist\\statuses\\ignore.png");
                         }
                         else if (this.IsAway)
                         {
-                            bitmap2 = skin.GetBitmap("userlist\\statuses\\away.png");
+                            statusIcon = skin.GetBitmap("userlist\\statuses\\away.png");
                         }
                         else if (this.IsOnline)
                         {
-                            bitmap2 = skin.GetBitmap("userlist\\statuses\\online.png");
+                            statusIcon = skin.GetBitmap("userlist\\statuses\\online.png");
                         }
                         else
                         {
-                            bitmap2 = skin.GetBitmap("userlist\\statuses\\offline.png");
+                            statusIcon = skin.GetBitmap("userlist\\statuses\\offline.png");
                         }
-                        pGraph.DrawImageUnscaled(bitmap2, pX + this.Host.Host.GetSkin().AvaX, (pY + 5) - 2);
+                        pGraph.DrawImageUnscaled(statusIcon, pX + this.Host.Host.GetSkin().AvaX, (pY + 5) - 2);
                         Tools.DrawText(pGraph, this.Display, Skin.BigFont, (pX + 25) + skin.AvaX, (pY + (this.GetHeight() / 2)) - (pGraph.MeasureString(this.Display, Skin.BigFont).Height / 2f), false, rectangle.Width - (skin.AvaX + skin.Arrow.Width), skin.TextColor, ECommunicator.Classes.Global.Skin);
                         break;
                     }
                     default:
                     {
-                        Bitmap bitmap3;
+                        Bitmap statusIcon;
                         if (this.IsIgnored)
                         {
-                            bitmap3 = skin.GetBitmap("userlist\\statuses\\ignore_small.png");
+                            statusIcon = skin.GetBitmap("userlist\\statuses\\ignore_small.png");
                         }
                         else if (this.IsAway)
                         {
-                            bitmap3 = skin.GetBitmap("userlist\\statuses\\away_small.png");
+                            statusIcon = skin.GetBitmap("userlist\\statuses\\away_small.png");
                         }
                         else if (this.IsOnline)
                         {
-                            bitmap3 = skin.GetBitmap("userlist\\statuses\\online_small.png");
+                            statusIcon = skin.GetBitmap("userlist\\statuses\\online_small.png");
                         }
                         else
                         {
-                            bitmap3 = skin.GetBitmap("userlist\\statuses\\offline_small.png");
+                            statusIcon = skin.GetBitmap("userlist\\statuses\\offline_small.png");
                         }
-                        pGraph.DrawImageUnscaled(bitmap3, (pX + pWidth) - skin.AvaX - skin.Arrow.Width + (skin.Arrow.Width / 2) - (bitmap3.Width / 2), pY + 30);
-                        pGraph.DrawImageUnscaled(image, pX + this.Host.Host.GetSkin().AvaX, pY + 5);
+                        pGraph.DrawImageUnscaled(statusIcon, (pX + pWidth) - skin.AvaX - skin.Arrow.Width + (skin.Arrow.Width / 2) - (statusIcon.Width / 2), pY + 30);
+                        pGraph.DrawImageUnscaled(avatar, pX + this.Host.Host.GetSkin().AvaX, pY + 5);
                         Tools.DrawText(pGraph, this.Display, Skin.BigFont, pX + C_BIG_LEFT, pY + C_DISPLAY_TOP, false, (rectangle.Width + pX) - skin.AvaX - skin.Arrow.Width, skin.TextColor, ECommunicator.Classes.Global.Skin);
                         // The "EC" description takes priority. Other protocols are used only when
                         // there is no "EC" contact, and then the first non-empty description is
@@ -2446,16 +2446,16 @@ namespace Userlist
                         }
                         else
                         {
-                            foreach (Contact contact2 in this.Contacts.Values)
+                            foreach (Contact contact in this.Contacts.Values)
                             {
-                                if (!string.IsNullOrEmpty(contact2.Desc))
+                                if (!string.IsNullOrEmpty(contact.Desc))
                                 {
-                                    Tools.DrawText(pGraph, contact2.Desc, Skin.SmallFont, pX + C_BIG_LEFT, pY + C_DESC_TOP, true, (rectangle.Width + pX) - skin.AvaX - skin.Arrow.Width - 14, skin.TextColor, ECommunicator.Classes.Global.Skin);
+                                    Tools.DrawText(pGraph, contact.Desc, Skin.SmallFont, pX + C_BIG_LEFT, pY + C_DESC_TOP, true, (rectangle.Width + pX) - skin.AvaX - skin.Arrow.Width - 14, skin.TextColor, ECommunicator.Classes.Global.Skin);
                                     break;
                                 }
                             }
                         }
-                        pGraph.DrawImageUnscaled(skin.GetBitmap("userlist\\info.png"), ((pX + pWidth) - skin.AvaX) - skin.Arrow.Width + (skin.Arrow.Width / 2) - (bitmap3.Width / 2) - 14, pY + 30);
+                        pGraph.DrawImageUnscaled(skin.GetBitmap("userlist\\info.png"), ((pX + pWidth) - skin.AvaX) - skin.Arrow.Width + (skin.Arrow.Width / 2) - (statusIcon.Width / 2) - 14, pY + 30);
                         break;
                     }
                 }
@@ -2469,10 +2469,10 @@ namespace Userlist
                 {
                     // The arrow is copied before rotating so the shared skin bitmap is left
                     // unchanged.
-                    using (Bitmap bitmap4 = new Bitmap(skin.Arrow))
+                    using (Bitmap arrow = new Bitmap(skin.Arrow))
                     {
-                        bitmap4.RotateFlip(RotateFlipType.Rotate90FlipNone);
-                        pGraph.DrawImageUnscaled(bitmap4, ((pX + pWidth) - skin.AvaX) - skin.Arrow.Width, (-48 + pY) + 51);
+                        arrow.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                        pGraph.DrawImageUnscaled(arrow, ((pX + pWidth) - skin.AvaX) - skin.Arrow.Width, (-48 + pY) + 51);
                     }
                 }
                 if (this.Selected)
