@@ -2335,10 +2335,10 @@ namespace Userlist
                     {
                         if (!string.IsNullOrEmpty(contact.GroupColor))
                         {
-                            string[] strArray = contact.GroupColor.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                            if (strArray.Length == 2)
+                            string[] colors = contact.GroupColor.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                            if (colors.Length == 2)
                             {
-                                return strArray;
+                                return colors;
                             }
                         }
                     }
@@ -2569,8 +2569,8 @@ namespace Userlist
                 Skin skin = this.Host.Host.GetSkin();
                 // This is the 12×12 info icon area, placed to the left of the small status icon on
                 // expanded rows.
-                Rectangle rectangle = new Rectangle(((pRect.Left + pRect.Width) - skin.AvaX) - skin.Arrow.Width + (skin.Arrow.Width / 2) - 6 - 14, pRect.Top + 30, 12, 12);
-                if (rectangle.Contains(pX, pY))
+                Rectangle infoRect = new Rectangle(((pRect.Left + pRect.Width) - skin.AvaX) - skin.Arrow.Width + (skin.Arrow.Width / 2) - 6 - 14, pRect.Top + 30, 12, 12);
+                if (infoRect.Contains(pX, pY))
                 {
                     if (!pSimulate)
                     {
@@ -2591,7 +2591,7 @@ namespace Userlist
                             this.m_dropDown.Items.Add(this.m_host);
                         }
                         this.m_userSetup.Setup(this);
-                        Point point2 = this.Host.PointToScreen(new Point(pRect.Right, pRect.Top));
+                        Point topRight = this.Host.PointToScreen(new Point(pRect.Right, pRect.Top));
                         // Each show replaces the rounded Region, and the old one is disposed
                         // first.
                         if (this.m_dropDown.Region != null)
@@ -2603,7 +2603,7 @@ namespace Userlist
                         // working area.
                         int width = UserSetup.C_WIDTH;
                         this.m_dropDown.Region = Region.FromHrgn(ECommunicator.Classes.Win32.CreateRoundRectRgn(0, 0, width, this.m_userSetup.H + 3, ECommunicator.Classes.Global.Skin.Corner, ECommunicator.Classes.Global.Skin.Corner));
-                        if ((point2.X + width) >= Screen.PrimaryScreen.WorkingArea.Width)
+                        if ((topRight.X + width) >= Screen.PrimaryScreen.WorkingArea.Width)
                         {
                             this.m_dropDown.Show(this.Host, pRect.Left - width, pRect.Top);
                         }
@@ -2624,18 +2624,18 @@ namespace Userlist
 
             private IPluginProtocol GetProtoOverMouse(Rectangle pRect, int pX, int pY, out Rectangle pOutRect)
             {
-                int num = 0;
+                int index = 0;
                 foreach (IPluginProtocol protocol in this.Host.Host.GetProtocols().Values)
                 {
                     // Protocol icons are 16 px apart, plus a 2 px gap, starting 10 px from the
                     // left and 51 px from the top. For example, the third protocol starts at left
                     // + 46.
-                    pOutRect = new Rectangle((pRect.Left + C_PROTO_LEFT) + (num * C_PROTO_STEP) + (num * C_PROTO_SIZE), C_PROTO_TOP + pRect.Top, C_PROTO_SIZE, C_PROTO_SIZE);
+                    pOutRect = new Rectangle((pRect.Left + C_PROTO_LEFT) + (index * C_PROTO_STEP) + (index * C_PROTO_SIZE), C_PROTO_TOP + pRect.Top, C_PROTO_SIZE, C_PROTO_SIZE);
                     if (pOutRect.Contains(pX, pY))
                     {
                         return protocol;
                     }
-                    num++;
+                    index++;
                 }
                 pOutRect = Rectangle.Empty;
                 return null;
@@ -2661,8 +2661,8 @@ namespace Userlist
             private bool IsMouseOverDelete(Rectangle pRect, int pX, int pY)
             {
                 Skin skin = this.Host.Host.GetSkin();
-                Bitmap newBitmap = skin.GetBitmap(C_RemoveBitmap);
-                Rectangle rectangle = new Rectangle((pRect.Width - skin.AvaX) - skin.Arrow.Width, (-48 + pRect.Y) + 51, newBitmap.Width, newBitmap.Height);
+                Bitmap removeIcon = skin.GetBitmap(C_RemoveBitmap);
+                Rectangle rectangle = new Rectangle((pRect.Width - skin.AvaX) - skin.Arrow.Width, (-48 + pRect.Y) + 51, removeIcon.Width, removeIcon.Height);
                 return rectangle.Contains(pX, pY);
             }
 
@@ -2718,13 +2718,13 @@ namespace Userlist
             public virtual int CompareTo(MetaContact other)
             {
                 string colorString = this.GetColorString();
-                string str = other.GetColorString();
-                int num = string.Compare(str, colorString, true);
-                if (num == 0)
+                string otherColorString = other.GetColorString();
+                int result = string.Compare(otherColorString, colorString, true);
+                if (result == 0)
                 {
                     return CompareIndex(this, other);
                 }
-                return num;
+                return result;
             }
 
             /// <summary>
