@@ -2477,9 +2477,9 @@ namespace Userlist
                 }
                 if (this.Selected)
                 {
-                    using (SolidBrush brush2 = new SolidBrush(Color.FromArgb(200, 255, 255, 255)))
+                    using (SolidBrush brush = new SolidBrush(Color.FromArgb(200, 255, 255, 255)))
                     {
-                        pGraph.FillRectangle(brush2, rectangle);
+                        pGraph.FillRectangle(brush, rectangle);
                     }
                 }
             }
@@ -2802,20 +2802,20 @@ namespace Userlist
                 {
                     pGraph.FillRectangle(brush, rectangle);
                 }
-                using (SolidBrush brush2 = new SolidBrush(skin.TextColor))
+                using (SolidBrush brush = new SolidBrush(skin.TextColor))
                 {
                     Tools.DrawText(pGraph, this.Item.Name, Skin.BigFont, (pX + 25) + skin.AvaX, (pY + 5) - 2, false, (pWidth - (pX + skin.AvaX - 3)) - 18, skin.TextColor, ECommunicator.Classes.Global.Skin);
                 }
-                Bitmap image = null;
+                Bitmap statusIcon = null;
                 if (this.Item.State())
                 {
-                    image = skin.GetBitmap("userlist\\statuses\\online.png");
+                    statusIcon = skin.GetBitmap("userlist\\statuses\\online.png");
                 }
                 else
                 {
-                    image = skin.GetBitmap("userlist\\statuses\\offline.png");
+                    statusIcon = skin.GetBitmap("userlist\\statuses\\offline.png");
                 }
-                pGraph.DrawImageUnscaled(image, pX + skin.AvaX, (pY + 5) - 2);
+                pGraph.DrawImageUnscaled(statusIcon, pX + skin.AvaX, (pY + 5) - 2);
                 pGraph.DrawImageUnscaled(skin.Arrow, ((pX + pWidth) - skin.AvaX) - skin.Arrow.Width, (-48 + pY) + 51);
             }
         }
@@ -2854,20 +2854,20 @@ namespace Userlist
                 {
                     // The progress fill is Progress percent of the row width. For example, 25 out
                     // of 200 px is 50 px.
-                    Rectangle rectangle2 = new Rectangle(rectangle.X, rectangle.Y, (int) ((this.Tag.Progress / 100f) * rectangle.Width), rectangle.Height);
-                    using (SolidBrush brush2 = new SolidBrush(Color.FromArgb(255, ECommunicator.Classes.Global.Skin.BackColor2)))
+                    Rectangle progressRect = new Rectangle(rectangle.X, rectangle.Y, (int) ((this.Tag.Progress / 100f) * rectangle.Width), rectangle.Height);
+                    using (SolidBrush brush = new SolidBrush(Color.FromArgb(255, ECommunicator.Classes.Global.Skin.BackColor2)))
                     {
-                        pGraph.FillRectangle(brush2, rectangle2);
+                        pGraph.FillRectangle(brush, progressRect);
                     }
                 }
                 string text = "unknown";
                 Contact contact = this.Host.Host.FindContact(this.Tag.Uin, this.Tag.Protocol);
                 string fileName = string.IsNullOrEmpty(this.Tag.Filename) ? Tools.GetLocalString("picture") : Path.GetFileName(this.Tag.Filename);
                 Skin skin = this.Host.Host.GetSkin();
-                Bitmap image = null;
+                Bitmap directionIcon = null;
                 if (this.Tag.Side == Transfer.TransferSide.Receiving)
                 {
-                    image = skin.GetBitmap("transfers\\receiving.png");
+                    directionIcon = skin.GetBitmap("transfers\\receiving.png");
                     switch (this.Tag.State)
                     {
                         case Transfer.TransferState.Transfering:
@@ -2889,7 +2889,7 @@ namespace Userlist
                 }
                 else
                 {
-                    image = skin.GetBitmap("transfers\\sending.png");
+                    directionIcon = skin.GetBitmap("transfers\\sending.png");
                     switch (this.Tag.State)
                     {
                         case Transfer.TransferState.Transfering:
@@ -2910,29 +2910,29 @@ namespace Userlist
                     }
                 }
                 text = Tools.GetString("({0}%) {1}", new object[] { this.Tag.Progress, text });
-                pGraph.DrawImage(image, pX + skin.AvaX, (pY + 11) - 9, 16, 16);
-                using (SolidBrush brush3 = new SolidBrush(skin.TextColor))
+                pGraph.DrawImage(directionIcon, pX + skin.AvaX, (pY + 11) - 9, 16, 16);
+                using (SolidBrush brush = new SolidBrush(skin.TextColor))
                 {
                     Tools.DrawText(pGraph, text, Skin.BigFont, (pX + 25) + skin.AvaX, (pY + 5) - 2, false, (pWidth - (pX + skin.AvaX)) - 16, skin.TextColor, ECommunicator.Classes.Global.Skin);
                 }
-                Bitmap bitmap3 = null;
+                Bitmap actionIcon = null;
                 switch (this.Tag.State)
                 {
                     case Transfer.TransferState.Transfering:
-                        bitmap3 = skin.GetBitmap("transfers\\deny.png");
+                        actionIcon = skin.GetBitmap("transfers\\deny.png");
                         break;
 
                     case Transfer.TransferState.Denied:
                     case Transfer.TransferState.Completed:
-                        bitmap3 = skin.GetBitmap(C_RemoveBitmap);
+                        actionIcon = skin.GetBitmap(C_RemoveBitmap);
                         break;
 
                     case Transfer.TransferState.Pending:
-                        bitmap3 = skin.GetBitmap("transfers\\deny.png");
+                        actionIcon = skin.GetBitmap("transfers\\deny.png");
                         break;
                 }
                 Rectangle iconRect = this.GetIconRect(pX, pY, pWidth);
-                pGraph.DrawImage(bitmap3, iconRect.X, iconRect.Y, iconRect.Width, iconRect.Height);
+                pGraph.DrawImage(actionIcon, iconRect.X, iconRect.Y, iconRect.Width, iconRect.Height);
             }
 
             private Rectangle GetIconRect(int pX, int pY, int pWidth)
