@@ -273,12 +273,12 @@ namespace Userlist
                     builder.AppendFormat("New contact ({0})", number++);
                 }
                 while (this.IsContactByDisplay(builder.ToString()));
-                MetaContact info = new MetaContact(this);
-                info.Display = builder.ToString();
-                info.Contacts = new Dictionary<string, Contact>();
-                info.State = 0;
-                info.SortIndex = this.m_list.Count;
-                this.m_list.Add(info);
+                MetaContact newMeta = new MetaContact(this);
+                newMeta.Display = builder.ToString();
+                newMeta.Contacts = new Dictionary<string, Contact>();
+                newMeta.State = 0;
+                newMeta.SortIndex = this.m_list.Count;
+                this.m_list.Add(newMeta);
                 base.Invalidate();
             }
             else
@@ -2732,9 +2732,9 @@ namespace Userlist
             /// </summary>
             internal void ChangeName(Rectangle pRect)
             {
-                Rectangle rectangle;
-                this.IsMouseOverName(pRect, 0, 0, out rectangle);
-                this.Host.ChangeDisplayName(this, rectangle);
+                Rectangle nameRect;
+                this.IsMouseOverName(pRect, 0, 0, out nameRect);
+                this.Host.ChangeDisplayName(this, nameRect);
             }
 
             internal virtual void DrawDelete(Graphics pGraph, int pX, int pY, int pWidth)
@@ -2742,8 +2742,8 @@ namespace Userlist
                 if (this.Selected)
                 {
                     Skin skin = this.Host.Host.GetSkin();
-                    Bitmap image = skin.GetBitmap(C_RemoveBitmap);
-                    pGraph.DrawImageUnscaled(image, (pX + pWidth) - skin.AvaX - skin.Arrow.Width, (-48 + pY) + 51);
+                    Bitmap removeIcon = skin.GetBitmap(C_RemoveBitmap);
+                    pGraph.DrawImageUnscaled(removeIcon, (pX + pWidth) - skin.AvaX - skin.Arrow.Width, (-48 + pY) + 51);
                 }
             }
         }
