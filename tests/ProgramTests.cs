@@ -214,6 +214,12 @@ namespace ECommunicator.Tests
 					mf.PluginHost.AddChatMessage("42", "TESTPROTO", "Tom & Jerry <b>x</b> \"q\"", DateTime.Now);
 				Controls.ChatBox box = TestProgram.Field<Controls.ChatBox>(TestProgram.Field<frmTabChat>(mf, "m_chat"), "chatBox1");
 				Assert.True(TestProgram.WaitFor(() => box.Body().outerText.Contains("Tom & Jerry <b>x</b> \"q\"")), box.Body().outerText);
+				// The sender added as a contact: the same conversation, now under the contact's name, shows the next line.
+				mf.PluginHost.AddContact(new Contact { UIN = "42", Protocol = "TESTPROTO", Name = "Tom" });
+				mf.PluginHost.AddChatMessage("42", "TESTPROTO", "again", DateTime.Now);
+				Assert.True(TestProgram.WaitFor(() => box.GetElementById("Tom") != null && box.GetElementById("Tom").outerText.Contains("again")));
+				Assert.Equal("block", box.GetElementById("Tom").style.display);
+				Assert.Contains("Tom & Jerry", box.GetElementById("Tom").outerText);
 			}
 			finally
 			{

@@ -421,6 +421,8 @@ namespace ECommunicator.Forms
 				p.AddContact(pContact);
 			if (m_host.OnContactAdd != null)
 				m_host.OnContactAdd(pContact);
+			if (m_chat != null)
+				m_chat.UpdateAnonIfMatch(pContact);
 			RefreshChats(pContact);
 		}
 
